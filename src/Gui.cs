@@ -93,16 +93,16 @@ internal sealed class StepIndicator : Avalonia.Controls.StackPanel
                 Width = 24,
                 Height = 24,
                 CornerRadius = new Avalonia.CornerRadius(12),
-                Background = ((isDone ? Theme.Green : isCurrent ? Theme.AccentCyan : Theme.Surface)),
-                BorderBrush = ((isDone ? Theme.Green : isCurrent ? Theme.AccentCyan : Theme.BorderSubtle)),
+                Background = ((isDone ? Palette.Green : isCurrent ? Palette.AccentCyan : Palette.Surface)),
+                BorderBrush = ((isDone ? Palette.Green : isCurrent ? Palette.AccentCyan : Palette.BorderSubtle)),
                 BorderThickness = new Avalonia.Thickness(1.5),
-                Child = isDone ? Theme.CreateIcon(Theme.Ico.Check, 14, Avalonia.Media.Brushes.White, 3) :
+                Child = isDone ? Palette.CreateIcon(Palette.Ico.Check, 14, Avalonia.Media.Brushes.White, 3) :
                                             new Avalonia.Controls.TextBlock
                                             {
                                                 Text = (index + 1).ToString(),
                                                 FontSize = 11.5,
                                                 FontWeight = Avalonia.Media.FontWeight.SemiBold,
-                                                Foreground = (isCurrent ? Theme.TealDeep : Theme.TextMuted),
+                                                Foreground = (isCurrent ? Palette.TealDeep : Palette.TextMuted),
                                                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                                                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
                                             }
@@ -111,7 +111,7 @@ internal sealed class StepIndicator : Avalonia.Controls.StackPanel
             {
                 Padding = new Avalonia.Thickness(8, 6),
                 CornerRadius = new Avalonia.CornerRadius(8),
-                Background = (isCurrent ? Theme.TealSurface : Avalonia.Media.Brushes.Transparent)
+                Background = (isCurrent ? Palette.TealSurface : Avalonia.Media.Brushes.Transparent)
             };
             Avalonia.Controls.StackPanel row = new()
             {
@@ -121,7 +121,7 @@ internal sealed class StepIndicator : Avalonia.Controls.StackPanel
                 {
                     circle,
                     new Avalonia.Controls.TextBlock(){ Text = labels[index], FontSize = 13.5, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                        FontWeight = isCurrent ? Avalonia.Media.FontWeight.SemiBold : Avalonia.Media.FontWeight.Normal, Foreground = (isCurrent ? Theme.TextPrimary : isDone ? Theme.TextPrimary : Theme.TextMuted) }
+                        FontWeight = isCurrent ? Avalonia.Media.FontWeight.SemiBold : Avalonia.Media.FontWeight.Normal, Foreground = (isCurrent ? Palette.TextPrimary : isDone ? Palette.TextPrimary : Palette.TextMuted) }
                 }
             };
             container.Child = row;
@@ -182,7 +182,7 @@ internal sealed class OptionCard : Avalonia.Controls.Border
         } while (current != expected);
     }
 
-    public OptionCard(Theme.Ico icon, string title, string caption, bool highlighted = false)
+    public OptionCard(Palette.Ico icon, string title, string caption, bool highlighted = false)
     {
         Avalonia.Media.IBrush background;
         Avalonia.Controls.Border iconBadge;
@@ -226,9 +226,9 @@ internal sealed class OptionCard : Avalonia.Controls.Border
             Width = 40,
             Height = 40,
             CornerRadius = new Avalonia.CornerRadius(12),
-            Background = Theme.TealSurface,
+            Background = Palette.TealSurface,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            Child = Theme.CreateIcon(icon, 20, Theme.AccentCyan, 2)
+            Child = Palette.CreateIcon(icon, 20, Palette.AccentCyan, 2)
         };
         iconBadge = iconBorder;
         Avalonia.Controls.TextBlock titleText = new()
@@ -236,14 +236,14 @@ internal sealed class OptionCard : Avalonia.Controls.Border
             Text = title.ToUpperInvariant(),
             FontFamily = StatusPanel.UiFont,
             FontSize = 26,
-            Foreground = Theme.TextPrimary,
+            Foreground = Palette.TextPrimary,
             TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis
         };
         Avalonia.Controls.StackPanel column = new()
         {
             Spacing = 2,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            Children = { titleText, Theme.CreateText(caption, Theme.TextMuted, 12.5, FontWeight.Normal, true) }
+            Children = { titleText, Palette.CreateText(caption, Palette.TextMuted, 12.5, FontWeight.Normal, true) }
         };
         textColumn = column;
         Avalonia.Controls.Border arrowBorder = new()
@@ -252,10 +252,10 @@ internal sealed class OptionCard : Avalonia.Controls.Border
             Height = 36,
             CornerRadius = new Avalonia.CornerRadius(18),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            Background = (highlighted ? Theme.AccentCyan : Avalonia.Media.Brushes.Transparent),
+            Background = (highlighted ? Palette.AccentCyan : Avalonia.Media.Brushes.Transparent),
             BorderBrush = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromArgb(60, 162, 189, 168), 1.0),
             BorderThickness = new Avalonia.Thickness(highlighted ? 0 : 1),
-            Child = new Avalonia.Controls.TextBlock(){ Text = Strings.IN(), FontSize = 17, Foreground = (highlighted ? Theme.TealDeep : Theme.TextPrimary), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
+            Child = new Avalonia.Controls.TextBlock(){ Text = Strings.IN(), FontSize = 17, Foreground = (highlighted ? Palette.TealDeep : Palette.TextPrimary), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
         };
         arrowBadge = arrowBorder;
         // Children are placed by column: the icon badge stays in the default column 0, and the two
@@ -345,8 +345,8 @@ internal sealed class StatusBadge : Avalonia.Controls.Grid
         // The circle stays in the default column 0; the text column is moved to column 1 below.
         base.ColumnDefinitions = new Avalonia.Controls.ColumnDefinitions(Strings.dp());
         base.ColumnSpacing = 14;
-        titleText = Theme.CreateText(title, Theme.TextPrimary, 14, FontWeight.SemiBold, true);
-        subtitleText = Theme.CreateText(Strings.f(), Theme.TextMuted, 12.5, FontWeight.Normal, true);
+        titleText = Palette.CreateText(title, Palette.TextPrimary, 14, FontWeight.SemiBold, true);
+        subtitleText = Palette.CreateText(Strings.f(), Palette.TextMuted, 12.5, FontWeight.Normal, true);
         Avalonia.Controls.StackPanel column = new()
         {
             Spacing = 2,
@@ -390,7 +390,7 @@ internal sealed class StatusBadge : Avalonia.Controls.Grid
             case StatusBadgeState.Waiting:
                 {
                     indicator.Background = Avalonia.Media.Brushes.Transparent;
-                    indicator.BorderBrush = Theme.BorderSubtle;
+                    indicator.BorderBrush = Palette.BorderSubtle;
                     indicator.BorderThickness = new Avalonia.Thickness(2);
                     // Clearing the child removes any arc, check or cross left by an earlier state.
                     indicator.Child = null;
@@ -405,7 +405,7 @@ internal sealed class StatusBadge : Avalonia.Controls.Grid
                     {
                         Width = 30,
                         Height = 30,
-                        Stroke = Theme.AccentCyan,
+                        Stroke = Palette.AccentCyan,
                         StrokeThickness = 3,
                         StartAngle = 0,
                         SweepAngle = 270,
@@ -417,18 +417,18 @@ internal sealed class StatusBadge : Avalonia.Controls.Grid
                 }
             case StatusBadgeState.Done:
                 {
-                    indicator.Background = Theme.Green;
+                    indicator.Background = Palette.Green;
                     indicator.BorderThickness = new Avalonia.Thickness(0);
-                    indicator.Child = Theme.CreateIcon(Theme.Ico.Check, 18, Avalonia.Media.Brushes.White, 3);
+                    indicator.Child = Palette.CreateIcon(Palette.Ico.Check, 18, Avalonia.Media.Brushes.White, 3);
                     break;
                 }
             case StatusBadgeState.Failed:
                 {
-                    indicator.Background = Theme.Red;
+                    indicator.Background = Palette.Red;
                     indicator.BorderThickness = new Avalonia.Thickness(0);
-                    indicator.Child = Theme.CreateIcon(Theme.Ico.Cross, 16, Avalonia.Media.Brushes.White, 3);
+                    indicator.Child = Palette.CreateIcon(Palette.Ico.Cross, 16, Avalonia.Media.Brushes.White, 3);
                     // Failed is the only state that also recolours the subtitle, setting it red.
-                    subtitleText.Foreground = Theme.Red;
+                    subtitleText.Foreground = Palette.Red;
                     break;
                 }
         }

@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
             distanceLabel.Text = profile.Cutoff.HasValue ? Localization.Strings.GG() + CoordinateParser.Format(profile.Cutoff.Value, 10) + Localization.Strings.GF() + profile.Title : profile.Title ?? Localization.Strings.Gf();
         }
 
-        distanceLabel.Foreground = profile.Cutoff.HasValue ? Palette.Amber : Theme.TextMuted;
+        distanceLabel.Foreground = profile.Cutoff.HasValue ? Palette.Amber : Palette.TextMuted;
         profile.EndBound = UpdateCoordinateLabel(addressBox, codeHint);
         // Computing needs both ends read and profile.IsEnabled false; filesRow also needs at least
         // two waypoints.
@@ -60,12 +60,12 @@ public sealed partial class MainWindow : Window
         // at most one of the two is highlighted.
         if (primaryButton.button != null)
         {
-            primaryButton.button.SetHighlighted(profile.Entries == null);
+            primaryButton.button.IsActive = profile.Entries == null;
         }
 
         if (exportButton.button != null)
         {
-            exportButton.button.SetHighlighted(profile.Entries != null);
+            exportButton.button.IsActive = profile.Entries != null;
         }
 
         // A stale preview must not outlive an input change.
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             {
                 nameBox.Text = text;
                 profile.RootPath = Localization.Strings.GH();
-                SetStatus2(Localization.Strings.Gh(), false);
+                SetStatus(Localization.Strings.Gh(), false);
             }
             else if (profile.RootPath == Localization.Strings.GI())
             {
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
             else
             {
                 addressBox.Text = text;
-                SetStatus2(Localization.Strings.Gi(), false);
+                SetStatus(Localization.Strings.Gi(), false);
             }
         }
     }
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         // At most five waypoints; a further click only sets an error status.
         if (profile.Choices.Count >= 5)
         {
-            SetStatus2(Localization.Strings.GJ() + 5 + Localization.Strings.Gj(), true);
+            SetStatus(Localization.Strings.GJ() + 5 + Localization.Strings.Gj(), true);
         }
         else
         {
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
             NormalizeLabels();
             RebuildPointList();
             RefreshView2();
-            SetStatus2(Localization.Strings.Gk() + profile.Choices.Count + Localization.Strings.GL(), false);
+            SetStatus(Localization.Strings.Gk() + profile.Choices.Count + Localization.Strings.GL(), false);
         }
     }
 
@@ -166,13 +166,13 @@ public sealed partial class MainWindow : Window
         var result = new Border
         {
             CornerRadius = new CornerRadius(5.0),
-            BorderBrush = Theme.BorderSubtle,
+            BorderBrush = Palette.BorderSubtle,
             BorderThickness = new Thickness(1.0),
-            Background = Theme.SurfaceRaised,
+            Background = Palette.SurfaceRaised,
             Padding = new Thickness(7.0, 2.0),
             Cursor = new Cursor(StandardCursorType.Hand),
             VerticalAlignment = VerticalAlignment.Center,
-            Child = Theme.CreateText(text, Theme.TextPrimary, 11.5, FontWeight.SemiBold)
+            Child = Palette.CreateText(text, Palette.TextPrimary, 11.5, FontWeight.SemiBold)
         };
         result.PointerReleased += delegate { onClick(); };
         return result;
@@ -208,8 +208,8 @@ public sealed partial class MainWindow : Window
                 }
             };
             var stackPanel = new StackPanel();
-            stackPanel.Children.Add(Theme.CreateText(num.Caption, Theme.TextPrimary, 14.0, FontWeight.SemiBold));
-            stackPanel.Children.Add(Theme.CreateText(CoordinateParser.Format(num.Choice, 10), Theme.TextMuted, 12.5));
+            stackPanel.Children.Add(Palette.CreateText(num.Caption, Palette.TextPrimary, 14.0, FontWeight.SemiBold));
+            stackPanel.Children.Add(Palette.CreateText(CoordinateParser.Format(num.Choice, 10), Palette.TextMuted, 12.5));
             var stackPanel2 = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -236,8 +236,8 @@ public sealed partial class MainWindow : Window
             grid.Children.Add(stackPanel2);
             pointList.Children.Add(new Border
             {
-                Background = Theme.SurfaceRaised,
-                BorderBrush = Theme.BorderSubtle,
+                Background = Palette.SurfaceRaised,
+                BorderBrush = Palette.BorderSubtle,
                 BorderThickness = new Thickness(1.0),
                 CornerRadius = new CornerRadius(7.0),
                 Padding = new Thickness(8.0, 5.0),
@@ -285,8 +285,8 @@ public sealed partial class MainWindow : Window
         {
             Children =
             {
-                Theme.CreateText((num / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + profile.Entries.Count + Localization.Strings.Gp() + (profile.Entries.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + (!double.IsNaN(profile.Threshold) ? Localization.Strings.FN() + profile.Threshold.ToString(Localization.Strings.BK()) + Localization.Strings.FO() : Localization.Strings.f()), Theme.TextPrimary, 13.5, FontWeight.SemiBold),
-                Theme.CreateText(Math.Round(num2 / Math.Max(1.0, num) * 100.0) + Localization.Strings.GQ(), Theme.AccentCyan, 12.0)
+                Palette.CreateText((num / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + profile.Entries.Count + Localization.Strings.Gp() + (profile.Entries.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + (!double.IsNaN(profile.Threshold) ? Localization.Strings.FN() + profile.Threshold.ToString(Localization.Strings.BK()) + Localization.Strings.FO() : Localization.Strings.f()), Palette.TextPrimary, 13.5, FontWeight.SemiBold),
+                Palette.CreateText(Math.Round(num2 / Math.Max(1.0, num) * 100.0) + Localization.Strings.GQ(), Palette.AccentCyan, 12.0)
             }
         }));
         for (int i = 0; i < profile.Entries.Count; i++)
@@ -306,7 +306,7 @@ public sealed partial class MainWindow : Window
             {
                 ColumnDefinitions = new ColumnDefinitions(Localization.Strings.DF())
             };
-            grid.Children.Add(Theme.CreateText((i + 1) + Localization.Strings.Gr() + text + Localization.Strings.Dn() + text2, Theme.TextPrimary, 13.0, FontWeight.SemiBold));
+            grid.Children.Add(Palette.CreateText((i + 1) + Localization.Strings.Gr() + text + Localization.Strings.Dn() + text2, Palette.TextPrimary, 13.0, FontWeight.SemiBold));
             // The chip text differs for manual legs; either way, clicking reopens leg j for hand
             // drawing.
             Border border = CreateActionChip(num3.IsManual ? Localization.Strings.Gs() : Localization.Strings.GS(), delegate { BeginSegmentEdit(j); });
@@ -315,7 +315,7 @@ public sealed partial class MainWindow : Window
             stackPanel.Children.Add(grid);
             // Manual legs show a fixed note instead of a trail share; other legs show their share,
             // worked out like the total, plus a suffix when IsPartial.
-            stackPanel.Children.Add(Theme.CreateText((num3.Distance() / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + (num3.IsManual ? Localization.Strings.GU() : (Math.Round(num3.TrailDistance() / Math.Max(1.0, num3.Distance()) * 100.0) + Localization.Strings.GT() + (num3.IsPartial ? Localization.Strings.Gt() : Localization.Strings.f()))), Theme.TextMuted, 12.0));
+            stackPanel.Children.Add(Palette.CreateText((num3.Distance() / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + (num3.IsManual ? Localization.Strings.GU() : (Math.Round(num3.TrailDistance() / Math.Max(1.0, num3.Distance()) * 100.0) + Localization.Strings.GT() + (num3.IsPartial ? Localization.Strings.Gt() : Localization.Strings.f()))), Palette.TextMuted, 12.0));
             // Each off-trail segment gets its own amber line with its distance, its gradient and
             // the class from CoordinateParser.GradientClass.
             foreach (RouteSegment item in num3.Segments.Where((RouteSegment segment) => !segment.IsOnTrail))
@@ -349,8 +349,8 @@ public sealed partial class MainWindow : Window
         {
             groupTwo.Children.Add(new Border
             {
-                Background = Theme.SurfaceRaised,
-                BorderBrush = Theme.BorderSubtle,
+                Background = Palette.SurfaceRaised,
+                BorderBrush = Palette.BorderSubtle,
                 BorderThickness = new Thickness(1.0),
                 CornerRadius = new CornerRadius(7.0),
                 Padding = new Thickness(10.0, 6.0),
@@ -358,8 +358,8 @@ public sealed partial class MainWindow : Window
                 {
                     Children =
                     {
-                        Theme.CreateText(item, Theme.TextPrimary, 13.0, FontWeight.SemiBold),
-                        Theme.CreateText(Localization.Strings.GX(), Theme.Green, 11.5)
+                        Palette.CreateText(item, Palette.TextPrimary, 13.0, FontWeight.SemiBold),
+                        Palette.CreateText(Localization.Strings.GX(), Palette.Green, 11.5)
                     }
                 }
             });
@@ -388,7 +388,7 @@ public sealed partial class MainWindow : Window
         MapView biz = mapView.Model;
         // Lines and markers are cleared and rebuilt on every call, so nothing from an earlier
         // state survives.
-        biz.Polylines.Clear();
+        biz.Lines.Clear();
         biz.Markers.Clear();
         if (profile.Entries != null)
         {
@@ -400,17 +400,17 @@ public sealed partial class MainWindow : Window
                     // are dashed 9 on, 7 off, and on-trail ones are solid. The tooltip is fixed
                     // text for on-trail, Terrain and Manual segments; other off-trail segments
                     // show distance, gradient and class.
-                    biz.Polylines.Add(new MapPolyline
+                    biz.Lines.Add(new MapPolyline
                     {
                         Points = item2.Points,
                         Color = (item2.Kind == SegKind.Terrain) ? 0xFFFFB000u : ((item2.Kind == SegKind.Manual) ? 0xFFD88CFFu : 0xFF00E5FFu),
                         Width = 4.0f,
-                        DashPattern = (item2.IsOnTrail ? null : new float[2]
+                        Dash = (item2.IsOnTrail ? null : new float[2]
                         {
                             9f,
                             7f
                         }),
-                        Tooltip = (item2.IsOnTrail ? Localization.Strings.gA() : ((item2.Kind == SegKind.Terrain) ? Localization.Strings.Gz() : ((item2.Kind == SegKind.Manual) ? Localization.Strings.GZ() : (Localization.Strings.Gx() + item2.Distance.ToString(Localization.Strings.BK()) + Localization.Strings.GV() + item2.Gradient.ToString(Localization.Strings.BK()) + Localization.Strings.GY() + CoordinateParser.GradientClass(item2.Gradient) + Localization.Strings.Gy()))))
+                        Label = (item2.IsOnTrail ? Localization.Strings.gA() : ((item2.Kind == SegKind.Terrain) ? Localization.Strings.Gz() : ((item2.Kind == SegKind.Manual) ? Localization.Strings.GZ() : (Localization.Strings.Gx() + item2.Distance.ToString(Localization.Strings.BK()) + Localization.Strings.GV() + item2.Gradient.ToString(Localization.Strings.BK()) + Localization.Strings.GY() + CoordinateParser.GradientClass(item2.Gradient) + Localization.Strings.Gy()))))
                     });
                 }
             }
@@ -419,17 +419,17 @@ public sealed partial class MainWindow : Window
         {
             // Without legs but with both ends, a thin dashed line through start, waypoints and end
             // previews the order of the points.
-            biz.Polylines.Add(new MapPolyline
+            biz.Lines.Add(new MapPolyline
             {
                 Points = BuildPathPoints(),
                 Color = 3439308800u,
                 Width = 2f,
-                DashPattern = new float[2]
+                Dash = new float[2]
                 {
                     4f,
                     6f
                 },
-                IsOutlined = false
+                Shadow = false
             });
         }
 
@@ -445,12 +445,12 @@ public sealed partial class MainWindow : Window
             };
             list2.AddRange(profile.Candidates);
             list2.Add(list[profile.MaxItems + 1]);
-            biz.Polylines.Add(new MapPolyline
+            biz.Lines.Add(new MapPolyline
             {
                 Points = list2,
                 Color = 4292381951u,
                 Width = 3f,
-                DashPattern = new float[2]
+                Dash = new float[2]
                 {
                     2f,
                     6f
@@ -473,7 +473,7 @@ public sealed partial class MainWindow : Window
             biz.Markers.Add(new MapMarker
             {
                 Position = profile.StartBound.Value,
-                Kind = (profile.IsActive ? MarkerKind.You : MarkerKind.Start),
+                Kind = (profile.IsActive ? MarkerKind.Me : MarkerKind.Start),
                 Label = (profile.IsActive ? Localization.Strings.ga() : null)
             });
         }
@@ -514,9 +514,9 @@ public sealed partial class MainWindow : Window
             mapView.Model.markerClicksDisabled = true;
             mapView.Model.ActiveTrack = new TrackEditor();
             // Adds the editor actions in this order: GoForward, RemoveLastWaypoint, GoBack.
-            mapView.Model.ActiveTrack.Actions.Add((Localization.Strings.Ey(), GoForward));
-            mapView.Model.ActiveTrack.Actions.Add((Localization.Strings.gB(), RemoveLastWaypoint));
-            mapView.Model.ActiveTrack.Actions.Add((Localization.Strings.gb(), GoBack));
+            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.Ey(), GoForward));
+            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.gB(), RemoveLastWaypoint));
+            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.gb(), GoBack));
             UpdateSegmentStatus();
             RedrawMap();
         }
@@ -528,7 +528,7 @@ public sealed partial class MainWindow : Window
         {
             // The status shows the 1-based leg number and the candidate count, with an empty
             // plural suffix at exactly one.
-            mapView.Model.ActiveTrack.Status = Localization.Strings.gC() + (profile.MaxItems + 1) + Localization.Strings.gc() + profile.Candidates.Count + Localization.Strings.gD() + (profile.Candidates.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + Localization.Strings.aZ();
+            mapView.Model.ActiveTrack.Title = Localization.Strings.gC() + (profile.MaxItems + 1) + Localization.Strings.gc() + profile.Candidates.Count + Localization.Strings.gD() + (profile.Candidates.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + Localization.Strings.aZ();
         }
 
         // ViewChanged runs even when no editor is active.

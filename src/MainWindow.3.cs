@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
         foreach (InfoCard card in new[] { probeJob, fetchJob, elevationCard, distanceCard })
         {
             card.Margin = new Thickness(0, 0, 12, 0);
-            card.Update(Localization.Strings.FB(), Localization.Strings.f(), Theme.TextMuted);
+            card.Update(Localization.Strings.FB(), Localization.Strings.f(), Palette.TextMuted);
             statsPanel.Children.Add(card);
         }
         chartView = CreateMap(Localization.Strings.cU());
@@ -78,14 +78,14 @@ public sealed partial class MainWindow : Window
         chartView.Model.SetView(new GeoPoint(3.235, 101.887), 13);
         itemList = new ListBox
         {
-            Background = Theme.Surface,
+            Background = Palette.Surface,
             ItemTemplate = CreateItemTemplate(),
         };
         itemList.SelectionChanged += OnProfileChangedAsync;
         var left = new DockPanel();
         left.Children.Add(CreateSectionTitle(Localization.Strings.gL()));
         left.Children.Add(itemList);
-        Border picker = Theme.CreateCard(left, new Thickness(8));
+        Border picker = Palette.CreateCard(left, new Thickness(8));
         // The cast relies on CreateCard putting the DockPanel in Child; docking the title to the
         // top lets the list fill the rest.
         DockPanel.SetDock(((DockPanel)picker.Child!).Children[0], Dock.Top);
@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(picker, 1);
         pickRow.Children.Add(picker);
 
-        statusText = CreateCaption();
+        statusText = Palette.CreateCaption(Localization.Strings.f());
         var bodyPanel = new Grid { RowDefinitions = new RowDefinitions(Localization.Strings.gM()), RowSpacing = 0 };
         bodyPanel.Children.Add(header);
         Grid.SetRow(statsPanel, 1);
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
 
     private static TextBlock CreateSectionTitle(string text)
     {
-        TextBlock title = Theme.CreateCaption(text);
+        TextBlock title = Palette.CreateCaption(text);
         title.Margin = new Thickness(4, 8, 0, 4);
         return title;
     }
@@ -274,10 +274,10 @@ public sealed partial class MainWindow : Window
         // instead of keeping stale values.
         if (data == null || data[Localization.Strings.ah()] == null)
         {
-            probeJob.Update(Localization.Strings.gS(), Localization.Strings.gs(), Theme.TextMuted);
+            probeJob.Update(Localization.Strings.gS(), Localization.Strings.gs(), Palette.TextMuted);
             itemList.ItemsSource = new List<ListEntry>();
             view.Markers.Clear();
-            view.buf.Clear();
+            view.Lines.Clear();
             view.ActiveTrack = null;
             view.ViewChanged.Invoke();
             SetStatus(Localization.Strings.gT() + currentRouteId + Localization.Strings.gt(), false);
@@ -300,14 +300,14 @@ public sealed partial class MainWindow : Window
         probeJob.Update(
             isSos ? Localization.Strings.gw() : isActive ? Localization.Strings.gW() : Localization.Strings.gS(),
             lastSeen > 0 ? FormatDuration(updatedAt - lastSeen) : Localization.Strings.FB(),
-            isSos ? Theme.Red : isActive ? Theme.Green : Theme.TextMuted);
+            isSos ? Palette.Red : isActive ? Palette.Green : Palette.TextMuted);
 
         // All position, heading, altitude and distance cards are updated only when the last fix
         // has a numeric gX() value; otherwise they keep their previous text.
         if (last != null && !double.IsNaN(GetNumber(last, Localization.Strings.gX())))
         {
             var position = new GeoPoint(GetNumber(last, Localization.Strings.gX()), GetNumber(last, Localization.Strings.gx()));
-            fetchJob.Update(CoordinateParser.A(position, 10), position.ToString(), Palette.Amber);
+            fetchJob.Update(CoordinateParser.Format(position, 10), position.ToString(), Palette.Amber);
             double heading = double.NaN;
             // Heading comes from the last two track points and only when A() on them exceeds 3, so
             // a near-stationary pair leaves heading as NaN.
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
                 double[] current = points[points.Count - 1];
                 var from = new GeoPoint(previous[0], previous[1]);
                 var to = new GeoPoint(current[0], current[1]);
-                if (CoordinateParser.A(from, to) > 3)
+                if (CoordinateParser.Distance(from, to) > 3)
                 {
                     heading = CoordinateParser.a(from, to);
                 }
@@ -332,14 +332,14 @@ public sealed partial class MainWindow : Window
             string compassText = !double.IsNaN(heading)
                 ? CoordinateParser.A(heading) + Localization.Strings.GW()
                 : Localization.Strings.f();
-            elevationCard.Update(altitudeText + headingText, compassText, Theme.TextPrimary);
+            elevationCard.Update(altitudeText + headingText, compassText, Palette.TextPrimary);
 
             double distanceKm = 0;
             // Sums A() over each consecutive pair divided by 1000; with zero or one point the loop
             // does not run and the total stays 0.
             for (int index = 1; index < points.Count; index++)
             {
-                distanceKm += CoordinateParser.A(new GeoPoint(points[index - 1][0], points[index - 1][1]), new GeoPoint(points[index][0], points[index][1])) / 1000;
+                distanceKm += CoordinateParser.Distance(new GeoPoint(points[index - 1][0], points[index - 1][1]), new GeoPoint(points[index][0], points[index][1])) / 1000;
             }
             string distanceText = distanceKm.ToString(Localization.Strings.Fm()) + Localization.Strings.cW();
             // Uses the gZ() value from the last fix when present, otherwise the count of parsed
@@ -347,37 +347,37 @@ public sealed partial class MainWindow : Window
             string pointsText = last[Localization.Strings.gZ()] == null
                 ? points.Count + Localization.Strings.gz()
                 : Localization.Strings.HA() + last[Localization.Strings.gZ()] + Localization.Strings.Ha();
-            distanceCard.Update(distanceText, pointsText, Theme.TextPrimary);
+            distanceCard.Update(distanceText, pointsText, Palette.TextPrimary);
 
             // Markers and the polyline are cleared and rebuilt together so none from an older
             // update remain.
             if (elapsedTicks < 0)
             {
-                view.buf.Clear();
+                view.Lines.Clear();
                 view.Markers.Clear();
                 List<GeoPoint> track = points.Select(DelegateCache.Instance.CoordinatePointAlt).ToList();
                 // A start marker and polyline need at least two points; the position marker is
                 // added regardless.
                 if (track.Count > 1)
                 {
-                    view.buf.Add(new MapPolyline
+                    view.Lines.Add(new MapPolyline
                     {
-                        A = track,
-                        btb = 0xFF00E5FFu,
-                        btc = 4f,
+                        Points = track,
+                        Color = 0xFF00E5FFu,
+                        Width = 4f,
                     });
                     view.Markers.Add(new MapMarker
                     {
-                        A = track[0],
-                        bsw = MarkerKind.Start,
-                        bsx = Localization.Strings.Gb(),
+                        Position = track[0],
+                        Kind = MarkerKind.Start,
+                        Label = Localization.Strings.Gb(),
                     });
                 }
                 view.Markers.Add(new MapMarker
                 {
-                    A = position,
-                    bsw = isSos ? MarkerKind.Sos : MarkerKind.Position,
-                    bsx = currentRouteId,
+                    Position = position,
+                    Kind = isSos ? MarkerKind.BeaconSos : MarkerKind.Beacon,
+                    Label = currentRouteId,
                 });
                 // Because of operator precedence this reads recenter || (isSos && zoom < 15). With
                 // recenter set and no SOS, zoom 12 becomes 15 while zoom 17 stays 17; an SOS below
@@ -399,18 +399,18 @@ public sealed partial class MainWindow : Window
         long sosSince = GetLong(data, Localization.Strings.HB());
         // Without SOS the banner stays null, which clears any banner left by an earlier SOS
         // update.
-        X banner = null;
+        TrackEditor banner = null;
         if (isSos)
         {
-            banner = new X
+            banner = new TrackEditor
             {
-                A = Localization.Strings.Hb() + (sosSince <= 0
+                Title = Localization.Strings.Hb() + (sosSince <= 0
                     ? Localization.Strings.f()
                     : Localization.Strings.HC() + DateTimeOffset.FromUnixTimeSeconds(sosSince).LocalDateTime.ToString(Localization.Strings.Hc(), CultureInfo.InvariantCulture)),
-                btg = 0xFFB00000u,
-                a = 0xFFFF6B60u,
-                B = uint.MaxValue,
-                bth = true,
+                Background = 0xFFB00000u,
+                TextColor = 0xFFFF6B60u,
+                BorderColor = uint.MaxValue,
+                IsRecording = true,
             };
         }
         view.ActiveTrack = banner;
@@ -445,7 +445,7 @@ public sealed partial class MainWindow : Window
                             + (GetLong(session, Localization.Strings.He()) / 1000d).ToString(Localization.Strings.cv()) + Localization.Strings.GP()
                             + GetLong(session, Localization.Strings.HF()) + Localization.Strings.Hf(),
                         Hint = hadSos ? Localization.Strings.Hg() : isCurrent ? Localization.Strings.bS() : Localization.Strings.HG(),
-                        Accent = hadSos ? Theme.Red : isCurrent ? Theme.Green : Theme.TextDim,
+                        Accent = hadSos ? Palette.Red : isCurrent ? Palette.Green : Palette.TextDim,
                         Payload = session,
                     });
                 }

@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         Grid grid;
         // Index 1 means Tactical and index 0 the other section; the brush arrays are indexed the
         // same way, so index 1 is drawn amber.
-        SegmentedControl sectionSwitch = new(new[] { Localization.Strings.Hk(), Localization.Strings.HL() }, currentSection == Section.Tactical ? 1 : 0, 34, 12) { Width = 230, selectedBackgrounds = new IBrush[] { Theme.Green, Palette.Amber }, selectedForegrounds = new IBrush[] { Palette.Moss, Palette.DarkAmber } };
+        SegmentedControl sectionSwitch = new(new[] { Localization.Strings.Hk(), Localization.Strings.HL() }, currentSection == Section.Tactical ? 1 : 0, 34, 12) { Width = 230, selectedBackgrounds = new IBrush[] { Palette.Green, Palette.Amber }, selectedForegrounds = new IBrush[] { Palette.Moss, Palette.DarkAmber } };
         infoRow = sectionSwitch;
         infoRow.Refresh();
         infoRow.AddSelectionChanged(NavigateStep);
@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(resetButton, 2);
         grid.Children.Add(resetButton);
         bottomBorder = new() { Height = 58, Background = Palette.DeepGreen, BorderBrush = new SolidColorBrush(Color.FromRgb(16, 37, 26)), BorderThickness = new(0, 0, 0, 1), Child = grid };
-        stepBar = new() { Height = 46, Background = Palette.Forest, BorderBrush = Theme.BorderSubtle, BorderThickness = new(0, 0, 0, 1), Child = actionsPanel };
+        stepBar = new() { Height = 46, Background = Palette.Forest, BorderBrush = Palette.BorderSubtle, BorderThickness = new(0, 0, 0, 1), Child = actionsPanel };
         // Both bars dock to the top, so the caller's insertion order decides which one sits above
         // the other.
         DockPanel.SetDock(bottomBorder, Dock.Top); DockPanel.SetDock(stepBar, Dock.Top);
@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
         footerText.Text = inManage && HasValidInstall() ? currentSection == Section.Tactical ? Localization.Strings.Hn() : Localization.Strings.HN() : Localization.Strings.bb();
         // Amber is chosen by comparing the text just set, so it applies only to the Tactical
         // footer.
-        footerText.Foreground = footerText.Text == Localization.Strings.Hn() ? Palette.Amber : Theme.TextPrimary;
+        footerText.Foreground = footerText.Text == Localization.Strings.Hn() ? Palette.Amber : Palette.TextPrimary;
         // The switch shows on Welcome, on Choose or with tabs, but stays disabled until an install
         // is valid.
         infoRow.IsVisible = ((currentStep == Step.Welcome) || currentStep == Step.Choose) | inManage;
@@ -124,13 +124,13 @@ public sealed partial class MainWindow : Window
             stepOrder = GetStepsFor(currentSection);
             // Underlines the current tab in amber only for Tactical with a valid install, and in
             // cyan otherwise.
-            IBrush accent = HasValidInstall() && currentSection == Section.Tactical ? Palette.Amber : Theme.AccentCyan;
+            IBrush accent = HasValidInstall() && currentSection == Section.Tactical ? Palette.Amber : Palette.AccentCyan;
             foreach (var step in stepOrder)
             {
                 var hover = new HoverHighlight { Owner = this, IsCurrent = step == currentStep };
                 // Pois gets the HO() suffix while there is no valid install; every other label
                 // gets f().
-                hover.Label = Theme.CreateText(GetStepLabel(step).ToUpperInvariant() + (step == Step.Pois && !HasValidInstall() ? Localization.Strings.HO() : Localization.Strings.f()), hover.IsCurrent ? Theme.TextPrimary : Theme.TextMuted, 11.5, FontWeight.SemiBold, false);
+                hover.Label = Palette.CreateText(GetStepLabel(step).ToUpperInvariant() + (step == Step.Pois && !HasValidInstall() ? Localization.Strings.HO() : Localization.Strings.f()), hover.IsCurrent ? Palette.TextPrimary : Palette.TextMuted, 11.5, FontWeight.SemiBold, false);
                 hover.Label.LetterSpacing = 2; hover.Label.VerticalAlignment = VerticalAlignment.Center;
                 var tab = new Border { Padding = new(16, 0), BorderBrush = hover.IsCurrent ? accent : Brushes.Transparent, BorderThickness = new(0, 0, 0, 3), Background = Brushes.Transparent, Child = hover.Label, Cursor = new Cursor(StandardCursorType.Hand) };
                 hover.Step = step;
@@ -150,8 +150,8 @@ public sealed partial class MainWindow : Window
             for (int index = 0; index < steps.Length; index++)
             {
                 bool isActive = index == activeIndex, isDone = index < activeIndex;
-                var stepLabel = Theme.CreateText(steps[index], isActive ? Theme.TextPrimary : isDone ? Theme.Green : Theme.TextMuted, 14, FontWeight.SemiBold, false); stepLabel.VerticalAlignment = VerticalAlignment.Center;
-                actionsPanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new(0, 0, 20, 0), VerticalAlignment = VerticalAlignment.Center, Children = { new Border { Width = 22, Height = 22, CornerRadius = new(11), Background = isActive ? Theme.AccentCyan : isDone ? Theme.Green : Theme.Surface, BorderBrush = isActive ? Theme.AccentCyan : isDone ? Theme.Green : Theme.BorderSubtle, BorderThickness = new(1.4), Child = new TextBlock { Text = isDone ? Localization.Strings.Ho() : (index + 1).ToString(), FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = isActive | isDone ? Theme.TealDeep : Theme.TextDim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } }, stepLabel } });
+                var stepLabel = Palette.CreateText(steps[index], isActive ? Palette.TextPrimary : isDone ? Palette.Green : Palette.TextMuted, 14, FontWeight.SemiBold, false); stepLabel.VerticalAlignment = VerticalAlignment.Center;
+                actionsPanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new(0, 0, 20, 0), VerticalAlignment = VerticalAlignment.Center, Children = { new Border { Width = 22, Height = 22, CornerRadius = new(11), Background = isActive ? Palette.AccentCyan : isDone ? Palette.Green : Palette.Surface, BorderBrush = isActive ? Palette.AccentCyan : isDone ? Palette.Green : Palette.BorderSubtle, BorderThickness = new(1.4), Child = new TextBlock { Text = isDone ? Localization.Strings.Ho() : (index + 1).ToString(), FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = isActive | isDone ? Palette.TealDeep : Palette.TextDim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } }, stepLabel } });
             }
             stepBar.IsVisible = true;
         }
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
         if (current is not null)
         {
             // HasError true gives the green Hp() card; false gives the amber HP() card.
-            actionPanel.Children.Add(BuildCard(current.HasError() ? Localization.Strings.Hp() : Localization.Strings.HP(), current.HasError() ? Theme.Green : Theme.Amber, CreateDot(current.HasError() ? Theme.Green : Theme.Amber), null, null, ref brushes));
+            actionPanel.Children.Add(BuildCard(current.HasError() ? Localization.Strings.Hp() : Localization.Strings.HP(), current.HasError() ? Palette.Green : Palette.Amber, CreateDot(current.HasError() ? Palette.Green : Palette.Amber), null, null, ref brushes));
         }
         // A valid install adds a gold badge with a gradient icon. Otherwise a dim HR() card takes
         // its place.
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            actionPanel.Children.Add(BuildCard(Localization.Strings.HR(), Theme.TextDim, CreateDot(Theme.TextDim), null, null, ref brushes));
+            actionPanel.Children.Add(BuildCard(Localization.Strings.HR(), Palette.TextDim, CreateDot(Palette.TextDim), null, null, ref brushes));
         }
         // While ErrorMessage is set, the fixed eM() text replaces the saved version.
         string? version = ErrorMessage != null ? Localization.Strings.eM() : ConfigFile.ReadSetting(Localization.Strings.cw());
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
         {
             label += $"{Localization.Strings.Dg()}{version}";
         }
-        actionPanel.Children.Add(BuildCard(label, Theme.TextMuted, null, null, null, ref brushes));
+        actionPanel.Children.Add(BuildCard(label, Palette.TextMuted, null, null, null, ref brushes));
     }
     private (string main, string sub) GetStatusTexts()
     {

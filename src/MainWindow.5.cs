@@ -245,7 +245,7 @@ public sealed partial class
         // Exactly one builder runs for the chosen step and fills contentHost.
         switch (step) {
             case Step.Welcome:
-                BuildLayout();
+                BuildManageView();
                 break;
             case Step.Choose:
                 BuildAccountPage();
@@ -388,7 +388,7 @@ public sealed partial class
             var
                 card =
                     new OptionCard(
-                        Theme.Ico.Upgrade,
+                        Palette.Ico.Upgrade,
                         Strings.DW(
                         ),
                         Strings.Dw() +
@@ -419,7 +419,7 @@ public sealed partial class
             var
                 card =
                     new OptionCard(
-                        Theme.Ico.Watch,
+                        Palette.Ico.Watch,
                         Strings.Dx(),
                         Strings.DY(),
                         true
@@ -457,7 +457,7 @@ public sealed partial class
             var
                 card =
                     new OptionCard(
-                        Theme.Ico.Download,
+                        Palette.Ico.Download,
                         Strings.Dy(),
                         Strings.DZ() +
                         statusLine +
@@ -483,7 +483,7 @@ public sealed partial class
         // Job boxes for the new screen. Each owns where it routes to, so this flow
         // table is only the entry points.
         navigator.AddTile(
-            Theme.Ico.Watch,
+            Palette.Ico.Watch,
             appChecked
                 ? Strings.dB()
                 : statusLine.Length >
@@ -497,43 +497,43 @@ public sealed partial class
         // appChecked first and statusLine second, so it always matches whichever status card is
         // showing.
         navigator.AddTile(
-            Theme.Ico.Map,
+            Palette.Ico.Map,
             Strings.g(),
             Strings.dC(),
             navigator.ShowLibrary
         );
         navigator.AddTile(
-            Theme.Ico.Route,
+            Palette.Ico.Route,
             Strings.aB(),
             Strings.dc(),
             navigator.ShowRoutes
         );
         navigator.AddTile(
-            Theme.Ico.Track,
+            Palette.Ico.Track,
             Strings.DT(),
             Strings.dD(),
             navigator.ShowActivities
         );
         navigator.AddTile(
-            Theme.Ico.Pin,
+            Palette.Ico.Pin,
             Strings.Dt(),
             Strings.dd(),
             navigator.ShowPois
         );
         navigator.AddTile(
-            Theme.Ico.Beacon,
+            Palette.Ico.Beacon,
             Strings.DU(),
             Strings.dE(),
             navigator.ShowBeacon
         );
         navigator.AddTile(
-            Theme.Ico.Shield,
+            Palette.Ico.Shield,
             Strings.de(),
             Strings.dF(),
             navigator.ShowConnect
         );
         navigator.AddTile(
-            Theme.Ico.Watch,
+            Palette.Ico.Watch,
             Strings.DV(),
             Strings.df(),
             navigator.ShowMyWatch
@@ -660,9 +660,9 @@ public sealed partial class
                 };
         TextBlock
             featuresCaption =
-                Theme.CreateText(
+                Palette.CreateText(
                     Strings.dL(),
-                    Theme.TextMuted,
+                    Palette.TextMuted,
                     11,
                     FontWeight.SemiBold,
                     false
@@ -675,31 +675,31 @@ public sealed partial class
         // Each tuple becomes one row, with the icon in a rounded tile and the title and
         // description stacked beside it.
         foreach ((
-                 Theme.Ico icon,
+                 Palette.Ico icon,
                  string title,
                  string description) in
              new (
-                 Theme.Ico,
+                 Palette.Ico,
                  string,
                  string
              )[] {
                  (
-                     Theme.Ico.Watch,
+                     Palette.Ico.Watch,
                      Strings.dl(),
                      Strings.dM()
                  ),
                  (
-                     Theme.Ico.Shield,
+                     Palette.Ico.Shield,
                      Strings.dm(),
                      Strings.dN()
                  ),
                  (
-                     Theme.Ico.Map,
+                     Palette.Ico.Map,
                      Strings.dn(),
                      Strings.dO()
                  ),
                  (
-                     Theme.Ico.Check,
+                     Palette.Ico.Check,
                      Strings.@do(),
                      Strings.dP()
                  )
@@ -728,14 +728,14 @@ public sealed partial class
                                 9
                             ),
                         Background =
-                            Theme.TealSurface,
+                            Palette.TealSurface,
                         VerticalAlignment =
                             VerticalAlignment.Top,
                         Child =
-                            Theme.CreateIcon(
+                            Palette.CreateIcon(
                                 icon,
                                 18,
-                                Theme.AccentCyan,
+                                Palette.AccentCyan,
                                 2
                             )
                     }
@@ -747,16 +747,16 @@ public sealed partial class
                         Spacing =
                             1,
                         Children = {
-                            Theme.CreateText(
+                            Palette.CreateText(
                                 title,
-                                Theme.TextPrimary,
+                                Palette.TextPrimary,
                                 14,
                                 FontWeight.SemiBold,
                                 true
                             ),
-                            Theme.CreateText(
+                            Palette.CreateText(
                                 description,
-                                Theme.TextMuted,
+                                Palette.TextMuted,
                                 12.5,
                                 FontWeight.Normal,
                                 true
@@ -777,9 +777,9 @@ public sealed partial class
 
         TextBlock
             nameCaption =
-                Theme.CreateText(
+                Palette.CreateText(
                     Strings.dQ(),
-                    Theme.TextMuted,
+                    Palette.TextMuted,
                     11,
                     FontWeight.SemiBold,
                     false
@@ -803,7 +803,7 @@ public sealed partial class
                 Width =
                     340,
                 Background =
-                    Theme.Surface,
+                    Palette.Surface,
                 Padding =
                     new(
                         12,
@@ -818,9 +818,9 @@ public sealed partial class
             OnKeyDown;
         TextBlock
             hint =
-                Theme.CreateText(
+                Palette.CreateText(
                     Strings.dq(),
-                    Theme.TextMuted,
+                    Palette.TextMuted,
                     12.5,
                     FontWeight.Normal,
                     true
@@ -841,7 +841,7 @@ public sealed partial class
                 Spacing =
                     18,
                 Children = {
-                    Theme.CreateCard(
+                    Palette.CreateCard(
                         features,
                         new Thickness(
                             22
@@ -934,7 +934,7 @@ public sealed partial class
                                 13
                             ),
                         Background =
-                            Theme.TealSurface,
+                            Palette.TealSurface,
                         VerticalAlignment =
                             VerticalAlignment.Top,
                         Child =
@@ -946,7 +946,7 @@ public sealed partial class
                                     FontWeight =
                                         FontWeight.Bold,
                                     Foreground =
-                                        Theme.AccentCyan,
+                                        Palette.AccentCyan,
                                     HorizontalAlignment =
                                         HorizontalAlignment.Center,
                                     VerticalAlignment =
@@ -959,11 +959,11 @@ public sealed partial class
             // The line's text sits in column 1, next to its badge in column 0.
             TextBlock
                 text =
-                    Theme.CreateText(
+                    Palette.CreateText(
                         lines[
                             index
                         ],
-                        Theme.TextPrimary,
+                        Palette.TextPrimary,
                         14,
                         FontWeight.Normal,
                         true
@@ -1004,19 +1004,19 @@ public sealed partial class
         // statusTitle and detailText are created anew on each build; RefreshConnectStatus writes
         // into these fields.
         statusTitle =
-            Theme.CreateText(
+            Palette.CreateText(
                 Strings.f(
                 ),
-                Theme.Amber,
+                Palette.Amber,
                 16,
                 FontWeight.Bold,
                 true
             );
         detailText =
-            Theme.CreateText(
+            Palette.CreateText(
                 Strings.f(
                 ),
-                Theme.TextMuted,
+                Palette.TextMuted,
                 13,
                 FontWeight.Normal,
                 true
@@ -1027,7 +1027,7 @@ public sealed partial class
                 Spacing =
                     16,
                 Children = {
-                    Theme.CreateCard(
+                    Palette.CreateCard(
                         CreateNumberedList(
                             Strings.ds(
                             ),
@@ -1085,7 +1085,7 @@ public sealed partial class
         if (session ==
             null) {
             statusTitle.Foreground =
-                Theme.Amber;
+                Palette.Amber;
             statusTitle.Text =
                 PatchManager.LastError(
                 ) !=
@@ -1116,7 +1116,7 @@ public sealed partial class
                     session.Version()
                 );
             statusTitle.Foreground =
-                Theme.Red;
+                Palette.Red;
             statusTitle.Text =
                 title;
             detailText.Text =
@@ -1129,7 +1129,7 @@ public sealed partial class
         // Any other session is shown green, with the Strings.dW part added only when hasChanges is
         // true.
         statusTitle.Foreground =
-            Theme.Green;
+            Palette.Green;
         statusTitle.Text =
             Strings.dv() +
             session.Name(
@@ -1235,7 +1235,7 @@ public sealed partial class
                 FontSize =
                     14,
                 Background =
-                    Theme.Surface,
+                    Palette.Surface,
                 Padding =
                     new(
                         12,
@@ -1246,16 +1246,16 @@ public sealed partial class
             new(
             ) {
                 Background =
-                    Theme.Surface,
+                    Palette.Surface,
                 ItemTemplate =
                     CreateRouteItemTemplate(
                     )
             };
         waiter.StatusText =
-            Theme.CreateText(
+            Palette.CreateText(
                 Strings.EA(
                 ),
-                Theme.TextMuted,
+                Palette.TextMuted,
                 13.5,
                 FontWeight.Normal,
                 true
@@ -1289,7 +1289,7 @@ public sealed partial class
                     }
                 };
         ((IList<Control>) layout.Children).Add(
-            Theme.CreateCard(
+            Palette.CreateCard(
                 listHost,
                 new Thickness(
                     8
@@ -1371,8 +1371,8 @@ public sealed partial class
     private IDataTemplate CreateRouteItemTemplate(
     ) {
         return
-            new FuncDataTemplate<object>(
-                BuildListItem,
+            new FuncDataTemplate<ListEntry>(
+                DelegateCache.Instance.BuildListItem,
                 true
             );
     }

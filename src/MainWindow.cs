@@ -31,14 +31,14 @@ public sealed partial class MainWindow : Window
         // method starts with no handlers from an earlier view attached to the list.
         itemList = new ListBox
         {
-            Background = Theme.Surface,
+            Background = Palette.Surface,
             ItemTemplate = CreateItemTemplate(),
         };
-        statusText = CreateCaption();
+        statusText = Palette.CreateCaption(Strings.f());
         // Header sits in row 0 by default; the list card and status line are placed in rows 1 and
         // 2 below.
         var grid = new Grid { RowDefinitions = new RowDefinitions(Strings.DK()) };
-        var card = Theme.CreateCard(itemList, new Thickness(6));
+        var card = Palette.CreateCard(itemList, new Thickness(6));
         grid.Children.Add(header);
         Grid.SetRow(card, 1);
         grid.Children.Add(card);
@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
                     + (record.Length / 1048576d).ToString(Strings.cv())
                     + Strings.eR() + manifest.Tag + Strings.er() + manifest.Source,
                 Hint = manifest.Key == context.Name ? Strings.eS() : Strings.f(),
-                Accent = Theme.Green,
+                Accent = Palette.Green,
             });
         }
         itemList.ItemsSource = entries;
@@ -186,13 +186,13 @@ public sealed partial class MainWindow : Window
             current == null
                 ? Strings.ez()
                 : (current.CurrentRelease()?.a ?? current.Channel()) + (current.CanInstall() ? Strings.eZ() : Strings.f()),
-            current == null ? Theme.Amber : Theme.TextPrimary);
+            current == null ? Palette.Amber : Palette.TextPrimary);
         panel.AddRow(
             Strings.FA(),
             current != null
                 ? (current.Title() ?? Strings.EI()) + Strings.Fa() + (current.Version() ?? Strings.aQ()) + Strings.Dg() + current.Platform()
                 : Strings.FB(),
-            Theme.TextPrimary);
+            Palette.TextPrimary);
         // Path is read from settings under a prefix plus the session title, and it decides the
         // text and colour of the next row.
         panel.Path = current?.Title() != null ? ConfigFile.ReadSetting(Strings.aC() + current.Title()) : null;
@@ -201,12 +201,12 @@ public sealed partial class MainWindow : Window
         panel.VersionText = panel.AddRow(
             Strings.Fb(),
             current == null ? Strings.FB() : panel.Path == null ? Strings.Fc() : Strings.FC(),
-            panel.Path == null ? Theme.Amber : Theme.TextMuted);
+            panel.Path == null ? Palette.Amber : Palette.TextMuted);
         panel.Key = current?.Title() != null ? ConfigFile.ReadSetting(Strings.Cz() + current.Title()) : null;
         panel.DetailText = panel.AddRow(
             Strings.FD(),
             current == null ? Strings.FB() : panel.Key == null ? Strings.FE() : panel.Key == Strings.f() ? Strings.Fd() : panel.Key,
-            Theme.TextPrimary);
+            Palette.TextPrimary);
         string target = GetTargetVersion();
         string updateText;
         // The update row is chosen in order: no session, not installed, no target version (the
@@ -235,12 +235,12 @@ public sealed partial class MainWindow : Window
         panel.AddRow(
             Strings.Fe(),
             updateText,
-            target != null && NeedsUpdate() ? Theme.Amber : target != null ? Theme.Green : Theme.TextMuted);
-        panel.AddRow(Strings.FI(), Strings.DG() + PlatformPaths.AssemblyVersion + Strings.Dg() + PlatformPaths.DescribeSystem(), Theme.TextMuted);
+            target != null && NeedsUpdate() ? Palette.Amber : target != null ? Palette.Green : Palette.TextMuted);
+        panel.AddRow(Strings.FI(), Strings.DG() + PlatformPaths.AssemblyVersion + Strings.Dg() + PlatformPaths.DescribeSystem(), Palette.TextMuted);
 
         var layout = new StackPanel { Spacing = 0 };
         layout.Children.Add(header);
-        layout.Children.Add(Theme.CreateCard(panel.Grid, new Thickness(22)));
+        layout.Children.Add(Palette.CreateCard(panel.Grid, new Thickness(22)));
         contentHost.Content = layout;
         contentHost.Margin = new Thickness(0);
         loadingOverlay.IsVisible = false;
@@ -299,7 +299,7 @@ public sealed partial class MainWindow : Window
         MapView map = routeLayer.Model;
         // Lines and markers are cleared first, so no selection or a file that fails to parse
         // leaves an empty map.
-        map.buf.Clear();
+        map.Lines.Clear();
         map.Markers.Clear();
         string path = GetSelectedTag<string>();
         if (path != null)
@@ -312,25 +312,25 @@ public sealed partial class MainWindow : Window
                 // end markers.
                 if (points.Count > 1)
                 {
-                    map.buf.Add(new MapPolyline
+                    map.Lines.Add(new MapPolyline
                     {
-                        A = points,
-                        btb = 0xFF00E5FFu,
-                        btc = 4f,
-                        btf = track.bpd,
+                        Points = points,
+                        Color = 0xFF00E5FFu,
+                        Width = 4f,
+                        Label = track.bpd,
                     });
                     foreach (var waypoint in track.bpf)
                     {
                         map.Markers.Add(new MapMarker
                         {
-                            A = new GeoPoint(waypoint.Percent, waypoint.Rate),
-                            bsw = MarkerKind.Dot,
-                            bsx = waypoint.Label,
+                            Position = new GeoPoint(waypoint.Percent, waypoint.Rate),
+                            Kind = MarkerKind.Dot,
+                            Label = waypoint.Label,
                         });
                     }
                     // Start and end markers go on the first and last converted track points.
-                    map.Markers.Add(new MapMarker { A = points[0], bsw = MarkerKind.Start });
-                    map.Markers.Add(new MapMarker { A = points[points.Count - 1], bsw = MarkerKind.End });
+                    map.Markers.Add(new MapMarker { Position = points[0], Kind = MarkerKind.Start });
+                    map.Markers.Add(new MapMarker { Position = points[points.Count - 1], Kind = MarkerKind.End });
                     map.FitBounds(points, 0.1, 16);
                 }
             }
@@ -372,7 +372,7 @@ public sealed partial class MainWindow : Window
                     Payload = file,
                     Subtitle = distance + range + waypoints,
                     Hint = ConfigFile.ReadSetting(Strings.Fp() + Path.GetFileName(file)) != null ? Strings.FQ() : Strings.f(),
-                    Accent = Theme.Green,
+                    Accent = Palette.Green,
                 });
             }
             catch
@@ -385,7 +385,7 @@ public sealed partial class MainWindow : Window
                     Subtitle = Strings.Fq(),
                     Payload = file,
                     Hint = Strings.FR(),
-                    Accent = Theme.Red,
+                    Accent = Palette.Red,
                 });
             }
         }
@@ -495,7 +495,7 @@ public sealed partial class MainWindow : Window
                     Subtitle = Strings.Fw(),
                     Payload = new EntryWrapper { Label = path },
                     Hint = Strings.FR(),
-                    Accent = Theme.Red,
+                    Accent = Palette.Red,
                 });
             }
             else
@@ -533,7 +533,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         MapView map = secondRouteView.Model;
-        map.buf.Clear();
+        map.Lines.Clear();
         map.Markers.Clear();
         Reading reading = GetSelectedTag<EntryWrapper>()?.Detail;
         // Draws only when reading.A() returns true for the selected entry; otherwise the map stays
@@ -541,15 +541,15 @@ public sealed partial class MainWindow : Window
         if (reading != null && reading.A())
         {
             List<GeoPoint> points = reading.bqj.Select(DelegateCache.Instance.SampleToCanvasPoint).ToList();
-            map.buf.Add(new MapPolyline
+            map.Lines.Add(new MapPolyline
             {
-                A = points,
-                btb = 0xFF00E5FFu,
-                btc = 4f,
-                btf = reading.a(),
+                Points = points,
+                Color = 0xFF00E5FFu,
+                Width = 4f,
+                Label = reading.a(),
             });
-            map.Markers.Add(new MapMarker { A = points[0], bsw = MarkerKind.Start });
-            map.Markers.Add(new MapMarker { A = points[points.Count - 1], bsw = MarkerKind.End });
+            map.Markers.Add(new MapMarker { Position = points[0], Kind = MarkerKind.Start });
+            map.Markers.Add(new MapMarker { Position = points[points.Count - 1], Kind = MarkerKind.End });
             map.FitBounds(points, 0.1, 16);
         }
         map.ViewChanged.Invoke();

@@ -131,7 +131,7 @@ public sealed class MapView
     /// When non-null, DrawOverlay shows its banner and buttons, and DrawGrid leaves out the MGRS
     /// zone badge that would share that space.
     /// </summary>
-    public TrackSession? ActiveTrack;
+    public TrackEditor? ActiveTrack;
     public readonly List<TrackLayer> Tracks = new();
     private Action<TrackLayer>? trackToggled;
     /// <summary>
@@ -200,12 +200,12 @@ public sealed class MapView
     /// </summary>
     public MapData.BaseLayerProfile CurrentLayer() => MapData.Profiles[(int)CurrentBaseLayer];
     public uint CurrentLayerColor() => CurrentLayer().Accent;
-    public bool IsGridEnabled() => GridKind != CalnoRiaInstaller.Field.GridKind.None;
+    public bool IsGridEnabled() => GridKind != CalnoRiaInstaller.Field.GridKind.Off;
     /// <summary>
     /// Enabling keeps the current grid kind when one is set and picks UTM only when it was None;
     /// disabling always sets None.
     /// </summary>
-    public void SetGridEnabled(bool v) => GridKind = v ? GridKind == CalnoRiaInstaller.Field.GridKind.None ? CalnoRiaInstaller.Field.GridKind.Utm : GridKind : CalnoRiaInstaller.Field.GridKind.None;
+    public void SetGridEnabled(bool v) => GridKind = v ? GridKind == CalnoRiaInstaller.Field.GridKind.Off ? CalnoRiaInstaller.Field.GridKind.Utm : GridKind : CalnoRiaInstaller.Field.GridKind.Off;
     public double Zoom() => zoomLevel;
     /// <summary>
     /// Delegate.Combine and Delegate.Remove accept null, so passing null leaves the invocation list

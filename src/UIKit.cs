@@ -22,7 +22,7 @@ namespace App;
 // Deep forest + steel-teal. Forest-tinted neutrals carry the surfaces, the steel-teal accent
 // is the primary action colour, alongside the green family for connected state and the
 // marigold for warnings.
-internal static class Theme {
+internal static class Palette {
     public static readonly IBrush Backdrop = Brush(6, 18, 9);
     public static readonly IBrush BackgroundBase = Brush(10, 26, 15);
     public static readonly IBrush BackgroundDarkest = Brush(3, 11, 6);
@@ -41,6 +41,10 @@ internal static class Theme {
     public static readonly IBrush Sand = Brush(232, 208, 168);
     public static readonly IBrush Green = Brush(57, 210, 106);
     public static readonly IBrush Amber = Brush(255, 201, 74);
+    public static readonly IBrush DarkAmber = Brush(74, 52, 6);
+    public static readonly IBrush Moss = Brush(6, 40, 20);
+    public static readonly IBrush DeepGreen = Brush(8, 22, 14);
+    public static readonly IBrush Forest = Brush(12, 31, 20);
     public static readonly IBrush Red = Brush(255, 77, 61);
     public static readonly IBrush Panel = Brush(16, 40, 26);
     public static readonly IBrush PanelAlt = Brush(18, 36, 24);
@@ -223,7 +227,7 @@ internal sealed class ActionButton : Border
         {
             Background = new SolidColorBrush(Color.FromRgb(0x0E, 0x1E, 0x14));
             BorderBrush = new SolidColorBrush(Color.FromArgb(0x28, 0xA2, 0xBD, 0xA8));
-            _label.Foreground = Theme.TextDim;
+            _label.Foreground = Palette.TextDim;
         }
         else if (_customBackground != null)
         {
@@ -238,16 +242,16 @@ internal sealed class ActionButton : Border
         {
             // The border takes the same brush as the fill, so the active button shows no separate
             // outline.
-            Background = _pressed ? Theme.AccentCyanDeep : (_hover ? Theme.AccentCyanBright : Theme.AccentCyan);
+            Background = _pressed ? Palette.AccentCyanDeep : (_hover ? Palette.AccentCyanBright : Palette.AccentCyan);
             BorderBrush = Background;
-            _label.Foreground = Theme.TealDeep;
+            _label.Foreground = Palette.TealDeep;
         }
         else
         {
-            Background = _hover ? Theme.SurfaceRaised : (IBrush)new SolidColorBrush(Color.FromRgb(0x0C, 0x1B, 0x12));
+            Background = _hover ? Palette.SurfaceRaised : (IBrush)new SolidColorBrush(Color.FromRgb(0x0C, 0x1B, 0x12));
             // Hover raises the outline alpha from 0x46 to 0x82 on the same grey-green values.
             BorderBrush = new SolidColorBrush(Color.FromArgb(_hover ? (byte)0x82 : (byte)0x46, 0xA2, 0xBD, 0xA8));
-            _label.Foreground = Theme.TextPrimary;
+            _label.Foreground = Palette.TextPrimary;
         }
         // The bolt icon copies the label colour, so it matches the text in every state.
         if (_icon != null)
@@ -370,7 +374,7 @@ internal static class ActionPanels
             item.IsEnabled = act.IsEnabled;
             item.FontSize = 14;
             // Danger actions are drawn in red; all others use the primary text colour.
-            item.Foreground = act.IsDanger ? Theme.Red : Theme.TextPrimary;
+            item.Foreground = act.IsDanger ? Palette.Red : Palette.TextPrimary;
             item.Padding = new Thickness(14, 9);
             item.MinWidth = 210;
             item.Click += delegate { act.Callback?.Invoke(); };
@@ -402,11 +406,11 @@ internal sealed class StatusBadge2 : Border
         // Left alignment keeps the pill only as wide as its dot and label instead of filling the
         // card.
         _pill = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(8, 3, 10, 3), HorizontalAlignment = HorizontalAlignment.Left };
-        _caption = Theme.CreateText(Strings.StatusHeading(), Theme.TextMuted, 11, FontWeight.SemiBold, false);
-        _hardware = Theme.CreateText(Strings.Placeholder(), Theme.TextPrimary, 17, FontWeight.SemiBold, true);
-        _detail = Theme.CreateText(Strings.Placeholder(), Theme.TextMuted, 12, FontWeight.Normal, true);
-        Background = Theme.Surface;
-        BorderBrush = Theme.BorderSubtle;
+        _caption = Palette.CreateText(Strings.StatusHeading(), Palette.TextMuted, 11, FontWeight.SemiBold, false);
+        _hardware = Palette.CreateText(Strings.Placeholder(), Palette.TextPrimary, 17, FontWeight.SemiBold, true);
+        _detail = Palette.CreateText(Strings.Placeholder(), Palette.TextMuted, 12, FontWeight.Normal, true);
+        Background = Palette.Surface;
+        BorderBrush = Palette.BorderSubtle;
         BorderThickness = new Thickness(1);
         CornerRadius = new CornerRadius(12);
         Padding = new Thickness(16, 14);
@@ -441,11 +445,11 @@ internal sealed class StatusBadge2 : Border
         IBrush color;
         switch (state)
         {
-            case BadgeState.Connected: (name, color) = (Strings.Online(), Theme.Green); break;
-            case BadgeState.ComingSoon: (name, color) = (Strings.ComingSoon(), Theme.Amber); break;
-            case BadgeState.Unsupported: (name, color) = (Strings.Unsupported(), Theme.Red); break;
+            case BadgeState.Connected: (name, color) = (Strings.Online(), Palette.Green); break;
+            case BadgeState.ComingSoon: (name, color) = (Strings.ComingSoon(), Palette.Amber); break;
+            case BadgeState.Unsupported: (name, color) = (Strings.Unsupported(), Palette.Red); break;
             // Covers Searching and any other value, showing the waiting text in the dim colour.
-            default: (name, color) = (Strings.Waiting(), Theme.TextDim); break;
+            default: (name, color) = (Strings.Waiting(), Palette.TextDim); break;
         }
         _label.Text = name;
         _label.Foreground = color;

@@ -44,7 +44,7 @@ namespace App
         public override void Render(Avalonia.Media.DrawingContext ctx)
         {
             // The fill comes first so the whole area is covered even when no bitmap is available.
-            ctx.FillRectangle(Theme.Backdrop, new Rect(Bounds.Size), 0f);
+            ctx.FillRectangle(Palette.Backdrop, new Rect(Bounds.Size), 0f);
             if (!_grassTried)
             {
                 _grassTried = true;
@@ -78,7 +78,7 @@ namespace App
             var w = new Window { Title = title, Width = width, SizeToContent = SizeToContent.Height,
                 CanResize = false, ShowInTaskbar = false,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Background = Theme.Backdrop };
+                Background = Palette.Backdrop };
             // ShowChoiceAsync casts Content back to this Border to swap in its body, so the
             // wrapper type must stay a Border.
             w.Content = new Avalonia.Controls.Border { Padding = new Thickness(24, 20), Child = body };
@@ -110,11 +110,11 @@ namespace App
         {
             // When initial is null, the box starts with Strings.f(). MaxLength limits what the
             // user can type.
-            var box = new TextBox { Text = initial ?? Strings.f(), MaxLength = maxLength, FontSize = 14, Background = Theme.Surface };
+            var box = new TextBox { Text = initial ?? Strings.f(), MaxLength = maxLength, FontSize = 14, Background = Palette.Surface };
             var ok = new ActionButton(Strings.gf(), true, 96, null, null, false);
             var cancel = new ActionButton(Strings.gb(), false, 96, null, null, false);
             var body = new StackPanel { Spacing = 8,
-                Children = { Theme.CreateText(message, Theme.TextPrimary, 13.5, FontWeight.Normal, true), box, CreateButtonRow(cancel, ok) } };
+                Children = { Palette.CreateText(message, Palette.TextPrimary, 13.5, FontWeight.Normal, true), box, CreateButtonRow(cancel, ok) } };
             var win = CreateDialogWindow(title, body);
             string? result = null;
             // The result is stored before Close so it is set by the time ShowDialog completes.
@@ -162,8 +162,8 @@ namespace App
 
             var rail = new Avalonia.Controls.StackPanel { Spacing = 8 };
             // The title appears both in the window caption and as the heading.
-            rail.Children.Add(Theme.CreateText(title, Theme.TextPrimary, 16, FontWeight.SemiBold, true));
-            rail.Children.Add(Theme.CreateText(message, Theme.TextMuted, 13.5, FontWeight.Normal, true));
+            rail.Children.Add(Palette.CreateText(title, Palette.TextPrimary, 16, FontWeight.SemiBold, true));
+            rail.Children.Add(Palette.CreateText(message, Palette.TextMuted, 13.5, FontWeight.Normal, true));
             rail.Children.Add(CreateButtonRow(buttons));
 
             ((Avalonia.Controls.Border)win.Content!).Child = rail;
@@ -184,7 +184,7 @@ namespace App
         {
             CornerRadius = new CornerRadius(16);
             ClipToBounds = true;
-            Background = Theme.BackgroundDarkest;
+            Background = Palette.BackgroundDarkest;
             // With a fixed height and ClipToBounds, the artwork is cropped to the rounded card.
             Height = 240;
             BorderBrush = new SolidColorBrush(Color.FromArgb(34, 162, 189, 168));
@@ -215,30 +215,30 @@ namespace App
 
             // Outlined 18px ring with a solid 6px dot centered inside it.
             var ring = new Avalonia.Controls.Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9),
-                BorderBrush = Theme.Orange, BorderThickness = new Thickness(1.5), VerticalAlignment = VerticalAlignment.Center,
+                BorderBrush = Palette.Orange, BorderThickness = new Thickness(1.5), VerticalAlignment = VerticalAlignment.Center,
                 Child = new Avalonia.Controls.Border { Width = 6, Height = 6, CornerRadius = new CornerRadius(3),
-                    Background = Theme.Orange, HorizontalAlignment = HorizontalAlignment.Center,
+                    Background = Palette.Orange, HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center } };
-            var kicker = Theme.CreateText(label.ToUpperInvariant(), Theme.TextMuted, 11.5, FontWeight.SemiBold, false);
+            var kicker = Palette.CreateText(label.ToUpperInvariant(), Palette.TextMuted, 11.5, FontWeight.SemiBold, false);
             kicker.LetterSpacing = 2.2;
             kicker.VerticalAlignment = VerticalAlignment.Center;
-            var badge = Theme.CreateText(Strings.bC(), Theme.Orange, 11.5, FontWeight.SemiBold, false);
+            var badge = Palette.CreateText(Strings.bC(), Palette.Orange, 11.5, FontWeight.SemiBold, false);
             badge.VerticalAlignment = VerticalAlignment.Center;
 
             var column = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(30, 0, 30, 0),
                 Spacing = 6, MaxWidth = 620, HorizontalAlignment = HorizontalAlignment.Left };
             column.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10,
                 Margin = new Thickness(2, 0, 0, 6), Children = { ring, kicker, badge } });
-            column.Children.Add(CreateLargeText(string.IsNullOrEmpty(headline) ? label.ToUpperInvariant() : headline, Theme.TextPrimary));
-            column.Children.Add(CreateLargeText(subline ?? Strings.f(), Theme.AccentCyan));
+            column.Children.Add(CreateLargeText(string.IsNullOrEmpty(headline) ? label.ToUpperInvariant() : headline, Palette.TextPrimary));
+            column.Children.Add(CreateLargeText(subline ?? Strings.f(), Palette.AccentCyan));
             column.Children.Add(new Avalonia.Controls.Border { Height = 4 });
-            column.Children.Add(Theme.CreateText(description, Theme.TextMuted, 13.5, FontWeight.Normal, true));
+            column.Children.Add(Palette.CreateText(description, Palette.TextMuted, 13.5, FontWeight.Normal, true));
             grid.Children.Add(column);
 
             // Without a callback, no button is built and the card has no clickable area.
             if (onClick != null)
             {
-                var arrow = new Path { Data = Geometry.Parse(Strings.IO()), Stroke = Theme.Orange, StrokeThickness = 1.7,
+                var arrow = new Path { Data = Geometry.Parse(Strings.IO()), Stroke = Palette.Orange, StrokeThickness = 1.7,
                     StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round, Width = 24, Height = 24 };
                 var button = new Avalonia.Controls.Border
                 {
@@ -259,11 +259,11 @@ namespace App
                         {
                             new Viewbox { Width = 18, Height = 18, Child = arrow },
                             new TextBlock { Text = Strings.hK(), FontSize = 13, FontWeight = FontWeight.SemiBold,
-                                Foreground = Theme.TextPrimary, VerticalAlignment = VerticalAlignment.Center }
+                                Foreground = Palette.TextPrimary, VerticalAlignment = VerticalAlignment.Center }
                         }
                     }
                 };
-                button.PointerEntered += (_, _) => button.BorderBrush = Theme.AccentCyan;
+                button.PointerEntered += (_, _) => button.BorderBrush = Palette.AccentCyan;
                 // Restores the brush the button started with.
                 button.PointerExited += (_, _) => button.BorderBrush = new SolidColorBrush(Color.FromArgb(90, 162, 189, 168));
                 // Border has no click event, so releasing the pointer over it stands in for a

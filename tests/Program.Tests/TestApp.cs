@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Reflection;
+using App;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+
+[assembly: AvaloniaTestApplication(typeof(Program.Tests.TestApp))]
+
+namespace Program.Tests;
+
+/// <summary>The headless application the window tests run in; its settings live in a new temporary folder.</summary>
+public sealed class TestApp
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "program-tests-" + Guid.NewGuid().ToString("N"));
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+        return AppBuilder.Configure<DesktopApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+}
+
+/// <summary>Reaches the window's private members the way its own handlers do.</summary>
+internal static class Window
+{
+    private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+    public static T Get<T>(this MainWindow window, string name)
+    {
+        var field = typeof(MainWindow).GetField(name, Flags);
+        return (T)(field != null ? field.GetValue(window) : typeof(MainWindow).GetProperty(name, Flags)!.GetValue(window));
+    }
+
+    public static void Set(this MainWindow window, string name, object value)
+    {
+        var field = typeof(MainWindow).GetField(name, Flags);
+        if (field != null) field.SetValue(window, value); else typeof(MainWindow).GetProperty(name, Flags)!.SetValue(window, value);
+    }
+
+    public static T Call<T>(this MainWindow window, string name, params object[] args) => (T)Call(window, name, args);
+
+    public static object Call(this MainWindow window, string name, params object[] args)
+    {
+        object result = typeof(MainWindow).GetMethod(name, Flags)!.Invoke(window, args);
+        Dispatcher.UIThread.RunJobs();
+        return result;
+    }
+}
