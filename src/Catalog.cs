@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using System.Threading.Tasks;
 
 namespace App;
@@ -25,5 +26,10 @@ internal sealed class Record
 
 internal static class BackendClient
 {
+    public static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    /// <summary>The backend's address: the one setting that names it, read here only.</summary>
+    public static Uri BaseAddress => new(ConfigFile.ReadSetting(Localization.Strings.BackendSetting()) ?? "http://127.0.0.1:8765/");
+
     public static Manifest FindRecord(List<Manifest> manifests, string key) => throw new NotImplementedException();
 }

@@ -441,4 +441,5 @@ internal static class Strings
     public static string ChooseInstallCaption() => nameof(ChooseInstallCaption);
     public static string ChooseActivate() => nameof(ChooseActivate);
     public static string ChooseActivateCaption() => nameof(ChooseActivateCaption);
+    public static string BackendSetting() => nameof(BackendSetting);
 }
