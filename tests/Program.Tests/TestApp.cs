@@ -7,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(Program.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Program.Tests;
 
