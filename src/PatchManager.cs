@@ -17,6 +17,8 @@ internal sealed class PatchManager
     public bool IsInstalled() => throw new NotImplementedException();
     public bool CanInstall() => throw new NotImplementedException();
     public string Status() => throw new NotImplementedException();
+    /// <summary>The watch's storage; the caller disposes it.</summary>
+    public IFileStore OpenStore() => throw new NotImplementedException();
 }
 
 /// <summary>The watch last seen, kept in the settings.</summary>

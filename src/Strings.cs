@@ -442,4 +442,9 @@ internal static class Strings
     public static string ChooseActivate() => nameof(ChooseActivate);
     public static string ChooseActivateCaption() => nameof(ChooseActivateCaption);
     public static string BackendSetting() => nameof(BackendSetting);
+    public static string WatchMapsFolder() => nameof(WatchMapsFolder);
+    public static string WatchAppsFolder() => nameof(WatchAppsFolder);
+    public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
+    public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
+    public static string WatchLogsFolder() => nameof(WatchLogsFolder);
 }
