@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
     private void Reset()
     {
         // Ignored while installing, so a running install is not cancelled.
-        if (currentStep == Step.Installing)
+        if (isBusy)
         {
             return;
         }

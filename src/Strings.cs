@@ -447,4 +447,8 @@ internal static class Strings
     public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
     public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
     public static string WatchLogsFolder() => nameof(WatchLogsFolder);
+    public static string PoisSubtitle() => nameof(PoisSubtitle);
+    public static string PoisMapName() => nameof(PoisMapName);
+    public static string PoisCount() => nameof(PoisCount);
+    public static string LockedReason() => nameof(LockedReason);
 }
