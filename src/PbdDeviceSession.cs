@@ -366,9 +366,9 @@ internal sealed class UsbDevice : IDisposable
 
                 if (LibUsbNative.GetDeviceDescriptor(device, descriptor) == LibUsbNative.Success)
                 {
-                    // Byte 15 of the device descriptor is the serial string index; zero means the
+                    // Byte 16 of the device descriptor is the serial string index; zero means the
                     // device has none.
-                    serialIndex = descriptor[15];
+                    serialIndex = descriptor[16];
                 }
 
                 candidate = device;

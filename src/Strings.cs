@@ -447,4 +447,6 @@ internal static class Strings
     public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
     public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
     public static string WatchLogsFolder() => nameof(WatchLogsFolder);
+    public static string WatchStorageMissing() => nameof(WatchStorageMissing);
+    public static string WatchFileMissing() => nameof(WatchFileMissing);
 }
