@@ -451,4 +451,6 @@ internal static class Strings
     public static string PoisMapName() => nameof(PoisMapName);
     public static string PoisCount() => nameof(PoisCount);
     public static string LockedReason() => nameof(LockedReason);
+    public static string WatchStorageMissing() => nameof(WatchStorageMissing);
+    public static string WatchFileMissing() => nameof(WatchFileMissing);
 }

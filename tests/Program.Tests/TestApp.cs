@@ -16,9 +16,12 @@ public sealed class TestApp
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "program-tests-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>Every test, with or without the window, keeps its settings in the temporary folder.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTemporaryHome() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+
     public static AppBuilder BuildAvaloniaApp()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
         return AppBuilder.Configure<DesktopApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
