@@ -447,4 +447,26 @@ internal static class Strings
     public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
     public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
     public static string WatchLogsFolder() => nameof(WatchLogsFolder);
+    public static string LayerMilitary() => nameof(LayerMilitary);
+    public static string LayerMilitaryInfo() => nameof(LayerMilitaryInfo);
+    public static string LayerDay() => nameof(LayerDay);
+    public static string LayerDayInfo() => nameof(LayerDayInfo);
+    public static string LayerNight() => nameof(LayerNight);
+    public static string LayerNightInfo() => nameof(LayerNightInfo);
+    public static string LayerOlive() => nameof(LayerOlive);
+    public static string LayerOliveInfo() => nameof(LayerOliveInfo);
+    public static string LayerSatellite() => nameof(LayerSatellite);
+    public static string LayerSatelliteInfo() => nameof(LayerSatelliteInfo);
+    public static string CompassN() => nameof(CompassN);
+    public static string CompassNE() => nameof(CompassNE);
+    public static string CompassE() => nameof(CompassE);
+    public static string CompassSE() => nameof(CompassSE);
+    public static string CompassS() => nameof(CompassS);
+    public static string CompassSW() => nameof(CompassSW);
+    public static string CompassW() => nameof(CompassW);
+    public static string CompassNW() => nameof(CompassNW);
+    public static string GradientFlat() => nameof(GradientFlat);
+    public static string GradientModerate() => nameof(GradientModerate);
+    public static string GradientSteep() => nameof(GradientSteep);
+    public static string GradientVerySteep() => nameof(GradientVerySteep);
 }
