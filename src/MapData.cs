@@ -73,8 +73,8 @@ public static class MapData
     /// The backend sends 33×33 heights in metres, one every 8 pixels of the tile, row by row from
     /// the north-west corner. Heights between them are interpolated; the height tints the
     /// profile's background toward its fill colour, and with terrain on, slopes facing the
-    /// north-west light up and those facing away darken. For a raster base only the shading is
-    /// kept, as translucent light and shadow.
+    /// north-west light up toward a pale fill colour and those facing away darken. For a raster
+    /// base only the shading is kept, as translucent light and shadow.
     /// </summary>
     public static async Task<int[]> FetchTerrainTileAsync(int z, int x, int y, bool terrain, bool raster, BaseLayerProfile profile)
     {
@@ -96,8 +96,8 @@ public static class MapData
         {
             double east = (Height(px + 4, py) - Height(px - 4, py)) / spacing, south = (Height(px, py + 4) - Height(px, py - 4)) / spacing;
             double shade = terrain ? Math.Clamp((0.5 * east + 0.5 * south + 0.7071) / Math.Sqrt(east * east + south * south + 1) - 0.7071, -1, 1) : 0;
-            uint light = shade > 0 ? 0xFFFFFFFF : 0xFF000000;
-            uint color = raster ? WithAlpha(light, Math.Abs(shade)) : Blend(Blend(profile.Background, profile.FillColor, Math.Clamp(Height(px, py) / 3000, 0, 0.6)), light, Math.Min(0.7, Math.Abs(shade)));
+            uint light = shade > 0 ? Blend(profile.FillColor, 0xFFFFFFFF, 0.5) : 0xFF000000;
+            uint color = raster ? WithAlpha(light, Math.Abs(shade)) : Blend(Blend(profile.Background, profile.FillColor, Math.Clamp(Height(px, py) / 3000, 0, 0.6)), light, Math.Min(0.6, Math.Abs(shade)));
             pixels[py * 256 + px] = (int)color;
         }
         return pixels;
