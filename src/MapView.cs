@@ -1181,7 +1181,7 @@ public sealed class MapView
         if (meters == 0) meters = ladder[^1];
         float length = (float)(meters / zoom);
         float baseY = height - 12;
-        string label = meters >= 1000 ? $"{meters / 1000}" + "kn" : $"{meters}" + "m";
+        string label = meters >= 1000 ? $"{meters / 1000}" + "km" : $"{meters}" + "m";
         ScreenPoint labelSize = c.CreatePoint(label, SmallFontSize, true, false);
         c.DrawQuad(10, baseY - 28, length + labelSize.X + 34, 28, 0xC8050A06, 0, 0f, 8f);
         c.DrawTrail(new[] { new ScreenPoint(19, baseY - 17), new ScreenPoint(19, baseY - 10), new ScreenPoint(19 + length, baseY - 10), new ScreenPoint(19 + length, baseY - 17) }, TextColor, 1.5f, null);
