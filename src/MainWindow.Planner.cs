@@ -1,6 +1,21 @@
+/*
+ * The Planner page: the start, end and waypoint boxes and lists beside a map whose taps
+ * AddPointFromMap places, the actions that compute the route over the ways of WayIndex
+ * (Router.Plan), order the waypoints, save the route as a GPX file in the data folder and put it
+ * on the watch, and the edits of the waypoint list and of a hand-drawn leg. MainWindow.2.cs keeps
+ * the page in step with profile.
+ */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Threading;
+using CalnoRiaInstaller.Field;
 using Routing;
 
 namespace App;
@@ -14,13 +29,249 @@ public sealed partial class MainWindow
     private TextBlock startLabel, codeHint, hintLabel, distanceLabel, appText;
     private StackPanel pointList, filesPanel, groupTwo;
     private MenuAction primaryButton, exportButton, importButton, filesRow;
+    private SegmentedControl tapSwitch;
+    /// <summary>The file of the route last saved, which the import action puts on the watch.</summary>
+    private string savedRoute;
 
-    private void BuildLayout3() => throw new NotImplementedException();
-    private GeoPoint? UpdateCoordinateLabel(TextBox box, TextBlock label) => throw new NotImplementedException();
-    private void RemoveWaypoint(int index) => throw new NotImplementedException();
-    private void AnimateSegmentAsync(int index, int direction) => throw new NotImplementedException();
-    private void GoForward() => throw new NotImplementedException();
-    private void RemoveLastWaypoint() => throw new NotImplementedException();
-    private void GoBack() => throw new NotImplementedException();
-    private Control WrapInCard(StackPanel content) => throw new NotImplementedException();
+    private void BuildLayout3()
+    {
+        loadingOverlay.IsVisible = false;
+        // The profile outlives the page, so the points, route and saved names are there again when
+        // the page is opened anew; a leg left under edit or a computation left running is not.
+        profile.MaxItems = -1;
+        profile.IsEnabled = false;
+        profile.RootPath ??= Localization.Strings.Gg();
+        profile.Notes ??= Localization.Strings.f();
+        primaryButton = MenuAction.Create(Localization.Strings.PlannerCompute(), ComputeRoute, true);
+        filesRow = MenuAction.Create(Localization.Strings.PlannerOrder(), () => { OrderWaypoints(); ComputeRoute(); });
+        exportButton = MenuAction.Create(Localization.Strings.PlannerSave(), () => SaveRoute());
+        importButton = MenuAction.Create(Localization.Strings.PlannerToWatch(), SendRouteToWatch);
+        Control header = CreateHeader(Localization.Strings.fU(), Localization.Strings.PlannerSubtitle(), new[] { primaryButton, filesRow, exportButton, importButton, MenuAction.Create(Localization.Strings.PlannerFromBeacon(), ToggleBeaconStart, false, true) });
+
+        string[] modes = { Localization.Strings.Gg(), Localization.Strings.GH(), Localization.Strings.GI() };
+        mapView = CreateMap(Localization.Strings.PlannerMap());
+        LoadLayers(mapView, Localization.Strings.PlannerMap());
+        // The tap switch follows AddPointFromMap, which moves from start to end after a start is set.
+        mapView.Model.SubscribeMapTapped(point =>
+        {
+            AddPointFromMap(point);
+            tapSwitch.SetSelectedIndex(Array.IndexOf(modes, profile.RootPath));
+        });
+        mapView.Model.SetView(profile.StartBound ?? new GeoPoint(3.235, 101.887), 13);
+
+        string Text(GeoPoint? point) => point is { } value ? CoordinateParser.Format(value, 10) : Localization.Strings.f();
+        nameBox = Palette.CreateTextBox(profile.IsActive ? Localization.Strings.f() : Text(profile.StartBound), Localization.Strings.CoordinateWatermark());
+        addressBox = Palette.CreateTextBox(Text(profile.EndBound), Localization.Strings.CoordinateWatermark());
+        codeBox = Palette.CreateTextBox(Localization.Strings.f(), Localization.Strings.CoordinateWatermark());
+        startLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
+        codeHint = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
+        hintLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
+        distanceLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12.5);
+        appText = Palette.CreateCaption(Localization.Strings.f());
+        pointList = new StackPanel { Spacing = 4 };
+        filesPanel = new StackPanel { Spacing = 8 };
+        groupTwo = new StackPanel { Spacing = 4 };
+        // A changed end or start drops the legs, as a changed waypoint does.
+        nameBox.TextChanged += delegate { OnPlannerBoxChanged(); };
+        addressBox.TextChanged += delegate { OnPlannerBoxChanged(); };
+        codeBox.TextChanged += delegate { UpdateCoordinateLabel(codeBox, hintLabel); };
+        var addButton = new ActionButton(Localization.Strings.PlannerAdd(), false, 64);
+        addButton.Clicked += delegate
+        {
+            if (UpdateCoordinateLabel(codeBox, hintLabel) is { } point) AppendPoint(point);
+        };
+        var typedRow = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.DF()), ColumnSpacing = 8, Children = { codeBox, addButton } };
+        Grid.SetColumn(addButton, 1);
+
+        tapSwitch = new SegmentedControl(modes, Array.IndexOf(modes, profile.RootPath), 32, 12) { selectedBackgrounds = new[] { Palette.Amber, Palette.Amber, Palette.Amber }, selectedForegrounds = new[] { Palette.DarkAmber, Palette.DarkAmber, Palette.DarkAmber } };
+        tapSwitch.Refresh();
+        tapSwitch.AddSelectionChanged(index => profile.RootPath = modes[index]);
+        var preferSwitch = new SegmentedControl(new[] { Localization.Strings.PreferTrails(), Localization.Strings.PreferShortest(), Localization.Strings.PreferRoads() }, (int)profile.Weights, 32, 12) { selectedBackgrounds = new[] { Palette.AccentCyan, Palette.AccentCyan, Palette.AccentCyan }, selectedForegrounds = new[] { Palette.TealDeep, Palette.TealDeep, Palette.TealDeep } };
+        preferSwitch.Refresh();
+        preferSwitch.AddSelectionChanged(index =>
+        {
+            profile.Weights = (Prefer)index;
+            profile.Entries = null;
+            RefreshView2();
+        });
+        TextBox titleBox = Palette.CreateTextBox(profile.Notes, Localization.Strings.PlannerTitle());
+        titleBox.MaxLength = 24;
+        titleBox.TextChanged += delegate { profile.Notes = titleBox.Text ?? Localization.Strings.f(); };
+
+        var side = new StackPanel
+        {
+            Spacing = 10,
+            Margin = new Thickness(0, 0, 10, 0),
+            Children =
+            {
+                WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.Gq()), nameBox, startLabel, distanceLabel } }),
+                WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.GR()), addressBox, codeHint } }),
+                WrapInCard(new StackPanel { Spacing = 6, Children = { appText, typedRow, hintLabel, pointList } }),
+                WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.PlannerTapSets()), tapSwitch, CreateSectionTitle(Localization.Strings.PlannerPrefer()), preferSwitch, titleBox } }),
+                filesPanel,
+                groupTwo
+            }
+        };
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.gl()), ColumnSpacing = 16 };
+        row.Children.Add(mapView);
+        var scroller = new ScrollViewer { Width = 380, Content = side };
+        Grid.SetColumn(scroller, 1);
+        row.Children.Add(scroller);
+        statusText = Palette.CreateCaption(Localization.Strings.f());
+        var body = new Grid { RowDefinitions = new RowDefinitions(Localization.Strings.DK()) };
+        body.Children.Add(header);
+        Grid.SetRow(row, 1);
+        body.Children.Add(row);
+        Grid.SetRow(statusText, 2);
+        body.Children.Add(statusText);
+        contentHost.Content = body;
+
+        NormalizeLabels();
+        RebuildPointList();
+        RebuildNotes();
+        RefreshView2();
+        RebuildSegmentList();
+        SetStatus(Localization.Strings.PlannerHint(), false);
+    }
+
+    private void OnPlannerBoxChanged()
+    {
+        profile.Entries = null;
+        RefreshView2();
+    }
+
+    /// <summary>The point typed in the box; the label shows it, or the reason it was not read.</summary>
+    private GeoPoint? UpdateCoordinateLabel(TextBox box, TextBlock label)
+    {
+        string text = (box.Text ?? Localization.Strings.f()).Trim();
+        GeoPoint? point = text.Length > 0 ? CoordinateParser.Parse(text) : null;
+        label.IsVisible = text.Length > 0;
+        label.Text = point?.ToString() ?? Localization.Strings.CoordinateNotRead();
+        label.Foreground = point.HasValue ? Palette.TextMuted : Palette.Red;
+        return point;
+    }
+
+    private void AfterWaypointsChanged()
+    {
+        profile.Entries = null;
+        NormalizeLabels();
+        RebuildPointList();
+        RefreshView2();
+    }
+
+    private void RemoveWaypoint(int index)
+    {
+        profile.Choices.RemoveAt(index);
+        AfterWaypointsChanged();
+    }
+
+    /// <summary>Moves the waypoint one place up (-1) or down (+1); past either end nothing moves.</summary>
+    private void AnimateSegmentAsync(int index, int direction)
+    {
+        int other = index + direction;
+        if (other < 0 || other >= profile.Choices.Count)
+        {
+            return;
+        }
+        (profile.Choices[index], profile.Choices[other]) = (profile.Choices[other], profile.Choices[index]);
+        AfterWaypointsChanged();
+    }
+
+    private void GoForward() => CommitSegment(true);
+
+    private void RemoveLastWaypoint()
+    {
+        if (profile.Candidates.Count > 0)
+        {
+            profile.Candidates.RemoveAt(profile.Candidates.Count - 1);
+        }
+        UpdateSegmentStatus();
+        RedrawMap();
+    }
+
+    private void GoBack() => CommitSegment(false);
+
+    private Control WrapInCard(StackPanel content) => Palette.CreateCard(content, new Thickness(12));
+
+    /// <summary>The waypoints in the order that makes the straight path from start to end shortest.</summary>
+    private void OrderWaypoints()
+    {
+        IEnumerable<List<ChoiceItem>> Orders(List<ChoiceItem> items) => items.Count == 0
+            ? new[] { new List<ChoiceItem>() }
+            : items.SelectMany(first => Orders(items.Where(item => item != first).ToList()).Select(rest => rest.Prepend(first).ToList()));
+        double Length(List<ChoiceItem> order)
+        {
+            var points = order.Select(item => item.Choice).Prepend(profile.StartBound.Value).Append(profile.EndBound.Value).ToList();
+            return Enumerable.Range(1, points.Count - 1).Sum(i => CoordinateParser.Distance(points[i - 1], points[i]));
+        }
+        profile.Choices = Orders(profile.Choices).MinBy(Length);
+        AfterWaypointsChanged();
+    }
+
+    /// <summary>Plans the legs over the ways of the points' box; ways still arriving make it plan again when they are in.</summary>
+    private void ComputeRoute()
+    {
+        List<GeoPoint> points = BuildPathPoints();
+        profile.IsEnabled = true;
+        RefreshView2();
+        SetStatus(Localization.Strings.PlannerRouting(), false);
+        // The box reaches 0.01° (about a kilometre) past the points, so ways around them count.
+        List<MapWay> ways = WayIndex.Query(points.Min(p => p.Lat) - 0.01, points.Min(p => p.Lon) - 0.01, points.Max(p => p.Lat) + 0.01, points.Max(p => p.Lon) + 0.01, () => Dispatcher.UIThread.Post(() => { }));
+        profile.Entries = Router.Plan(points, ways, profile.Weights, null, out profile.Threshold);
+        profile.IsEnabled = false;
+        RebuildSegmentList();
+        RefreshView2();
+        UpdateHeatLayer();
+        SetStatus(Localization.Strings.PlannerRouted() + profile.Entries.Count(leg => leg.IsPartial), false);
+    }
+
+    /// <summary>Writes the route as a GPX file into the data folder, where the Routes page lists it.</summary>
+    private string SaveRoute()
+    {
+        string title = BuildTitle();
+        string name = string.Concat(title.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + Localization.Strings.Fs();
+        Directory.CreateDirectory(PlatformPaths.DataFilePath);
+        savedRoute = Path.Combine(PlatformPaths.DataFilePath, name);
+        File.WriteAllText(savedRoute, ComputeReport(title));
+        if (!profile.Names.Contains(name))
+        {
+            profile.Names.Add(name);
+        }
+        RebuildNotes();
+        SetStatus(Localization.Strings.PlannerSaved() + savedRoute, false);
+        return savedRoute;
+    }
+
+    /// <summary>Saves the route, then copies the file into the watch's route folder.</summary>
+    private async void SendRouteToWatch()
+    {
+        if (session == null)
+        {
+            SetStatus(Localization.Strings.PlannerNoWatch(), true);
+            return;
+        }
+        string path = SaveRoute();
+        PatchManager current = session;
+        try
+        {
+            await Task.Run(() =>
+            {
+                using IFileStore store = current.OpenStore();
+                store.DownloadFiles(new[] { Localization.Strings.WatchRoutesFolder() }, path, Path.GetFileName(path), delegate { });
+            });
+            SetStatus(Localization.Strings.PlannerSent() + Path.GetFileName(path), false);
+        }
+        catch (Exception error)
+        {
+            SetStatus(Localization.Strings.PlannerNotSent() + error.Message, true);
+        }
+    }
+
+    /// <summary>Starts the route from the beacon's last position, or from the start box again.</summary>
+    private void ToggleBeaconStart()
+    {
+        profile.IsActive = !profile.IsActive;
+        profile.Entries = null;
+        RefreshView2();
+    }
 }

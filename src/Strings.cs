@@ -447,4 +447,27 @@ internal static class Strings
     public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
     public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
     public static string WatchLogsFolder() => nameof(WatchLogsFolder);
+    public static string CoordinateNotRead() => nameof(CoordinateNotRead);
+    public static string CoordinateWatermark() => nameof(CoordinateWatermark);
+    public static string PlannerAdd() => nameof(PlannerAdd);
+    public static string PlannerCompute() => nameof(PlannerCompute);
+    public static string PlannerFromBeacon() => nameof(PlannerFromBeacon);
+    public static string PlannerHint() => nameof(PlannerHint);
+    public static string PlannerMap() => nameof(PlannerMap);
+    public static string PlannerNoWatch() => nameof(PlannerNoWatch);
+    public static string PlannerNotSent() => nameof(PlannerNotSent);
+    public static string PlannerOrder() => nameof(PlannerOrder);
+    public static string PlannerPrefer() => nameof(PlannerPrefer);
+    public static string PlannerRouted() => nameof(PlannerRouted);
+    public static string PlannerRouting() => nameof(PlannerRouting);
+    public static string PlannerSave() => nameof(PlannerSave);
+    public static string PlannerSaved() => nameof(PlannerSaved);
+    public static string PlannerSent() => nameof(PlannerSent);
+    public static string PlannerSubtitle() => nameof(PlannerSubtitle);
+    public static string PlannerTapSets() => nameof(PlannerTapSets);
+    public static string PlannerTitle() => nameof(PlannerTitle);
+    public static string PlannerToWatch() => nameof(PlannerToWatch);
+    public static string PreferRoads() => nameof(PreferRoads);
+    public static string PreferShortest() => nameof(PreferShortest);
+    public static string PreferTrails() => nameof(PreferTrails);
 }
