@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -30,8 +32,8 @@ public sealed partial class MainWindow
     private StackPanel pointList, filesPanel, groupTwo;
     private MenuAction primaryButton, exportButton, importButton, filesRow;
     private SegmentedControl tapSwitch;
-    /// <summary>The file of the route last saved, which the import action puts on the watch.</summary>
-    private string savedRoute;
+    /// <summary>The legs as the router planned them last.</summary>
+    private List<RouteLeg> plannedLegs;
 
     private void BuildLayout3()
     {
@@ -208,21 +210,23 @@ public sealed partial class MainWindow
         AfterWaypointsChanged();
     }
 
-    /// <summary>Plans the legs over the ways of the points' box; ways still arriving make it plan again when they are in.</summary>
+    /// <summary>
+    /// Plans the legs over the ways of the points' box. Ways that arrive later plan the route
+    /// again, as long as it is still the one planned last and has no hand-drawn leg.
+    /// </summary>
     private void ComputeRoute()
     {
         List<GeoPoint> points = BuildPathPoints();
-        profile.IsEnabled = true;
-        RefreshView2();
-        SetStatus(Localization.Strings.PlannerRouting(), false);
         // The box reaches 0.01° (about a kilometre) past the points, so ways around them count.
-        List<MapWay> ways = WayIndex.Query(points.Min(p => p.Lat) - 0.01, points.Min(p => p.Lon) - 0.01, points.Max(p => p.Lat) + 0.01, points.Max(p => p.Lon) + 0.01, () => Dispatcher.UIThread.Post(() => { }));
-        profile.Entries = Router.Plan(points, ways, profile.Weights, null, out profile.Threshold);
-        profile.IsEnabled = false;
+        List<MapWay> ways = WayIndex.Query(points.Min(p => p.Lat) - 0.01, points.Min(p => p.Lon) - 0.01, points.Max(p => p.Lat) + 0.01, points.Max(p => p.Lon) + 0.01, () => Dispatcher.UIThread.Post(() =>
+        {
+            if (profile.Entries != null && profile.Entries == plannedLegs && !plannedLegs.Any(leg => leg.IsManual)) ComputeRoute();
+        }));
+        profile.Entries = plannedLegs = Router.Plan(points, ways, profile.Weights, null, out profile.Threshold);
         RebuildSegmentList();
         RefreshView2();
         UpdateHeatLayer();
-        SetStatus(Localization.Strings.PlannerRouted() + profile.Entries.Count(leg => leg.IsPartial), false);
+        SetStatus(Localization.Strings.PlannerRouted(), false);
     }
 
     /// <summary>Writes the route as a GPX file into the data folder, where the Routes page lists it.</summary>
@@ -230,19 +234,19 @@ public sealed partial class MainWindow
     {
         string title = BuildTitle();
         string name = string.Concat(title.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + Localization.Strings.Fs();
+        string path = Path.Combine(PlatformPaths.DataFilePath, name);
         Directory.CreateDirectory(PlatformPaths.DataFilePath);
-        savedRoute = Path.Combine(PlatformPaths.DataFilePath, name);
-        File.WriteAllText(savedRoute, ComputeReport(title));
+        File.WriteAllText(path, ComputeReport(title));
         if (!profile.Names.Contains(name))
         {
             profile.Names.Add(name);
         }
         RebuildNotes();
-        SetStatus(Localization.Strings.PlannerSaved() + savedRoute, false);
-        return savedRoute;
+        SetStatus(Localization.Strings.PlannerSaved() + path, false);
+        return path;
     }
 
-    /// <summary>Saves the route, then copies the file into the watch's route folder.</summary>
+    /// <summary>Saves the route, then copies the file into the watch's route folder; without a watch it says so.</summary>
     private async void SendRouteToWatch()
     {
         if (session == null)
@@ -252,6 +256,9 @@ public sealed partial class MainWindow
         }
         string path = SaveRoute();
         PatchManager current = session;
+        // Busy while the file goes over: compute, save and import wait.
+        profile.IsEnabled = true;
+        RefreshView2();
         try
         {
             await Task.Run(() =>
@@ -265,13 +272,38 @@ public sealed partial class MainWindow
         {
             SetStatus(Localization.Strings.PlannerNotSent() + error.Message, true);
         }
+        profile.IsEnabled = false;
+        RefreshView2();
     }
 
-    /// <summary>Starts the route from the beacon's last position, or from the start box again.</summary>
-    private void ToggleBeaconStart()
+    /// <summary>
+    /// Starts the route from the beacon's last position (the beacon id of the Beacon page, its
+    /// aggregate's last fix), or from the start box again.
+    /// </summary>
+    private async void ToggleBeaconStart()
     {
         profile.IsActive = !profile.IsActive;
+        profile.Cutoff = null;
+        profile.Title = ConfigFile.ReadSetting(Localization.Strings.cw()) is { } id && Regex.IsMatch(id, Localization.Strings.cX()) ? id : null;
         profile.Entries = null;
+        RefreshView2();
+        if (!profile.IsActive || profile.Title == null)
+        {
+            return;
+        }
+        try
+        {
+            var last = (JsonNode.Parse(await BackendClient.Http.GetStringAsync(new Uri(BackendClient.BaseAddress, "beacon/" + profile.Title))) as JsonObject)?[Localization.Strings.gV()] as JsonObject;
+            if (!double.IsNaN(GetNumber(last, Localization.Strings.gX())))
+            {
+                profile.Cutoff = new GeoPoint(GetNumber(last, Localization.Strings.gX()), GetNumber(last, Localization.Strings.gx()));
+                mapView.Model.CenterOn(profile.Cutoff.Value);
+            }
+        }
+        catch (Exception error)
+        {
+            SetStatus(Localization.Strings.PlannerNoBeacon() + error.Message, true);
+        }
         RefreshView2();
     }
 }

@@ -2,8 +2,8 @@
  * The planner's model and its router. Router.Plan makes one RouteLeg per pair of consecutive
  * points: the shortest path over the graph of the ways (shared vertices join ways), each edge's
  * length weighted by its kind and the routing preference, with straight connectors from a point
- * to the nearest way vertex and back. A leg whose end cannot be reached on the ways ends with a
- * straight line from the vertex nearest to it and is partial. Heights, when given, set each
+ * to the nearest place on a way and back. A leg whose end cannot be reached on the ways ends with
+ * a straight line from the reached vertex nearest to it and is partial. Heights, when given, set each
  * segment's gradient (the steepest stretch, in percent), mark steep connectors as Terrain and sum
  * the climb. RouteExporter writes the legs as a GPX route.
  */
@@ -58,12 +58,12 @@ internal sealed class PlannerProfile
 
 internal static class Router
 {
-    // Metres: how far a point may lie from a way vertex to join the ways, and the spacing of the
-    // height samples. A connector whose steepest stretch passes Steep percent is Terrain.
-    private const double Snap = 250, Step = 50, Steep = 25;
+    // Metres: how far a point may lie from a way to join it, and the spacing of the height
+    // samples. A connector whose steepest stretch passes Steep percent is Terrain.
+    private const double Snap = 400, Step = 50, Steep = 25;
 
     // Cost per metre by preference (Trails, Shortest, Roads) and way kind (0 minor road, 1 major
-    // road, 2 motorway, 3 path, 4 track).
+    // road, 2 highway, 3 path, 4 track).
     private static readonly double[][] Weights = { new[] { 1.5, 2.5, 4, 1, 1 }, new[] { 1.0, 1, 1, 1, 1 }, new[] { 1.0, 1, 1, 2, 1.5 } };
 
     /// <summary>
@@ -73,38 +73,72 @@ internal static class Router
     public static List<RouteLeg> Plan(List<GeoPoint> points, List<MapWay> ways, Prefer prefer, Func<GeoPoint, double> height, out double climb)
     {
         var nodes = new List<GeoPoint>();
-        var edges = new List<List<(int to, double length, double cost)>>();
+        var edges = new List<List<(int to, double length, double weight)>>();
         var index = new Dictionary<(long, long), int>();
-        int Node(double lat, double lon)
+        int Node(GeoPoint point)
         {
-            var key = ((long)Math.Round(lat * 1e6), (long)Math.Round(lon * 1e6));
+            var key = ((long)Math.Round(point.Lat * 1e6), (long)Math.Round(point.Lon * 1e6));
             if (!index.TryGetValue(key, out int id))
             {
                 index[key] = id = nodes.Count;
-                nodes.Add(new GeoPoint(lat, lon));
+                nodes.Add(point);
                 edges.Add(new());
             }
             return id;
         }
-        foreach (MapWay way in ways.Where(way => !way.IsOverlay()))
+        void Link(int from, int to, double weight)
         {
-            double weight = Weights[(int)prefer][Math.Clamp(way.Kind, 0, 4)];
+            double length = CoordinateParser.Distance(nodes[from], nodes[to]);
+            edges[from].Add((to, length, weight));
+            edges[to].Add((from, length, weight));
+        }
+        foreach (MapWay way in ways)
+        {
             for (int i = 1; i < way.Lats.Length; i++)
             {
-                int from = Node(way.Lats[i - 1], way.Lons[i - 1]), to = Node(way.Lats[i], way.Lons[i]);
-                double length = CoordinateParser.Distance(nodes[from], nodes[to]);
-                edges[from].Add((to, length, length * weight));
-                edges[to].Add((from, length, length * weight));
+                Link(Node(new GeoPoint(way.Lats[i - 1], way.Lons[i - 1])), Node(new GeoPoint(way.Lats[i], way.Lons[i])), Weights[(int)prefer][Math.Clamp(way.Kind, 0, 4)]);
             }
         }
+        // A point within Snap of a way joins it at the nearest place, a new vertex splitting that
+        // edge; -1 when no way is near.
+        int Join(GeoPoint point)
+        {
+            (int from, int to, double weight, double t) best = (-1, -1, 0, 0);
+            double bestDistance = Snap, scale = Math.Cos(point.Lat * Math.PI / 180);
+            for (int from = 0; from < nodes.Count; from++)
+            {
+                foreach (var (to, _, weight) in edges[from].Where(edge => edge.to > from))
+                {
+                    GeoPoint u = nodes[from], v = nodes[to];
+                    double dx = (v.Lon - u.Lon) * scale, dy = v.Lat - u.Lat, square = dx * dx + dy * dy;
+                    double t = square > 0 ? Math.Clamp(((point.Lon - u.Lon) * scale * dx + (point.Lat - u.Lat) * dy) / square, 0, 1) : 0;
+                    double distance = CoordinateParser.Distance(point, Lerp(u, v, t));
+                    if (distance < bestDistance)
+                    {
+                        bestDistance = distance;
+                        best = (from, to, weight, t);
+                    }
+                }
+            }
+            if (best.from < 0) return -1;
+            edges[best.from].RemoveAll(edge => edge.to == best.to);
+            edges[best.to].RemoveAll(edge => edge.to == best.from);
+            int id = nodes.Count;
+            nodes.Add(Lerp(nodes[best.from], nodes[best.to], best.t));
+            edges.Add(new());
+            Link(best.from, id, best.weight);
+            Link(id, best.to, best.weight);
+            return id;
+        }
+        int[] joined = points.Select(Join).ToArray();
 
         double rise = 0;
         var legs = new List<RouteLeg>();
         for (int i = 1; i < points.Count; i++)
         {
             GeoPoint a = points[i - 1], b = points[i];
+            int start = joined[i - 1], goal = joined[i];
             var leg = new RouteLeg();
-            int start = Nearest(nodes, a, null), goal = Nearest(nodes, b, null);
             if (start < 0)
             {
                 leg.IsPartial = true;
@@ -112,7 +146,7 @@ internal static class Router
             }
             else
             {
-                // Dijkstra from the vertex nearest a; when b's vertex is not reached, the path
+                // Dijkstra from where a joins the ways; when b's place is not reached, the path
                 // ends at the reached vertex nearest b.
                 var cost = new Dictionary<int, double> { [start] = 0 };
                 var previous = new Dictionary<int, int>();
@@ -122,17 +156,17 @@ internal static class Router
                 while (queue.TryDequeue(out int node, out double sum) && node != goal)
                 {
                     if (!done.Add(node)) continue;
-                    foreach (var edge in edges[node])
+                    foreach (var (to, length, weight) in edges[node])
                     {
-                        if (!cost.TryGetValue(edge.to, out double known) || sum + edge.cost < known)
+                        if (!cost.TryGetValue(to, out double known) || sum + length * weight < known)
                         {
-                            cost[edge.to] = sum + edge.cost;
-                            previous[edge.to] = node;
-                            queue.Enqueue(edge.to, sum + edge.cost);
+                            cost[to] = sum + length * weight;
+                            previous[to] = node;
+                            queue.Enqueue(to, sum + length * weight);
                         }
                     }
                 }
-                int end = goal >= 0 && cost.ContainsKey(goal) ? goal : Nearest(nodes, b, cost.Keys);
+                int end = goal >= 0 && cost.ContainsKey(goal) ? goal : cost.Keys.MinBy(node => CoordinateParser.Distance(nodes[node], b));
                 leg.IsPartial = end != goal;
                 var path = new List<GeoPoint> { nodes[end] };
                 for (int node = end; node != start; node = previous[node]) path.Insert(0, nodes[previous[node]]);
@@ -146,22 +180,7 @@ internal static class Router
         return legs;
     }
 
-    // The vertex nearest the point among candidates (all vertices within Snap when null), or -1.
-    private static int Nearest(List<GeoPoint> nodes, GeoPoint point, IEnumerable<int> candidates)
-    {
-        int best = -1;
-        double bestDistance = candidates == null ? Snap : double.MaxValue;
-        foreach (int node in candidates ?? Enumerable.Range(0, nodes.Count))
-        {
-            double distance = CoordinateParser.Distance(nodes[node], point);
-            if (distance < bestDistance)
-            {
-                best = node;
-                bestDistance = distance;
-            }
-        }
-        return best;
-    }
+    private static GeoPoint Lerp(GeoPoint from, GeoPoint to, double t) => new(from.Lat + (to.Lat - from.Lat) * t, from.Lon + (to.Lon - from.Lon) * t);
 
     // A segment through the points; heights are sampled every Step metres along it.
     private static RouteSegment Segment(List<GeoPoint> points, bool onTrail, Func<GeoPoint, double> height, ref double rise)
@@ -175,7 +194,7 @@ internal static class Router
             int count = Math.Max(1, (int)Math.Ceiling(length / Step));
             for (int s = 1; s <= count; s++)
             {
-                samples.Add((new GeoPoint(a.Lat + (b.Lat - a.Lat) * s / count, a.Lon + (b.Lon - a.Lon) * s / count), segment.Distance + length * s / count));
+                samples.Add((Lerp(a, b, (double)s / count), segment.Distance + length * s / count));
             }
             segment.Distance += length;
         }
