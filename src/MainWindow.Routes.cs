@@ -1,7 +1,21 @@
+/*
+ * The actions of the Routes page (route files in the data folder: import, delete, share, send to
+ * the watch, an activity turned into a route) and of the Activities page (the watch's recorded
+ * activities copied into the scan folder, drawn, exported as routes and linked to beacon
+ * sessions). Work on the watch and the backend runs off the UI thread; what a handler shows after
+ * it waited is shown only while its page is still the current one.
+ */
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Threading;
 using App.Map;
+using Localization;
 
 namespace App;
 
@@ -9,35 +23,298 @@ public sealed partial class MainWindow
 {
     private MapHost routeLayer, secondRouteView;
     private string scanDirectory = PlatformPaths.ActivityPath;
+    /// <summary>The title of the watch whose activities were copied last.</summary>
     private string lastPath;
 
-    private void ReloadLibraryAsync() => throw new NotImplementedException();
-    private void OpenActivityAsync() => throw new NotImplementedException();
-    private void DeleteRouteAsync() => throw new NotImplementedException();
-    private void ShareRouteAsync() => throw new NotImplementedException();
-    private void ConnectDeviceAsync() => throw new NotImplementedException();
-    private void ImportActivityAsync() => throw new NotImplementedException();
-    private void OnStepSelectionChanged(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
-    private void SyncActivitiesAsync() => throw new NotImplementedException();
-    private void InitializeAsync() => throw new NotImplementedException();
-    private void ExportRoute() => throw new NotImplementedException();
-    private void ResolveBeaconsAsync() => throw new NotImplementedException();
-    private void OnModeSelectionChanged(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
-    private void OnPoiTappedAsync(object sender, TappedEventArgs e) => throw new NotImplementedException();
-    private void LoadSampleData() => throw new NotImplementedException();
-    private ListEntry CreateListRow(EntryWrapper entry, bool linked) => throw new NotImplementedException();
+    private void ReloadLibraryAsync() => ReloadFileList();
+
+    /// <summary>Asks for route files (several joined by the path separator) and imports them.</summary>
+    private async void OpenActivityAsync()
+    {
+        string paths = await Dialogs.PromptForTextAsync(this, Strings.ImportRouteTitle(), Strings.ImportRoutePrompt(), null, 4096);
+        if (!string.IsNullOrWhiteSpace(paths))
+        {
+            ImportFiles(paths.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        }
+    }
+
+    private async void DeleteRouteAsync()
+    {
+        string path = GetSelectionOrSay<string>();
+        if (path == null || await Dialogs.ShowChoiceAsync(this, Strings.DeleteRouteTitle(), Path.GetFileName(path), Strings.DeleteRouteConfirm(), Strings.gb()) != 0)
+        {
+            return;
+        }
+        File.Delete(path);
+        // A file of the same name imported later starts without the mark of this one.
+        ConfigFile.SaveSetting(Strings.Fp() + Path.GetFileName(path), null);
+        ReloadFileList();
+    }
+
+    /// <summary>Saves a copy of the selected route file at a path asked for (a folder takes the file's name).</summary>
+    private async void ShareRouteAsync()
+    {
+        string path = GetSelectionOrSay<string>();
+        string target = path == null ? null : (await Dialogs.PromptForTextAsync(
+            this, Strings.ShareRouteTitle(), Strings.ShareRoutePrompt(), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Path.GetFileName(path)), 4096))?.Trim();
+        if (string.IsNullOrEmpty(target))
+        {
+            return;
+        }
+        try
+        {
+            File.Copy(path, Directory.Exists(target) ? Path.Combine(target, Path.GetFileName(path)) : target);
+            SetStatus(Strings.RouteShared() + target, false);
+        }
+        catch (Exception ex)
+        {
+            SetStatus(Path.GetFileName(path) + Strings.ck() + ex.Message, true);
+        }
+    }
+
+    /// <summary>Puts the selected route file into the watch's route folder and marks it in the list.</summary>
+    private async void ConnectDeviceAsync()
+    {
+        string path = GetSelectionOrSay<string>();
+        PatchManager watch = session;
+        if (path == null || !HasWatchOrSay(watch))
+        {
+            return;
+        }
+        string name = Path.GetFileName(path);
+        try
+        {
+            await Task.Run(() =>
+            {
+                using IFileStore store = watch.OpenStore();
+                store.DownloadFiles(new[] { Strings.WatchRoutesFolder() }, path, name, (done, total) =>
+                    Dispatcher.UIThread.Post(() => SetStatus(Strings.RouteSending() + name + Strings.Dg() + done * 100 / Math.Max(total, 1) + Strings.RoutePercent(), false)));
+            });
+            ConfigFile.SaveSetting(Strings.Fp() + name, watch.Title() ?? watch.Name());
+            if (currentStep == Step.Routes)
+            {
+                ReloadFileList();
+                SetStatus(Strings.RouteSent() + name, false);
+            }
+        }
+        catch (Exception ex)
+        {
+            SetStatus(name + Strings.ck() + ex.Message, true);
+        }
+    }
+
+    /// <summary>Asks for an activity file (FIT) and imports its track as a route file.</summary>
+    private async void ImportActivityAsync()
+    {
+        string path = (await Dialogs.PromptForTextAsync(this, Strings.ImportActivityTitle(), Strings.ImportActivityPrompt(), null, 4096))?.Trim();
+        if (string.IsNullOrEmpty(path))
+        {
+            return;
+        }
+        Reading reading;
+        try
+        {
+            reading = Channels.Read(path);
+        }
+        catch (Exception ex)
+        {
+            SetStatus(Path.GetFileName(path) + Strings.ck() + ex.Message, true);
+            return;
+        }
+        SaveAsRoute(reading);
+    }
+
+    private void OnStepSelectionChanged(object sender, SelectionChangedEventArgs e) => LoadRouteDetails();
+
+    /// <summary>Copies the activity files of the watch that the scan folder does not have yet.</summary>
+    private async void SyncActivitiesAsync()
+    {
+        PatchManager watch = session;
+        if (!HasWatchOrSay(watch))
+        {
+            return;
+        }
+        SetStatus(Strings.ActivitiesSyncing(), false);
+        try
+        {
+            string folder = scanDirectory;
+            int copied = await Task.Run(() =>
+            {
+                Directory.CreateDirectory(folder);
+                using IFileStore store = watch.OpenStore();
+                int count = 0;
+                foreach (string name in store.ListFiles(Strings.WatchActivitiesFolder()).Where(name => !File.Exists(Path.Combine(folder, name))))
+                {
+                    File.WriteAllBytes(Path.Combine(folder, name), store.ReadBytes(Strings.WatchActivitiesFolder(), name));
+                    count++;
+                }
+                return count;
+            });
+            lastPath = watch.Title() ?? watch.Name();
+            if (currentStep == Step.Activities && !hasNewer)
+            {
+                LoadSourceFiles(copied + Strings.ActivitiesCopied() + lastPath);
+            }
+        }
+        catch (Exception ex)
+        {
+            SetStatus(Strings.ActivitiesSyncing() + Strings.ck() + ex.Message, true);
+        }
+    }
+
+    private void InitializeAsync() => SyncActivitiesAsync();
+
+    private void ExportRoute()
+    {
+        Reading reading = GetSelectionOrSay<EntryWrapper>()?.Detail;
+        if (reading != null)
+        {
+            SaveAsRoute(reading);
+        }
+    }
+
+    /// <summary>
+    /// Marks as linked each listed activity whose time overlaps a session of the configured beacon,
+    /// as the backend reports them (an open session lasts until its last fix).
+    /// </summary>
+    private async void ResolveBeaconsAsync()
+    {
+        string id = ConfigFile.ReadSetting(Strings.cw());
+        if (string.IsNullOrEmpty(id))
+        {
+            SetStatus(Strings.ActivitiesNoBeacon(), true);
+            return;
+        }
+        try
+        {
+            var data = JsonNode.Parse(await BackendClient.Http.GetStringAsync(new Uri(BackendClient.BaseAddress, "beacon/" + Uri.EscapeDataString(id)))) as JsonObject;
+            List<(long start, long end)> sessions = ((data?[Strings.HD()] as JsonArray) ?? new JsonArray()).OfType<JsonObject>()
+                .Select(item => (GetLong(item, Strings.Gg()), Math.Max(GetLong(item, Strings.GH()), GetLong(item, Strings.gV())))).ToList();
+            int linked = 0;
+            foreach (EntryWrapper entry in itemList.Items.OfType<ListEntry>().Select(row => row.Payload as EntryWrapper))
+            {
+                if (entry?.Label == null || entry.Detail?.bqe == null)
+                {
+                    continue;
+                }
+                long start = new DateTimeOffset(entry.Detail.bqe.Value).ToUnixTimeSeconds();
+                if (sessions.Any(item => start <= item.end && start + (long)entry.Detail.bqg >= item.start))
+                {
+                    ConfigFile.SaveSetting(Strings.FX() + Path.GetFileName(entry.Label), id);
+                    linked++;
+                }
+            }
+            if (currentStep == Step.Activities && !hasNewer)
+            {
+                LoadSourceFiles(linked + Strings.ActivitiesLinked() + id);
+            }
+        }
+        catch (Exception ex)
+        {
+            SetStatus(id + Strings.ck() + ex.Message, true);
+        }
+    }
+
+    private void OnModeSelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateMapSelection();
+
+    /// <summary>The activity's figures, samples and file in a notice.</summary>
+    private async void OnPoiTappedAsync(object sender, TappedEventArgs e)
+    {
+        EntryWrapper entry = GetSelectedTag<EntryWrapper>();
+        if (entry == null)
+        {
+            return;
+        }
+        Reading reading = entry.Detail;
+        string details = reading == null ? Strings.Fw() : DescribeFile(reading) + Environment.NewLine + reading.bqj.Count + Strings.ActivitySamples();
+        await Dialogs.ShowChoiceAsync(this, reading?.a() ?? Path.GetFileName(entry.Label), details + Environment.NewLine + entry.Label, Strings.gf());
+    }
+
+    /// <summary>Two activities built here, without files, for the demonstration option; the first is linked.</summary>
+    private void LoadSampleData()
+    {
+        var entries = new List<ListEntry>();
+        for (int sample = 0; sample < 2; sample++)
+        {
+            var reading = new Reading { bqe = DateTime.UtcNow.Date.AddDays(-1 - 2 * sample).AddHours(7), bqf = 5200 - 1400 * sample, bqg = 5600 - 2000 * sample, bqh = 310 - 120 * sample };
+            for (int index = 0; index < 40; index++)
+            {
+                reading.bqj.Add(new ReadingSample
+                {
+                    Lat = 3.225 + sample * 0.02 + index * 0.0009 + Math.Sin(index / 4.0) * 0.0012,
+                    Lon = 101.865 + index * 0.0008 + Math.Cos(index / 5.0) * 0.001,
+                    Height = 420 + index * (8 - 3 * sample),
+                    Time = reading.bqe.Value.AddSeconds(index * 140),
+                });
+            }
+            entries.Add(CreateListRow(new EntryWrapper { Detail = reading }, sample == 0));
+        }
+        itemList.ItemsSource = entries;
+        SetStatus(Strings.ActivitiesSamples(), false);
+    }
+
+    private ListEntry CreateListRow(EntryWrapper entry, bool linked) => new()
+    {
+        Title = entry.Detail.a(),
+        Subtitle = DescribeFile(entry.Detail),
+        Payload = entry,
+        Hint = linked ? Strings.ActivityLinked() : Strings.f(),
+        Accent = Palette.Green,
+    };
+
+    /// <summary>The selected row's payload, or null after saying in the status line that nothing is selected.</summary>
+    private T GetSelectionOrSay<T>() where T : class
+    {
+        T tag = GetSelectedTag<T>();
+        if (tag == null)
+        {
+            SetStatus(Strings.RoutesNothingSelected(), true);
+        }
+        return tag;
+    }
+
+    private bool HasWatchOrSay(PatchManager watch)
+    {
+        if (watch == null)
+        {
+            SetStatus(Strings.RoutesNoWatch(), true);
+        }
+        return watch != null;
+    }
+
+    /// <summary>Writes the activity's track as a route file and imports it into the data folder.</summary>
+    private void SaveAsRoute(Reading reading)
+    {
+        if (!reading.A())
+        {
+            SetStatus(Strings.ActivityHasNoTrack(), true);
+            return;
+        }
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string file = Path.Combine(folder, string.Join("_", reading.a().Split(Path.GetInvalidFileNameChars())) + Strings.Fs());
+        LinkParser.Save(reading, file);
+        ImportFiles(new[] { file });
+        Directory.Delete(folder, true);
+    }
 
     private sealed class ItemKeyFilter
     {
         public string Key;
-        public bool Matches(ListEntry entry) => throw new NotImplementedException();
+        public bool Matches(ListEntry entry) => Equals(entry.Payload, Key);
     }
 
     internal sealed partial class DelegateCache
     {
-        public GeoPoint CoordinateToCanvasPoint(TrackPoint point) => throw new NotImplementedException();
-        public GeoPoint SampleToCanvasPoint(ReadingSample sample) => throw new NotImplementedException();
-        public void EnsureDataFolder() => throw new NotImplementedException();
-        public bool HasLinkedSource(ListEntry entry) => throw new NotImplementedException();
+        public GeoPoint CoordinateToCanvasPoint(TrackPoint point) => new(point.Lat, point.Lon);
+        public GeoPoint SampleToCanvasPoint(ReadingSample sample) => new(sample.Lat, sample.Lon);
+
+        /// <summary>Creates the activity folder and opens it in the system's file manager.</summary>
+        public void EnsureDataFolder()
+        {
+            Directory.CreateDirectory(PlatformPaths.ActivityPath);
+            PlatformPaths.OpenUrl(PlatformPaths.ActivityPath);
+        }
+
+        public bool HasLinkedSource(ListEntry entry) => entry.Hint == Strings.ActivityLinked();
     }
 }

@@ -447,4 +447,27 @@ internal static class Strings
     public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
     public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
     public static string WatchLogsFolder() => nameof(WatchLogsFolder);
+    public static string GpxCreator() => nameof(GpxCreator);
+    public static string ImportRouteTitle() => nameof(ImportRouteTitle);
+    public static string ImportRoutePrompt() => nameof(ImportRoutePrompt);
+    public static string DeleteRouteTitle() => nameof(DeleteRouteTitle);
+    public static string DeleteRouteConfirm() => nameof(DeleteRouteConfirm);
+    public static string ShareRouteTitle() => nameof(ShareRouteTitle);
+    public static string ShareRoutePrompt() => nameof(ShareRoutePrompt);
+    public static string RouteShared() => nameof(RouteShared);
+    public static string RouteSending() => nameof(RouteSending);
+    public static string RoutePercent() => nameof(RoutePercent);
+    public static string RouteSent() => nameof(RouteSent);
+    public static string ImportActivityTitle() => nameof(ImportActivityTitle);
+    public static string ImportActivityPrompt() => nameof(ImportActivityPrompt);
+    public static string ActivitiesSyncing() => nameof(ActivitiesSyncing);
+    public static string ActivitiesCopied() => nameof(ActivitiesCopied);
+    public static string ActivitiesNoBeacon() => nameof(ActivitiesNoBeacon);
+    public static string ActivitiesLinked() => nameof(ActivitiesLinked);
+    public static string ActivitySamples() => nameof(ActivitySamples);
+    public static string ActivitiesSamples() => nameof(ActivitiesSamples);
+    public static string ActivityLinked() => nameof(ActivityLinked);
+    public static string RoutesNothingSelected() => nameof(RoutesNothingSelected);
+    public static string RoutesNoWatch() => nameof(RoutesNoWatch);
+    public static string ActivityHasNoTrack() => nameof(ActivityHasNoTrack);
 }

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App;
+using App.Map;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace Program.Tests;
+
+public class RoutesTests
+{
+    private const string Ns = "<gpx xmlns=\"http://www.topografix.com/GPX/1/1\" version=\"1.1\">";
+    internal const string Ridge = Ns + "<metadata><name>Ridge</name></metadata><wpt lat=\"3.25\" lon=\"101.9\"><name>Camp</name></wpt><wpt lat=\"3.26\" lon=\"101.91\"><name>Peak</name></wpt>"
+        + "<trk><name>Other</name><trkseg><trkpt lat=\"0\" lon=\"0\"><ele>100</ele></trkpt><trkpt lat=\"0\" lon=\"0.001\"><ele>140.5</ele></trkpt><trkpt lat=\"0\" lon=\"0.002\"><ele>90</ele></trkpt></trkseg></trk></gpx>";
+    private static readonly DateTime Epoch = new(1989, 12, 31, 0, 0, 0, DateTimeKind.Utc);
+
+    internal static string Write(string name, string text)
+    {
+        string folder = Path.Combine(TestApp.Home, "data-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, name), text);
+        return Path.Combine(folder, name);
+    }
+
+    /// <summary>A small activity file: a record with a full timestamp, one with a compressed one (+3 s), then the session.</summary>
+    internal static byte[] Fit(uint start)
+    {
+        var body = new List<byte>();
+        void Add(params long[] values) => body.AddRange(values.Select(value => (byte)value));
+        void U32(long value) => body.AddRange(BitConverter.GetBytes((uint)value));
+        Add(0x40, 0, 0, 20, 0, 4, 253, 4, 134, 0, 4, 133, 1, 4, 133, 2, 2, 132);
+        Add(0x41, 0, 0, 20, 0, 3, 0, 4, 133, 1, 4, 133, 2, 2, 132);
+        Add(0x42, 0, 0, 18, 0, 4, 2, 4, 134, 7, 4, 134, 9, 4, 134, 22, 2, 132);
+        Add(0);
+        U32(start);
+        U32(1L << 29);
+        U32(-(1L << 30));
+        Add(0xB8, 0x0B);
+        Add(0x80 | 0x20 | (start + 3) & 31);
+        U32(1L << 29);
+        U32((1L << 30) + 1000);
+        Add(0xFF, 0xFF);
+        Add(2);
+        U32(start);
+        U32(600000);
+        U32(123450);
+        Add(42, 0);
+        var header = new List<byte> { 14, 0x10, 0, 0 };
+        header.AddRange(BitConverter.GetBytes(body.Count));
+        header.AddRange(".FIT"u8.ToArray());
+        return header.Concat(new byte[2]).Concat(body).Concat(new byte[2]).ToArray();
+    }
+
+    [Fact]
+    public void ReadsGpxPointsWaypointsAndHeights()
+    {
+        TrackSession track = LinkParser.A(Write("a.gpx", Ridge), out _);
+        Assert.Equal("Ridge", track.bpd);
+        Assert.Equal(3, track.bpe.Count);
+        Assert.Equal(new[] { "Camp", "Peak" }, track.bpf.Select(w => w.Label));
+        Assert.Equal((3.26, 101.91), (track.bpf[1].Percent, track.bpf[1].Rate));
+        Assert.InRange(track.B, 221.4, 223.4);
+        Assert.True(track.bpg);
+        Assert.Equal((90d, 140.5), (track.b, track.C));
+
+        TrackSession plain = LinkParser.A(Write("plain.gpx", Ns + "<rte><rtept lat=\"1\" lon=\"2\"/><rtept lat=\"1.001\" lon=\"2\"/></rte></gpx>"), out _);
+        Assert.Equal(("plain", 2, false, 0), (plain.bpd, plain.bpe.Count, plain.bpg, plain.bpf.Count));
+
+        Assert.ThrowsAny<Exception>(() => LinkParser.A(Write("broken.gpx", Ns + "<trk><trkpt lat=\"1\""), out _));
+    }
+
+    [Fact]
+    public void ReadsFitRecordsAndSessionAndRefusesATruncatedFile()
+    {
+        byte[] fit = Fit(1_000_000_000);
+        string folder = Path.GetDirectoryName(Write("b.fit", ""));
+        File.WriteAllBytes(Path.Combine(folder, "b.fit"), fit);
+        File.WriteAllBytes(Path.Combine(folder, "c.fit"), fit[..^10]);
+
+        var found = Channels.A(folder).ToList();
+        Assert.Equal(new[] { "b.fit", "c.fit" }, found.Select(f => Path.GetFileName(f.path)));
+        Reading reading = found[0].reading;
+        Assert.Null(found[1].reading);
+        Assert.Equal(2, reading.bqj.Count);
+        Assert.True(reading.A());
+        Assert.Equal((45d, -90d, (double?)100), (reading.bqj[0].Lat, reading.bqj[0].Lon, reading.bqj[0].Height));
+        Assert.Null(reading.bqj[1].Height);
+        Assert.Equal(Epoch.AddSeconds(1_000_000_003), reading.bqj[1].Time);
+        Assert.Equal(((DateTime?)Epoch.AddSeconds(1_000_000_000), 1234.5, 600d, (double?)42), (reading.bqe, reading.bqf, reading.bqg, reading.bqh));
+        Assert.Equal("b", reading.a());
+        Assert.Empty(Channels.A(Path.Combine(folder, "missing")));
+    }
+
+    [AvaloniaFact]
+    public void ImportNumbersATakenName()
+    {
+        var window = WindowTests.Open();
+        string name = Guid.NewGuid().ToString("N");
+        string source = Write(name + ".gpx", Ridge);
+        window.Call("ImportFiles", new object[] { new[] { source } });
+        window.Call("ImportFiles", new object[] { new[] { source } });
+        Assert.True(File.Exists(Path.Combine(PlatformPaths.DataFilePath, name + ".gpx")));
+        Assert.True(File.Exists(Path.Combine(PlatformPaths.DataFilePath, name + Localization.Strings.ay() + 2 + Localization.Strings.Fs())));
+    }
+}
