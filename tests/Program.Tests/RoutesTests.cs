@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using App;
 using App.Map;
+using CalnoRiaInstaller.Field;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Xunit;
 
@@ -14,6 +16,7 @@ public class RoutesTests
     private const string Ns = "<gpx xmlns=\"http://www.topografix.com/GPX/1/1\" version=\"1.1\">";
     internal const string Ridge = Ns + "<metadata><name>Ridge</name></metadata><wpt lat=\"3.25\" lon=\"101.9\"><name>Camp</name></wpt><wpt lat=\"3.26\" lon=\"101.91\"><name>Peak</name></wpt>"
         + "<trk><name>Other</name><trkseg><trkpt lat=\"0\" lon=\"0\"><ele>100</ele></trkpt><trkpt lat=\"0\" lon=\"0.001\"><ele>140.5</ele></trkpt><trkpt lat=\"0\" lon=\"0.002\"><ele>90</ele></trkpt></trkseg></trk></gpx>";
+    private const string Plain = Ns + "<rte><rtept lat=\"1\" lon=\"2\"/><rtept lat=\"1.001\" lon=\"2\"/></rte></gpx>";
     private static readonly DateTime Epoch = new(1989, 12, 31, 0, 0, 0, DateTimeKind.Utc);
 
     internal static string Write(string name, string text)
@@ -65,7 +68,7 @@ public class RoutesTests
         Assert.True(track.bpg);
         Assert.Equal((90d, 140.5), (track.b, track.C));
 
-        TrackSession plain = LinkParser.A(Write("plain.gpx", Ns + "<rte><rtept lat=\"1\" lon=\"2\"/><rtept lat=\"1.001\" lon=\"2\"/></rte></gpx>"), out _);
+        TrackSession plain = LinkParser.A(Write("plain.gpx", Plain), out _);
         Assert.Equal(("plain", 2, false, 0), (plain.bpd, plain.bpe.Count, plain.bpg, plain.bpf.Count));
 
         Assert.ThrowsAny<Exception>(() => LinkParser.A(Write("broken.gpx", Ns + "<trk><trkpt lat=\"1\""), out _));
@@ -103,5 +106,25 @@ public class RoutesTests
         window.Call("ImportFiles", new object[] { new[] { source } });
         Assert.True(File.Exists(Path.Combine(PlatformPaths.DataFilePath, name + ".gpx")));
         Assert.True(File.Exists(Path.Combine(PlatformPaths.DataFilePath, name + Localization.Strings.ay() + 2 + Localization.Strings.Fs())));
+    }
+
+    [AvaloniaFact]
+    public void RoutesPageListsTheFilesAndDrawsTheSelectedOne()
+    {
+        Directory.CreateDirectory(PlatformPaths.DataFilePath);
+        Array.ForEach(Directory.GetFiles(PlatformPaths.DataFilePath), File.Delete);
+        var window = WindowTests.Open();
+        window.Call("ImportFiles", new object[] { new[] { Write("ridge.gpx", Ridge), Write("plain.gpx", Plain) } });
+        File.WriteAllText(Path.Combine(PlatformPaths.DataFilePath, "zz.gpx"), "<gpx");
+        window.Call("NavigateTo2", Step.Routes);
+        var list = window.Get<ListBox>("itemList");
+        var rows = list.Items.Cast<ListEntry>().ToList();
+        Assert.Equal(new[] { "plain", "Ridge", "zz" }, rows.Select(row => row.Title));
+        Assert.Equal((Palette.Green, Palette.Red), (rows[1].Accent, rows[2].Accent));
+        Assert.Contains(Localization.Strings.Dg() + 2 + Localization.Strings.Fo(), rows[1].Subtitle);
+        list.SelectedIndex = 1;
+        MapView map = window.Get<MapHost>("routeLayer").Model;
+        Assert.Equal(3, map.Lines.Single().Points.Count);
+        Assert.Equal(new[] { MarkerKind.Dot, MarkerKind.Dot, MarkerKind.Start, MarkerKind.End }, map.Markers.Select(marker => marker.Kind));
     }
 }
