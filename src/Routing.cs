@@ -121,6 +121,7 @@ internal static class Router
                 }
             }
             if (best.from < 0) return -1;
+            if (best.t <= 0 || best.t >= 1) return best.t <= 0 ? best.from : best.to;
             edges[best.from].RemoveAll(edge => edge.to == best.to);
             edges[best.to].RemoveAll(edge => edge.to == best.from);
             int id = nodes.Count;
@@ -226,7 +227,7 @@ internal static class RouteExporter
             route.Add(Point("rtept", point));
             last = point;
         }
-        var gpx = new XElement(Gpx + "gpx", new XAttribute("version", "1.1"), new XAttribute("creator", typeof(RouteExporter).Assembly.GetName().Name), new XElement(Gpx + "metadata", new XElement(Gpx + "name", title)));
+        var gpx = new XElement(Gpx + "gpx", new XAttribute("version", "1.1"), new XAttribute("creator", Localization.Strings.GpxCreator()), new XElement(Gpx + "metadata", new XElement(Gpx + "name", title)));
         foreach ((GeoPoint point, string label) in points) gpx.Add(Point("wpt", point, new XElement(Gpx + "name", label)));
         gpx.Add(route);
         return new XDocument(new XDeclaration("1.0", "UTF-8", null), gpx).Declaration + "\n" + gpx;

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App;
+using App.Map;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using CalnoRiaInstaller.Field;
+using Routing;
+using Xunit;
+using S = Localization.Strings;
+
+namespace Program.Tests;
+
+public class PlannerTests
+{
+    private static MapWay Way(int kind, params double[] points) =>
+        new() { Kind = kind, Lats = points.Where((_, i) => i % 2 == 0).ToArray(), Lons = points.Where((_, i) => i % 2 == 1).ToArray() };
+
+    [Fact]
+    public void LegsFollowTheTrailsJoinThemStraightAndEndPartialOffThem()
+    {
+        // An L of path; heights rise 0.4 m a metre north of 3.21.
+        var ways = new List<MapWay> { Way(3, 3.200, 101.800, 3.200, 101.810, 3.210, 101.810) };
+        var points = new List<GeoPoint> { new(3.2005, 101.800), new(3.210, 101.8105), new(3.230, 101.810) };
+        List<RouteLeg> legs = Router.Plan(points, ways, Prefer.Trails, p => Math.Max(0, p.Lat - 3.21) * 111000 * 0.4, out double climb);
+
+        Assert.Equal(2, legs.Count);
+        Assert.Equal(new[] { SegKind.Straight, SegKind.Trail, SegKind.Straight }, legs[0].Segments.Select(s => s.Kind));
+        Assert.False(legs[0].IsPartial);
+        Assert.InRange(legs[0].TrailDistance(), 2200, 2250);
+        // The third point lies 2 km past the trail's end: a steep straight line from there.
+        Assert.True(legs[1].IsPartial);
+        Assert.Equal(SegKind.Terrain, legs[1].Segments[^1].Kind);
+        Assert.InRange(legs[1].Segments[^1].Gradient, 39, 41);
+        Assert.InRange(climb, 887, 889);
+        Router.Plan(points, ways, Prefer.Trails, null, out climb);
+        Assert.True(double.IsNaN(climb));
+    }
+
+    [Fact]
+    public void PreferenceChoosesBetweenRoadAndPath()
+    {
+        // A straight road and a longer path over a bend join the same two places.
+        var ways = new List<MapWay> { Way(1, 3.200, 101.800, 3.200, 101.810, 3.200, 101.820), Way(3, 3.200, 101.800, 3.205, 101.810, 3.200, 101.820) };
+        var points = new List<GeoPoint> { new(3.200, 101.800), new(3.200, 101.820) };
+        Assert.InRange(Router.Plan(points, ways, Prefer.Trails, null, out _)[0].Distance(), 2470, 2490);
+        Assert.InRange(Router.Plan(points, ways, Prefer.Shortest, null, out _)[0].Distance(), 2220, 2230);
+    }
+
+    [Fact]
+    public void ExportedRouteReadsBackWithItsPointsAndWaypoints()
+    {
+        var leg = new RouteLeg { Segments = { new RouteSegment { Points = { new(3.2, 101.8), new(3.21, 101.8) } }, new RouteSegment { Points = { new(3.21, 101.8), new(3.21, 101.81) } } } };
+        string gpx = RouteExporter.Build("Ridge", new() { leg }, new() { (new GeoPoint(3.2, 101.8), "From"), (new GeoPoint(3.21, 101.81), "To") }, Prefer.Roads);
+        TrackSession route = LinkParser.A(RoutesTests.Write("ridge.gpx", gpx), out _);
+        Assert.Equal("Ridge", route.bpd);
+        Assert.Equal(3, route.bpe.Count);
+        Assert.Equal(new[] { "From", "To" }, route.bpf.Select(w => w.Label));
+        Assert.InRange(route.B, 2200, 2240);
+    }
+
+    [AvaloniaFact]
+    public void LicensedPlannerComputesAndSavesTheRoute()
+    {
+        var window = WindowTests.Open();
+        Assert.DoesNotContain(Step.Planner, window.Call<Step[]>("GetStepsFor", Section.Tactical));
+        ConfigFile.SaveSetting(S.HJ(), "PlannerWatch");
+        ConfigFile.SaveSetting(S.aC() + "PlannerWatch", "1");
+        ConfigFile.SaveSetting(S.Dm() + "PlannerWatch", "on");
+        try
+        {
+            Assert.Contains(Step.Planner, window.Call<Step[]>("GetStepsFor", Section.Tactical));
+            window.Call("NavigateTo2", Step.Planner);
+            window.Get<TextBox>("codeBox").Text = "3.2, north";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(S.CoordinateNotRead(), window.Get<TextBlock>("hintLabel").Text);
+            // Far from the ways of any other test's map, so no ways: one straight leg.
+            window.Get<TextBox>("nameBox").Text = "10.00, 20.00";
+            window.Get<TextBox>("addressBox").Text = "10.01, 20.00";
+            Dispatcher.UIThread.RunJobs();
+            var profile = window.Get<PlannerProfile>("profile");
+            profile.Notes = "Planner test";
+            WindowTests.Click(window, window.Get<MenuAction>("primaryButton").button);
+            Assert.InRange(profile.Entries.Single().Distance(), 1110, 1114);
+            Assert.Equal(2, window.Get<StackPanel>("filesPanel").Children.Count);
+
+            WindowTests.Click(window, window.Get<MenuAction>("exportButton").button);
+            string path = Path.Combine(PlatformPaths.DataFilePath, "Planner test.gpx");
+            Assert.Equal(new[] { "Planner test.gpx" }, profile.Names);
+            Assert.Equal(2, LinkParser.A(path, out _).bpe.Count);
+            File.Delete(path);
+        }
+        finally
+        {
+            ConfigFile.SaveSetting(S.HJ(), null);
+        }
+    }
+}
