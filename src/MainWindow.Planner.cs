@@ -61,7 +61,8 @@ public sealed partial class MainWindow
         });
         mapView.Model.SetView(profile.StartBound ?? new GeoPoint(3.235, 101.887), 13);
 
-        string Text(GeoPoint? point) => point is { } value ? CoordinateParser.Format(value, 10) : Localization.Strings.f();
+        // Decimal degrees read back to the same place, so the restored boxes keep the legs.
+        string Text(GeoPoint? point) => point?.ToString() ?? Localization.Strings.f();
         nameBox = Palette.CreateTextBox(profile.IsActive ? Localization.Strings.f() : Text(profile.StartBound), Localization.Strings.CoordinateWatermark());
         addressBox = Palette.CreateTextBox(Text(profile.EndBound), Localization.Strings.CoordinateWatermark());
         codeBox = Palette.CreateTextBox(Localization.Strings.f(), Localization.Strings.CoordinateWatermark());
@@ -73,7 +74,6 @@ public sealed partial class MainWindow
         pointList = new StackPanel { Spacing = 4 };
         filesPanel = new StackPanel { Spacing = 8 };
         groupTwo = new StackPanel { Spacing = 4 };
-        // A changed end or start drops the legs, as a changed waypoint does.
         nameBox.TextChanged += delegate { OnPlannerBoxChanged(); };
         addressBox.TextChanged += delegate { OnPlannerBoxChanged(); };
         codeBox.TextChanged += delegate { UpdateCoordinateLabel(codeBox, hintLabel); };
@@ -136,10 +136,17 @@ public sealed partial class MainWindow
         SetStatus(Localization.Strings.PlannerHint(), false);
     }
 
+    /// <summary>A start or end that moves drops the legs, as a changed waypoint does.</summary>
     private void OnPlannerBoxChanged()
     {
-        profile.Entries = null;
+        GeoPoint? start = profile.StartBound, end = profile.EndBound;
         RefreshView2();
+        static bool Moved(GeoPoint? from, GeoPoint? to) => from.HasValue != to.HasValue || from.HasValue && CoordinateParser.Distance(from.Value, to.Value) >= 1;
+        if (profile.Entries != null && (Moved(start, profile.StartBound) || Moved(end, profile.EndBound)))
+        {
+            profile.Entries = null;
+            RefreshView2();
+        }
     }
 
     /// <summary>The point typed in the box; the label shows it, or the reason it was not read.</summary>
