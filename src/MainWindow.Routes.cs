@@ -142,13 +142,12 @@ public sealed partial class MainWindow
             {
                 Directory.CreateDirectory(folder);
                 using IFileStore store = watch.OpenStore();
-                int count = 0;
-                foreach (string name in store.ListFiles(Strings.WatchActivitiesFolder()).Where(name => !File.Exists(Path.Combine(folder, name))))
+                string[] names = store.ListFiles(Strings.WatchActivitiesFolder()).Where(name => !File.Exists(Path.Combine(folder, name))).ToArray();
+                foreach (string name in names)
                 {
                     File.WriteAllBytes(Path.Combine(folder, name), store.ReadBytes(Strings.WatchActivitiesFolder(), name));
-                    count++;
                 }
-                return count;
+                return names.Length;
             });
             lastPath = watch.Title() ?? watch.Name();
             if (currentStep == Step.Activities && !hasNewer)
