@@ -1,8 +1,17 @@
+/*
+ * Follows the attached watch while the window is open (a poll every 1.5 s, off the UI thread) and
+ * shows a change wherever the watch is shown; the Library page's actions on the watch's map and
+ * the MyWatch page's rows and actions.
+ */
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Threading;
+using Localization;
 
 namespace App;
 
@@ -13,28 +22,154 @@ public sealed partial class MainWindow
     private List<Manifest> routes;
     private bool hasWarning;
     private string lastSerial;
+    private Task watchPoll = Task.CompletedTask;
 
     /// <summary>Starts following the attached watch.</summary>
     private void InitializeWatch()
     {
+        pairedDevice = PairedDevice.Load();
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+        timer.Tick += (_, _) => PollWatchAsync(false);
+        timer.Start();
+        Closed += (_, _) => timer.Stop();
+        PollWatchAsync(false);
     }
 
-    private void ImportRouteAsync() => throw new NotImplementedException();
-    private void ExportRouteAsync() => throw new NotImplementedException();
-    private void ClearSelection() => throw new NotImplementedException();
-    private void OnItemTappedAsync(object sender, TappedEventArgs e) => throw new NotImplementedException();
-    private string GetTargetVersion() => throw new NotImplementedException();
-    private bool NeedsUpdate() => throw new NotImplementedException();
-    private string BuildStatusText() => throw new NotImplementedException();
+    /// <summary>Looks for the watch (reading it anew when reread) unless a look is running, and shows a change.</summary>
+    private Task PollWatchAsync(bool reread) => watchPoll.IsCompleted ? watchPoll = FindWatchAsync(reread ? null : session) : watchPoll;
+
+    private async Task FindWatchAsync(PatchManager current)
+    {
+        PatchManager next = await Task.Run(() => PatchManager.Find(current));
+        if (next == session)
+        {
+            return;
+        }
+        session = next;
+        hasWarning = next?.CatalogError != null;
+        lastSerial = next?.Installed?.Version;
+        if (next?.Title() != null)
+        {
+            pairedDevice = PairedDevice.Save(next);
+        }
+        RefreshConnectStatus();
+        if (currentStep == Step.Welcome || currentStep == Step.MyWatch)
+        {
+            SetStep(currentStep);
+        }
+        else
+        {
+            RefreshView();
+        }
+    }
+
+    /// <summary>The selected map's file for this watch.</summary>
+    private Record GetSelectedRecord(Manifest manifest) => session != null && manifest.Entries.TryGetValue(session.StatusMessage(), out Record record) ? record : null;
+
+    /// <summary>Puts the selected map on the watch and makes it current.</summary>
+    private async void ImportRouteAsync()
+    {
+        PatchManager current = session;
+        if (GetSelectedTag<Manifest>() is not { } manifest || GetSelectedRecord(manifest) is not { } record)
+        {
+            return;
+        }
+        try
+        {
+            await Task.Run(() =>
+            {
+                using IFileStore store = current.OpenStore();
+                store.DownloadFiles(new[] { Strings.WatchMapsFolder() }, BackendClient.Resolve(record.Path), manifest.File, (done, total) =>
+                    Dispatcher.UIThread.Post(() => SetStatus(Strings.MapSending() + manifest.DisplayName + Strings.Dg() + Math.Round(done * 100d / Math.Max(1, total)) + Strings.PercentSign(), false)));
+            });
+            ConfigFile.SaveSetting(Strings.Cz() + current.Title(), manifest.Key);
+            RefreshList2();
+        }
+        catch (Exception error)
+        {
+            SetStatus(manifest.DisplayName + Strings.ck() + error.Message, true);
+        }
+    }
+
+    /// <summary>Saves the selected map's file for this watch to a path the user gives.</summary>
+    private async void ExportRouteAsync()
+    {
+        if (GetSelectedTag<Manifest>() is not { } manifest || GetSelectedRecord(manifest) is not { } record
+            || await Dialogs.PromptForTextAsync(this, Strings.ExportMapTitle(), Strings.ExportMapPrompt(), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), manifest.File), 260) is not { Length: > 0 } path)
+        {
+            return;
+        }
+        try
+        {
+            await File.WriteAllBytesAsync(path, await BackendClient.Http.GetByteArrayAsync(BackendClient.Resolve(record.Path)));
+            SetStatus(manifest.DisplayName + Strings.MapSaved() + path, false);
+        }
+        catch (Exception error)
+        {
+            SetStatus(manifest.DisplayName + Strings.ck() + error.Message, true);
+        }
+    }
+
+    /// <summary>Removes the current map from the watch; the watch then has none.</summary>
+    private async void ClearSelection()
+    {
+        PatchManager current = session;
+        if (current == null || routes == null || BackendClient.FindRecord(routes, GetCurrentRoot()) is not { } manifest)
+        {
+            return;
+        }
+        try
+        {
+            await Task.Run(() =>
+            {
+                using IFileStore store = current.OpenStore();
+                store.DeleteFiles(Strings.WatchMapsFolder(), manifest.File);
+            });
+            ConfigFile.SaveSetting(Strings.Cz() + current.Title(), Strings.f());
+            RefreshList2();
+        }
+        catch (Exception error)
+        {
+            SetStatus(manifest.DisplayName + Strings.ck() + error.Message, true);
+        }
+    }
+
+    private void OnItemTappedAsync(object sender, TappedEventArgs e) => ImportRouteAsync();
+
+    /// <summary>The catalog's app version for this watch, or null.</summary>
+    private string GetTargetVersion() => session?.CurrentRelease()?.Version;
+
+    /// <summary>The app on the watch is not the catalog's version.</summary>
+    private bool NeedsUpdate() => session != null && session.IsInstalled() && GetTargetVersion() is { } target && target != lastSerial;
+
+    /// <summary>The update waiting for the watch, or empty.</summary>
+    private string BuildStatusText() => NeedsUpdate() ? GetTargetVersion() : Strings.f();
 
     private sealed class LibraryCheckContext
     {
         public MainWindow Owner;
         public string SearchKey, Name;
-        public void CheckLibrary() => throw new NotImplementedException();
-        public void OnLibraryError(Exception error) => throw new NotImplementedException();
-        public bool HasKey(Manifest manifest) => throw new NotImplementedException();
-        public string SelectLabel(Manifest manifest) => throw new NotImplementedException();
+
+        public void CheckLibrary()
+        {
+            if (Owner.currentStep == Step.Library)
+            {
+                Owner.RefreshList2();
+            }
+        }
+
+        public void OnLibraryError(Exception error)
+        {
+            Owner.hasWarning = true;
+            if (Owner.currentStep == Step.Library)
+            {
+                Owner.SetStatus(Strings.CatalogUnreadable() + error.Message, true);
+            }
+        }
+
+        public bool HasKey(Manifest manifest) => manifest.Entries.ContainsKey(SearchKey);
+
+        public string SelectLabel(Manifest manifest) => manifest.Tag;
     }
 
     private sealed class DetailsPanel
@@ -44,14 +179,71 @@ public sealed partial class MainWindow
         public int RowIndex;
         public string Path, Key;
         public TextBlock VersionText, DetailText;
-        public TextBlock AddRow(string label, string value, IBrush brush) => throw new NotImplementedException();
-        public void Initialize() => throw new NotImplementedException();
-        public void ManageFlow() => throw new NotImplementedException();
-        public void ActivateFlow() => throw new NotImplementedException();
-        public void LogsFlow() => throw new NotImplementedException();
-        public void RefreshDetails() => throw new NotImplementedException();
-        public void ResetDetails() => throw new NotImplementedException();
-        public void LoadDisplayName() => throw new NotImplementedException();
-        public void UpdateDetailText() => throw new NotImplementedException();
+
+        /// <summary>A label and its value in the next row of the card; returns the value.</summary>
+        public TextBlock AddRow(string label, string value, IBrush brush)
+        {
+            Grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            TextBlock caption = Palette.CreateText(label, Palette.TextMuted, 13, FontWeight.SemiBold, false);
+            TextBlock text = Palette.CreateText(value, brush, 13.5);
+            Grid.SetRow(caption, RowIndex);
+            Grid.SetRow(text, RowIndex++);
+            Grid.SetColumn(text, 1);
+            Grid.Children.Add(caption);
+            Grid.Children.Add(text);
+            return text;
+        }
+
+        /// <summary>The update: the Install flow with the catalog's release.</summary>
+        public void Initialize()
+        {
+            Owner.installPath = Owner.session?.CurrentRelease()?.Path;
+            Owner.StartInstallFlow();
+        }
+
+        public void ManageFlow() => Owner.StartInstallFlow();
+
+        public void ActivateFlow() => Owner.StartFlow(Flow.Activate, Step.Connect);
+
+        public void LogsFlow() => Owner.StartFlow(Flow.Logs, Step.Connect);
+
+        /// <summary>Reads the watch and the catalog anew.</summary>
+        public void RefreshDetails()
+        {
+            Owner.routes = null;
+            Owner.PollWatchAsync(true);
+        }
+
+        /// <summary>Forgets what the settings hold about this watch's install, once confirmed.</summary>
+        public async void ResetDetails()
+        {
+            string title = Owner.session?.Title();
+            if (title == null || await Dialogs.ShowChoiceAsync(Owner, Strings.ResetWatchTitle(), Strings.ResetWatchMessage(), Strings.ResetWatchConfirm(), Strings.gb()) != 0)
+            {
+                return;
+            }
+            ConfigFile.SaveSetting(Strings.aC() + title, null);
+            ConfigFile.SaveSetting(Strings.Cz() + title, null);
+            ConfigFile.SaveSetting(Strings.Dm() + title, null);
+            Owner.SetStep(Step.MyWatch);
+        }
+
+        /// <summary>Reads the app's name and version from the watch (off the UI thread).</summary>
+        public void LoadDisplayName()
+        {
+            string text;
+            try
+            {
+                text = Owner.session?.ReadApp() is { } app ? app.a + Strings.Dg() + app.Version : Strings.AppNotOnWatch();
+            }
+            catch (Exception error)
+            {
+                text = error.Message;
+            }
+            Dispatcher.UIThread.Post(() => VersionText.Text = text);
+        }
+
+        /// <summary>The current map's name from the catalog.</summary>
+        public void UpdateDetailText() => DetailText.Text = BackendClient.FindRecord(Owner.routes, Key)?.DisplayName ?? Key;
     }
 }

@@ -447,4 +447,22 @@ internal static class Strings
     public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
     public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
     public static string WatchLogsFolder() => nameof(WatchLogsFolder);
+    public static string Catalog() => nameof(Catalog);
+    public static string WatchNotSupported() => nameof(WatchNotSupported);
+    public static string NoAppForWatch() => nameof(NoAppForWatch);
+    public static string WatchFirmware() => nameof(WatchFirmware);
+    public static string UsbLibraryMissing() => nameof(UsbLibraryMissing);
+    public static string WatchDescriptionFile() => nameof(WatchDescriptionFile);
+    public static string WatchAppFile() => nameof(WatchAppFile);
+    public static string PairedWatchName() => nameof(PairedWatchName);
+    public static string MapSending() => nameof(MapSending);
+    public static string PercentSign() => nameof(PercentSign);
+    public static string ExportMapTitle() => nameof(ExportMapTitle);
+    public static string ExportMapPrompt() => nameof(ExportMapPrompt);
+    public static string MapSaved() => nameof(MapSaved);
+    public static string CatalogUnreadable() => nameof(CatalogUnreadable);
+    public static string ResetWatchTitle() => nameof(ResetWatchTitle);
+    public static string ResetWatchMessage() => nameof(ResetWatchMessage);
+    public static string ResetWatchConfirm() => nameof(ResetWatchConfirm);
+    public static string AppNotOnWatch() => nameof(AppNotOnWatch);
 }

@@ -1,0 +1,1 @@
+{"a": "Field App", "Version": "2.1.0"}
