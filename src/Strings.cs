@@ -465,4 +465,6 @@ internal static class Strings
     public static string ResetWatchMessage() => nameof(ResetWatchMessage);
     public static string ResetWatchConfirm() => nameof(ResetWatchConfirm);
     public static string AppNotOnWatch() => nameof(AppNotOnWatch);
+    public static string WatchStorageMissing() => nameof(WatchStorageMissing);
+    public static string WatchFileMissing() => nameof(WatchFileMissing);
 }
