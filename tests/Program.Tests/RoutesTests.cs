@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using App;
 using App.Map;
 using CalnoRiaInstaller.Field;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Xunit;
 
 namespace Program.Tests;
@@ -126,5 +128,49 @@ public class RoutesTests
         MapView map = window.Get<MapHost>("routeLayer").Model;
         Assert.Equal(3, map.Lines.Single().Points.Count);
         Assert.Equal(new[] { MarkerKind.Dot, MarkerKind.Dot, MarkerKind.Start, MarkerKind.End }, map.Markers.Select(marker => marker.Kind));
+    }
+
+    [AvaloniaFact]
+    public void TheWatchTakesARouteAndGivesItsActivities()
+    {
+        string watch = Directory.CreateTempSubdirectory("watch-").FullName;
+        string activities = Directory.CreateDirectory(Path.Combine(watch, Localization.Strings.WatchActivitiesFolder())).FullName;
+        File.WriteAllText(Path.Combine(watch, Localization.Strings.WatchDescriptionFile()), "{\"Model\": \"trail2\", \"Name\": \"Trail\"}");
+        File.WriteAllBytes(Path.Combine(activities, "run.fit"), Fit(1_000_000_000));
+        File.WriteAllBytes(Path.Combine(activities, "cut.fit"), Fit(1_000_000_000)[..^10]);
+        EmulatedWatch.Plug(watch, "ROUTE1");
+        try
+        {
+            var window = WindowTests.Open();
+            Until(() => window.Get<PatchManager>("session") != null);
+            window.Call("ImportFiles", new object[] { new[] { Write("w.gpx", Ridge) } });
+            window.Call("NavigateTo2", Step.Routes);
+            var list = window.Get<ListBox>("itemList");
+            list.SelectedItem = list.Items.Cast<ListEntry>().First(row => Equals(row.Payload, Path.Combine(PlatformPaths.DataFilePath, "w.gpx")));
+            window.Call("ConnectDeviceAsync");
+            Until(() => ((ListEntry)window.Get<ListBox>("itemList").SelectedItem)?.Hint == Localization.Strings.FQ());
+            Assert.Equal(Ridge, File.ReadAllText(Path.Combine(watch, Localization.Strings.WatchRoutesFolder(), "w.gpx")));
+
+            window.Call("NavigateTo2", Step.Activities);
+            Until(() => window.Get<string>("lastPath") == "ROUTE1");
+            var rows = window.Get<ListBox>("itemList").Items.Cast<ListEntry>().ToList();
+            Assert.Equal((Palette.Red, "run"), (rows[0].Accent, rows[1].Title));
+            Assert.True(File.Exists(Path.Combine(PlatformPaths.ActivityPath, "run.fit")));
+        }
+        finally
+        {
+            EmulatedWatch.Unplug();
+            Directory.Delete(watch, true);
+        }
+    }
+
+    private static void Until(Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+        Assert.True(done());
     }
 }
