@@ -88,7 +88,7 @@ public sealed partial class MainWindow
             {
                 using IFileStore store = watch.OpenStore();
                 store.DownloadFiles(new[] { Strings.WatchRoutesFolder() }, path, name, (done, total) =>
-                    Dispatcher.UIThread.Post(() => SetStatus(Strings.RouteSending() + name + Strings.Dg() + done * 100 / Math.Max(total, 1) + Strings.RoutePercent(), false)));
+                    Dispatcher.UIThread.Invoke(() => SetStatus(Strings.RouteSending() + name + Strings.Dg() + done * 100 / Math.Max(total, 1) + Strings.RoutePercent(), false)));
             });
             ConfigFile.SaveSetting(Strings.Fp() + name, watch.Title() ?? watch.Name());
             if (currentStep == Step.Routes)
