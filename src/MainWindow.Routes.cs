@@ -88,7 +88,7 @@ public sealed partial class MainWindow
             {
                 using IFileStore store = watch.OpenStore();
                 store.DownloadFiles(new[] { Strings.WatchRoutesFolder() }, path, name, (done, total) =>
-                    Dispatcher.UIThread.Post(() => SetStatus(Strings.RouteSending() + name + Strings.Dg() + done * 100 / Math.Max(total, 1) + Strings.RoutePercent(), false)));
+                    Dispatcher.UIThread.Invoke(() => SetStatus(Strings.RouteSending() + name + Strings.Dg() + done * 100 / Math.Max(total, 1) + Strings.RoutePercent(), false)));
             });
             ConfigFile.SaveSetting(Strings.Fp() + name, watch.Title() ?? watch.Name());
             if (currentStep == Step.Routes)
@@ -142,13 +142,12 @@ public sealed partial class MainWindow
             {
                 Directory.CreateDirectory(folder);
                 using IFileStore store = watch.OpenStore();
-                int count = 0;
-                foreach (string name in store.ListFiles(Strings.WatchActivitiesFolder()).Where(name => !File.Exists(Path.Combine(folder, name))))
+                string[] names = store.ListFiles(Strings.WatchActivitiesFolder()).Where(name => !File.Exists(Path.Combine(folder, name))).ToArray();
+                foreach (string name in names)
                 {
                     File.WriteAllBytes(Path.Combine(folder, name), store.ReadBytes(Strings.WatchActivitiesFolder(), name));
-                    count++;
                 }
-                return count;
+                return names.Length;
             });
             lastPath = watch.Title() ?? watch.Name();
             if (currentStep == Step.Activities && !hasNewer)
