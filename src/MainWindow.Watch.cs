@@ -74,13 +74,14 @@ public sealed partial class MainWindow
         {
             return;
         }
+        // Progress reaches the page through the same queue as the end of the task, so it never shows after it.
+        IProgress<double> shown = new Progress<double>(percent => SetStatus(Strings.MapSending() + manifest.DisplayName + Strings.Dg() + Math.Round(percent) + Strings.PercentSign(), false));
         try
         {
             await Task.Run(() =>
             {
                 using IFileStore store = current.OpenStore();
-                store.DownloadFiles(new[] { Strings.WatchMapsFolder() }, BackendClient.Resolve(record.Path), manifest.File, (done, total) =>
-                    Dispatcher.UIThread.Post(() => SetStatus(Strings.MapSending() + manifest.DisplayName + Strings.Dg() + Math.Round(done * 100d / Math.Max(1, total)) + Strings.PercentSign(), false)));
+                store.DownloadFiles(new[] { Strings.WatchMapsFolder() }, BackendClient.Resolve(record.Path), manifest.File, (done, total) => shown.Report(done * 100d / Math.Max(1, total)));
             });
             ConfigFile.SaveSetting(Strings.Cz() + current.Title(), manifest.Key);
             RefreshList2();
