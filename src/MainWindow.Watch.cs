@@ -63,14 +63,14 @@ public sealed partial class MainWindow
         }
     }
 
-    /// <summary>The selected map's file for this watch.</summary>
-    private Record GetSelectedRecord(Manifest manifest) => session != null && manifest.Entries.TryGetValue(session.StatusMessage(), out Record record) ? record : null;
+    /// <summary>The map's file for this watch, or null.</summary>
+    private Record GetWatchRecord(Manifest manifest) => session != null && manifest.Entries.TryGetValue(session.StatusMessage(), out Record record) ? record : null;
 
     /// <summary>Puts the selected map on the watch and makes it current.</summary>
     private async void ImportRouteAsync()
     {
         PatchManager current = session;
-        if (GetSelectedTag<Manifest>() is not { } manifest || GetSelectedRecord(manifest) is not { } record)
+        if (GetSelectedTag<Manifest>() is not { } manifest || GetWatchRecord(manifest) is not { } record)
         {
             return;
         }
@@ -95,7 +95,7 @@ public sealed partial class MainWindow
     /// <summary>Saves the selected map's file for this watch to a path the user gives.</summary>
     private async void ExportRouteAsync()
     {
-        if (GetSelectedTag<Manifest>() is not { } manifest || GetSelectedRecord(manifest) is not { } record
+        if (GetSelectedTag<Manifest>() is not { } manifest || GetWatchRecord(manifest) is not { } record
             || await Dialogs.PromptForTextAsync(this, Strings.ExportMapTitle(), Strings.ExportMapPrompt(), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), manifest.File), 260) is not { Length: > 0 } path)
         {
             return;
