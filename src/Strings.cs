@@ -447,4 +447,12 @@ internal static class Strings
     public static string WatchRoutesFolder() => nameof(WatchRoutesFolder);
     public static string WatchActivitiesFolder() => nameof(WatchActivitiesFolder);
     public static string WatchLogsFolder() => nameof(WatchLogsFolder);
+    public static string BeaconUnreachable() => nameof(BeaconUnreachable);
+    public static string BeaconSessionEnd() => nameof(BeaconSessionEnd);
+    public static string BeaconOpenPage() => nameof(BeaconOpenPage);
+    public static string BeaconShareLink() => nameof(BeaconShareLink);
+    public static string BeaconSetId() => nameof(BeaconSetId);
+    public static string BeaconIdPrompt() => nameof(BeaconIdPrompt);
+    public static string BeaconIdRefused() => nameof(BeaconIdRefused);
+    public static string BeaconHelp() => nameof(BeaconHelp);
 }
