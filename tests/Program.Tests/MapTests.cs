@@ -33,6 +33,7 @@ public class MapTests
         view.SetView(new GeoPoint(3.24, 101.88), 14);
         view.Lines.Add(new MapPolyline { Points = { new GeoPoint(3.24, 101.86), new GeoPoint(3.24, 101.90) }, Color = 0xFFFF0000, Width = 6 });
         view.Markers.Add(new MapMarker { Position = new GeoPoint(3.236, 101.88), Kind = MarkerKind.Dot, Color = 0xFF0000FF });
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
         WriteableBitmap frame = window.CaptureRenderedFrame()!;
         Assert.Equal(0xFFFF0000, Pixel(frame, window, map, view.ToScreen(new GeoPoint(3.24, 101.87))));
         Assert.Equal(0xFF0000FF, Pixel(frame, window, map, view.ToScreen(new GeoPoint(3.236, 101.88))));
