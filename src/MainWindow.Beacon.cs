@@ -80,6 +80,8 @@ public sealed partial class MainWindow
         MapView view = chartView.Model;
         if (itemList.SelectedItem is ListEntry { Payload: JsonObject session })
         {
+            // A poll choosing the same session again redraws it without moving the view.
+            bool again = elapsedTicks == itemList.SelectedIndex;
             elapsedTicks = itemList.SelectedIndex;
             long start = GetLong(session, Strings.Gg());
             long end = GetLong(session, Strings.GH());
@@ -93,7 +95,10 @@ public sealed partial class MainWindow
                 view.Lines.Add(new MapPolyline { Points = part, Color = 0xFF00E5FFu, Width = 4f });
                 view.Markers.Add(new MapMarker { Position = part[0], Kind = MarkerKind.Start, Label = Strings.Gb() });
                 view.Markers.Add(new MapMarker { Position = part[part.Count - 1], Kind = MarkerKind.End, Label = Strings.BeaconSessionEnd() });
-                view.FitBounds(part);
+                if (!again)
+                {
+                    view.FitBounds(part);
+                }
             }
             view.ViewChanged.Invoke();
         }

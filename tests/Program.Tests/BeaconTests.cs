@@ -36,6 +36,8 @@ public class BeaconTests
         ConfigFile.SaveSetting(Strings.cw(), id);
         MainWindow window = WindowTests.Open();
         window.Call("NavigateTo2", Step.Beacon);
+        // The test polls itself; the page's timer would go on polling after the test.
+        window.Get<Avalonia.Threading.DispatcherTimer>("countdownTimer").Stop();
         await window.Call<Task>("PollAsync");
         return window;
     }
@@ -144,6 +146,7 @@ public class BeaconTests
         Assert.Equal(Strings.BeaconIdRefused(), window.Get<TextBlock>("statusText").Text);
         Assert.Null(ConfigFile.ReadSetting(Strings.cw()));
         Answer("trail-8");
+        window.Get<Avalonia.Threading.DispatcherTimer>("countdownTimer").Stop();
         Assert.Equal("trail-8", ConfigFile.ReadSetting(Strings.cw()));
         Assert.Equal("trail-8", window.Get<string>("currentRouteId"));
     }
