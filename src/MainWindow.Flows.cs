@@ -112,6 +112,8 @@ public sealed partial class MainWindow
         ConfigFile.SaveSetting(Strings.Dm() + watch.Title(), Strings.Ca());
         flowResult = Strings.InstalledResult() + string.Join(Strings.Dg(), parts.Select(part => part.target));
         loadingOverlay.IsEnabled = true;
+        // The watch is read again, so the app now on it shows everywhere.
+        await PollWatchAsync(true);
         RefreshView();
     }
 

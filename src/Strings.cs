@@ -494,6 +494,14 @@ internal static class Strings
     public static string RoutesNothingSelected() => nameof(RoutesNothingSelected);
     public static string RoutesNoWatch() => nameof(RoutesNoWatch);
     public static string ActivityHasNoTrack() => nameof(ActivityHasNoTrack);
+    public static string BeaconUnreachable() => nameof(BeaconUnreachable);
+    public static string BeaconSessionEnd() => nameof(BeaconSessionEnd);
+    public static string BeaconOpenPage() => nameof(BeaconOpenPage);
+    public static string BeaconShareLink() => nameof(BeaconShareLink);
+    public static string BeaconSetId() => nameof(BeaconSetId);
+    public static string BeaconIdPrompt() => nameof(BeaconIdPrompt);
+    public static string BeaconIdRefused() => nameof(BeaconIdRefused);
+    public static string BeaconHelp() => nameof(BeaconHelp);
     public static string LayerMilitary() => nameof(LayerMilitary);
     public static string LayerMilitaryInfo() => nameof(LayerMilitaryInfo);
     public static string LayerDay() => nameof(LayerDay);
