@@ -1344,7 +1344,7 @@ public sealed partial class
     /// Loads the field list into routes and then calls onSuccess. Any exception, whether from
     /// loading or from onSuccess, goes to onError, and nothing is reported when onError is null.
     /// </summary>
-    private async Task RunInstallAsync(
+    private async void RunInstallAsync(
         Action?
             onSuccess,
         Action<Exception>?
