@@ -11,6 +11,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Localization;
 using Xunit;
+using static Program.Tests.Window;
 
 namespace Program.Tests;
 
@@ -31,17 +32,6 @@ public sealed class CatalogTests : IDisposable
         File.WriteAllText(Path.Combine(folder, Strings.WatchDescriptionFile()), $"{{\"Model\": \"{model}\", \"Name\": \"Trail\", \"Platform\": \"m4\", \"Firmware\": \"3.1\"}}");
         EmulatedWatch.Plug(folder, serial);
         return folder;
-    }
-
-    /// <summary>Runs the window's jobs until the condition holds (or about five seconds passed).</summary>
-    private static void Until(Func<bool> done)
-    {
-        for (int i = 0; i < 500 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-        Assert.True(done());
     }
 
     private static void Poll(MainWindow window)

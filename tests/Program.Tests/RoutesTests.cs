@@ -10,6 +10,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Xunit;
+using static Program.Tests.Window;
 
 namespace Program.Tests;
 
@@ -162,15 +163,5 @@ public class RoutesTests
             EmulatedWatch.Unplug();
             Directory.Delete(watch, true);
         }
-    }
-
-    private static void Until(Func<bool> done)
-    {
-        for (int i = 0; i < 500 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-        Assert.True(done());
     }
 }

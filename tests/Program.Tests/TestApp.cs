@@ -43,6 +43,19 @@ internal static class Window
         if (field != null) field.SetValue(window, value); else typeof(MainWindow).GetProperty(name, Flags)!.SetValue(window, value);
     }
 
+    /// <summary>Runs the window's jobs until the condition holds (or about five seconds passed).</summary>
+    public static void Until(Func<bool> done)
+    {
+        // A nested frame of the dispatcher runs its timers too, not only the queued jobs.
+        var frame = new DispatcherFrame();
+        DateTime end = DateTime.UtcNow.AddSeconds(5);
+        var timer = new DispatcherTimer(TimeSpan.FromMilliseconds(10), DispatcherPriority.Background, (_, _) => frame.Continue = !done() && DateTime.UtcNow < end);
+        timer.Start();
+        Dispatcher.UIThread.PushFrame(frame);
+        timer.Stop();
+        Xunit.Assert.True(done());
+    }
+
     public static T Call<T>(this MainWindow window, string name, params object[] args) => (T)Call(window, name, args);
 
     public static object Call(this MainWindow window, string name, params object[] args)
