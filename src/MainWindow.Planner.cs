@@ -217,18 +217,19 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Plans the legs over the ways of the points' box. Ways that arrive later plan the route
+    /// Plans the legs over the ways of the points' box. Ways and heights that arrive later plan the route
     /// again, as long as it is still the one planned last and has no hand-drawn leg.
     /// </summary>
     private void ComputeRoute()
     {
         List<GeoPoint> points = BuildPathPoints();
         // The box reaches 0.01° (about a kilometre) past the points, so ways around them count.
-        List<MapWay> ways = WayIndex.Query(points.Min(p => p.Lat) - 0.01, points.Min(p => p.Lon) - 0.01, points.Max(p => p.Lat) + 0.01, points.Max(p => p.Lon) + 0.01, () => Dispatcher.UIThread.Post(() =>
+        Action arrived = () => Dispatcher.UIThread.Post(() =>
         {
             if (profile.Entries != null && profile.Entries == plannedLegs && !plannedLegs.Any(leg => leg.IsManual)) ComputeRoute();
-        }));
-        profile.Entries = plannedLegs = Router.Plan(points, ways, profile.Weights, null, out profile.Threshold);
+        });
+        List<MapWay> ways = WayIndex.Query(points.Min(p => p.Lat) - 0.01, points.Min(p => p.Lon) - 0.01, points.Max(p => p.Lat) + 0.01, points.Max(p => p.Lon) + 0.01, arrived);
+        profile.Entries = plannedLegs = Router.Plan(points, ways, profile.Weights, point => MapData.HeightAt(point, arrived), out profile.Threshold);
         RebuildSegmentList();
         RefreshView2();
         UpdateHeatLayer();

@@ -81,13 +81,7 @@ public static class MapData
         byte[] data = await FromBackend($"tiles/terrain/{z}/{x}/{y}").ConfigureAwait(false);
         if (data == null) return null;
         double[] h = JsonSerializer.Deserialize<double[]>(data);
-        double Height(double px, double py)
-        {
-            // Past the tile's edge the edge cell is extended, so slopes there match the neighbour's.
-            int i = Math.Clamp((int)Math.Floor(px / 8), 0, 31), j = Math.Clamp((int)Math.Floor(py / 8), 0, 31), k = j * 33 + i;
-            double u = px / 8 - i, v = py / 8 - j;
-            return (h[k] * (1 - u) + h[k + 1] * u) * (1 - v) + (h[k + 33] * (1 - u) + h[k + 34] * u) * v;
-        }
+        double Height(double px, double py) => Interpolate(h, px, py);
         // Slopes are taken across one sample spacing and drawn three times as steep.
         double spacing = 8 * MetersPerPixel(FromWorld(x * 256 + 128, y * 256 + 128, z).Lat, z) / 3;
         var pixels = new int[256 * 256];
@@ -101,6 +95,48 @@ public static class MapData
             pixels[py * 256 + px] = (int)color;
         }
         return pixels;
+    }
+
+    /// <summary>The height at pixel px, py of a tile's 33×33 heights, interpolated between them.</summary>
+    private static double Interpolate(double[] h, double px, double py)
+    {
+        // Past the tile's edge the edge cell is extended, so slopes there match the neighbour's.
+        int i = Math.Clamp((int)Math.Floor(px / 8), 0, 31), j = Math.Clamp((int)Math.Floor(py / 8), 0, 31), k = j * 33 + i;
+        double u = px / 8 - i, v = py / 8 - j;
+        return (h[k] * (1 - u) + h[k + 1] * u) * (1 - v) + (h[k + 33] * (1 - u) + h[k + 34] * u) * v;
+    }
+
+    private const int HeightZoom = 12;
+    /// <summary>Heights of the zoom-12 terrain tiles asked for by HeightAt: null while on the way, empty where the backend has none.</summary>
+    private static readonly Dictionary<(int x, int y), double[]> heightTiles = new();
+
+    /// <summary>
+    /// The ground height in metres at the point, from the backend's terrain tile that holds it; NaN
+    /// until that tile has arrived (its fetch starts here, and onLoaded is called when it ends) and
+    /// where the backend has no heights.
+    /// </summary>
+    public static double HeightAt(GeoPoint point, Action onLoaded)
+    {
+        double size = 256 * Math.Pow(2, HeightZoom), sin = Math.Sin(point.Lat * Math.PI / 180);
+        double x = (point.Lon + 180) / 360 * size, y = (0.5 - Math.Log((1 + sin) / (1 - sin)) / (4 * Math.PI)) * size;
+        var key = ((int)(x / 256), (int)(y / 256));
+        double[] h;
+        lock (heightTiles)
+        {
+            if (!heightTiles.TryGetValue(key, out h))
+            {
+                heightTiles[key] = null;
+                _ = LoadHeightsAsync(key, onLoaded);
+            }
+        }
+        return h is { Length: > 0 } ? Interpolate(h, x - key.Item1 * 256, y - key.Item2 * 256) : double.NaN;
+    }
+
+    private static async Task LoadHeightsAsync((int x, int y) key, Action onLoaded)
+    {
+        byte[] data = await FromBackend($"tiles/terrain/{HeightZoom}/{key.x}/{key.y}").ConfigureAwait(false);
+        lock (heightTiles) heightTiles[key] = data == null ? Array.Empty<double>() : JsonSerializer.Deserialize<double[]>(data);
+        onLoaded?.Invoke();
     }
 
     /// <summary>
