@@ -34,10 +34,18 @@ public sealed partial class MainWindow
         ReleaseInfo release = session?.CurrentRelease();
         SetHeader(Strings.LicenceTitle(), Strings.LicenceSubtitle());
         loadingOverlay.IsEnabled = session != null && (release != null || currentFlow != Flow.Install);
-        contentHost.Content = Palette.CreateCard(CreateNumberedList(
+        ShowCard(CreateNumberedList(
             release == null ? Strings.NoAppForWatch() : release.a + Strings.Dg() + release.Version + Strings.Dg() + (release.Length / 1048576d).ToString(Strings.cv()) + Strings.MegabytesUnit(),
             session == null ? Strings.dU() : session.Name() + Strings.Dg() + session.Title(),
-            Strings.LicenceNotice()), new Thickness(22));
+            Strings.LicenceNotice()));
+    }
+
+    /// <summary>The page's one card, at the top of the content.</summary>
+    private void ShowCard(Control child)
+    {
+        Border card = Palette.CreateCard(child, new Thickness(22));
+        card.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top;
+        contentHost.Content = card;
     }
 
     /// <summary>Installing: one badge per part, each through IFileStore.DownloadFiles.</summary>
@@ -60,7 +68,7 @@ public sealed partial class MainWindow
         {
             list.Children.Add(part.badge);
         }
-        contentHost.Content = Palette.CreateCard(list, new Thickness(22));
+        ShowCard(list);
         if (session == null || parts.Count == 0)
         {
             flowResult = Strings.NothingInstalled();
@@ -142,7 +150,7 @@ public sealed partial class MainWindow
             }
             answer.Text = reason;
             answer.Foreground = accepted ? Palette.Green : Palette.Red;
-            flowResult = reason;
+            flowResult = flowResult == null ? reason : flowResult + Strings.Dg() + reason;
             RefreshView();
         };
         contentHost.Content = new StackPanel { Spacing = 16, Children = { badge, enter, answer } };
@@ -171,7 +179,7 @@ public sealed partial class MainWindow
         {
             flowResult = CopyLogs();
         }
-        contentHost.Content = Palette.CreateCard(Palette.CreateText(flowResult ?? Strings.NothingInstalled(), Palette.TextPrimary, 14, FontWeight.Normal, true), new Thickness(22));
+        ShowCard(Palette.CreateText(flowResult ?? Strings.NothingInstalled(), Palette.TextPrimary, 14, FontWeight.Normal, true));
     }
 
     /// <summary>The watch's log files, copied into the program's logs folder for this watch.</summary>
