@@ -408,8 +408,8 @@ public sealed partial class MainWindow : Window
                     ? Localization.Strings.f()
                     : Localization.Strings.HC() + DateTimeOffset.FromUnixTimeSeconds(sosSince).LocalDateTime.ToString(Localization.Strings.Hc(), CultureInfo.InvariantCulture)),
                 Background = 0xFFB00000u,
-                TextColor = 0xFFFF6B60u,
-                BorderColor = uint.MaxValue,
+                BorderColor = 0xFFFF6B60u,
+                TextColor = uint.MaxValue,
                 IsRecording = true,
             };
         }

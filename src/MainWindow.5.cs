@@ -1332,7 +1332,7 @@ public sealed partial class
             return;
         }
 
-        // The returned task is not awaited, so this method returns before loading ends; the
+        // RunInstallAsync is not awaited, so this method returns before loading ends; the
         // outcome arrives through waiter.RefreshNow or waiter.ShowError.
         RunInstallAsync(
             waiter.RefreshNow,

@@ -42,7 +42,7 @@ public sealed partial class MainWindow
         JsonObject data;
         try
         {
-            data = JsonNode.Parse(await BackendClient.Http.GetStringAsync(new Uri(BackendClient.BaseAddress, "beacon/" + currentRouteId))) as JsonObject;
+            data = await FetchBeaconAsync(currentRouteId);
         }
         catch (Exception error)
         {
@@ -57,6 +57,9 @@ public sealed partial class MainWindow
             itemList.SelectedIndex = chosen;
         }
     }
+
+    /// <summary>The backend's aggregate of the beacon id.</summary>
+    private static async Task<JsonObject> FetchBeaconAsync(string id) => JsonNode.Parse(await BackendClient.Http.GetStringAsync(new Uri(BackendClient.BaseAddress, "beacon/" + Uri.EscapeDataString(id)))) as JsonObject;
 
     /// <summary>The timer's tick; the timer outlives the page, so leaving the page stops it.</summary>
     private void OnSettingsClosedAsync(object sender, EventArgs e)

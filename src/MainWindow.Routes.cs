@@ -186,7 +186,7 @@ public sealed partial class MainWindow
         }
         try
         {
-            var data = JsonNode.Parse(await BackendClient.Http.GetStringAsync(new Uri(BackendClient.BaseAddress, "beacon/" + Uri.EscapeDataString(id)))) as JsonObject;
+            JsonObject data = await FetchBeaconAsync(id);
             List<(long start, long end)> sessions = ((data?[Strings.HD()] as JsonArray) ?? new JsonArray()).OfType<JsonObject>()
                 .Select(item => (GetLong(item, Strings.Gg()), Math.Max(GetLong(item, Strings.GH()), GetLong(item, Strings.gV())))).ToList();
             int linked = 0;

@@ -196,11 +196,7 @@ public sealed partial class MainWindow
         }
 
         /// <summary>The update: the Install flow with the catalog's release.</summary>
-        public void Initialize()
-        {
-            Owner.installPath = Owner.session?.CurrentRelease()?.Path;
-            Owner.StartInstallFlow();
-        }
+        public void Initialize() => Owner.StartUpdateFlow();
 
         public void ManageFlow() => Owner.StartInstallFlow();
 
@@ -215,7 +211,7 @@ public sealed partial class MainWindow
             Owner.PollWatchAsync(true);
         }
 
-        /// <summary>Forgets what the settings hold about this watch's install, once confirmed.</summary>
+        /// <summary>Forgets the app and the map the settings hold for this watch, once confirmed; the licence mark stays.</summary>
         public async void ResetDetails()
         {
             string title = Owner.session?.Title();
@@ -225,7 +221,6 @@ public sealed partial class MainWindow
             }
             ConfigFile.SaveSetting(Strings.aC() + title, null);
             ConfigFile.SaveSetting(Strings.Cz() + title, null);
-            ConfigFile.SaveSetting(Strings.Dm() + title, null);
             Owner.SetStep(Step.MyWatch);
         }
 

@@ -29,6 +29,7 @@ public class PoisTests
         ConfigFile.SaveSetting(Strings.aC() + "POI1", "app");
         ConfigFile.SaveSetting(Strings.Dm() + "POI1", "yes");
         Directory.CreateDirectory(PlatformPaths.DataFilePath);
+        System.Array.ForEach(Directory.GetFiles(PlatformPaths.DataFilePath), File.Delete);
         string with = Path.Combine(PlatformPaths.DataFilePath, "pois-a.gpx"), without = Path.Combine(PlatformPaths.DataFilePath, "pois-b.gpx");
         File.WriteAllText(with, "<gpx><wpt lat=\"3.2\" lon=\"101.8\"><name>Camp</name></wpt><wpt lat=\"3.3\" lon=\"101.9\"><name>Falls</name></wpt><trk><trkseg><trkpt lat=\"3.2\" lon=\"101.8\"/><trkpt lat=\"3.3\" lon=\"101.9\"/></trkseg></trk></gpx>");
         File.WriteAllText(without, "<gpx><trk><trkseg><trkpt lat=\"3.2\" lon=\"101.8\"/><trkpt lat=\"3.3\" lon=\"101.9\"/></trkseg></trk></gpx>");
