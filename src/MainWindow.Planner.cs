@@ -300,7 +300,7 @@ public sealed partial class MainWindow
         }
         try
         {
-            var last = (JsonNode.Parse(await BackendClient.Http.GetStringAsync(new Uri(BackendClient.BaseAddress, "beacon/" + profile.Title))) as JsonObject)?[Localization.Strings.gV()] as JsonObject;
+            var last = (await FetchBeaconAsync(profile.Title))?[Localization.Strings.gV()] as JsonObject;
             if (!double.IsNaN(GetNumber(last, Localization.Strings.gX())))
             {
                 profile.Cutoff = new GeoPoint(GetNumber(last, Localization.Strings.gX()), GetNumber(last, Localization.Strings.gx()));
