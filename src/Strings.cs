@@ -567,4 +567,6 @@ internal static class Strings
     public static string LogsFolder() => nameof(LogsFolder);
     public static string LogsCopied() => nameof(LogsCopied);
     public static string NoMapsFound() => nameof(NoMapsFound);
+    public static string FlowStepsCaption() => nameof(FlowStepsCaption);
+    public static string ManageStepsCaption() => nameof(ManageStepsCaption);
 }

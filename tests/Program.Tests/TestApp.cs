@@ -49,7 +49,12 @@ internal static class Window
         // A nested frame of the dispatcher runs its timers too, not only the queued jobs.
         var frame = new DispatcherFrame();
         DateTime end = DateTime.UtcNow.AddSeconds(5);
-        var timer = new DispatcherTimer(TimeSpan.FromMilliseconds(10), DispatcherPriority.Background, (_, _) => frame.Continue = !done() && DateTime.UtcNow < end);
+        var timer = new DispatcherTimer(TimeSpan.FromMilliseconds(10), DispatcherPriority.Background, (_, _) =>
+        {
+            // A condition that throws ends the wait; the assertion below shows why.
+            try { frame.Continue = !done() && DateTime.UtcNow < end; }
+            catch { frame.Continue = false; }
+        });
         timer.Start();
         Dispatcher.UIThread.PushFrame(frame);
         timer.Stop();

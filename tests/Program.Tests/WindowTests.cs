@@ -55,6 +55,17 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public void TheStepListOfTheManageFlowGoesToTheClickedPage()
+    {
+        var window = Open();
+        window.Call("NavigateTo2", Step.Routes);
+        var steps = window.Get<StepIndicator>("progressHost");
+        Assert.True(steps.IsVisible);
+        Click(window, (Control)steps.Children[2]);
+        Assert.Equal(Step.Activities, window.Get<Step>("currentStep"));
+    }
+
+    [AvaloniaFact]
     public void NameGivenOnOnboardIsStoredAndGreetsAfterARestart()
     {
         var window = Open();
