@@ -47,6 +47,16 @@ public class MapTests
         Assert.Equal(3.24, view.Center().Lat, 6);
     }
 
+    [AvaloniaFact]
+    public void HeightsArriveFromTheBackendsTerrain()
+    {
+        using var backend = new Backend();
+        bool arrived = false;
+        Assert.True(double.IsNaN(MapData.HeightAt(new GeoPoint(3.24, 101.88), () => arrived = true)));
+        Window.Until(() => arrived);
+        Assert.InRange(MapData.HeightAt(new GeoPoint(3.24, 101.88), null), 1, 3000);
+    }
+
     [Fact]
     public void UtmAndMgrsOfKnownPointsReadBack()
     {
