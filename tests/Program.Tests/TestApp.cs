@@ -22,7 +22,9 @@ public sealed class TestApp
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        return AppBuilder.Configure<DesktopApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        // The font manager is made once, on the UI thread, before the first window asks for it.
+        return AppBuilder.Configure<DesktopApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .AfterSetup(_ => _ = Avalonia.Media.FontManager.Current.SystemFonts);
     }
 }
 
