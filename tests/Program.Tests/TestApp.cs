@@ -24,7 +24,7 @@ public sealed class TestApp
     {
         // The font manager is made once, on the UI thread, before the first window asks for it.
         return AppBuilder.Configure<DesktopApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-            .AfterSetup(_ => _ = Avalonia.Media.FontManager.Current.SystemFonts);
+            .AfterSetup(builder => Avalonia.Media.FontManager.Current.SystemFonts.ToString());
     }
 }
 
