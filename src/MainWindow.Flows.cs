@@ -85,15 +85,11 @@ public sealed partial class MainWindow
             badge.ApplyState(StatusBadge.StatusBadgeState.Running);
             try
             {
-                await Task.Run(() =>
+                await watch.SendAsync(part.folder, part.source, part.target, (done, total) =>
                 {
-                    using IFileStore store = watch.OpenStore();
-                    store.DownloadFiles(part.folder, part.source, part.target, (done, total) =>
-                    {
-                        cancel.ThrowIfCancellationRequested();
-                        Dispatcher.UIThread.Post(() => badge.SetSubtitle((done / 1048576d).ToString(Strings.cv()) + Strings.Dg() + (total / 1048576d).ToString(Strings.cv()) + Strings.MegabytesUnit()));
-                    });
-                }, cancel);
+                    cancel.ThrowIfCancellationRequested();
+                    Dispatcher.UIThread.Post(() => badge.SetSubtitle((done / 1048576d).ToString(Strings.cv()) + Strings.Dg() + (total / 1048576d).ToString(Strings.cv()) + Strings.MegabytesUnit()));
+                });
                 badge.ApplyState(StatusBadge.StatusBadgeState.Done);
             }
             catch (Exception error)

@@ -268,11 +268,7 @@ public sealed partial class MainWindow
         RefreshView2();
         try
         {
-            await Task.Run(() =>
-            {
-                using IFileStore store = current.OpenStore();
-                store.DownloadFiles(new[] { Localization.Strings.WatchRoutesFolder() }, path, Path.GetFileName(path), delegate { });
-            });
+            await current.SendAsync(new[] { Localization.Strings.WatchRoutesFolder() }, path, Path.GetFileName(path), delegate { });
             SetStatus(Localization.Strings.PlannerSent() + Path.GetFileName(path), false);
         }
         catch (Exception error)

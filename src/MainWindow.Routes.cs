@@ -84,12 +84,8 @@ public sealed partial class MainWindow
         string name = Path.GetFileName(path);
         try
         {
-            await Task.Run(() =>
-            {
-                using IFileStore store = watch.OpenStore();
-                store.DownloadFiles(new[] { Strings.WatchRoutesFolder() }, path, name, (done, total) =>
-                    Dispatcher.UIThread.Invoke(() => SetStatus(Strings.RouteSending() + name + Strings.Dg() + done * 100 / Math.Max(total, 1) + Strings.RoutePercent(), false)));
-            });
+            await watch.SendAsync(new[] { Strings.WatchRoutesFolder() }, path, name, (done, total) =>
+                Dispatcher.UIThread.Invoke(() => SetStatus(Strings.RouteSending() + name + Strings.Dg() + done * 100 / Math.Max(total, 1) + Strings.RoutePercent(), false)));
             ConfigFile.SaveSetting(Strings.Fp() + name, watch.Title() ?? watch.Name());
             if (currentStep == Step.Routes)
             {

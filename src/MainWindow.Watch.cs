@@ -78,11 +78,7 @@ public sealed partial class MainWindow
         IProgress<double> shown = new Progress<double>(percent => SetStatus(Strings.MapSending() + manifest.DisplayName + Strings.Dg() + Math.Round(percent) + Strings.PercentSign(), false));
         try
         {
-            await Task.Run(() =>
-            {
-                using IFileStore store = current.OpenStore();
-                store.DownloadFiles(new[] { Strings.WatchMapsFolder() }, BackendClient.Resolve(record.Path), manifest.File, (done, total) => shown.Report(done * 100d / Math.Max(1, total)));
-            });
+            await current.SendAsync(new[] { Strings.WatchMapsFolder() }, BackendClient.Resolve(record.Path), manifest.File, (done, total) => shown.Report(done * 100d / Math.Max(1, total)));
             ConfigFile.SaveSetting(Strings.Cz() + current.Title(), manifest.Key);
             RefreshList2();
         }

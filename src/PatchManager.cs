@@ -8,6 +8,7 @@
  */
 using System;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Localization;
 
 namespace App;
@@ -104,6 +105,13 @@ internal sealed class PatchManager
     public string Status() => Installed == null ? null : Installed.a + Strings.Dg() + Installed.Version;
     /// <summary>The watch's storage; the caller disposes it.</summary>
     public IFileStore OpenStore() => WatchStore.Open(bus, address);
+
+    /// <summary>Brings source into the folder on the watch as target (IFileStore.DownloadFiles), off the calling thread.</summary>
+    public Task SendAsync(string[] folder, string source, string target, Action<long, long> progress) => Task.Run(() =>
+    {
+        using IFileStore store = OpenStore();
+        store.DownloadFiles(folder, source, target, progress);
+    });
 }
 
 /// <summary>The description file at the watch's storage root.</summary>
