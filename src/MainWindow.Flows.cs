@@ -35,10 +35,13 @@ public sealed partial class MainWindow
         SetHeader(Strings.LicenceTitle(), Strings.LicenceSubtitle());
         loadingOverlay.IsEnabled = session != null && (release != null || currentFlow != Flow.Install);
         ShowCard(CreateNumberedList(
-            release == null ? Strings.NoAppForWatch() : release.a + Strings.Dg() + release.Version + Strings.Dg() + (release.Length / 1048576d).ToString(Strings.cv()) + Strings.MegabytesUnit(),
+            release == null ? Strings.NoAppForWatch() : release.a + Strings.Dg() + release.Version + Strings.Dg() + Megabytes(release.Length) + Strings.MegabytesUnit(),
             session == null ? Strings.dU() : session.Name() + Strings.Dg() + session.Title(),
             Strings.LicenceNotice()));
     }
+
+    /// <summary>A size in megabytes, with one decimal.</summary>
+    private static string Megabytes(long bytes) => (bytes / 1048576d).ToString(Strings.cv());
 
     /// <summary>The page's one card, at the top of the content.</summary>
     private void ShowCard(Control child)
@@ -59,7 +62,7 @@ public sealed partial class MainWindow
         {
             parts.Add((new StatusBadge(release.a), new[] { Strings.WatchAppsFolder() }, installPath ?? release.Path, Strings.WatchAppFile()));
         }
-        if (chosenMap != null && chosenMap.Entries.TryGetValue(session?.StatusMessage() ?? Strings.Ea(), out Record record))
+        if (chosenMap != null && GetWatchRecord(chosenMap) is { } record)
         {
             parts.Add((new StatusBadge(chosenMap.DisplayName), new[] { Strings.WatchMapsFolder() }, record.Path, chosenMap.File));
         }
@@ -88,7 +91,7 @@ public sealed partial class MainWindow
                 await watch.SendAsync(part.folder, part.source, part.target, (done, total) =>
                 {
                     cancel.ThrowIfCancellationRequested();
-                    Dispatcher.UIThread.Post(() => badge.SetSubtitle((done / 1048576d).ToString(Strings.cv()) + Strings.Dg() + (total / 1048576d).ToString(Strings.cv()) + Strings.MegabytesUnit()));
+                    Dispatcher.UIThread.Post(() => badge.SetSubtitle(Megabytes(done) + Strings.Dg() + Megabytes(total) + Strings.MegabytesUnit()));
                 });
                 badge.ApplyState(StatusBadge.StatusBadgeState.Done);
             }
@@ -252,7 +255,7 @@ public sealed partial class MainWindow
             string search = (SearchBox.Text ?? Strings.f()).Trim();
             var entries = Owner.routes
                 .Where(manifest => manifest.Entries.ContainsKey(Key) && manifest.DisplayName.Contains(search, StringComparison.OrdinalIgnoreCase))
-                .Select(manifest => new ListEntry { Title = manifest.DisplayName, Subtitle = (manifest.Entries[Key].Length / 1048576d).ToString(Strings.cv()) + Strings.MegabytesUnit() + Strings.Dg() + manifest.Tag, Hint = manifest == Owner.chosenMap ? Strings.eS() : Strings.f(), Accent = Palette.Green, Payload = manifest })
+                .Select(manifest => new ListEntry { Title = manifest.DisplayName, Subtitle = Megabytes(manifest.Entries[Key].Length) + Strings.MegabytesUnit() + Strings.Dg() + manifest.Tag, Hint = manifest == Owner.chosenMap ? Strings.eS() : Strings.f(), Accent = Palette.Green, Payload = manifest })
                 .ToList();
             ResultsList.ItemsSource = entries;
             ResultsList.SelectedItem = entries.FirstOrDefault(entry => entry.Payload == Owner.chosenMap);
