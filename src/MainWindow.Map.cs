@@ -27,7 +27,6 @@ public sealed partial class MainWindow
             Background = Palette.Surface,
             ItemTemplate = CreateItemTemplate(),
         };
-        statusText = Palette.CreateCaption(Strings.f());
         // The map fills the row and the list card keeps a fixed width on its right.
         var card = Palette.CreateCard(itemList, new Thickness(6));
         card.Width = 340;
@@ -35,6 +34,14 @@ public sealed partial class MainWindow
         body.Children.Add(map);
         Grid.SetColumn(card, 1);
         body.Children.Add(card);
+        ShowPanelPage(header, body);
+        LoadLayers(map, name);
+    }
+
+    /// <summary>The page: the header, the body below it and a new status line at the bottom.</summary>
+    private void ShowPanelPage(Control header, Control body)
+    {
+        statusText = Palette.CreateCaption(Strings.f());
         var grid = new Grid { RowDefinitions = new RowDefinitions(Strings.DK()) };
         grid.Children.Add(header);
         Grid.SetRow(body, 1);
@@ -44,7 +51,6 @@ public sealed partial class MainWindow
         contentHost.Content = grid;
         contentHost.Margin = new Thickness(0, 0, 0, 12);
         loadingOverlay.IsVisible = false;
-        LoadLayers(map, name);
     }
 
     /// <summary>Add each route file of the data folder to the map as a layer under MY PLACES.</summary>

@@ -36,7 +36,6 @@ public sealed partial class MainWindow
 
     private void BuildLayout3()
     {
-        loadingOverlay.IsVisible = false;
         // The profile outlives the page, so the points, route and saved names are there again when
         // the page is opened anew; a leg left under edit or a computation left running is not.
         profile.MaxItems = -1;
@@ -118,14 +117,7 @@ public sealed partial class MainWindow
         var scroller = new ScrollViewer { Width = 380, Content = side };
         Grid.SetColumn(scroller, 1);
         row.Children.Add(scroller);
-        statusText = Palette.CreateCaption(Localization.Strings.f());
-        var body = new Grid { RowDefinitions = new RowDefinitions(Localization.Strings.DK()) };
-        body.Children.Add(header);
-        Grid.SetRow(row, 1);
-        body.Children.Add(row);
-        Grid.SetRow(statusText, 2);
-        body.Children.Add(statusText);
-        contentHost.Content = body;
+        ShowPanelPage(header, row);
 
         NormalizeLabels();
         RebuildPointList();
