@@ -69,12 +69,10 @@ public sealed partial class MainWindow
         loadingOverlay.IsVisible = false;
         var install = new OptionCard(Palette.Ico.Download, Strings.ChooseInstall(), Strings.ChooseInstallCaption(), true) { MaxWidth = 720, HorizontalAlignment = HorizontalAlignment.Left };
         install.AddActivated(StartInstallFlow);
-        TextBlock heading = ActionCard.CreateLargeText(title, Palette.TextPrimary);
-        heading.FontSize = 30;
         contentHost.Content = new StackPanel
         {
             Spacing = 16,
-            Children = { heading, Palette.CreateText(Strings.LockedReason(), Palette.TextMuted, 14, FontWeight.Normal, true), install },
+            Children = { CreatePageTitle(title), Palette.CreateText(Strings.LockedReason(), Palette.TextMuted, 14, FontWeight.Normal, true), install },
         };
     }
 }
