@@ -248,13 +248,12 @@ public sealed partial class MainWindow
     /// <summary>Saves the route, then copies the file into the watch's route folder; without a watch it says so.</summary>
     private async void SendRouteToWatch()
     {
-        if (session == null)
+        PatchManager current = session;
+        if (!HasWatchOrSay(current))
         {
-            SetStatus(Localization.Strings.PlannerNoWatch(), true);
             return;
         }
         string path = SaveRoute();
-        PatchManager current = session;
         // Busy while the file goes over: compute, save and import wait.
         profile.IsEnabled = true;
         RefreshView2();

@@ -531,7 +531,6 @@ internal static class Strings
     public static string PlannerFromBeacon() => nameof(PlannerFromBeacon);
     public static string PlannerHint() => nameof(PlannerHint);
     public static string PlannerMap() => nameof(PlannerMap);
-    public static string PlannerNoWatch() => nameof(PlannerNoWatch);
     public static string PlannerNotSent() => nameof(PlannerNotSent);
     public static string PlannerOrder() => nameof(PlannerOrder);
     public static string PlannerPrefer() => nameof(PlannerPrefer);
