@@ -109,14 +109,17 @@ public sealed partial class MainWindow
             flowResult = null;
             return;
         }
-        // The install is recorded for this watch, and the licence is not activated until the
-        // backend accepts a code.
+        // The install is recorded for this watch; a licence not yet there is not activated until the
+        // backend accepts a code, and an update keeps the one there.
         ConfigFile.SaveSetting(Strings.aC() + watch.Title(), release?.a);
         if (chosenMap != null)
         {
             ConfigFile.SaveSetting(Strings.Cz() + watch.Title(), chosenMap.Key);
         }
-        ConfigFile.SaveSetting(Strings.Dm() + watch.Title(), Strings.Ca());
+        if (ConfigFile.ReadSetting(Strings.Dm() + watch.Title()) == null)
+        {
+            ConfigFile.SaveSetting(Strings.Dm() + watch.Title(), Strings.Ca());
+        }
         flowResult = Strings.InstalledResult() + string.Join(Strings.Dg(), parts.Select(part => part.target));
         loadingOverlay.IsEnabled = true;
         // The watch is read again, so the app now on it shows everywhere.

@@ -22,6 +22,8 @@ public sealed partial class MainWindow
     private List<Manifest> routes;
     private bool hasWarning;
     private string lastSerial;
+    /// <summary>Why no watch was found at the last look, or null.</summary>
+    private string lastFindError;
     private Task watchPoll = Task.CompletedTask;
 
     /// <summary>Starts following the attached watch.</summary>
@@ -41,14 +43,16 @@ public sealed partial class MainWindow
     private async Task FindWatchAsync(PatchManager current)
     {
         PatchManager next = await Task.Run(() => PatchManager.Find(current));
-        if (next == session)
+        if (next == session && PatchManager.LastError() == lastFindError)
         {
             return;
         }
+        lastFindError = PatchManager.LastError();
         session = next;
         hasWarning = next?.CatalogError != null;
         lastSerial = next?.Installed?.Version;
-        if (next?.Title() != null)
+        // A watch is paired once the app is on it (found there, or installed by the flow).
+        if (next?.IsInstalled() == true)
         {
             pairedDevice = PairedDevice.Save(next);
         }

@@ -20,6 +20,9 @@ public sealed class FlowTests : IDisposable
     {
         File.Copy(Path.Combine(Backend.Stubs, "watch", Strings.WatchDescriptionFile()), Path.Combine(watch, Strings.WatchDescriptionFile()));
         EmulatedWatch.Plug(watch, "FLOW1");
+        // Each test starts with a watch that is not paired and has no licence.
+        ConfigFile.SaveSetting(Strings.HJ(), null);
+        ConfigFile.SaveSetting(Strings.Dm() + "FLOW1", null);
     }
 
     public void Dispose()
@@ -37,6 +40,20 @@ public sealed class FlowTests : IDisposable
         Until(() => poll.IsCompleted && window.Get<PatchManager>("session") != null);
         return window;
     }
+
+    /// <summary>Reads the watch anew until the condition holds.</summary>
+    private static void Reread(MainWindow window, Func<bool> done)
+    {
+        Task poll = Task.CompletedTask;
+        Until(() =>
+        {
+            if (poll.IsCompleted && !done()) poll = window.Call<Task>("PollWatchAsync", true);
+            return done();
+        });
+    }
+
+    private static bool Shows(MainWindow window, string text) =>
+        ((Control)window.Get<ContentControl>("contentHost").Content!).GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
 
     private static void Continue(MainWindow window, Step expected)
     {
@@ -81,6 +98,51 @@ public sealed class FlowTests : IDisposable
         Continue(window, Step.Done);
         Continue(window, Step.Welcome);
         Assert.False(window.Call<bool>("HasValidInstall"));
+    }
+
+    [AvaloniaFact]
+    public void AWatchIsPairedOnceTheAppIsOnItAndGetsTheUpgradeCardWhenTheAppIsGone()
+    {
+        var window = Start();
+        Assert.True(Shows(window, Strings.DY()));
+        Assert.False(Shows(window, Strings.DW().ToUpperInvariant()));
+        Assert.Null(ConfigFile.ReadSetting(Strings.HJ()));
+
+        string app = Path.Combine(watch, Strings.WatchAppsFolder(), Strings.WatchAppFile());
+        Directory.CreateDirectory(Path.GetDirectoryName(app)!);
+        File.WriteAllText(app, "{\"a\": \"App\", \"Version\": \"1\"}");
+        Reread(window, () => window.Get<PatchManager>("session").IsInstalled());
+        Assert.Equal("FLOW1", ConfigFile.ReadSetting(Strings.HJ()));
+        File.Delete(app);
+        Reread(window, () => Shows(window, Strings.DW().ToUpperInvariant()));
+        Assert.False(Shows(window, Strings.DY()));
+    }
+
+    [AvaloniaFact]
+    public void AnUpdateOfTheAppKeepsAnActivatedLicence()
+    {
+        using var backend = new Backend();
+        var window = Start();
+        ConfigFile.SaveSetting(Strings.Dm() + "FLOW1", Strings.Activated());
+        window.Call("StartUpdateFlow");
+        Until(() => window.Get<Step>("currentStep") == Step.Licence);
+        Continue(window, Step.Installing);
+        Until(() => window.Get<ActionButton>("loadingOverlay").IsEnabled);
+        Assert.True(File.Exists(Path.Combine(watch, Strings.WatchAppsFolder(), Strings.WatchAppFile())));
+        Assert.Equal(Strings.Activated(), ConfigFile.ReadSetting(Strings.Dm() + "FLOW1"));
+    }
+
+    [AvaloniaFact]
+    public void AWatchWhoseDescriptionCannotBeReadShowsWhyOnConnect()
+    {
+        EmulatedWatch.Unplug();
+        var window = WindowTests.Open();
+        ConfigFile.SaveSetting(Strings.UserNameKey(), "Ana");
+        window.Call("StartFlow", Flow.Activate, Step.Connect);
+        Reread(window, () => PatchManager.LastError() == null);
+        File.Delete(Path.Combine(watch, Strings.WatchDescriptionFile()));
+        EmulatedWatch.Plug(watch, "FLOW1");
+        Until(() => window.Get<TextBlock>("detailText").Text == Strings.WatchFileMissing());
     }
 
     [AvaloniaFact]
