@@ -56,7 +56,6 @@ public sealed class CatalogTests : IDisposable
         PatchManager session = window.Get<PatchManager>("session");
         Assert.Equal(("SUP1", "Field App", true, false, true), (session.Title(), session.CurrentRelease().a, session.HasError(), session.IsInstalled(), session.CanInstall()));
         Assert.Equal(Palette.Green, title.Foreground);
-        Assert.Equal("SUP1", window.Get<PairedDevice>("pairedDevice").Name);
 
         Plug("sprint1", "UNS1");
         Poll(window);

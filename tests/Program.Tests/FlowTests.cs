@@ -28,6 +28,7 @@ public sealed class FlowTests : IDisposable
     public void Dispose()
     {
         EmulatedWatch.Unplug();
+        ConfigFile.SaveSetting(Strings.HJ(), null);
         Directory.Delete(watch, true);
     }
 
@@ -92,7 +93,9 @@ public sealed class FlowTests : IDisposable
         Assert.Equal(Strings.Ca(), ConfigFile.ReadSetting(Strings.Dm() + "FLOW1"));
 
         Continue(window, Step.Register);
-        (bool accepted, string reason) = Task.Run(() => window.Call<Task<(bool, string)>>("ActivateAsync", "FLOW1", "1234")).Result;
+        var activation = window.Call<Task<(bool, string)>>("ActivateAsync", "FLOW1", "1234");
+        Until(() => activation.IsCompleted);
+        (bool accepted, string reason) = activation.Result;
         Assert.False(accepted);
         Assert.Contains("refused", reason);
         Continue(window, Step.Done);
