@@ -513,6 +513,9 @@ public sealed partial class MainWindow : Window
             // on.
             mapView.Model.markerClicksDisabled = true;
             mapView.Model.ActiveTrack = new TrackEditor();
+            // The map takes the side column's width while the leg is drawn, so the editor's banner
+            // clears the layer button.
+            sideScroller.IsVisible = false;
             // Adds the editor actions in this order: GoForward, RemoveLastWaypoint, GoBack.
             mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.Ey(), GoForward));
             mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.gB(), RemoveLastWaypoint));
@@ -581,6 +584,7 @@ public sealed partial class MainWindow : Window
         profile.MaxItems = -1;
         profile.Candidates = new List<GeoPoint>();
         mapView.Model.ActiveTrack = null;
+        sideScroller.IsVisible = true;
         mapView.Model.markerClicksDisabled = false;
         // RebuildSegmentList also redraws the map, which removes the edit line and candidate
         // markers.

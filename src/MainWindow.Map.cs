@@ -56,25 +56,31 @@ public sealed partial class MainWindow
     /// <summary>Add each route file of the data folder to the map as a layer under MY PLACES.</summary>
     private void LoadLayers(MapHost map, string name)
     {
-        uint[] colors = { 0xFFFFB000, 0xFFD88CFF, 0xFF39D26A, 0xFFFF6B60, 0xFF4FE0F5 };
         Directory.CreateDirectory(PlatformPaths.DataFilePath);
         foreach (string file in Directory.GetFiles(PlatformPaths.DataFilePath, Strings.FM()).OrderBy(DelegateCache.Instance.GetFileNameOnly))
         {
-            try
-            {
-                // The key joins the map's name and the file name, so each map remembers which
-                // layers it shows. A file that fails to parse is left out.
-                TrackSession track = LinkParser.A(file, out _);
-                uint color = colors[map.Model.Tracks.Count % colors.Length];
-                var points = track.bpe.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
-                TrackLayer layer = map.Model.AddTrack(name + Path.GetFileName(file), track.bpd, color);
-                layer.Info = (track.B / 1000d).ToString(Strings.Fm()) + Strings.cW();
-                layer.Lines.Add(new MapPolyline { Points = points, Color = color, Width = 3f, Label = track.bpd });
-                layer.Pins.AddRange(track.bpf.Select(w => new MapMarker { Position = new GeoPoint(w.Percent, w.Rate), Kind = MarkerKind.Dot, Label = w.Label, Color = color }));
-            }
-            catch
-            {
-            }
+            AddLayer(map, name, file);
+        }
+    }
+
+    /// <summary>Add one route file to the map as a layer under MY PLACES.</summary>
+    private static void AddLayer(MapHost map, string name, string file)
+    {
+        uint[] colors = { 0xFFFFB000, 0xFFD88CFF, 0xFF39D26A, 0xFFFF6B60, 0xFF4FE0F5 };
+        try
+        {
+            // The key joins the map's name and the file name, so each map remembers which
+            // layers it shows. A file that fails to parse is left out.
+            TrackSession track = LinkParser.A(file, out _);
+            uint color = colors[map.Model.Tracks.Count % colors.Length];
+            var points = track.bpe.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
+            TrackLayer layer = map.Model.AddTrack(name + Path.GetFileName(file), track.bpd, color);
+            layer.Info = (track.B / 1000d).ToString(Strings.Fm()) + Strings.cW();
+            layer.Lines.Add(new MapPolyline { Points = points, Color = color, Width = 3f, Label = track.bpd });
+            layer.Pins.AddRange(track.bpf.Select(w => new MapMarker { Position = new GeoPoint(w.Percent, w.Rate), Kind = MarkerKind.Dot, Label = w.Label, Color = color }));
+        }
+        catch
+        {
         }
     }
 }

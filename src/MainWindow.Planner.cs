@@ -31,6 +31,8 @@ public sealed partial class MainWindow
     private StackPanel pointList, filesPanel, groupTwo;
     private MenuAction primaryButton, exportButton, importButton, filesRow;
     private SegmentedControl tapSwitch;
+    /// <summary>The side column beside the map, hidden while a leg is drawn by hand.</summary>
+    private ScrollViewer sideScroller;
     /// <summary>The legs as the router planned them last.</summary>
     private List<RouteLeg> plannedLegs;
 
@@ -114,9 +116,9 @@ public sealed partial class MainWindow
         };
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.gl()), ColumnSpacing = 16 };
         row.Children.Add(mapView);
-        var scroller = new ScrollViewer { Width = 380, Content = side };
-        Grid.SetColumn(scroller, 1);
-        row.Children.Add(scroller);
+        sideScroller = new ScrollViewer { Width = 380, Content = side };
+        Grid.SetColumn(sideScroller, 1);
+        row.Children.Add(sideScroller);
         ShowPanelPage(header, row);
 
         NormalizeLabels();

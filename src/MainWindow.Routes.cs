@@ -46,6 +46,11 @@ public sealed partial class MainWindow
             return;
         }
         File.Delete(path);
+        // The file's layer stays under MY PLACES, marked as deleted.
+        foreach (TrackLayer layer in routeLayer.Model.Tracks.Where(layer => layer.Key == Strings.cT() + Path.GetFileName(path)))
+        {
+            layer.Deleted = true;
+        }
         // A file of the same name imported later starts without the mark of this one.
         ConfigFile.SaveSetting(Strings.Fp() + Path.GetFileName(path), null);
         ReloadFileList();

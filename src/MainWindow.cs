@@ -430,14 +430,19 @@ public sealed partial class MainWindow : Window
                 }
                 File.Copy(source, target);
                 imported++;
+                if (currentStep == Step.Routes)
+                {
+                    AddLayer(routeLayer, Strings.cT(), target);
+                }
             }
             catch (Exception ex)
             {
                 SetStatus(Path.GetFileName(source) + Strings.ck() + ex.Message, true);
             }
         }
-        // The list is reloaded only while the routes step is showing.
-        if (currentStep == Step.Routes)
+        // The list is reloaded only while the routes step is showing and a file was copied, so an
+        // error stays in the status line.
+        if (currentStep == Step.Routes && imported > 0)
         {
             ReloadFileList();
         }
