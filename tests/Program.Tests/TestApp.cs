@@ -8,6 +8,8 @@ using Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(Program.Tests.TestApp))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+// One application for all tests: a new one per test lets work left over from the test before take its dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Program.Tests;
 

@@ -13,12 +13,16 @@ namespace Program.Tests;
 
 public class WindowTests
 {
+    private static MainWindow last;
+
+    /// <summary>A new window on Welcome; the window of the test before is closed, so its timers stop.</summary>
     internal static MainWindow Open()
     {
+        last?.Close();
         ConfigFile.SaveSetting(Localization.Strings.UserNameKey(), null);
-        var window = new MainWindow();
-        window.Show();
-        return window;
+        last = new MainWindow();
+        last.Show();
+        return last;
     }
 
     /// <summary>Presses and releases the left button over the middle of the control, as a user's click.</summary>
@@ -81,6 +85,7 @@ public class WindowTests
         again.Show();
         var card = ((Control)again.Get<ContentControl>("contentHost").Content!).GetLogicalDescendants().OfType<ActionCard>().Single();
         Assert.Contains(card.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text != null && t.Text.Contains("ANA"));
+        again.Close();
     }
 
     [AvaloniaFact]
