@@ -43,11 +43,12 @@ public sealed partial class MainWindow
     private async Task FindWatchAsync(PatchManager current)
     {
         PatchManager next = await Task.Run(() => PatchManager.Find(current));
-        if (next == session && PatchManager.LastError() == lastFindError)
+        string error = PatchManager.LastError();
+        if (next == session && error == lastFindError)
         {
             return;
         }
-        lastFindError = PatchManager.LastError();
+        lastFindError = error;
         session = next;
         hasWarning = next?.CatalogError != null;
         lastSerial = next?.Installed?.Version;
