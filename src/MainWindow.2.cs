@@ -218,9 +218,9 @@ public sealed partial class MainWindow : Window
             // The two move chips call AnimateSegmentAsync with offsets -1 and +1 for this row.
             stackPanel2.Children.Add(CreateActionChip(Localization.Strings.GN(), delegate { AnimateSegmentAsync(j, -1); }));
             stackPanel2.Children.Add(CreateActionChip(Localization.Strings.Gn(), delegate { AnimateSegmentAsync(j, 1); }));
-            // The edit chip opens leg j - 1, and the remove chip removes the waypoint at position
-            // j in Choices.
-            stackPanel2.Children.Add(CreateActionChip(Localization.Strings.GO(), delegate { BeginSegmentEdit(j - 1); }));
+            // The edit chip opens leg j, the leg that reaches this waypoint, and the remove chip
+            // removes the waypoint at position j in Choices.
+            stackPanel2.Children.Add(CreateActionChip(Localization.Strings.GO(), delegate { BeginSegmentEdit(j); }));
             stackPanel2.Children.Add(CreateActionChip(Localization.Strings.Go(), delegate { RemoveWaypoint(j); }));
             // Columns come from the string returned by DK(): the badge goes in column 0, the
             // caption and coordinates in 1, and the chips in 2.

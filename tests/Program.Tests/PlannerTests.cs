@@ -6,6 +6,7 @@ using App;
 using App.Map;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using CalnoRiaInstaller.Field;
 using Routing;
@@ -92,6 +93,15 @@ public class PlannerTests
             Assert.Equal(new[] { "Planner test.gpx" }, profile.Names);
             Assert.Equal(2, LinkParser.A(path, out _).bpe.Count);
             File.Delete(path);
+
+            // With a waypoint, its edit chip opens leg 0, which reaches it: a tap is then a point of that leg.
+            window.Call("AppendPoint", new GeoPoint(10.005, 20.00));
+            WindowTests.Click(window, window.Get<MenuAction>("primaryButton").button);
+            WindowTests.Click(window, window.Get<StackPanel>("pointList").GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == S.GO()));
+            window.Call("AddPointFromMap", new GeoPoint(10.002, 20.00));
+            Assert.Equal(0, profile.MaxItems);
+            Assert.Single(profile.Candidates);
+            Assert.Single(profile.Choices);
         }
         finally
         {
