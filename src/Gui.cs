@@ -385,6 +385,7 @@ internal sealed class StatusBadge : Avalonia.Controls.Grid
     {
         SetState(value);
         spinTimer.Stop();
+        subtitleText.Foreground = Palette.TextMuted;
         switch (value)
         {
             case StatusBadgeState.Waiting:
@@ -427,7 +428,8 @@ internal sealed class StatusBadge : Avalonia.Controls.Grid
                     indicator.Background = Palette.Red;
                     indicator.BorderThickness = new Avalonia.Thickness(0);
                     indicator.Child = Palette.CreateIcon(Palette.Ico.Cross, 16, Avalonia.Media.Brushes.White, 3);
-                    // Failed is the only state that also recolours the subtitle, setting it red.
+                    // Failed is the only state that also recolours the subtitle, setting it red; the others
+                    // restore the muted colour above.
                     subtitleText.Foreground = Palette.Red;
                     break;
                 }

@@ -75,7 +75,7 @@ public sealed class MapView
     /// Fractional zoom. ZoomAt keeps it on half steps, while SetView and FitBounds may leave any
     /// value inside their clamps.
     /// </summary>
-    private double zoomLevel = 3;
+    private double zoomLevel = MinZoom;
     /// <summary>
     /// Saved together with the four flags below and GridKind by SaveState. Its integer value
     /// indexes MapData.Profiles.
@@ -824,7 +824,7 @@ public sealed class MapView
     /// <summary>
     /// Millisecond clock for the beacon halo and the recording banner pulse.
     /// </summary>
-    private long Now() => Environment.TickCount;
+    private long Now() => Environment.TickCount64;
 
     /// <summary>
     /// True when a beacon or SOS beacon marker exists or a track is recording.

@@ -194,7 +194,8 @@ namespace App
             // If the artwork fails to load, the card still shows its background, fade and text.
             try
             {
-                var art = new Bitmap(AssetLoader.Open(new Uri(Strings.In())));
+                using var stream = AssetLoader.Open(new Uri(Strings.In()));
+                var art = new Bitmap(stream);
                 // UniformToFill anchored top-right fills the card, so any overflow is cut from the
                 // left and bottom.
                 grid.Children.Add(new Image { Source = art, Stretch = Stretch.UniformToFill,
