@@ -65,5 +65,5 @@ internal static class BackendClient
     public static string Resolve(string path) => new Uri(BaseAddress, path).AbsoluteUri;
 
     /// <summary>The map whose key is given, or null.</summary>
-    public static Manifest FindRecord(List<Manifest> manifests, string key) => manifests.FirstOrDefault(manifest => manifest.Key == key);
+    public static Manifest FindMap(List<Manifest> manifests, string key) => manifests.FirstOrDefault(manifest => manifest.Key == key);
 }

@@ -27,9 +27,9 @@ namespace App
         /// The path here is a plain array rather than params because C# only allows a params
         /// parameter in the last position.
         /// </summary>
-        void DownloadFiles(string[] path, string source, string target, Action<long, long> progress);
+        void SendFile(string[] path, string source, string target, Action<long, long> progress);
         string[] ListFiles(params string[] folder);
-        void DeleteFiles(params string[] path);
+        void DeleteFile(params string[] path);
     }
 
     public interface ITrackRenderer

@@ -170,7 +170,7 @@ public static class CoordinateParser
     }
 
     /// <summary>Initial bearing in degrees clockwise from north, 0 up to 360.</summary>
-    public static double a(GeoPoint from, GeoPoint to)
+    public static double Bearing(GeoPoint from, GeoPoint to)
     {
         double dLon = (to.Lon - from.Lon) * Rad;
         double y = Math.Sin(dLon) * Math.Cos(to.Lat * Rad), x = Math.Cos(from.Lat * Rad) * Math.Sin(to.Lat * Rad) - Math.Sin(from.Lat * Rad) * Math.Cos(to.Lat * Rad) * Math.Cos(dLon);
@@ -178,7 +178,7 @@ public static class CoordinateParser
     }
 
     /// <summary>The nearest of the eight compass points.</summary>
-    public static string A(double heading) =>
+    public static string CompassPoint(double heading) =>
         new[] { Strings.CompassN(), Strings.CompassNE(), Strings.CompassE(), Strings.CompassSE(), Strings.CompassS(), Strings.CompassSW(), Strings.CompassW(), Strings.CompassNW() }
             [(int)Math.Round((heading % 360 + 360) % 360 / 45) % 8];
 

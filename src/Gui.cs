@@ -234,7 +234,7 @@ internal sealed class OptionCard : Avalonia.Controls.Border
         Avalonia.Controls.TextBlock titleText = new()
         {
             Text = title.ToUpperInvariant(),
-            FontFamily = StatusPanel.UiFont,
+            FontFamily = UiFonts.UiFont,
             FontSize = 26,
             Foreground = Palette.TextPrimary,
             TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis

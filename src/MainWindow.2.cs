@@ -125,9 +125,9 @@ public sealed partial class MainWindow : Window
         {
             // The default caption numbers the point by its coming position: with two waypoints
             // already listed, the new one gets number 3.
-            profile.Choices.Add(new ChoiceItem
+            profile.Choices.Add(new PlannerWaypoint
             {
-                Choice = point,
+                Point = point,
                 Caption = Localization.Strings.GK() + (profile.Choices.Count + 1)
             });
             codeBox.Text = Localization.Strings.f();
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window
             // j copies the loop index because the chip delegates run later; capturing i itself
             // would give every row the final value of i.
             int j = i;
-            ChoiceItem num = profile.Choices[i];
+            PlannerWaypoint num = profile.Choices[i];
             var child = new Border
             {
                 Width = 20.0,
@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
             };
             var stackPanel = new StackPanel();
             stackPanel.Children.Add(Palette.CreateText(num.Caption, Palette.TextPrimary, 14.0, FontWeight.SemiBold));
-            stackPanel.Children.Add(Palette.CreateText(CoordinateParser.Format(num.Choice, 10), Palette.TextMuted, 12.5));
+            stackPanel.Children.Add(Palette.CreateText(CoordinateParser.Format(num.Point, 10), Palette.TextMuted, 12.5));
             var stackPanel2 = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -256,7 +256,7 @@ public sealed partial class MainWindow : Window
         {
             profile.StartBound.Value
         };
-        list.AddRange(profile.Choices.Select((ChoiceItem item) => item.Choice));
+        list.AddRange(profile.Choices.Select((PlannerWaypoint item) => item.Point));
         list.Add(profile.EndBound.Value);
         return list;
     }
@@ -478,11 +478,11 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        foreach (ChoiceItem item4 in profile.Choices)
+        foreach (PlannerWaypoint item4 in profile.Choices)
         {
             biz.Markers.Add(new MapMarker
             {
-                Position = item4.Choice,
+                Position = item4.Point,
                 Kind = MarkerKind.Pin,
                 Label = item4.Caption
             });
@@ -608,7 +608,7 @@ public sealed partial class MainWindow : Window
         {
             (profile.StartBound.Value, Localization.Strings.Gq())
         };
-        list.AddRange(profile.Choices.Select((ChoiceItem item) => (item.Choice, item.Caption)));
+        list.AddRange(profile.Choices.Select((PlannerWaypoint item) => (item.Point, item.Caption)));
         list.Add((profile.EndBound.Value, Localization.Strings.GR()));
         return RouteExporter.Build(title, profile.Entries, list, profile.Weights);
     }

@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
             var position = new GeoPoint(GetNumber(last, Localization.Strings.gX()), GetNumber(last, Localization.Strings.gx()));
             fetchJob.Update(CoordinateParser.Format(position, 10), position.ToString(), Palette.Amber);
             double heading = double.NaN;
-            // Heading comes from the last two track points and only when A() on them exceeds 3, so
+            // Heading comes from the last two track points and only when Distance() between them exceeds 3, so
             // a near-stationary pair leaves heading as NaN.
             if (points.Count > 1)
             {
@@ -319,7 +319,7 @@ public sealed partial class MainWindow : Window
                 var to = new GeoPoint(current[0], current[1]);
                 if (CoordinateParser.Distance(from, to) > 3)
                 {
-                    heading = CoordinateParser.a(from, to);
+                    heading = CoordinateParser.Bearing(from, to);
                 }
             }
             double altitude = GetNumber(last, Localization.Strings.gY());
@@ -330,12 +330,12 @@ public sealed partial class MainWindow : Window
                 ? Localization.Strings.y() + heading.ToString(Localization.Strings.BK()) + Localization.Strings.gy()
                 : Localization.Strings.f();
             string compassText = !double.IsNaN(heading)
-                ? CoordinateParser.A(heading) + Localization.Strings.GW()
+                ? CoordinateParser.CompassPoint(heading) + Localization.Strings.GW()
                 : Localization.Strings.f();
             elevationCard.Update(altitudeText + headingText, compassText, Palette.TextPrimary);
 
             double distanceKm = 0;
-            // Sums A() over each consecutive pair divided by 1000; with zero or one point the loop
+            // Sums Distance() over each consecutive pair divided by 1000; with zero or one point the loop
             // does not run and the total stays 0.
             for (int index = 1; index < points.Count; index++)
             {

@@ -392,7 +392,7 @@ public sealed partial class
                         Strings.DW(
                         ),
                         Strings.Dw() +
-                        pairedDevice!.Profile.A +
+                        pairedDevice!.Profile.Name +
                         Strings.DX(
                         ),
                         true
@@ -590,7 +590,7 @@ public sealed partial class
 
     /// <summary>
     /// Builds the one-line status shown in the ActionCard by stepping through the session's state.
-    /// With no session it shows PatchManager.LastError, or the Strings.dg label when there is none.
+    /// With no session it shows AttachedWatch.LastError, or the Strings.dg label when there is none.
     /// Otherwise it starts from the current release's a, or session.Name, and appends a different
     /// suffix for the no-error case, the not-installed case and the installed case.
     /// </summary>
@@ -599,7 +599,7 @@ public sealed partial class
         if (session ==
             null) {
             return
-                PatchManager.LastError(
+                AttachedWatch.LastError(
                 ) ??
                 Strings.dg();
         }
@@ -1080,14 +1080,14 @@ public sealed partial class
             return;
         }
 
-        // No session: amber title, detail from PatchManager.LastError or a default label, and the
+        // No session: amber title, detail from AttachedWatch.LastError or a default label, and the
         // overlay is disabled.
         if (session ==
             null) {
             statusTitle.Foreground =
                 Palette.Amber;
             statusTitle.Text =
-                PatchManager.LastError(
+                AttachedWatch.LastError(
                 ) !=
                 null
                     ? Strings.du(
@@ -1095,7 +1095,7 @@ public sealed partial class
                     : Strings.dU(
                     );
             detailText.Text =
-                PatchManager.LastError(
+                AttachedWatch.LastError(
                 ) ??
                 Strings.dV();
             loadingOverlay.IsEnabled =
@@ -1150,7 +1150,7 @@ public sealed partial class
                    session.Version(
                    ) +
                    Strings.dY()
-                 : session.Status(
+                 : session.InstalledAppText(
                    ) ==
                    null
                      ? (session.CurrentRelease(
@@ -1166,7 +1166,7 @@ public sealed partial class
                        )}" +
                        (Strings.y(
                         )) +
-                       $"{session.Status(
+                       $"{session.InstalledAppText(
                          )}" +
                        Strings.dx(
                        ) +
@@ -1311,10 +1311,10 @@ public sealed partial class
                 0,
                 12
             );
-        // waiter.Key comes from session.StatusMessage, or the Strings.Ea label when there is no
+        // waiter.Key comes from session.Model, or the Strings.Ea label when there is no
         // session or no message.
         waiter.Key =
-            session?.StatusMessage(
+            session?.Model(
             ) ??
             Strings.Ea(
             );

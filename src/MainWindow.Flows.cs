@@ -51,7 +51,7 @@ public sealed partial class MainWindow
         contentHost.Content = card;
     }
 
-    /// <summary>Installing: one badge per part, each through IFileStore.DownloadFiles.</summary>
+    /// <summary>Installing: one badge per part, each through IFileStore.SendFile.</summary>
     private async void ShowInstallProgress()
     {
         SetHeader(Strings.InstallingTitle(), Strings.InstallingSubtitle());
@@ -77,7 +77,7 @@ public sealed partial class MainWindow
             flowResult = Strings.NothingInstalled();
             return;
         }
-        PatchManager watch = session;
+        AttachedWatch watch = session;
         cancelSource = new CancellationTokenSource();
         CancellationToken cancel = cancelSource.Token;
         isBusy = true;

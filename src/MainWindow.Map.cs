@@ -56,8 +56,8 @@ public sealed partial class MainWindow
     /// <summary>Add each route file of the data folder to the map as a layer under MY PLACES.</summary>
     private void LoadLayers(MapHost map, string name)
     {
-        Directory.CreateDirectory(PlatformPaths.DataFilePath);
-        foreach (string file in Directory.GetFiles(PlatformPaths.DataFilePath, Strings.FM()).OrderBy(DelegateCache.Instance.GetFileNameOnly))
+        Directory.CreateDirectory(PlatformPaths.RoutesFolder);
+        foreach (string file in Directory.GetFiles(PlatformPaths.RoutesFolder, Strings.FM()).OrderBy(DelegateCache.Instance.GetFileNameOnly))
         {
             AddLayer(map, name, file);
         }
@@ -71,13 +71,13 @@ public sealed partial class MainWindow
         {
             // The key joins the map's name and the file name, so each map remembers which
             // layers it shows. A file that fails to parse is left out.
-            TrackSession track = LinkParser.A(file, out _);
+            TrackSession track = GpxFile.Read(file, out _);
             uint color = colors[map.Model.Tracks.Count % colors.Length];
-            var points = track.bpe.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
-            TrackLayer layer = map.Model.AddTrack(name + Path.GetFileName(file), track.bpd, color);
-            layer.Info = (track.B / 1000d).ToString(Strings.Fm()) + Strings.cW();
-            layer.Lines.Add(new MapPolyline { Points = points, Color = color, Width = 3f, Label = track.bpd });
-            layer.Pins.AddRange(track.bpf.Select(w => new MapMarker { Position = new GeoPoint(w.Percent, w.Rate), Kind = MarkerKind.Dot, Label = w.Label, Color = color }));
+            var points = track.Points.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
+            TrackLayer layer = map.Model.AddTrack(name + Path.GetFileName(file), track.Name, color);
+            layer.Info = (track.Distance / 1000d).ToString(Strings.Fm()) + Strings.cW();
+            layer.Lines.Add(new MapPolyline { Points = points, Color = color, Width = 3f, Label = track.Name });
+            layer.Pins.AddRange(track.Waypoints.Select(w => new MapMarker { Position = new GeoPoint(w.Lat, w.Lon), Kind = MarkerKind.Dot, Label = w.Label, Color = color }));
         }
         catch
         {

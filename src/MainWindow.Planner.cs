@@ -198,12 +198,12 @@ public sealed partial class MainWindow
     /// <summary>The waypoints in the order that makes the straight path from start to end shortest.</summary>
     private void OrderWaypoints()
     {
-        IEnumerable<List<ChoiceItem>> Orders(List<ChoiceItem> items) => items.Count == 0
-            ? new[] { new List<ChoiceItem>() }
+        IEnumerable<List<PlannerWaypoint>> Orders(List<PlannerWaypoint> items) => items.Count == 0
+            ? new[] { new List<PlannerWaypoint>() }
             : items.SelectMany(first => Orders(items.Where(item => item != first).ToList()).Select(rest => rest.Prepend(first).ToList()));
-        double Length(List<ChoiceItem> order)
+        double Length(List<PlannerWaypoint> order)
         {
-            var points = order.Select(item => item.Choice).Prepend(profile.StartBound.Value).Append(profile.EndBound.Value).ToList();
+            var points = order.Select(item => item.Point).Prepend(profile.StartBound.Value).Append(profile.EndBound.Value).ToList();
             return Enumerable.Range(1, points.Count - 1).Sum(i => CoordinateParser.Distance(points[i - 1], points[i]));
         }
         profile.Choices = Orders(profile.Choices).MinBy(Length);
@@ -235,8 +235,8 @@ public sealed partial class MainWindow
     {
         string title = BuildTitle();
         string name = string.Concat(title.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + Localization.Strings.Fs();
-        string path = Path.Combine(PlatformPaths.DataFilePath, name);
-        Directory.CreateDirectory(PlatformPaths.DataFilePath);
+        string path = Path.Combine(PlatformPaths.RoutesFolder, name);
+        Directory.CreateDirectory(PlatformPaths.RoutesFolder);
         File.WriteAllText(path, ComputeReport(title));
         if (!profile.Names.Contains(name))
         {
@@ -250,7 +250,7 @@ public sealed partial class MainWindow
     /// <summary>Saves the route, then copies the file into the watch's route folder; without a watch it says so.</summary>
     private async void SendRouteToWatch()
     {
-        PatchManager current = session;
+        AttachedWatch current = session;
         if (!HasWatchOrSay(current))
         {
             return;

@@ -25,23 +25,23 @@ public sealed partial class MainWindow
         BuildPanelLayout(header, map, Strings.PoisMapName());
         map.Model.SetView(new GeoPoint(3.24, 101.88), 11);
         var entries = new List<ListEntry>();
-        Directory.CreateDirectory(PlatformPaths.DataFilePath);
-        foreach (string file in Directory.GetFiles(PlatformPaths.DataFilePath, Strings.FM()).OrderBy(Path.GetFileName))
+        Directory.CreateDirectory(PlatformPaths.RoutesFolder);
+        foreach (string file in Directory.GetFiles(PlatformPaths.RoutesFolder, Strings.FM()).OrderBy(Path.GetFileName))
         {
             TrackSession track;
             try
             {
-                track = LinkParser.A(file, out _);
+                track = GpxFile.Read(file, out _);
             }
             catch
             {
                 // A file that cannot be read has no points to offer; the Routes page shows it red.
                 continue;
             }
-            foreach (TrackWaypoint waypoint in track.bpf)
+            foreach (TrackWaypoint waypoint in track.Waypoints)
             {
-                var point = new GeoPoint(waypoint.Percent, waypoint.Rate);
-                var entry = new ListEntry { Title = waypoint.Label ?? Strings.f(), Subtitle = track.bpd + Strings.Dg() + CoordinateParser.Format(point, 10), Payload = point, Accent = Palette.Amber };
+                var point = new GeoPoint(waypoint.Lat, waypoint.Lon);
+                var entry = new ListEntry { Title = waypoint.Label ?? Strings.f(), Subtitle = track.Name + Strings.Dg() + CoordinateParser.Format(point, 10), Payload = point, Accent = Palette.Amber };
                 entries.Add(entry);
                 map.Model.Markers.Add(new MapMarker { Position = point, Kind = MarkerKind.Pin, Label = entry.Title, Payload = entry });
             }

@@ -22,7 +22,7 @@ namespace App;
 public sealed partial class MainWindow
 {
     private MapHost routeLayer, secondRouteView;
-    private string scanDirectory = PlatformPaths.ActivityPath;
+    private string scanDirectory = PlatformPaths.ActivitiesFolder;
     /// <summary>The title of the watch whose activities were copied last.</summary>
     private string lastPath;
 
@@ -81,7 +81,7 @@ public sealed partial class MainWindow
     private async void ConnectDeviceAsync()
     {
         string path = GetSelectionOrSay<string>();
-        PatchManager watch = session;
+        AttachedWatch watch = session;
         if (path == null || !HasWatchOrSay(watch))
         {
             return;
@@ -115,7 +115,7 @@ public sealed partial class MainWindow
         Reading reading;
         try
         {
-            reading = Channels.Read(path);
+            reading = FitFile.Read(path);
         }
         catch (Exception ex)
         {
@@ -130,7 +130,7 @@ public sealed partial class MainWindow
     /// <summary>Copies the activity files of the watch that the scan folder does not have yet.</summary>
     private async void SyncActivitiesAsync()
     {
-        PatchManager watch = session;
+        AttachedWatch watch = session;
         if (!HasWatchOrSay(watch))
         {
             return;
@@ -166,7 +166,7 @@ public sealed partial class MainWindow
 
     private void ExportRoute()
     {
-        Reading reading = GetSelectionOrSay<EntryWrapper>()?.Detail;
+        Reading reading = GetSelectionOrSay<EntryWrapper>()?.Reading;
         if (reading != null)
         {
             SaveAsRoute(reading);
@@ -193,14 +193,14 @@ public sealed partial class MainWindow
             int linked = 0;
             foreach (EntryWrapper entry in itemList.Items.OfType<ListEntry>().Select(row => row.Payload as EntryWrapper))
             {
-                if (entry?.Label == null || entry.Detail?.bqe == null)
+                if (entry?.FilePath == null || entry.Reading?.Start == null)
                 {
                     continue;
                 }
-                long start = new DateTimeOffset(entry.Detail.bqe.Value).ToUnixTimeSeconds();
-                if (sessions.Any(item => start <= item.end && start + (long)entry.Detail.bqg >= item.start))
+                long start = new DateTimeOffset(entry.Reading.Start.Value).ToUnixTimeSeconds();
+                if (sessions.Any(item => start <= item.end && start + (long)entry.Reading.Duration >= item.start))
                 {
-                    ConfigFile.SaveSetting(Strings.FX() + Path.GetFileName(entry.Label), id);
+                    ConfigFile.SaveSetting(Strings.FX() + Path.GetFileName(entry.FilePath), id);
                     linked++;
                 }
             }
@@ -225,9 +225,9 @@ public sealed partial class MainWindow
         {
             return;
         }
-        Reading reading = entry.Detail;
-        string details = reading == null ? Strings.Fw() : DescribeFile(reading) + Environment.NewLine + reading.bqj.Count + Strings.ActivitySamples();
-        await Dialogs.ShowChoiceAsync(this, reading?.a() ?? Path.GetFileName(entry.Label), details + Environment.NewLine + entry.Label, Strings.gf());
+        Reading reading = entry.Reading;
+        string details = reading == null ? Strings.Fw() : DescribeFile(reading) + Environment.NewLine + reading.Samples.Count + Strings.ActivitySamples();
+        await Dialogs.ShowChoiceAsync(this, reading?.DisplayName() ?? Path.GetFileName(entry.FilePath), details + Environment.NewLine + entry.FilePath, Strings.gf());
     }
 
     /// <summary>Two activities built here, without files, for the demonstration option; the first is linked.</summary>
@@ -236,18 +236,18 @@ public sealed partial class MainWindow
         var entries = new List<ListEntry>();
         for (int sample = 0; sample < 2; sample++)
         {
-            var reading = new Reading { bqe = DateTime.UtcNow.Date.AddDays(-1 - 2 * sample).AddHours(7), bqf = 5200 - 1400 * sample, bqg = 5600 - 2000 * sample, bqh = 310 - 120 * sample };
+            var reading = new Reading { Start = DateTime.UtcNow.Date.AddDays(-1 - 2 * sample).AddHours(7), Distance = 5200 - 1400 * sample, Duration = 5600 - 2000 * sample, Ascent = 310 - 120 * sample };
             for (int index = 0; index < 40; index++)
             {
-                reading.bqj.Add(new ReadingSample
+                reading.Samples.Add(new ReadingSample
                 {
                     Lat = 3.225 + sample * 0.02 + index * 0.0009 + Math.Sin(index / 4.0) * 0.0012,
                     Lon = 101.865 + index * 0.0008 + Math.Cos(index / 5.0) * 0.001,
                     Height = 420 + index * (8 - 3 * sample),
-                    Time = reading.bqe.Value.AddSeconds(index * 140),
+                    Time = reading.Start.Value.AddSeconds(index * 140),
                 });
             }
-            entries.Add(CreateListRow(new EntryWrapper { Detail = reading }, sample == 0));
+            entries.Add(CreateListRow(new EntryWrapper { Reading = reading }, sample == 0));
         }
         itemList.ItemsSource = entries;
         SetStatus(Strings.ActivitiesSamples(), false);
@@ -255,8 +255,8 @@ public sealed partial class MainWindow
 
     private ListEntry CreateListRow(EntryWrapper entry, bool linked) => new()
     {
-        Title = entry.Detail.a(),
-        Subtitle = DescribeFile(entry.Detail),
+        Title = entry.Reading.DisplayName(),
+        Subtitle = DescribeFile(entry.Reading),
         Payload = entry,
         Hint = linked ? Strings.ActivityLinked() : Strings.f(),
         Accent = Palette.Green,
@@ -273,7 +273,7 @@ public sealed partial class MainWindow
         return tag;
     }
 
-    private bool HasWatchOrSay(PatchManager watch)
+    private bool HasWatchOrSay(AttachedWatch watch)
     {
         if (watch == null)
         {
@@ -285,14 +285,14 @@ public sealed partial class MainWindow
     /// <summary>Writes the activity's track as a route file and imports it into the data folder.</summary>
     private void SaveAsRoute(Reading reading)
     {
-        if (!reading.A())
+        if (!reading.HasTrack())
         {
             SetStatus(Strings.ActivityHasNoTrack(), true);
             return;
         }
         string folder = Directory.CreateTempSubdirectory().FullName;
-        string file = Path.Combine(folder, string.Join("_", reading.a().Split(Path.GetInvalidFileNameChars())) + Strings.Fs());
-        LinkParser.Save(reading, file);
+        string file = Path.Combine(folder, string.Join("_", reading.DisplayName().Split(Path.GetInvalidFileNameChars())) + Strings.Fs());
+        GpxFile.Save(reading, file);
         ImportFiles(new[] { file });
         Directory.Delete(folder, true);
     }
@@ -311,8 +311,8 @@ public sealed partial class MainWindow
         /// <summary>Creates the activity folder and opens it in the system's file manager.</summary>
         public void EnsureDataFolder()
         {
-            Directory.CreateDirectory(PlatformPaths.ActivityPath);
-            PlatformPaths.OpenUrl(PlatformPaths.ActivityPath);
+            Directory.CreateDirectory(PlatformPaths.ActivitiesFolder);
+            PlatformPaths.OpenUrl(PlatformPaths.ActivitiesFolder);
         }
 
         public bool HasLinkedSource(ListEntry entry) => entry.Hint == Strings.ActivityLinked();

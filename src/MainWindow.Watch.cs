@@ -17,7 +17,7 @@ namespace App;
 
 public sealed partial class MainWindow
 {
-    private PatchManager session;
+    private AttachedWatch session;
     private PairedDevice pairedDevice;
     private List<Manifest> routes;
     private bool hasWarning;
@@ -40,10 +40,10 @@ public sealed partial class MainWindow
     /// <summary>Looks for the watch (reading it anew when reread) unless a look is running, and shows a change.</summary>
     private Task PollWatchAsync(bool reread) => watchPoll.IsCompleted ? watchPoll = FindWatchAsync(reread ? null : session) : watchPoll;
 
-    private async Task FindWatchAsync(PatchManager current)
+    private async Task FindWatchAsync(AttachedWatch current)
     {
-        PatchManager next = await Task.Run(() => PatchManager.Find(current));
-        string error = PatchManager.LastError();
+        AttachedWatch next = await Task.Run(() => AttachedWatch.Find(current));
+        string error = AttachedWatch.LastError();
         if (next == session && error == lastFindError)
         {
             return;
@@ -69,12 +69,12 @@ public sealed partial class MainWindow
     }
 
     /// <summary>The map's file for this watch, or null.</summary>
-    private Record GetWatchRecord(Manifest manifest) => session != null && manifest.Entries.TryGetValue(session.StatusMessage(), out Record record) ? record : null;
+    private Record GetWatchRecord(Manifest manifest) => session != null && manifest.Entries.TryGetValue(session.Model(), out Record record) ? record : null;
 
     /// <summary>Puts the selected map on the watch and makes it current.</summary>
     private async void ImportRouteAsync()
     {
-        PatchManager current = session;
+        AttachedWatch current = session;
         if (GetSelectedTag<Manifest>() is not { } manifest || GetWatchRecord(manifest) is not { } record)
         {
             return;
@@ -115,8 +115,8 @@ public sealed partial class MainWindow
     /// <summary>Removes the current map from the watch; the watch then has none.</summary>
     private async void ClearSelection()
     {
-        PatchManager current = session;
-        if (current == null || routes == null || BackendClient.FindRecord(routes, GetCurrentRoot()) is not { } manifest)
+        AttachedWatch current = session;
+        if (current == null || routes == null || BackendClient.FindMap(routes, GetCurrentRoot()) is not { } manifest)
         {
             return;
         }
@@ -125,7 +125,7 @@ public sealed partial class MainWindow
             await Task.Run(() =>
             {
                 using IFileStore store = current.OpenStore();
-                store.DeleteFiles(Strings.WatchMapsFolder(), manifest.File);
+                store.DeleteFile(Strings.WatchMapsFolder(), manifest.File);
             });
             ConfigFile.SaveSetting(Strings.Cz() + current.Title(), Strings.f());
             RefreshList2();
@@ -241,6 +241,6 @@ public sealed partial class MainWindow
         }
 
         /// <summary>The current map's name from the catalog.</summary>
-        public void UpdateDetailText() => DetailText.Text = BackendClient.FindRecord(Owner.routes, Key)?.DisplayName ?? Key;
+        public void UpdateDetailText() => DetailText.Text = BackendClient.FindMap(Owner.routes, Key)?.DisplayName ?? Key;
     }
 }

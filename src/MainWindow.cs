@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
     {
         var context = new LibraryCheckContext();
         context.Owner = this;
-        context.SearchKey = session?.StatusMessage() ?? Strings.Ea();
+        context.SearchKey = session?.Model() ?? Strings.Ea();
         // With no routes loaded yet, this only shows a waiting status and starts RunInstallAsync
         // with the context's CheckLibrary and OnLibraryError callbacks, then returns without
         // touching the list.
@@ -127,7 +127,7 @@ public sealed partial class MainWindow : Window
         }
         itemList.ItemsSource = entries;
         // The current manifest is looked up by the same stored root, so the status can name it.
-        Manifest current = BackendClient.FindRecord(routes, context.Name);
+        Manifest current = BackendClient.FindMap(routes, context.Name);
         string status;
         if (entries.Count != 0)
         {
@@ -180,7 +180,7 @@ public sealed partial class MainWindow : Window
         // Rows are added in order from index 0, so the order of the AddRow calls below is the
         // order shown on the card.
         panel.RowIndex = 0;
-        PatchManager current = session;
+        AttachedWatch current = session;
         panel.AddRow(
             Strings.ey(),
             current == null
@@ -306,8 +306,8 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                TrackSession track = LinkParser.A(path, out _);
-                List<GeoPoint> points = track.bpe.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
+                TrackSession track = GpxFile.Read(path, out _);
+                List<GeoPoint> points = track.Points.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
                 // A route with fewer than two points draws nothing: no line, no waypoints and no
                 // end markers.
                 if (points.Count > 1)
@@ -317,13 +317,13 @@ public sealed partial class MainWindow : Window
                         Points = points,
                         Color = 0xFF00E5FFu,
                         Width = 4f,
-                        Label = track.bpd,
+                        Label = track.Name,
                     });
-                    foreach (var waypoint in track.bpf)
+                    foreach (var waypoint in track.Waypoints)
                     {
                         map.Markers.Add(new MapMarker
                         {
-                            Position = new GeoPoint(waypoint.Percent, waypoint.Rate),
+                            Position = new GeoPoint(waypoint.Lat, waypoint.Lon),
                             Kind = MarkerKind.Dot,
                             Label = waypoint.Label,
                         });
@@ -349,26 +349,26 @@ public sealed partial class MainWindow : Window
         var filter = new ItemKeyFilter();
         // Creating the folder first keeps GetFiles from failing when the data folder does not
         // exist yet.
-        Directory.CreateDirectory(PlatformPaths.DataFilePath);
+        Directory.CreateDirectory(PlatformPaths.RoutesFolder);
         var entries = new List<ListEntry>();
-        foreach (string file in Directory.GetFiles(PlatformPaths.DataFilePath, Strings.FM())
+        foreach (string file in Directory.GetFiles(PlatformPaths.RoutesFolder, Strings.FM())
                      .OrderBy(DelegateCache.Instance.GetFileNameOnly))
         {
             try
             {
-                TrackSession track = LinkParser.A(file, out _);
-                // B is divided by 1000 before formatting; for example, 12345 becomes 12.345.
-                string distance = (track.B / 1000d).ToString(Strings.Fm()) + Strings.cW();
-                // The bracketed range of b and C is added only when bpg is set.
-                string range = track.bpg
-                    ? Strings.FN() + track.b.ToString(Strings.BK()) + Strings.Fn() + track.C.ToString(Strings.BK()) + Strings.FO()
+                TrackSession track = GpxFile.Read(file, out _);
+                // Distance is divided by 1000 before formatting; for example, 12345 becomes 12.345.
+                string distance = (track.Distance / 1000d).ToString(Strings.Fm()) + Strings.cW();
+                // The bracketed range of MinHeight and MaxHeight is added only when HasHeights is set.
+                string range = track.HasHeights
+                    ? Strings.FN() + track.MinHeight.ToString(Strings.BK()) + Strings.Fn() + track.MaxHeight.ToString(Strings.BK()) + Strings.FO()
                     : Strings.f();
-                string waypoints = track.bpf.Count > 0
-                    ? Strings.Dg() + track.bpf.Count + Strings.Fo() + (track.bpf.Count == 1 ? Strings.f() : Strings.FP())
+                string waypoints = track.Waypoints.Count > 0
+                    ? Strings.Dg() + track.Waypoints.Count + Strings.Fo() + (track.Waypoints.Count == 1 ? Strings.f() : Strings.FP())
                     : Strings.f();
                 entries.Add(new ListEntry
                 {
-                    Title = track.bpd,
+                    Title = track.Name,
                     Payload = file,
                     Subtitle = distance + range + waypoints,
                     Hint = ConfigFile.ReadSetting(Strings.Fp() + Path.GetFileName(file)) != null ? Strings.FQ() : Strings.f(),
@@ -408,7 +408,7 @@ public sealed partial class MainWindow : Window
     /// <summary>Copy route files into the data folder, numbering names that are already taken.</summary>
     internal void ImportFiles(IEnumerable<string> paths)
     {
-        Directory.CreateDirectory(PlatformPaths.DataFilePath);
+        Directory.CreateDirectory(PlatformPaths.RoutesFolder);
         int imported = 0;
         foreach (string source in paths)
         {
@@ -416,15 +416,15 @@ public sealed partial class MainWindow : Window
             {
                 // Each file is parsed before copying, so a file that throws is reported and never
                 // copied, and the loop moves on to the next one.
-                LinkParser.A(source, out _);
-                string target = Path.Combine(PlatformPaths.DataFilePath, Path.GetFileName(source));
+                GpxFile.Read(source, out _);
+                string target = Path.Combine(PlatformPaths.RoutesFolder, Path.GetFileName(source));
                 int suffix = 2;
                 // A taken name is retried with a counter starting at 2 and the suffix text from
                 // Strings.Fs(), so if both the plain name and counter 2 exist, counter 3 is used.
                 while (File.Exists(target))
                 {
                     target = Path.Combine(
-                        PlatformPaths.DataFilePath,
+                        PlatformPaths.RoutesFolder,
                         Path.GetFileNameWithoutExtension(source) + Strings.ay() + suffix + Strings.Fs());
                     suffix++;
                 }
@@ -487,9 +487,9 @@ public sealed partial class MainWindow : Window
     private void LoadSourceFiles(string status = null)
     {
         var entries = new List<ListEntry>();
-        // Channels.A yields one path and reading pair per file in the scan folder, and a null
+        // FitFile.ReadFolder yields one path and reading pair per file in the scan folder, and a null
         // reading marks a file that could not be read.
-        foreach ((string path, Reading reading) in Channels.A(scanDirectory))
+        foreach ((string path, Reading reading) in FitFile.ReadFolder(scanDirectory))
         {
             string fileName = Path.GetFileName(path);
             if (reading == null)
@@ -498,7 +498,7 @@ public sealed partial class MainWindow : Window
                 {
                     Title = Path.GetFileNameWithoutExtension(path),
                     Subtitle = Strings.Fw(),
-                    Payload = new EntryWrapper { Label = path },
+                    Payload = new EntryWrapper { FilePath = path },
                     Hint = Strings.FR(),
                     Accent = Palette.Red,
                 });
@@ -506,7 +506,7 @@ public sealed partial class MainWindow : Window
             else
             {
                 entries.Add(CreateListRow(
-                    new EntryWrapper { Label = path, Detail = reading },
+                    new EntryWrapper { FilePath = path, Reading = reading },
                     ConfigFile.ReadSetting(Strings.FX() + fileName) != null));
             }
         }
@@ -540,18 +540,18 @@ public sealed partial class MainWindow : Window
         MapView map = secondRouteView.Model;
         map.Lines.Clear();
         map.Markers.Clear();
-        Reading reading = GetSelectedTag<EntryWrapper>()?.Detail;
-        // Draws only when reading.A() returns true for the selected entry; otherwise the map stays
+        Reading reading = GetSelectedTag<EntryWrapper>()?.Reading;
+        // Draws only when reading.HasTrack() returns true for the selected entry; otherwise the map stays
         // cleared.
-        if (reading != null && reading.A())
+        if (reading != null && reading.HasTrack())
         {
-            List<GeoPoint> points = reading.bqj.Select(DelegateCache.Instance.SampleToCanvasPoint).ToList();
+            List<GeoPoint> points = reading.Samples.Select(DelegateCache.Instance.SampleToCanvasPoint).ToList();
             map.Lines.Add(new MapPolyline
             {
                 Points = points,
                 Color = 0xFF00E5FFu,
                 Width = 4f,
-                Label = reading.a(),
+                Label = reading.DisplayName(),
             });
             map.Markers.Add(new MapMarker { Position = points[0], Kind = MarkerKind.Start });
             map.Markers.Add(new MapMarker { Position = points[points.Count - 1], Kind = MarkerKind.End });
@@ -564,24 +564,24 @@ public sealed partial class MainWindow : Window
     private static string DescribeFile(Reading reading)
     {
         var parts = new List<string>();
-        if (reading.bqe.HasValue)
+        if (reading.Start.HasValue)
         {
             // The start time is converted to local time and formatted with the invariant culture.
-            parts.Add(reading.bqe.Value.ToLocalTime().ToString(Strings.Fz(), CultureInfo.InvariantCulture));
+            parts.Add(reading.Start.Value.ToLocalTime().ToString(Strings.Fz(), CultureInfo.InvariantCulture));
         }
-        parts.Add((reading.bqf / 1000d).ToString(Strings.Fm()) + Strings.cW());
-        if (reading.bqg > 0)
+        parts.Add((reading.Distance / 1000d).ToString(Strings.Fm()) + Strings.cW());
+        if (reading.Duration > 0)
         {
             // Durations of 3600 seconds or more use the hour format and suffix; for example, 4000
             // seconds takes the hour format and 900 seconds the shorter one.
-            bool hours = reading.bqg >= 3600;
-            parts.Add(TimeSpan.FromSeconds(reading.bqg).ToString(hours ? Strings.fa() : Strings.fA(), CultureInfo.InvariantCulture)
+            bool hours = reading.Duration >= 3600;
+            parts.Add(TimeSpan.FromSeconds(reading.Duration).ToString(hours ? Strings.fa() : Strings.fA(), CultureInfo.InvariantCulture)
                 + (hours ? Strings.fb() : Strings.fB()));
         }
         // The extra figure appears only when it has a value greater than zero.
-        if (reading.bqh.HasValue && reading.bqh.Value > 0)
+        if (reading.Ascent.HasValue && reading.Ascent.Value > 0)
         {
-            parts.Add(Strings.fC() + reading.bqh.Value.ToString(Strings.BK()) + Strings.FO());
+            parts.Add(Strings.fC() + reading.Ascent.Value.ToString(Strings.BK()) + Strings.FO());
         }
         // Only the parts that were added are joined, so missing values leave no empty separators.
         return string.Join(Strings.Dg(), parts);

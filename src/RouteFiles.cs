@@ -15,10 +15,10 @@ using Localization;
 namespace App.Map;
 
 /// <summary>Reads route files (GPX).</summary>
-internal static class LinkParser
+internal static class GpxFile
 {
     /// <summary>Track and route points, waypoints and heights of a GPX file; throws on a file it cannot read.</summary>
-    public static TrackSession A(string path, out string error)
+    public static TrackSession Read(string path, out string error)
     {
         // Nothing the file holds is only half read: it is read whole or it throws.
         error = null;
@@ -30,27 +30,27 @@ internal static class LinkParser
         XNamespace ns = root.Name.Namespace;
         var track = new TrackSession
         {
-            bpd = new[] { "metadata", "trk", "rte" }.Select(name => (string)root.Element(ns + name)?.Element(ns + "name"))
+            Name = new[] { "metadata", "trk", "rte" }.Select(name => (string)root.Element(ns + name)?.Element(ns + "name"))
                 .FirstOrDefault(name => !string.IsNullOrWhiteSpace(name)) ?? Path.GetFileNameWithoutExtension(path),
         };
         foreach (XElement point in root.Descendants(ns + "trkpt").Concat(root.Descendants(ns + "rtept")))
         {
-            track.bpe.Add(new TrackPoint { Lat = (double)point.Attribute("lat"), Lon = (double)point.Attribute("lon"), Height = (double?)point.Element(ns + "ele") });
+            track.Points.Add(new TrackPoint { Lat = (double)point.Attribute("lat"), Lon = (double)point.Attribute("lon"), Height = (double?)point.Element(ns + "ele") });
         }
         foreach (XElement point in root.Elements(ns + "wpt"))
         {
-            track.bpf.Add(new TrackWaypoint { Percent = (double)point.Attribute("lat"), Rate = (double)point.Attribute("lon"), Label = (string)point.Element(ns + "name") });
+            track.Waypoints.Add(new TrackWaypoint { Lat = (double)point.Attribute("lat"), Lon = (double)point.Attribute("lon"), Label = (string)point.Element(ns + "name") });
         }
-        for (int index = 1; index < track.bpe.Count; index++)
+        for (int index = 1; index < track.Points.Count; index++)
         {
-            track.B += CoordinateParser.Distance(new GeoPoint(track.bpe[index - 1].Lat, track.bpe[index - 1].Lon), new GeoPoint(track.bpe[index].Lat, track.bpe[index].Lon));
+            track.Distance += CoordinateParser.Distance(new GeoPoint(track.Points[index - 1].Lat, track.Points[index - 1].Lon), new GeoPoint(track.Points[index].Lat, track.Points[index].Lon));
         }
-        List<double> heights = track.bpe.Where(point => point.Height.HasValue).Select(point => point.Height.Value).ToList();
-        track.bpg = heights.Count > 0;
-        if (track.bpg)
+        List<double> heights = track.Points.Where(point => point.Height.HasValue).Select(point => point.Height.Value).ToList();
+        track.HasHeights = heights.Count > 0;
+        if (track.HasHeights)
         {
-            track.b = heights.Min();
-            track.C = heights.Max();
+            track.MinHeight = heights.Min();
+            track.MaxHeight = heights.Max();
         }
         return track;
     }
@@ -60,8 +60,8 @@ internal static class LinkParser
     {
         XNamespace ns = "http://www.topografix.com/GPX/1/1";
         new XDocument(new XElement(ns + "gpx", new XAttribute("version", "1.1"), new XAttribute("creator", Strings.GpxCreator()),
-            new XElement(ns + "trk", new XElement(ns + "name", reading.a()), new XElement(ns + "trkseg",
-                reading.bqj.Select(sample => new XElement(ns + "trkpt", new XAttribute("lat", sample.Lat), new XAttribute("lon", sample.Lon),
+            new XElement(ns + "trk", new XElement(ns + "name", reading.DisplayName()), new XElement(ns + "trkseg",
+                reading.Samples.Select(sample => new XElement(ns + "trkpt", new XAttribute("lat", sample.Lat), new XAttribute("lon", sample.Lon),
                     sample.Height.HasValue ? new XElement(ns + "ele", sample.Height.Value) : null, new XElement(ns + "time", sample.Time))))))).Save(path);
     }
 }
@@ -69,11 +69,11 @@ internal static class LinkParser
 /// <summary>A parsed route file.</summary>
 internal sealed class TrackSession
 {
-    public string bpd;
-    public List<TrackPoint> bpe = new();
-    public List<TrackWaypoint> bpf = new();
-    public double B, b, C;
-    public bool bpg;
+    public string Name;
+    public List<TrackPoint> Points = new();
+    public List<TrackWaypoint> Waypoints = new();
+    public double Distance, MinHeight, MaxHeight;
+    public bool HasHeights;
 }
 
 internal struct TrackPoint
@@ -84,17 +84,17 @@ internal struct TrackPoint
 
 internal sealed class TrackWaypoint
 {
-    public double Percent, Rate;
+    public double Lat, Lon;
     public string Label;
 }
 
 /// <summary>Reads the recorded activities (FIT) of a folder.</summary>
-internal static class Channels
+internal static class FitFile
 {
     private static readonly DateTime Epoch = new(1989, 12, 31, 0, 0, 0, DateTimeKind.Utc);
 
     /// <summary>Each activity file of the folder with its reading, null for one that cannot be read; nothing for a missing folder.</summary>
-    public static IEnumerable<(string path, Reading reading)> A(string folder)
+    public static IEnumerable<(string path, Reading reading)> ReadFolder(string folder)
     {
         if (!Directory.Exists(folder))
         {
@@ -192,10 +192,10 @@ internal static class Channels
                 values.TryGetValue(number, out ulong value) && value != invalid ? value / scale - offset : null;
             if (definition.message == 20)
             {
-                reading.bqe ??= Epoch.AddSeconds(time);
+                reading.Start ??= Epoch.AddSeconds(time);
                 if (values.TryGetValue(0, out ulong lat) && values.TryGetValue(1, out ulong lon) && lat != 0x7FFFFFFF && lon != 0x7FFFFFFF)
                 {
-                    reading.bqj.Add(new ReadingSample
+                    reading.Samples.Add(new ReadingSample
                     {
                         Lat = (int)lat * (180d / 2147483648d),
                         Lon = (int)lon * (180d / 2147483648d),
@@ -206,10 +206,10 @@ internal static class Channels
             }
             else if (definition.message == 18)
             {
-                reading.bqe = Get(2, 0xFFFFFFFF, 1) is double start ? Epoch.AddSeconds(start) : reading.bqe;
-                reading.bqf = Get(9, 0xFFFFFFFF, 100) ?? 0;
-                reading.bqg = Get(7, 0xFFFFFFFF, 1000) ?? Get(8, 0xFFFFFFFF, 1000) ?? 0;
-                reading.bqh = Get(22, 0xFFFF, 1);
+                reading.Start = Get(2, 0xFFFFFFFF, 1) is double start ? Epoch.AddSeconds(start) : reading.Start;
+                reading.Distance = Get(9, 0xFFFFFFFF, 100) ?? 0;
+                reading.Duration = Get(7, 0xFFFFFFFF, 1000) ?? Get(8, 0xFFFFFFFF, 1000) ?? 0;
+                reading.Ascent = Get(22, 0xFFFF, 1);
             }
         }
         return reading;
@@ -220,18 +220,18 @@ internal static class Channels
 internal sealed class Reading
 {
     /// <summary>The start (UTC), the distance in metres, the duration in seconds and the ascent in metres.</summary>
-    public DateTime? bqe;
-    public double bqf, bqg;
-    public double? bqh;
-    public List<ReadingSample> bqj = new();
+    public DateTime? Start;
+    public double Distance, Duration;
+    public double? Ascent;
+    public List<ReadingSample> Samples = new();
     /// <summary>The file's name without its extension; null for an activity without a file.</summary>
     public string Name;
 
     /// <summary>Whether it has a track to draw: two or more samples with positions.</summary>
-    public bool A() => bqj.Count > 1;
+    public bool HasTrack() => Samples.Count > 1;
 
     /// <summary>Its name: the file's, else its local start time.</summary>
-    public string a() => Name ?? bqe?.ToLocalTime().ToString(Strings.Fz(), CultureInfo.InvariantCulture);
+    public string DisplayName() => Name ?? Start?.ToLocalTime().ToString(Strings.Fz(), CultureInfo.InvariantCulture);
 }
 
 internal struct ReadingSample
@@ -245,6 +245,6 @@ internal struct ReadingSample
 /// <summary>A row of the activity list: the file's path and its reading, null when unreadable.</summary>
 internal sealed class EntryWrapper
 {
-    public string Label;
-    public Reading Detail;
+    public string FilePath;
+    public Reading Reading;
 }

@@ -35,9 +35,9 @@ internal sealed class RouteSegment
 }
 
 /// <summary>A planner waypoint.</summary>
-internal sealed class ChoiceItem
+internal sealed class PlannerWaypoint
 {
-    public GeoPoint Choice;
+    public GeoPoint Point;
     public string Caption;
 }
 
@@ -45,7 +45,7 @@ internal sealed class ChoiceItem
 internal sealed class PlannerProfile
 {
     public GeoPoint? StartBound, EndBound, Cutoff;
-    public List<ChoiceItem> Choices = new();
+    public List<PlannerWaypoint> Choices = new();
     public List<RouteLeg> Entries;
     public List<GeoPoint> Candidates = new();
     public List<string> Names = new();

@@ -19,10 +19,10 @@ internal static class PlatformPaths
     public static string AppFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Program");
 
     /// <summary>The folder of route files (GPX).</summary>
-    public static string DataFilePath => Path.Combine(AppFolder, "routes");
+    public static string RoutesFolder => Path.Combine(AppFolder, "routes");
 
     /// <summary>The folder that the watch's recorded activities are copied into.</summary>
-    public static string ActivityPath => Path.Combine(AppFolder, "activities");
+    public static string ActivitiesFolder => Path.Combine(AppFolder, "activities");
 
     public static string AssemblyVersion => Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.0.0";
 
@@ -81,7 +81,7 @@ internal static class ConfigFile
     }
 }
 
-internal static class StatusPanel
+internal static class UiFonts
 {
     /// <summary>The font of the large titles.</summary>
     public static readonly FontFamily UiFont = FontFamily.Default;

@@ -39,7 +39,7 @@ internal sealed class WatchStore : IFileStore
         UsbDevice device = UsbDevice.Open(bus, address);
         try
         {
-            uint storage = device.GetHandles().FirstOrDefault();
+            uint storage = device.GetStorageIds().FirstOrDefault();
             return storage != 0u ? new WatchStore(device, storage) : throw new IOException(Strings.WatchStorageMissing());
         }
         catch
@@ -75,7 +75,7 @@ internal sealed class WatchStore : IFileStore
     /// Brings source (a local file, or an address relative to the backend) into the folder path as
     /// target, creating the folders on the way and replacing a file of that name.
     /// </summary>
-    public void DownloadFiles(string[] path, string source, string target, Action<long, long> progress)
+    public void SendFile(string[] path, string source, string target, Action<long, long> progress)
     {
         using HttpResponseMessage? response = File.Exists(source) ? null : BackendClient.Http.Send(new HttpRequestMessage(HttpMethod.Get, new Uri(BackendClient.BaseAddress, source)));
         using Stream content = response == null ? File.OpenRead(source) : response.EnsureSuccessStatusCode().Content.ReadAsStream();
@@ -103,7 +103,7 @@ internal sealed class WatchStore : IFileStore
     }
 
     /// <summary>Deletes the file (or empty folder) at the path; a missing one is left alone.</summary>
-    public void DeleteFiles(params string[] path)
+    public void DeleteFile(params string[] path)
     {
         lock (gate)
         {

@@ -280,6 +280,6 @@ namespace App
         /// lines sit tightly together.
         /// </summary>
         internal static TextBlock CreateLargeText(string text, IBrush foreground) =>
-            new TextBlock { Text = text, FontFamily = StatusPanel.UiFont, FontSize = 44, Foreground = foreground, LineHeight = 42 };
+            new TextBlock { Text = text, FontFamily = UiFonts.UiFont, FontSize = 44, Foreground = foreground, LineHeight = 42 };
     }
 }

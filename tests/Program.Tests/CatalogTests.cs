@@ -48,24 +48,24 @@ public sealed class CatalogTests : IDisposable
         window.Call("StartFlow", Flow.Logs, Step.Connect);
         Poll(window);
         TextBlock title = window.Get<TextBlock>("statusTitle");
-        Assert.Null(window.Get<PatchManager>("session"));
+        Assert.Null(window.Get<AttachedWatch>("session"));
         Assert.Equal(Strings.dU(), title.Text);
 
         Plug("trail2", "SUP1");
         Poll(window);
-        PatchManager session = window.Get<PatchManager>("session");
+        AttachedWatch session = window.Get<AttachedWatch>("session");
         Assert.Equal(("SUP1", "Field App", true, false, true), (session.Title(), session.CurrentRelease().a, session.HasError(), session.IsInstalled(), session.CanInstall()));
         Assert.Equal(Palette.Green, title.Foreground);
 
         Plug("sprint1", "UNS1");
         Poll(window);
-        Assert.False(window.Get<PatchManager>("session").HasError());
+        Assert.False(window.Get<AttachedWatch>("session").HasError());
         Assert.Equal(Palette.Red, title.Foreground);
         Assert.Equal("Trail" + Strings.WatchNotSupported(), title.Text);
 
         EmulatedWatch.Unplug();
         Poll(window);
-        Assert.Null(window.Get<PatchManager>("session"));
+        Assert.Null(window.Get<AttachedWatch>("session"));
         Assert.Equal(Palette.Amber, title.Foreground);
     }
 
@@ -77,10 +77,10 @@ public sealed class CatalogTests : IDisposable
         {
             maps = Task.Run(FieldCatalog.LoadFields).Result;
         }
-        Manifest alps = BackendClient.FindRecord(maps, "alps");
+        Manifest alps = BackendClient.FindMap(maps, "alps");
         Assert.Equal(new[] { "trail2", "trail3" }, alps.Entries.Keys.OrderBy(key => key));
         Assert.Equal(25, alps.Entries["trail2"].Length);
-        Assert.Null(BackendClient.FindRecord(maps, "nowhere"));
+        Assert.Null(BackendClient.FindMap(maps, "nowhere"));
         Assert.ThrowsAny<HttpRequestException>(() => Task.Run(FieldCatalog.LoadFields).GetAwaiter().GetResult());
 
         var window = WindowTests.Open();

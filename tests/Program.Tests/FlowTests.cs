@@ -38,7 +38,7 @@ public sealed class FlowTests : IDisposable
         var window = WindowTests.Open();
         ConfigFile.SaveSetting(Strings.UserNameKey(), "Ana");
         Task poll = window.Call<Task>("PollWatchAsync", true);
-        Until(() => poll.IsCompleted && window.Get<PatchManager>("session") != null);
+        Until(() => poll.IsCompleted && window.Get<AttachedWatch>("session") != null);
         return window;
     }
 
@@ -75,7 +75,7 @@ public sealed class FlowTests : IDisposable
         Until(() => list.ItemCount > 0);
         list.SelectedIndex = 0;
         Continue(window, Step.Installing);
-        return window.Get<PatchManager>("session").CurrentRelease();
+        return window.Get<AttachedWatch>("session").CurrentRelease();
     }
 
     [AvaloniaFact]
@@ -114,7 +114,7 @@ public sealed class FlowTests : IDisposable
         string app = Path.Combine(watch, Strings.WatchAppsFolder(), Strings.WatchAppFile());
         Directory.CreateDirectory(Path.GetDirectoryName(app)!);
         File.WriteAllText(app, "{\"a\": \"App\", \"Version\": \"1\"}");
-        Reread(window, () => window.Get<PatchManager>("session").IsInstalled());
+        Reread(window, () => window.Get<AttachedWatch>("session").IsInstalled());
         Assert.Equal("FLOW1", ConfigFile.ReadSetting(Strings.HJ()));
         File.Delete(app);
         Reread(window, () => Shows(window, Strings.DW().ToUpperInvariant()));
@@ -142,7 +142,7 @@ public sealed class FlowTests : IDisposable
         var window = WindowTests.Open();
         ConfigFile.SaveSetting(Strings.UserNameKey(), "Ana");
         window.Call("StartFlow", Flow.Activate, Step.Connect);
-        Reread(window, () => PatchManager.LastError() == null);
+        Reread(window, () => AttachedWatch.LastError() == null);
         File.Delete(Path.Combine(watch, Strings.WatchDescriptionFile()));
         EmulatedWatch.Plug(watch, "FLOW1");
         Until(() => window.Get<TextBlock>("detailText").Text == Strings.WatchFileMissing());

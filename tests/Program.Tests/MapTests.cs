@@ -95,7 +95,7 @@ public class MapTests
         var london = new GeoPoint(51.5074, -0.1278);
         var paris = new GeoPoint(48.8566, 2.3522);
         Assert.InRange(CoordinateParser.Distance(london, paris), 343500, 343600);
-        Assert.InRange(CoordinateParser.a(london, paris), 148.0, 148.2);
+        Assert.InRange(CoordinateParser.Bearing(london, paris), 148.0, 148.2);
     }
 
     [Fact]

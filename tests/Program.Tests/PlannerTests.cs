@@ -56,11 +56,11 @@ public class PlannerTests
     {
         var leg = new RouteLeg { Segments = { new RouteSegment { Points = { new(3.2, 101.8), new(3.21, 101.8) } }, new RouteSegment { Points = { new(3.21, 101.8), new(3.21, 101.81) } } } };
         string gpx = RouteExporter.Build("Ridge", new() { leg }, new() { (new GeoPoint(3.2, 101.8), "From"), (new GeoPoint(3.21, 101.81), "To") }, Prefer.Roads);
-        TrackSession route = LinkParser.A(RoutesTests.Write("ridge.gpx", gpx), out _);
-        Assert.Equal("Ridge", route.bpd);
-        Assert.Equal(3, route.bpe.Count);
-        Assert.Equal(new[] { "From", "To" }, route.bpf.Select(w => w.Label));
-        Assert.InRange(route.B, 2200, 2240);
+        TrackSession route = GpxFile.Read(RoutesTests.Write("ridge.gpx", gpx), out _);
+        Assert.Equal("Ridge", route.Name);
+        Assert.Equal(3, route.Points.Count);
+        Assert.Equal(new[] { "From", "To" }, route.Waypoints.Select(w => w.Label));
+        Assert.InRange(route.Distance, 2200, 2240);
     }
 
     [AvaloniaFact]
@@ -89,9 +89,9 @@ public class PlannerTests
             Assert.Equal(2, window.Get<StackPanel>("filesPanel").Children.Count);
 
             WindowTests.Click(window, window.Get<MenuAction>("exportButton").button);
-            string path = Path.Combine(PlatformPaths.DataFilePath, "Planner test.gpx");
+            string path = Path.Combine(PlatformPaths.RoutesFolder, "Planner test.gpx");
             Assert.Equal(new[] { "Planner test.gpx" }, profile.Names);
-            Assert.Equal(2, LinkParser.A(path, out _).bpe.Count);
+            Assert.Equal(2, GpxFile.Read(path, out _).Points.Count);
             File.Delete(path);
 
             // With a waypoint, its edit chip opens leg 0, which reaches it: a tap is then a point of that leg.

@@ -29,9 +29,9 @@ public class PoisTests
         ConfigFile.SaveSetting(Strings.aC() + "POI1", "app");
         ConfigFile.SaveSetting(Strings.Dm() + "POI1", "yes");
         // Route files left by other tests are cleared first: the list holds every file's waypoints.
-        Directory.CreateDirectory(PlatformPaths.DataFilePath);
-        foreach (string file in Directory.GetFiles(PlatformPaths.DataFilePath)) File.Delete(file);
-        string with = Path.Combine(PlatformPaths.DataFilePath, "pois-a.gpx"), without = Path.Combine(PlatformPaths.DataFilePath, "pois-b.gpx");
+        Directory.CreateDirectory(PlatformPaths.RoutesFolder);
+        foreach (string file in Directory.GetFiles(PlatformPaths.RoutesFolder)) File.Delete(file);
+        string with = Path.Combine(PlatformPaths.RoutesFolder, "pois-a.gpx"), without = Path.Combine(PlatformPaths.RoutesFolder, "pois-b.gpx");
         File.WriteAllText(with, "<gpx><wpt lat=\"3.2\" lon=\"101.8\"><name>Camp</name></wpt><wpt lat=\"3.3\" lon=\"101.9\"><name>Falls</name></wpt><trk><trkseg><trkpt lat=\"3.2\" lon=\"101.8\"/><trkpt lat=\"3.3\" lon=\"101.9\"/></trkseg></trk></gpx>");
         File.WriteAllText(without, "<gpx><trk><trkseg><trkpt lat=\"3.2\" lon=\"101.8\"/><trkpt lat=\"3.3\" lon=\"101.9\"/></trkseg></trk></gpx>");
         try

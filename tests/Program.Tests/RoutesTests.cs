@@ -62,19 +62,19 @@ public class RoutesTests
     [Fact]
     public void ReadsGpxPointsWaypointsAndHeights()
     {
-        TrackSession track = LinkParser.A(Write("a.gpx", Ridge), out _);
-        Assert.Equal("Ridge", track.bpd);
-        Assert.Equal(3, track.bpe.Count);
-        Assert.Equal(new[] { "Camp", "Peak" }, track.bpf.Select(w => w.Label));
-        Assert.Equal((3.26, 101.91), (track.bpf[1].Percent, track.bpf[1].Rate));
-        Assert.InRange(track.B, 221.4, 223.4);
-        Assert.True(track.bpg);
-        Assert.Equal((90d, 140.5), (track.b, track.C));
+        TrackSession track = GpxFile.Read(Write("a.gpx", Ridge), out _);
+        Assert.Equal("Ridge", track.Name);
+        Assert.Equal(3, track.Points.Count);
+        Assert.Equal(new[] { "Camp", "Peak" }, track.Waypoints.Select(w => w.Label));
+        Assert.Equal((3.26, 101.91), (track.Waypoints[1].Lat, track.Waypoints[1].Lon));
+        Assert.InRange(track.Distance, 221.4, 223.4);
+        Assert.True(track.HasHeights);
+        Assert.Equal((90d, 140.5), (track.MinHeight, track.MaxHeight));
 
-        TrackSession plain = LinkParser.A(Write("plain.gpx", Plain), out _);
-        Assert.Equal(("plain", 2, false, 0), (plain.bpd, plain.bpe.Count, plain.bpg, plain.bpf.Count));
+        TrackSession plain = GpxFile.Read(Write("plain.gpx", Plain), out _);
+        Assert.Equal(("plain", 2, false, 0), (plain.Name, plain.Points.Count, plain.HasHeights, plain.Waypoints.Count));
 
-        Assert.ThrowsAny<Exception>(() => LinkParser.A(Write("broken.gpx", Ns + "<trk><trkpt lat=\"1\""), out _));
+        Assert.ThrowsAny<Exception>(() => GpxFile.Read(Write("broken.gpx", Ns + "<trk><trkpt lat=\"1\""), out _));
     }
 
     [Fact]
@@ -85,18 +85,18 @@ public class RoutesTests
         File.WriteAllBytes(Path.Combine(folder, "b.fit"), fit);
         File.WriteAllBytes(Path.Combine(folder, "c.fit"), fit[..^10]);
 
-        var found = Channels.A(folder).ToList();
+        var found = FitFile.ReadFolder(folder).ToList();
         Assert.Equal(new[] { "b.fit", "c.fit" }, found.Select(f => Path.GetFileName(f.path)));
         Reading reading = found[0].reading;
         Assert.Null(found[1].reading);
-        Assert.Equal(2, reading.bqj.Count);
-        Assert.True(reading.A());
-        Assert.Equal((45d, -90d, (double?)100), (reading.bqj[0].Lat, reading.bqj[0].Lon, reading.bqj[0].Height));
-        Assert.Null(reading.bqj[1].Height);
-        Assert.Equal(Epoch.AddSeconds(1_000_000_003), reading.bqj[1].Time);
-        Assert.Equal(((DateTime?)Epoch.AddSeconds(1_000_000_000), 1234.5, 600d, (double?)42), (reading.bqe, reading.bqf, reading.bqg, reading.bqh));
-        Assert.Equal("b", reading.a());
-        Assert.Empty(Channels.A(Path.Combine(folder, "missing")));
+        Assert.Equal(2, reading.Samples.Count);
+        Assert.True(reading.HasTrack());
+        Assert.Equal((45d, -90d, (double?)100), (reading.Samples[0].Lat, reading.Samples[0].Lon, reading.Samples[0].Height));
+        Assert.Null(reading.Samples[1].Height);
+        Assert.Equal(Epoch.AddSeconds(1_000_000_003), reading.Samples[1].Time);
+        Assert.Equal(((DateTime?)Epoch.AddSeconds(1_000_000_000), 1234.5, 600d, (double?)42), (reading.Start, reading.Distance, reading.Duration, reading.Ascent));
+        Assert.Equal("b", reading.DisplayName());
+        Assert.Empty(FitFile.ReadFolder(Path.Combine(folder, "missing")));
     }
 
     [AvaloniaFact]
@@ -107,18 +107,18 @@ public class RoutesTests
         string source = Write(name + ".gpx", Ridge);
         window.Call("ImportFiles", new object[] { new[] { source } });
         window.Call("ImportFiles", new object[] { new[] { source } });
-        Assert.True(File.Exists(Path.Combine(PlatformPaths.DataFilePath, name + ".gpx")));
-        Assert.True(File.Exists(Path.Combine(PlatformPaths.DataFilePath, name + Localization.Strings.ay() + 2 + Localization.Strings.Fs())));
+        Assert.True(File.Exists(Path.Combine(PlatformPaths.RoutesFolder, name + ".gpx")));
+        Assert.True(File.Exists(Path.Combine(PlatformPaths.RoutesFolder, name + Localization.Strings.ay() + 2 + Localization.Strings.Fs())));
     }
 
     [AvaloniaFact]
     public void RoutesPageListsTheFilesAndDrawsTheSelectedOne()
     {
-        Directory.CreateDirectory(PlatformPaths.DataFilePath);
-        Array.ForEach(Directory.GetFiles(PlatformPaths.DataFilePath), File.Delete);
+        Directory.CreateDirectory(PlatformPaths.RoutesFolder);
+        Array.ForEach(Directory.GetFiles(PlatformPaths.RoutesFolder), File.Delete);
         var window = WindowTests.Open();
         window.Call("ImportFiles", new object[] { new[] { Write("ridge.gpx", Ridge), Write("plain.gpx", Plain) } });
-        File.WriteAllText(Path.Combine(PlatformPaths.DataFilePath, "zz.gpx"), "<gpx");
+        File.WriteAllText(Path.Combine(PlatformPaths.RoutesFolder, "zz.gpx"), "<gpx");
         window.Call("NavigateTo2", Step.Routes);
         var list = window.Get<ListBox>("itemList");
         var rows = list.Items.Cast<ListEntry>().ToList();
@@ -143,11 +143,11 @@ public class RoutesTests
         try
         {
             var window = WindowTests.Open();
-            Until(() => window.Get<PatchManager>("session") != null);
+            Until(() => window.Get<AttachedWatch>("session") != null);
             window.Call("ImportFiles", new object[] { new[] { Write("w.gpx", Ridge) } });
             window.Call("NavigateTo2", Step.Routes);
             var list = window.Get<ListBox>("itemList");
-            list.SelectedItem = list.Items.Cast<ListEntry>().First(row => Equals(row.Payload, Path.Combine(PlatformPaths.DataFilePath, "w.gpx")));
+            list.SelectedItem = list.Items.Cast<ListEntry>().First(row => Equals(row.Payload, Path.Combine(PlatformPaths.RoutesFolder, "w.gpx")));
             window.Call("ConnectDeviceAsync");
             Until(() => ((ListEntry)window.Get<ListBox>("itemList").SelectedItem)?.Hint == Localization.Strings.FQ());
             Assert.Equal(Ridge, File.ReadAllText(Path.Combine(watch, Localization.Strings.WatchRoutesFolder(), "w.gpx")));
@@ -156,7 +156,7 @@ public class RoutesTests
             Until(() => window.Get<string>("lastPath") == "ROUTE1");
             var rows = window.Get<ListBox>("itemList").Items.Cast<ListEntry>().ToList();
             Assert.Equal((Palette.Red, "run"), (rows[0].Accent, rows[1].Title));
-            Assert.True(File.Exists(Path.Combine(PlatformPaths.ActivityPath, "run.fit")));
+            Assert.True(File.Exists(Path.Combine(PlatformPaths.ActivitiesFolder, "run.fit")));
         }
         finally
         {

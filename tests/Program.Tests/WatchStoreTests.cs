@@ -71,13 +71,13 @@ public sealed class WatchStoreTests : IDisposable
         string source = Path.Combine(folder, "..", Path.GetFileName(folder) + ".bin");
         File.WriteAllBytes(source, content);
         List<(long Done, long Total)> progress = new();
-        store.DownloadFiles(new[] { "New", "Sub" }, source, "b.bin", (done, total) => progress.Add((done, total)));
+        store.SendFile(new[] { "New", "Sub" }, source, "b.bin", (done, total) => progress.Add((done, total)));
         Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "New", "Sub", "b.bin")));
         Assert.Equal(3, progress.Count);
         Assert.Equal((600_000L, 600_000L), progress[^1]);
 
         File.WriteAllText(source, "short");
-        store.DownloadFiles(new[] { "New", "Sub" }, source, "b.bin", null);
+        store.SendFile(new[] { "New", "Sub" }, source, "b.bin", null);
         File.Delete(source);
         Assert.Equal("short"u8.ToArray(), store.ReadBytes("New", "Sub", "b.bin"));
         Assert.Equal(new[] { "b.bin" }, store.ListFiles("New", "Sub"));
@@ -86,11 +86,11 @@ public sealed class WatchStoreTests : IDisposable
     [Fact]
     public void DeletesFilesAndTreatsMissingPathsAsAbsent()
     {
-        store.DeleteFiles("Maps", "a.img");
+        store.DeleteFile("Maps", "a.img");
         Assert.False(File.Exists(Path.Combine(folder, "Maps", "a.img")));
         Assert.False(store.HasFile("Maps", "a.img"));
         Assert.Empty(store.ListFiles("Nowhere"));
-        store.DeleteFiles("Nowhere", "x");
+        store.DeleteFile("Nowhere", "x");
         Assert.Throws<FileNotFoundException>(() => store.ReadBytes("Maps", "a.img"));
 
         Directory.Delete(folder, true);

@@ -882,7 +882,7 @@ internal sealed class UsbDevice : IDisposable
     /// <summary>
     /// Sends GetStorageIds and returns the ids as a count-prefixed array.
     /// </summary>
-    public List<uint> GetHandles()
+    public List<uint> GetStorageIds()
     {
         EnsureOk(Execute(OperationGetStorageIds, null, null, true, out byte[]? data, out _), Strings.ii());
         return ReadUInt32Array(data, 0);

@@ -14,7 +14,7 @@ using Localization;
 namespace App;
 
 /// <summary>The attached watch.</summary>
-internal sealed class PatchManager
+internal sealed class AttachedWatch
 {
     private static string lastError;
     private readonly byte bus, address;
@@ -26,7 +26,7 @@ internal sealed class PatchManager
     /// <summary>Why the catalog could not be read when the watch was found, or null.</summary>
     public readonly string CatalogError;
 
-    private PatchManager(byte bus, byte address)
+    private AttachedWatch(byte bus, byte address)
     {
         this.bus = bus;
         this.address = address;
@@ -50,7 +50,7 @@ internal sealed class PatchManager
     public static string LastError() => lastError;
 
     /// <summary>The attached watch: current while it is still attached, else the first one found, or null.</summary>
-    public static PatchManager Find(PatchManager current)
+    public static AttachedWatch Find(AttachedWatch current)
     {
         try
         {
@@ -66,7 +66,7 @@ internal sealed class PatchManager
             }
             foreach ((byte bus, byte address, _) in UsbDevice.EnumerateDevices())
             {
-                return new PatchManager(bus, address);
+                return new AttachedWatch(bus, address);
             }
         }
         catch (Exception error)
@@ -93,7 +93,7 @@ internal sealed class PatchManager
     public string Platform() => description.Platform;
     public string Channel() => description.Channel;
     /// <summary>The key of the watch's files in the catalog: its model.</summary>
-    public string StatusMessage() => description.Model;
+    public string Model() => description.Model;
     /// <summary>The catalog's app release for this model, or null.</summary>
     public ReleaseInfo CurrentRelease() => release;
     /// <summary>True when the app supports this watch: the catalog has a release for its model (or could not be read).</summary>
@@ -102,15 +102,15 @@ internal sealed class PatchManager
     /// <summary>The catalog's release is not the one on the watch.</summary>
     public bool CanInstall() => release != null && release.Version != Installed?.Version;
     /// <summary>The app on the watch, or null.</summary>
-    public string Status() => Installed == null ? null : Installed.a + Strings.Dg() + Installed.Version;
+    public string InstalledAppText() => Installed == null ? null : Installed.a + Strings.Dg() + Installed.Version;
     /// <summary>The watch's storage; the caller disposes it.</summary>
     public IFileStore OpenStore() => WatchStore.Open(bus, address);
 
-    /// <summary>Brings source into the folder on the watch as target (IFileStore.DownloadFiles), off the calling thread.</summary>
+    /// <summary>Brings source into the folder on the watch as target (IFileStore.SendFile), off the calling thread.</summary>
     public Task SendAsync(string[] folder, string source, string target, Action<long, long> progress) => Task.Run(() =>
     {
         using IFileStore store = OpenStore();
-        store.DownloadFiles(folder, source, target, progress);
+        store.SendFile(folder, source, target, progress);
     });
 }
 
@@ -127,10 +127,10 @@ internal sealed class PairedDevice
     public DeviceProfile Profile;
 
     /// <summary>The watch last seen, or null before any.</summary>
-    public static PairedDevice Load() => ConfigFile.ReadSetting(Strings.HJ()) is { } title ? new PairedDevice { Name = title, Profile = new DeviceProfile { A = ConfigFile.ReadSetting(Strings.PairedWatchName()) } } : null;
+    public static PairedDevice Load() => ConfigFile.ReadSetting(Strings.HJ()) is { } title ? new PairedDevice { Name = title, Profile = new DeviceProfile { Name = ConfigFile.ReadSetting(Strings.PairedWatchName()) } } : null;
 
     /// <summary>Keeps the watch as the last seen.</summary>
-    public static PairedDevice Save(PatchManager watch)
+    public static PairedDevice Save(AttachedWatch watch)
     {
         ConfigFile.SaveSetting(Strings.HJ(), watch.Title());
         ConfigFile.SaveSetting(Strings.PairedWatchName(), watch.Name());
@@ -138,10 +138,10 @@ internal sealed class PairedDevice
     }
 }
 
-/// <summary>A is the paired watch's name.</summary>
+/// <summary>The paired watch's name.</summary>
 internal sealed class DeviceProfile
 {
-    public string A;
+    public string Name;
 }
 
 /// <summary>An app release for one watch model: a is its name, Path its address on the backend.</summary>
