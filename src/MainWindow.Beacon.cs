@@ -1,5 +1,5 @@
 /*
- * The Beacon page's moving parts around BuildLayout2 and ApplyRouteData: the poll of the backend's
+ * The Beacon page's moving parts around BuildBeaconView and ApplyRouteData: the poll of the backend's
  * aggregate for the beacon id, the timer's tick, following the beacon on the map, the choice of
  * one session in the list, the page's menu (the beacon page, its share link, the beacon id) and
  * the four cards.
@@ -156,7 +156,7 @@ public sealed partial class MainWindow
             return;
         }
         ConfigFile.SaveSetting(Strings.cw(), id);
-        BuildLayout2();
+        BuildBeaconView();
     }
 
     private void ShowHelpAsync() => _ = ShowInfoDialogAsync(Strings.BeaconHelp());

@@ -131,10 +131,10 @@ public sealed partial class MainWindow
     private void ShowActivateStep()
     {
         SetHeader(Strings.RegisterTitle(), Strings.RegisterSubtitle());
-        var badge = new StatusBadge2();
+        var badge = new DeviceStatusCard();
         if (session != null)
         {
-            badge.SetState(session.HasError() ? StatusBadge2.BadgeState.Connected : StatusBadge2.BadgeState.Unsupported, session.Name(), session.Title() + Strings.Dg() + session.Version());
+            badge.SetState(session.HasError() ? DeviceStatusCard.BadgeState.Connected : DeviceStatusCard.BadgeState.Unsupported, session.Name(), session.Title() + Strings.Dg() + session.Version());
         }
         TextBlock answer = Palette.CreateText(Strings.f(), Palette.TextMuted, 13.5, FontWeight.Normal, true);
         var enter = new ActionButton(Strings.EnterCode(), true, 140, null, null, false) { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };

@@ -2,7 +2,7 @@
  * The Planner page: the start, end and waypoint boxes and lists beside a map whose taps
  * AddPointFromMap places, the actions that compute the route over the ways of WayIndex
  * (Router.Plan), order the waypoints, save the route as a GPX file in the data folder and put it
- * on the watch, and the edits of the waypoint list and of a hand-drawn leg. MainWindow.2.cs keeps
+ * on the watch, and the edits of the waypoint list and of a hand-drawn leg. MainWindow.PlannerRefresh.cs keeps
  * the page in step with profile.
  */
 using System;
@@ -36,7 +36,7 @@ public sealed partial class MainWindow
     /// <summary>The legs as the router planned them last.</summary>
     private List<RouteLeg> plannedLegs;
 
-    private void BuildLayout3()
+    private void BuildPlannerView()
     {
         // The profile outlives the page, so the points, route and saved names are there again when
         // the page is opened anew; a leg left under edit or a computation left running is not.
@@ -94,7 +94,7 @@ public sealed partial class MainWindow
         {
             profile.Weights = (Prefer)index;
             profile.Entries = null;
-            RefreshView2();
+            RefreshPlanner();
         });
         TextBox titleBox = Palette.CreateTextBox(profile.Notes, Localization.Strings.PlannerTitle());
         titleBox.MaxLength = 24;
@@ -124,7 +124,7 @@ public sealed partial class MainWindow
         NormalizeLabels();
         RebuildPointList();
         RebuildNotes();
-        RefreshView2();
+        RefreshPlanner();
         RebuildSegmentList();
         SetStatus(Localization.Strings.PlannerHint(), false);
     }
@@ -133,12 +133,12 @@ public sealed partial class MainWindow
     private void OnPlannerBoxChanged()
     {
         GeoPoint? start = profile.StartBound, end = profile.EndBound;
-        RefreshView2();
+        RefreshPlanner();
         static bool Moved(GeoPoint? from, GeoPoint? to) => from.HasValue != to.HasValue || from.HasValue && CoordinateParser.Distance(from.Value, to.Value) >= 1;
         if (profile.Entries != null && (Moved(start, profile.StartBound) || Moved(end, profile.EndBound)))
         {
             profile.Entries = null;
-            RefreshView2();
+            RefreshPlanner();
         }
     }
 
@@ -158,7 +158,7 @@ public sealed partial class MainWindow
         profile.Entries = null;
         NormalizeLabels();
         RebuildPointList();
-        RefreshView2();
+        RefreshPlanner();
     }
 
     private void RemoveWaypoint(int index)
@@ -225,7 +225,7 @@ public sealed partial class MainWindow
         List<MapWay> ways = WayIndex.Query(points.Min(p => p.Lat) - 0.01, points.Min(p => p.Lon) - 0.01, points.Max(p => p.Lat) + 0.01, points.Max(p => p.Lon) + 0.01, arrived);
         profile.Entries = plannedLegs = Router.Plan(points, ways, profile.Weights, point => MapData.HeightAt(point, arrived), out profile.Threshold);
         RebuildSegmentList();
-        RefreshView2();
+        RefreshPlanner();
         UpdateHeatLayer();
         SetStatus(Localization.Strings.PlannerRouted(), false);
     }
@@ -258,7 +258,7 @@ public sealed partial class MainWindow
         string path = SaveRoute();
         // Busy while the file goes over: compute, save and import wait.
         profile.IsEnabled = true;
-        RefreshView2();
+        RefreshPlanner();
         try
         {
             await current.SendAsync(new[] { Localization.Strings.WatchRoutesFolder() }, path, Path.GetFileName(path), delegate { });
@@ -269,7 +269,7 @@ public sealed partial class MainWindow
             SetStatus(Localization.Strings.PlannerNotSent() + error.Message, true);
         }
         profile.IsEnabled = false;
-        RefreshView2();
+        RefreshPlanner();
     }
 
     /// <summary>
@@ -282,7 +282,7 @@ public sealed partial class MainWindow
         profile.Cutoff = null;
         profile.Title = ConfigFile.ReadSetting(Localization.Strings.cw()) is { } id && Regex.IsMatch(id, Localization.Strings.cX()) ? id : null;
         profile.Entries = null;
-        RefreshView2();
+        RefreshPlanner();
         if (!profile.IsActive || profile.Title == null)
         {
             return;
@@ -300,6 +300,6 @@ public sealed partial class MainWindow
         {
             SetStatus(Localization.Strings.PlannerNoBeacon() + error.Message, true);
         }
-        RefreshView2();
+        RefreshPlanner();
     }
 }

@@ -18,9 +18,9 @@ namespace App;
 
 public sealed partial class MainWindow
 {
-    private void InitializeView()
+    private void BuildPoisView()
     {
-        Control header = CreateHeader(Strings.Dt(), Strings.PoisSubtitle(), new MenuAction[] { MenuAction.Create(Strings.FJ(), InitializeView, true, false, false) });
+        Control header = CreateHeader(Strings.Dt(), Strings.PoisSubtitle(), new MenuAction[] { MenuAction.Create(Strings.FJ(), BuildPoisView, true, false, false) });
         MapHost map = CreateMap(Strings.PoisMapName());
         BuildPanelLayout(header, map, Strings.PoisMapName());
         map.Model.SetView(new GeoPoint(3.24, 101.88), 11);

@@ -85,7 +85,7 @@ public sealed partial class MainWindow
         {
             await current.SendAsync(new[] { Strings.WatchMapsFolder() }, BackendClient.Resolve(record.Path), manifest.File, (done, total) => shown.Report(done * 100d / Math.Max(1, total)));
             ConfigFile.SaveSetting(Strings.Cz() + current.Title(), manifest.Key);
-            RefreshList2();
+            RefreshMapList();
         }
         catch (Exception error)
         {
@@ -128,7 +128,7 @@ public sealed partial class MainWindow
                 store.DeleteFile(Strings.WatchMapsFolder(), manifest.File);
             });
             ConfigFile.SaveSetting(Strings.Cz() + current.Title(), Strings.f());
-            RefreshList2();
+            RefreshMapList();
         }
         catch (Exception error)
         {
@@ -156,7 +156,7 @@ public sealed partial class MainWindow
         {
             if (Owner.currentStep == Step.Library)
             {
-                Owner.RefreshList2();
+                Owner.RefreshMapList();
             }
         }
 

@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
         return new FuncDataTemplate<ListEntry>(DelegateCache.Instance.BuildListItem, true);
     }
 
-    private void InitializeButtons()
+    private void BuildLibraryView()
     {
         // The subtitle names the session's current release (or its name when there is none) only
         // when the session reports an error; with no session, HasError counts as false.
@@ -73,9 +73,9 @@ public sealed partial class MainWindow : Window
                 MenuAction.Create(Strings.eQ(), ClearSelection, false, true, false),
             }));
         // Double-tapping a row runs OnItemTappedAsync; the list is filled right after by
-        // RefreshList2.
+        // RefreshMapList.
         itemList.DoubleTapped += OnItemTappedAsync;
-        RefreshList2();
+        RefreshMapList();
     }
 
     private string GetCurrentRoot()
@@ -89,18 +89,18 @@ public sealed partial class MainWindow : Window
         return ConfigFile.ReadSetting(Strings.Cz() + session.Title());
     }
 
-    private void RefreshList2()
+    private void RefreshMapList()
     {
         var context = new LibraryCheckContext();
         context.Owner = this;
         context.SearchKey = session?.Model() ?? Strings.Ea();
-        // With no routes loaded yet, this only shows a waiting status and starts RunInstallAsync
+        // With no routes loaded yet, this only shows a waiting status and starts LoadMapsAsync
         // with the context's CheckLibrary and OnLibraryError callbacks, then returns without
         // touching the list.
         if (routes == null)
         {
             SetStatus(Strings.eq(), false);
-            RunInstallAsync(context.CheckLibrary, context.OnLibraryError);
+            LoadMapsAsync(context.CheckLibrary, context.OnLibraryError);
             return;
         }
         context.Name = GetCurrentRoot();
@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
         SetStatus(status, false);
     }
 
-    private void BuildDetailsPanel()
+    private void BuildMyWatchView()
     {
         var panel = new DetailsPanel();
         panel.Owner = this;
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
             Task.Run(() => panel.LoadDisplayName());
         }
         // With a key stored, the detail text is updated at once if routes are loaded; otherwise
-        // RunInstallAsync runs first and its errors go to a handler named IgnoreError.
+        // LoadMapsAsync runs first and its errors go to a handler named IgnoreError.
         if (!string.IsNullOrEmpty(panel.Key))
         {
             if (routes != null)
@@ -259,11 +259,11 @@ public sealed partial class MainWindow : Window
                 panel.UpdateDetailText();
                 return;
             }
-            RunInstallAsync(panel.UpdateDetailText, DelegateCache.Instance.IgnoreError);
+            LoadMapsAsync(panel.UpdateDetailText, DelegateCache.Instance.IgnoreError);
         }
     }
 
-    private void BuildMainPanel()
+    private void BuildRoutesView()
     {
         Control header = CreateHeader(Strings.aB(), Strings.Fi(), new MenuAction[]
         {
@@ -452,7 +452,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void BuildAdvancedPanel()
+    private void BuildActivitiesView()
     {
         Control header = CreateHeader(Strings.DT(), Strings.FU(), new MenuAction[]
         {

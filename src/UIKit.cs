@@ -4,7 +4,7 @@
  * cards. ActionButton is a Border that tracks pointer hover and press itself and sends every state
  * change through one repaint method. ActionPanels turns MenuAction records into a row of
  * ActionButtons, with overflow actions and sub-menus opened as flyouts built at click time.
- * MenuAction keeps a link to its built button so later IsEnabled changes reach it. StatusBadge2
+ * MenuAction keeps a link to its built button so later IsEnabled changes reach it. DeviceStatusCard
  * shows a tinted state pill above caption, hardware and detail lines, all set through SetState.
  */
 using System;
@@ -384,8 +384,8 @@ internal static class ActionPanels
     }
 }
 
-// StatusBadge2 is the status pill card with hardware and detail lines.
-internal sealed class StatusBadge2 : Border
+// DeviceStatusCard is the status pill card with hardware and detail lines.
+internal sealed class DeviceStatusCard : Border
 {
     /// <summary>
     /// Searching has no case of its own in SetState and falls to the default branch.
@@ -399,7 +399,7 @@ internal sealed class StatusBadge2 : Border
     private readonly TextBlock _hardware;
     private readonly TextBlock _detail;
 
-    public StatusBadge2()
+    public DeviceStatusCard()
     {
         _label = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold };
         _dot = new Avalonia.Controls.Shapes.Ellipse { Width = 7, Height = 7 };

@@ -35,7 +35,7 @@ public class BeaconTests
     {
         ConfigFile.SaveSetting(Strings.cw(), id);
         MainWindow window = WindowTests.Open();
-        window.Call("NavigateTo2", Step.Beacon);
+        window.Call("NavigateTo", Step.Beacon);
         // The test polls itself; the page's timer would go on polling after the test.
         window.Get<Avalonia.Threading.DispatcherTimer>("countdownTimer").Stop();
         await window.Call<Task>("PollAsync");
@@ -133,7 +133,7 @@ public class BeaconTests
     {
         ConfigFile.SaveSetting(Strings.cw(), null);
         MainWindow window = WindowTests.Open();
-        window.Call("NavigateTo2", Step.Beacon);
+        window.Call("NavigateTo", Step.Beacon);
         void Answer(string id)
         {
             window.Call("AskBeaconIdAsync");

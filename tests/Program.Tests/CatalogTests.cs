@@ -84,7 +84,7 @@ public sealed class CatalogTests : IDisposable
         Assert.ThrowsAny<HttpRequestException>(() => Task.Run(FieldCatalog.LoadFields).GetAwaiter().GetResult());
 
         var window = WindowTests.Open();
-        window.Call("NavigateTo2", Step.Library);
+        window.Call("NavigateTo", Step.Library);
         TextBlock status = window.Get<TextBlock>("statusText");
         Until(() => status.Text.StartsWith(Strings.CatalogUnreadable()));
         Assert.Equal(Palette.Red, status.Foreground);
@@ -97,7 +97,7 @@ public sealed class CatalogTests : IDisposable
         string folder = Plug("trail2", "LIB1");
         var window = WindowTests.Open();
         Poll(window);
-        window.Call("NavigateTo2", Step.Library);
+        window.Call("NavigateTo", Step.Library);
         ListBox list = window.Get<ListBox>("itemList");
         Until(() => list.ItemCount == 2);
         list.SelectedIndex = 0;

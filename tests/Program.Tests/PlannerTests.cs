@@ -74,7 +74,7 @@ public class PlannerTests
         try
         {
             Assert.Contains(Step.Planner, window.Call<Step[]>("GetStepsFor", Section.Tactical));
-            window.Call("NavigateTo2", Step.Planner);
+            window.Call("NavigateTo", Step.Planner);
             window.Get<TextBox>("codeBox").Text = "3.2, north";
             Dispatcher.UIThread.RunJobs();
             Assert.Equal(S.CoordinateNotRead(), window.Get<TextBlock>("hintLabel").Text);

@@ -15,7 +15,7 @@ public class PoisTests
     public void WithoutALicencePoisShowsTheLockedPageWhoseCardStartsTheInstall()
     {
         var window = WindowTests.Open();
-        window.Call("NavigateTo2", Step.Pois);
+        window.Call("NavigateTo", Step.Pois);
         var content = (Control)window.Get<ContentControl>("contentHost").Content!;
         Assert.Empty(content.GetLogicalDescendants().OfType<ListBox>());
         WindowTests.Click(window, content.GetLogicalDescendants().OfType<OptionCard>().Single());
@@ -37,7 +37,7 @@ public class PoisTests
         try
         {
             var window = WindowTests.Open();
-            window.Call("NavigateTo2", Step.Pois);
+            window.Call("NavigateTo", Step.Pois);
             var list = window.Get<ListBox>("itemList");
             Assert.Equal(new[] { "Camp", "Falls" }, list.Items.Cast<ListEntry>().Select(entry => entry.Title));
             MapView map = ((Control)window.Get<ContentControl>("contentHost").Content!).GetLogicalDescendants().OfType<MapHost>().Single().Model;

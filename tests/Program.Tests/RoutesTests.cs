@@ -119,7 +119,7 @@ public class RoutesTests
         var window = WindowTests.Open();
         window.Call("ImportFiles", new object[] { new[] { Write("ridge.gpx", Ridge), Write("plain.gpx", Plain) } });
         File.WriteAllText(Path.Combine(PlatformPaths.RoutesFolder, "zz.gpx"), "<gpx");
-        window.Call("NavigateTo2", Step.Routes);
+        window.Call("NavigateTo", Step.Routes);
         var list = window.Get<ListBox>("itemList");
         var rows = list.Items.Cast<ListEntry>().ToList();
         Assert.Equal(new[] { "plain", "Ridge", "zz" }, rows.Select(row => row.Title));
@@ -145,14 +145,14 @@ public class RoutesTests
             var window = WindowTests.Open();
             Until(() => window.Get<AttachedWatch>("session") != null);
             window.Call("ImportFiles", new object[] { new[] { Write("w.gpx", Ridge) } });
-            window.Call("NavigateTo2", Step.Routes);
+            window.Call("NavigateTo", Step.Routes);
             var list = window.Get<ListBox>("itemList");
             list.SelectedItem = list.Items.Cast<ListEntry>().First(row => Equals(row.Payload, Path.Combine(PlatformPaths.RoutesFolder, "w.gpx")));
             window.Call("ConnectDeviceAsync");
             Until(() => ((ListEntry)window.Get<ListBox>("itemList").SelectedItem)?.Hint == Localization.Strings.FQ());
             Assert.Equal(Ridge, File.ReadAllText(Path.Combine(watch, Localization.Strings.WatchRoutesFolder(), "w.gpx")));
 
-            window.Call("NavigateTo2", Step.Activities);
+            window.Call("NavigateTo", Step.Activities);
             Until(() => window.Get<string>("lastPath") == "ROUTE1");
             var rows = window.Get<ListBox>("itemList").Items.Cast<ListEntry>().ToList();
             Assert.Equal((Palette.Red, "run"), (rows[0].Accent, rows[1].Title));

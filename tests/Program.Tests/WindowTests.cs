@@ -62,7 +62,7 @@ public class WindowTests
     public void TheStepListOfTheManageFlowGoesToTheClickedPage()
     {
         var window = Open();
-        window.Call("NavigateTo2", Step.Routes);
+        window.Call("NavigateTo", Step.Routes);
         var steps = window.Get<StepIndicator>("progressHost");
         Assert.True(steps.IsVisible);
         Click(window, (Control)steps.Children[2]);

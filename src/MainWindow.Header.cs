@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
             ? new[] { Step.Planner, Step.Pois, Step.Activities }
         : new[] { Step.Library, Step.Routes, Step.Activities, Step.Beacon };
     private static string GetStepLabel(Step step) => step switch { Step.Planner => Localization.Strings.fU(), Step.Library => Localization.Strings.g(), Step.Pois => Localization.Strings.Dt(), _ => step.ToString() };
-    private void NavigateTo2(Step step)
+    private void NavigateTo(Step step)
     {
         // With a valid install, a step outside the current section's list switches the section
         // first. For example, going to Routes while on Tactical selects Acquire. Without an

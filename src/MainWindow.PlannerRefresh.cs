@@ -1,5 +1,5 @@
 /*
- * Keeps the planner window in step with its profile state. RefreshView2 reads the start and end
+ * Keeps the planner window in step with its profile state. RefreshPlanner reads the start and end
  * boxes into StartBound and EndBound, enables or highlights the buttons, and redraws the map. A
  * map click does one of four things: it fills the start or end box, appends a waypoint (at most
  * five), or adds a candidate point to a leg being drawn by hand. Changing the waypoints clears
@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
 {
     // ---------- UI refresh ----------
 
-    void RefreshView2()
+    void RefreshPlanner()
     {
         // Returns before the controls exist; every other control used below is assumed to be
         // created along with nameBox.
@@ -134,14 +134,14 @@ public sealed partial class MainWindow : Window
             hintLabel.Text = Localization.Strings.f();
             hintLabel.IsVisible = false;
             // Clearing Entries drops the computed route, whose legs no longer match the points;
-            // RefreshView2 below then empties the leg list and the map falls back to the dashed
+            // RefreshPlanner below then empties the leg list and the map falls back to the dashed
             // preview.
             profile.Entries = null;
             // Captions are renumbered before the rows are rebuilt, so the rows show the current
             // numbers.
             NormalizeLabels();
             RebuildPointList();
-            RefreshView2();
+            RefreshPlanner();
             SetStatus(Localization.Strings.Gk() + profile.Choices.Count + Localization.Strings.GL(), false);
         }
     }

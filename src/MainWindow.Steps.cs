@@ -203,7 +203,7 @@ public sealed partial class
             Step.Register;
         // The loading overlay is reset to visible, enabled and the default Strings.DC label.
         // Builders then adjust it: BuildOnboardView and BuildChooseMapView change its label and
-        // enabled state, and BuildManageView hides it.
+        // enabled state, and BuildWelcomeView hides it.
         loadingOverlay.IsVisible =
             true;
         loadingOverlay.IsEnabled =
@@ -245,13 +245,13 @@ public sealed partial class
         // Exactly one builder runs for the chosen step and fills contentHost.
         switch (step) {
             case Step.Welcome:
-                BuildManageView();
+                BuildWelcomeView();
                 break;
             case Step.Choose:
-                BuildAccountPage();
+                BuildChooseView();
                 break;
             case Step.Planner:
-                BuildLayout3();
+                BuildPlannerView();
                 break;
             case Step.Onboard:
                 BuildOnboardView();
@@ -269,16 +269,16 @@ public sealed partial class
                 ShowInstallStart();
                 break;
             case Step.Library:
-                InitializeButtons();
+                BuildLibraryView();
                 break;
             case Step.Routes:
-                BuildMainPanel();
+                BuildRoutesView();
                 break;
             case Step.Pois:
                 // The points-of-interest page is built only when HasValidInstall holds; otherwise
                 // ShowDetail is called with the Strings.Dt label.
                 if (HasValidInstall()) {
-                    InitializeView();
+                    BuildPoisView();
                 } else {
                     ShowDetail(
                         Strings.Dt()
@@ -287,10 +287,10 @@ public sealed partial class
 
                 break;
             case Step.Activities:
-                BuildAdvancedPanel();
+                BuildActivitiesView();
                 break;
             case Step.Beacon:
-                BuildLayout2();
+                BuildBeaconView();
                 break;
             case Step.Register:
                 ShowActivateStep();
@@ -299,7 +299,7 @@ public sealed partial class
                 ShowDoneStep();
                 break;
             case Step.MyWatch:
-                BuildDetailsPanel();
+                BuildMyWatchView();
                 break;
         }
 
@@ -338,7 +338,7 @@ public sealed partial class
     /// navigator.Grid, shown under an ActionCard inside a ScrollViewer. Each card and tile hands
     /// activation to a handler on navigator, which is owned by this window.
     /// </summary>
-    private void BuildManageView() {
+    private void BuildWelcomeView() {
         StepNavigator
             navigator =
                 new() {
@@ -1332,9 +1332,9 @@ public sealed partial class
             return;
         }
 
-        // RunInstallAsync is not awaited, so this method returns before loading ends; the
+        // LoadMapsAsync is not awaited, so this method returns before loading ends; the
         // outcome arrives through waiter.RefreshNow or waiter.ShowError.
-        RunInstallAsync(
+        LoadMapsAsync(
             waiter.RefreshNow,
             waiter.ShowError
         );
@@ -1344,7 +1344,7 @@ public sealed partial class
     /// Loads the field list into routes and then calls onSuccess. Any exception, whether from
     /// loading or from onSuccess, goes to onError, and nothing is reported when onError is null.
     /// </summary>
-    private async void RunInstallAsync(
+    private async void LoadMapsAsync(
         Action?
             onSuccess,
         Action<Exception>?

@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
     /// Must run before any polling, since ApplyRouteData dereferences the cards, map and list
     /// created here.
     /// </summary>
-    private void BuildLayout2()
+    private void BuildBeaconView()
     {
         loadingOverlay.IsVisible = false;
         // In update mode the route id is a fixed string; otherwise it is read from settings, and
