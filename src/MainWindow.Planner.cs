@@ -40,10 +40,10 @@ public sealed partial class MainWindow
     {
         // The profile outlives the page, so the points, route and saved names are there again when
         // the page is opened anew; a leg left under edit or a computation left running is not.
-        profile.MaxItems = -1;
-        profile.IsEnabled = false;
-        profile.RootPath ??= Localization.Strings.Gg();
-        profile.Notes ??= Localization.Strings.f();
+        profile.EditedLeg = -1;
+        profile.IsBusy = false;
+        profile.TapMode ??= Localization.Strings.Gg();
+        profile.RouteTitle ??= Localization.Strings.f();
         primaryButton = MenuAction.Create(Localization.Strings.PlannerCompute(), ComputeRoute, true);
         filesRow = MenuAction.Create(Localization.Strings.PlannerOrder(), () => { OrderWaypoints(); ComputeRoute(); });
         exportButton = MenuAction.Create(Localization.Strings.PlannerSave(), () => SaveRoute());
@@ -57,14 +57,14 @@ public sealed partial class MainWindow
         mapView.Model.SubscribeMapTapped(point =>
         {
             AddPointFromMap(point);
-            tapSwitch.SetSelectedIndex(Array.IndexOf(modes, profile.RootPath));
+            tapSwitch.SetSelectedIndex(Array.IndexOf(modes, profile.TapMode));
         });
-        mapView.Model.SetView(profile.StartBound ?? new GeoPoint(3.235, 101.887), 13);
+        mapView.Model.SetView(profile.Start ?? new GeoPoint(3.235, 101.887), 13);
 
         // Decimal degrees read back to the same place, so the restored boxes keep the legs.
         string Text(GeoPoint? point) => point?.ToString() ?? Localization.Strings.f();
-        nameBox = Palette.CreateTextBox(profile.IsActive ? Localization.Strings.f() : Text(profile.StartBound), Localization.Strings.CoordinateWatermark());
-        addressBox = Palette.CreateTextBox(Text(profile.EndBound), Localization.Strings.CoordinateWatermark());
+        nameBox = Palette.CreateTextBox(profile.StartsAtBeacon ? Localization.Strings.f() : Text(profile.Start), Localization.Strings.CoordinateWatermark());
+        addressBox = Palette.CreateTextBox(Text(profile.End), Localization.Strings.CoordinateWatermark());
         codeBox = Palette.CreateTextBox(Localization.Strings.f(), Localization.Strings.CoordinateWatermark());
         startLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
         codeHint = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
@@ -85,20 +85,20 @@ public sealed partial class MainWindow
         var typedRow = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.DF()), ColumnSpacing = 8, Children = { codeBox, addButton } };
         Grid.SetColumn(addButton, 1);
 
-        tapSwitch = new SegmentedControl(modes, Array.IndexOf(modes, profile.RootPath), 32, 12) { selectedBackgrounds = new[] { Palette.Amber, Palette.Amber, Palette.Amber }, selectedForegrounds = new[] { Palette.DarkAmber, Palette.DarkAmber, Palette.DarkAmber } };
+        tapSwitch = new SegmentedControl(modes, Array.IndexOf(modes, profile.TapMode), 32, 12) { selectedBackgrounds = new[] { Palette.Amber, Palette.Amber, Palette.Amber }, selectedForegrounds = new[] { Palette.DarkAmber, Palette.DarkAmber, Palette.DarkAmber } };
         tapSwitch.Refresh();
-        tapSwitch.AddSelectionChanged(index => profile.RootPath = modes[index]);
-        var preferSwitch = new SegmentedControl(new[] { Localization.Strings.PreferTrails(), Localization.Strings.PreferShortest(), Localization.Strings.PreferRoads() }, (int)profile.Weights, 32, 12) { selectedBackgrounds = new[] { Palette.AccentCyan, Palette.AccentCyan, Palette.AccentCyan }, selectedForegrounds = new[] { Palette.TealDeep, Palette.TealDeep, Palette.TealDeep } };
+        tapSwitch.AddSelectionChanged(index => profile.TapMode = modes[index]);
+        var preferSwitch = new SegmentedControl(new[] { Localization.Strings.PreferTrails(), Localization.Strings.PreferShortest(), Localization.Strings.PreferRoads() }, (int)profile.Preference, 32, 12) { selectedBackgrounds = new[] { Palette.AccentCyan, Palette.AccentCyan, Palette.AccentCyan }, selectedForegrounds = new[] { Palette.TealDeep, Palette.TealDeep, Palette.TealDeep } };
         preferSwitch.Refresh();
         preferSwitch.AddSelectionChanged(index =>
         {
-            profile.Weights = (Prefer)index;
-            profile.Entries = null;
+            profile.Preference = (Prefer)index;
+            profile.Legs = null;
             RefreshPlanner();
         });
-        TextBox titleBox = Palette.CreateTextBox(profile.Notes, Localization.Strings.PlannerTitle());
+        TextBox titleBox = Palette.CreateTextBox(profile.RouteTitle, Localization.Strings.PlannerTitle());
         titleBox.MaxLength = 24;
-        titleBox.TextChanged += delegate { profile.Notes = titleBox.Text ?? Localization.Strings.f(); };
+        titleBox.TextChanged += delegate { profile.RouteTitle = titleBox.Text ?? Localization.Strings.f(); };
 
         var side = new StackPanel
         {
@@ -132,12 +132,12 @@ public sealed partial class MainWindow
     /// <summary>A start or end that moves drops the legs, as a changed waypoint does.</summary>
     private void OnPlannerBoxChanged()
     {
-        GeoPoint? start = profile.StartBound, end = profile.EndBound;
+        GeoPoint? start = profile.Start, end = profile.End;
         RefreshPlanner();
         static bool Moved(GeoPoint? from, GeoPoint? to) => from.HasValue != to.HasValue || from.HasValue && CoordinateParser.Distance(from.Value, to.Value) >= 1;
-        if (profile.Entries != null && (Moved(start, profile.StartBound) || Moved(end, profile.EndBound)))
+        if (profile.Legs != null && (Moved(start, profile.Start) || Moved(end, profile.End)))
         {
-            profile.Entries = null;
+            profile.Legs = null;
             RefreshPlanner();
         }
     }
@@ -155,7 +155,7 @@ public sealed partial class MainWindow
 
     private void AfterWaypointsChanged()
     {
-        profile.Entries = null;
+        profile.Legs = null;
         NormalizeLabels();
         RebuildPointList();
         RefreshPlanner();
@@ -163,7 +163,7 @@ public sealed partial class MainWindow
 
     private void RemoveWaypoint(int index)
     {
-        profile.Choices.RemoveAt(index);
+        profile.Waypoints.RemoveAt(index);
         AfterWaypointsChanged();
     }
 
@@ -171,11 +171,11 @@ public sealed partial class MainWindow
     private void AnimateSegmentAsync(int index, int direction)
     {
         int other = index + direction;
-        if (other < 0 || other >= profile.Choices.Count)
+        if (other < 0 || other >= profile.Waypoints.Count)
         {
             return;
         }
-        (profile.Choices[index], profile.Choices[other]) = (profile.Choices[other], profile.Choices[index]);
+        (profile.Waypoints[index], profile.Waypoints[other]) = (profile.Waypoints[other], profile.Waypoints[index]);
         AfterWaypointsChanged();
     }
 
@@ -183,9 +183,9 @@ public sealed partial class MainWindow
 
     private void RemoveLastWaypoint()
     {
-        if (profile.Candidates.Count > 0)
+        if (profile.DrawnPoints.Count > 0)
         {
-            profile.Candidates.RemoveAt(profile.Candidates.Count - 1);
+            profile.DrawnPoints.RemoveAt(profile.DrawnPoints.Count - 1);
         }
         UpdateSegmentStatus();
         RedrawMap();
@@ -203,10 +203,10 @@ public sealed partial class MainWindow
             : items.SelectMany(first => Orders(items.Where(item => item != first).ToList()).Select(rest => rest.Prepend(first).ToList()));
         double Length(List<PlannerWaypoint> order)
         {
-            var points = order.Select(item => item.Point).Prepend(profile.StartBound.Value).Append(profile.EndBound.Value).ToList();
+            var points = order.Select(item => item.Point).Prepend(profile.Start.Value).Append(profile.End.Value).ToList();
             return Enumerable.Range(1, points.Count - 1).Sum(i => CoordinateParser.Distance(points[i - 1], points[i]));
         }
-        profile.Choices = Orders(profile.Choices).MinBy(Length);
+        profile.Waypoints = Orders(profile.Waypoints).MinBy(Length);
         AfterWaypointsChanged();
     }
 
@@ -220,10 +220,10 @@ public sealed partial class MainWindow
         // The box reaches 0.01° (about a kilometre) past the points, so ways around them count.
         Action arrived = () => Dispatcher.UIThread.Post(() =>
         {
-            if (profile.Entries != null && profile.Entries == plannedLegs && !plannedLegs.Any(leg => leg.IsManual)) ComputeRoute();
+            if (profile.Legs != null && profile.Legs == plannedLegs && !plannedLegs.Any(leg => leg.IsManual)) ComputeRoute();
         });
         List<MapWay> ways = WayIndex.Query(points.Min(p => p.Lat) - 0.01, points.Min(p => p.Lon) - 0.01, points.Max(p => p.Lat) + 0.01, points.Max(p => p.Lon) + 0.01, arrived);
-        profile.Entries = plannedLegs = Router.Plan(points, ways, profile.Weights, point => MapData.HeightAt(point, arrived), out profile.Threshold);
+        profile.Legs = plannedLegs = Router.Plan(points, ways, profile.Preference, point => MapData.HeightAt(point, arrived), out profile.Climb);
         RebuildSegmentList();
         RefreshPlanner();
         UpdateHeatLayer();
@@ -238,9 +238,9 @@ public sealed partial class MainWindow
         string path = Path.Combine(PlatformPaths.RoutesFolder, name);
         Directory.CreateDirectory(PlatformPaths.RoutesFolder);
         File.WriteAllText(path, ComputeReport(title));
-        if (!profile.Names.Contains(name))
+        if (!profile.SavedFiles.Contains(name))
         {
-            profile.Names.Add(name);
+            profile.SavedFiles.Add(name);
         }
         RebuildNotes();
         SetStatus(Localization.Strings.PlannerSaved() + path, false);
@@ -257,7 +257,7 @@ public sealed partial class MainWindow
         }
         string path = SaveRoute();
         // Busy while the file goes over: compute, save and import wait.
-        profile.IsEnabled = true;
+        profile.IsBusy = true;
         RefreshPlanner();
         try
         {
@@ -268,7 +268,7 @@ public sealed partial class MainWindow
         {
             SetStatus(Localization.Strings.PlannerNotSent() + error.Message, true);
         }
-        profile.IsEnabled = false;
+        profile.IsBusy = false;
         RefreshPlanner();
     }
 
@@ -278,22 +278,22 @@ public sealed partial class MainWindow
     /// </summary>
     private async void ToggleBeaconStart()
     {
-        profile.IsActive = !profile.IsActive;
-        profile.Cutoff = null;
-        profile.Title = ConfigFile.ReadSetting(Localization.Strings.cw()) is { } id && Regex.IsMatch(id, Localization.Strings.cX()) ? id : null;
-        profile.Entries = null;
+        profile.StartsAtBeacon = !profile.StartsAtBeacon;
+        profile.BeaconPosition = null;
+        profile.BeaconId = ConfigFile.ReadSetting(Localization.Strings.cw()) is { } id && Regex.IsMatch(id, Localization.Strings.cX()) ? id : null;
+        profile.Legs = null;
         RefreshPlanner();
-        if (!profile.IsActive || profile.Title == null)
+        if (!profile.StartsAtBeacon || profile.BeaconId == null)
         {
             return;
         }
         try
         {
-            var last = (await FetchBeaconAsync(profile.Title))?[Localization.Strings.gV()] as JsonObject;
+            var last = (await FetchBeaconAsync(profile.BeaconId))?[Localization.Strings.gV()] as JsonObject;
             if (!double.IsNaN(GetNumber(last, Localization.Strings.gX())))
             {
-                profile.Cutoff = new GeoPoint(GetNumber(last, Localization.Strings.gX()), GetNumber(last, Localization.Strings.gx()));
-                mapView.Model.CenterOn(profile.Cutoff.Value);
+                profile.BeaconPosition = new GeoPoint(GetNumber(last, Localization.Strings.gX()), GetNumber(last, Localization.Strings.gx()));
+                mapView.Model.CenterOn(profile.BeaconPosition.Value);
             }
         }
         catch (Exception error)

@@ -1,11 +1,11 @@
 /*
  * Keeps the planner window in step with its profile state. RefreshPlanner reads the start and end
- * boxes into StartBound and EndBound, enables or highlights the buttons, and redraws the map. A
+ * boxes into Start and End, enables or highlights the buttons, and redraws the map. A
  * map click does one of four things: it fills the start or end box, appends a waypoint (at most
  * five), or adds a candidate point to a leg being drawn by hand. Changing the waypoints clears
- * profile.Entries, so the leg list empties and the map shows a straight dashed preview until
- * Entries is set again. Hand-drawing runs from BeginSegmentEdit through UpdateSegmentStatus to
- * CommitSegment, sharing MaxItems and Candidates with RedrawMap.
+ * profile.Legs, so the leg list empties and the map shows a straight dashed preview until
+ * Legs is set again. Hand-drawing runs from BeginSegmentEdit through UpdateSegmentStatus to
+ * CommitSegment, sharing EditedLeg and DrawnPoints with RedrawMap.
  */
 using System;
 using System.Collections.Generic;
@@ -31,47 +31,47 @@ public sealed partial class MainWindow : Window
         // created along with nameBox.
         if (nameBox == null) return;
 
-        distanceLabel.IsVisible = profile.IsActive;
-        nameBox.IsVisible = !profile.IsActive;
-        // While active, the start comes from Cutoff rather than from typed text, so nameBox is
+        distanceLabel.IsVisible = profile.StartsAtBeacon;
+        nameBox.IsVisible = !profile.StartsAtBeacon;
+        // While active, the start comes from BeaconPosition rather than from typed text, so nameBox is
         // hidden and not read; otherwise UpdateCoordinateLabel reads the start box and updates
         // startLabel.
-        profile.StartBound = profile.IsActive ? profile.Cutoff : UpdateCoordinateLabel(nameBox, startLabel);
+        profile.Start = profile.StartsAtBeacon ? profile.BeaconPosition : UpdateCoordinateLabel(nameBox, startLabel);
 
-        if (profile.IsActive)
+        if (profile.StartsAtBeacon)
         {
             startLabel.IsVisible = false;
-            // With a cutoff, the label joins a prefix, the cutoff formatted with 10, a separator
-            // and Title; without one it shows Title, or a fallback string when Title is null.
-            distanceLabel.Text = profile.Cutoff.HasValue ? Localization.Strings.GG() + CoordinateParser.Format(profile.Cutoff.Value, 10) + Localization.Strings.GF() + profile.Title : profile.Title ?? Localization.Strings.Gf();
+            // With a beacon position, the label joins a prefix, the position formatted with 10, a separator
+            // and BeaconId; without one it shows BeaconId, or a fallback string when BeaconId is null.
+            distanceLabel.Text = profile.BeaconPosition.HasValue ? Localization.Strings.GG() + CoordinateParser.Format(profile.BeaconPosition.Value, 10) + Localization.Strings.GF() + profile.BeaconId : profile.BeaconId ?? Localization.Strings.Gf();
         }
 
-        distanceLabel.Foreground = profile.Cutoff.HasValue ? Palette.Amber : Palette.TextMuted;
-        profile.EndBound = UpdateCoordinateLabel(addressBox, codeHint);
-        // Computing needs both ends read and profile.IsEnabled false; filesRow also needs at least
+        distanceLabel.Foreground = profile.BeaconPosition.HasValue ? Palette.Amber : Palette.TextMuted;
+        profile.End = UpdateCoordinateLabel(addressBox, codeHint);
+        // Computing needs both ends read and profile.IsBusy false; filesRow also needs at least
         // two waypoints.
-        primaryButton.IsEnabled = profile.StartBound.HasValue && profile.EndBound.HasValue && !profile.IsEnabled;
-        filesRow.IsEnabled = profile.Choices.Count >= 2 && profile.StartBound.HasValue && profile.EndBound.HasValue && !profile.IsEnabled;
+        primaryButton.IsEnabled = profile.Start.HasValue && profile.End.HasValue && !profile.IsBusy;
+        filesRow.IsEnabled = profile.Waypoints.Count >= 2 && profile.Start.HasValue && profile.End.HasValue && !profile.IsBusy;
         // Export and import stay disabled until legs exist.
-        exportButton.IsEnabled = !profile.IsEnabled && profile.Entries != null;
-        importButton.IsEnabled = !profile.IsEnabled && profile.Entries != null;
+        exportButton.IsEnabled = !profile.IsBusy && profile.Legs != null;
+        importButton.IsEnabled = !profile.IsBusy && profile.Legs != null;
 
         // The primary button is highlighted before a route exists and the export button after, so
         // at most one of the two is highlighted.
         if (primaryButton.button != null)
         {
-            primaryButton.button.IsActive = profile.Entries == null;
+            primaryButton.button.IsActive = profile.Legs == null;
         }
 
         if (exportButton.button != null)
         {
-            exportButton.button.IsActive = profile.Entries != null;
+            exportButton.button.IsActive = profile.Legs != null;
         }
 
         // A stale preview must not outlive an input change.
-        if (profile.Entries == null)
+        if (profile.Legs == null)
         {
-            // RebuildSegmentList clears filesPanel and returns at once when Entries is null, so
+            // RebuildSegmentList clears filesPanel and returns at once when Legs is null, so
             // here it only empties the leg list.
             RebuildSegmentList();
         }
@@ -81,28 +81,28 @@ public sealed partial class MainWindow : Window
 
     private void AddPointFromMap(GeoPoint point)
     {
-        // MaxItems at 0 or above means a leg is being drawn by hand (BeginSegmentEdit sets it,
+        // EditedLeg at 0 or above means a leg is being drawn by hand (BeginSegmentEdit sets it,
         // CommitSegment resets it to -1), so the click becomes another candidate point of that
         // leg.
-        if (profile.MaxItems >= 0)
+        if (profile.EditedLeg >= 0)
         {
-            profile.Candidates.Add(point);
+            profile.DrawnPoints.Add(point);
             UpdateSegmentStatus();
             RedrawMap();
         }
         else
         {
             string text = CoordinateParser.Format(point, 10);
-            // RootPath, compared with localized strings, decides where a click lands: in the start
-            // box, only while IsActive is false, after which RootPath moves to the next mode; in
+            // TapMode, compared with localized strings, decides where a click lands: in the start
+            // box, only while StartsAtBeacon is false, after which TapMode moves to the next mode; in
             // the waypoint list; or, in any other case, in the end box.
-            if (profile.RootPath == Localization.Strings.Gg() && !profile.IsActive)
+            if (profile.TapMode == Localization.Strings.Gg() && !profile.StartsAtBeacon)
             {
                 nameBox.Text = text;
-                profile.RootPath = Localization.Strings.GH();
+                profile.TapMode = Localization.Strings.GH();
                 SetStatus(Localization.Strings.Gh(), false);
             }
-            else if (profile.RootPath == Localization.Strings.GI())
+            else if (profile.TapMode == Localization.Strings.GI())
             {
                 AppendPoint(point);
             }
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
     private void AppendPoint(GeoPoint point)
     {
         // At most five waypoints; a further click only sets an error status.
-        if (profile.Choices.Count >= 5)
+        if (profile.Waypoints.Count >= 5)
         {
             SetStatus(Localization.Strings.GJ() + 5 + Localization.Strings.Gj(), true);
         }
@@ -125,37 +125,37 @@ public sealed partial class MainWindow : Window
         {
             // The default caption numbers the point by its coming position: with two waypoints
             // already listed, the new one gets number 3.
-            profile.Choices.Add(new PlannerWaypoint
+            profile.Waypoints.Add(new PlannerWaypoint
             {
                 Point = point,
-                Caption = Localization.Strings.GK() + (profile.Choices.Count + 1)
+                Caption = Localization.Strings.GK() + (profile.Waypoints.Count + 1)
             });
             codeBox.Text = Localization.Strings.f();
             hintLabel.Text = Localization.Strings.f();
             hintLabel.IsVisible = false;
-            // Clearing Entries drops the computed route, whose legs no longer match the points;
+            // Clearing Legs drops the computed route, whose legs no longer match the points;
             // RefreshPlanner below then empties the leg list and the map falls back to the dashed
             // preview.
-            profile.Entries = null;
+            profile.Legs = null;
             // Captions are renumbered before the rows are rebuilt, so the rows show the current
             // numbers.
             NormalizeLabels();
             RebuildPointList();
             RefreshPlanner();
-            SetStatus(Localization.Strings.Gk() + profile.Choices.Count + Localization.Strings.GL(), false);
+            SetStatus(Localization.Strings.Gk() + profile.Waypoints.Count + Localization.Strings.GL(), false);
         }
     }
 
     private void NormalizeLabels()
     {
-        for (int i = 0; i < profile.Choices.Count; i++)
+        for (int i = 0; i < profile.Waypoints.Count; i++)
         {
             // Only captions matching the pattern from Gl() are rewritten to the default prefix
             // plus their 1-based position, so the waypoint at index 2 gets number 3; other
             // captions are kept.
-            if (Regex.IsMatch(profile.Choices[i].Caption, Localization.Strings.Gl()))
+            if (Regex.IsMatch(profile.Waypoints[i].Caption, Localization.Strings.Gl()))
             {
-                profile.Choices[i].Caption = Localization.Strings.GK() + (i + 1);
+                profile.Waypoints[i].Caption = Localization.Strings.GK() + (i + 1);
             }
         }
     }
@@ -182,14 +182,14 @@ public sealed partial class MainWindow : Window
     {
         // The header shows the current count against the same limit of five that AppendPoint
         // enforces.
-        appText.Text = Localization.Strings.GM() + profile.Choices.Count + Localization.Strings.Gm() + 5 + Localization.Strings.aZ();
+        appText.Text = Localization.Strings.GM() + profile.Waypoints.Count + Localization.Strings.Gm() + 5 + Localization.Strings.aZ();
         pointList.Children.Clear();
-        for (int i = 0; i < profile.Choices.Count; i++)
+        for (int i = 0; i < profile.Waypoints.Count; i++)
         {
             // j copies the loop index because the chip delegates run later; capturing i itself
             // would give every row the final value of i.
             int j = i;
-            PlannerWaypoint num = profile.Choices[i];
+            PlannerWaypoint waypoint = profile.Waypoints[i];
             var child = new Border
             {
                 Width = 20.0,
@@ -208,20 +208,20 @@ public sealed partial class MainWindow : Window
                 }
             };
             var stackPanel = new StackPanel();
-            stackPanel.Children.Add(Palette.CreateText(num.Caption, Palette.TextPrimary, 14.0, FontWeight.SemiBold));
-            stackPanel.Children.Add(Palette.CreateText(CoordinateParser.Format(num.Point, 10), Palette.TextMuted, 12.5));
-            var stackPanel2 = new StackPanel
+            stackPanel.Children.Add(Palette.CreateText(waypoint.Caption, Palette.TextPrimary, 14.0, FontWeight.SemiBold));
+            stackPanel.Children.Add(Palette.CreateText(CoordinateParser.Format(waypoint.Point, 10), Palette.TextMuted, 12.5));
+            var chipRow = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 3.0
             };
             // The two move chips call AnimateSegmentAsync with offsets -1 and +1 for this row.
-            stackPanel2.Children.Add(CreateActionChip(Localization.Strings.GN(), delegate { AnimateSegmentAsync(j, -1); }));
-            stackPanel2.Children.Add(CreateActionChip(Localization.Strings.Gn(), delegate { AnimateSegmentAsync(j, 1); }));
+            chipRow.Children.Add(CreateActionChip(Localization.Strings.GN(), delegate { AnimateSegmentAsync(j, -1); }));
+            chipRow.Children.Add(CreateActionChip(Localization.Strings.Gn(), delegate { AnimateSegmentAsync(j, 1); }));
             // The edit chip opens leg j, the leg that reaches this waypoint, and the remove chip
-            // removes the waypoint at position j in Choices.
-            stackPanel2.Children.Add(CreateActionChip(Localization.Strings.GO(), delegate { BeginSegmentEdit(j); }));
-            stackPanel2.Children.Add(CreateActionChip(Localization.Strings.Go(), delegate { RemoveWaypoint(j); }));
+            // removes the waypoint at position j in Waypoints.
+            chipRow.Children.Add(CreateActionChip(Localization.Strings.GO(), delegate { BeginSegmentEdit(j); }));
+            chipRow.Children.Add(CreateActionChip(Localization.Strings.Go(), delegate { RemoveWaypoint(j); }));
             // Columns come from the string returned by DK(): the badge goes in column 0, the
             // caption and coordinates in 1, and the chips in 2.
             var grid = new Grid
@@ -232,8 +232,8 @@ public sealed partial class MainWindow : Window
             grid.Children.Add(child);
             Grid.SetColumn(stackPanel, 1);
             grid.Children.Add(stackPanel);
-            Grid.SetColumn(stackPanel2, 2);
-            grid.Children.Add(stackPanel2);
+            Grid.SetColumn(chipRow, 2);
+            grid.Children.Add(chipRow);
             pointList.Children.Add(new Border
             {
                 Background = Palette.SurfaceRaised,
@@ -254,10 +254,10 @@ public sealed partial class MainWindow : Window
         // to point i + 1.
         var list = new List<GeoPoint>
         {
-            profile.StartBound.Value
+            profile.Start.Value
         };
-        list.AddRange(profile.Choices.Select((PlannerWaypoint item) => item.Point));
-        list.Add(profile.EndBound.Value);
+        list.AddRange(profile.Waypoints.Select((PlannerWaypoint item) => item.Point));
+        list.Add(profile.End.Value);
         return list;
     }
 
@@ -269,35 +269,35 @@ public sealed partial class MainWindow : Window
         }
 
         filesPanel.Children.Clear();
-        if (profile.Entries == null)
+        if (profile.Legs == null)
         {
             return;
         }
 
         // Total and on-trail distances are summed over all legs, and the total is shown divided by
         // 1000.
-        double num = profile.Entries.Sum((RouteLeg leg) => leg.Distance());
-        double num2 = profile.Entries.Sum((RouteLeg leg) => leg.TrailDistance());
+        double totalDistance = profile.Legs.Sum((RouteLeg leg) => leg.Distance());
+        double trailDistance = profile.Legs.Sum((RouteLeg leg) => leg.TrailDistance());
         // Trail share example: a total of 4200 with 3150 on trail gives round(75.0) = 75.
         // Math.Max(1.0, …) keeps a zero-length route from dividing by zero. The threshold suffix
-        // appears only when Threshold is not NaN, and the plural suffix is empty for a single leg.
+        // appears only when Climb is not NaN, and the plural suffix is empty for a single leg.
         filesPanel.Children.Add(WrapInCard(new StackPanel
         {
             Children =
             {
-                Palette.CreateText((num / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + profile.Entries.Count + Localization.Strings.Gp() + (profile.Entries.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + (!double.IsNaN(profile.Threshold) ? Localization.Strings.FN() + profile.Threshold.ToString(Localization.Strings.BK()) + Localization.Strings.FO() : Localization.Strings.f()), Palette.TextPrimary, 13.5, FontWeight.SemiBold),
-                Palette.CreateText(Math.Round(num2 / Math.Max(1.0, num) * 100.0) + Localization.Strings.GQ(), Palette.AccentCyan, 12.0)
+                Palette.CreateText((totalDistance / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + profile.Legs.Count + Localization.Strings.Gp() + (profile.Legs.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + (!double.IsNaN(profile.Climb) ? Localization.Strings.FN() + profile.Climb.ToString(Localization.Strings.BK()) + Localization.Strings.FO() : Localization.Strings.f()), Palette.TextPrimary, 13.5, FontWeight.SemiBold),
+                Palette.CreateText(Math.Round(trailDistance / Math.Max(1.0, totalDistance) * 100.0) + Localization.Strings.GQ(), Palette.AccentCyan, 12.0)
             }
         }));
-        for (int i = 0; i < profile.Entries.Count; i++)
+        for (int i = 0; i < profile.Legs.Count; i++)
         {
             int j = i;
-            RouteLeg num3 = profile.Entries[i];
-            // Leg captions assume Entries.Count equals Choices.Count + 1: leg 0 starts at the
+            RouteLeg leg = profile.Legs[i];
+            // Leg captions assume Legs.Count equals Waypoints.Count + 1: leg 0 starts at the
             // start label, the last leg ends at the end label, and leg i otherwise runs from
             // waypoint i - 1 to waypoint i.
-            string text = ((i != 0) ? profile.Choices[i - 1].Caption : Localization.Strings.Gq());
-            string text2 = ((i != profile.Entries.Count - 1) ? profile.Choices[i].Caption : Localization.Strings.GR());
+            string fromCaption = ((i != 0) ? profile.Waypoints[i - 1].Caption : Localization.Strings.Gq());
+            string toCaption = ((i != profile.Legs.Count - 1) ? profile.Waypoints[i].Caption : Localization.Strings.GR());
             var stackPanel = new StackPanel
             {
                 Spacing = 1.0
@@ -306,19 +306,19 @@ public sealed partial class MainWindow : Window
             {
                 ColumnDefinitions = new ColumnDefinitions(Localization.Strings.DF())
             };
-            grid.Children.Add(Palette.CreateText((i + 1) + Localization.Strings.Gr() + text + Localization.Strings.Dn() + text2, Palette.TextPrimary, 13.0, FontWeight.SemiBold));
+            grid.Children.Add(Palette.CreateText((i + 1) + Localization.Strings.Gr() + fromCaption + Localization.Strings.Dn() + toCaption, Palette.TextPrimary, 13.0, FontWeight.SemiBold));
             // The chip text differs for manual legs; either way, clicking reopens leg j for hand
             // drawing.
-            Border border = CreateActionChip(num3.IsManual ? Localization.Strings.Gs() : Localization.Strings.GS(), delegate { BeginSegmentEdit(j); });
+            Border border = CreateActionChip(leg.IsManual ? Localization.Strings.Gs() : Localization.Strings.GS(), delegate { BeginSegmentEdit(j); });
             Grid.SetColumn(border, 1);
             grid.Children.Add(border);
             stackPanel.Children.Add(grid);
             // Manual legs show a fixed note instead of a trail share; other legs show their share,
             // worked out like the total, plus a suffix when IsPartial.
-            stackPanel.Children.Add(Palette.CreateText((num3.Distance() / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + (num3.IsManual ? Localization.Strings.GU() : (Math.Round(num3.TrailDistance() / Math.Max(1.0, num3.Distance()) * 100.0) + Localization.Strings.GT() + (num3.IsPartial ? Localization.Strings.Gt() : Localization.Strings.f()))), Palette.TextMuted, 12.0));
+            stackPanel.Children.Add(Palette.CreateText((leg.Distance() / 1000.0).ToString(Localization.Strings.Fm()) + Localization.Strings.GP() + (leg.IsManual ? Localization.Strings.GU() : (Math.Round(leg.TrailDistance() / Math.Max(1.0, leg.Distance()) * 100.0) + Localization.Strings.GT() + (leg.IsPartial ? Localization.Strings.Gt() : Localization.Strings.f()))), Palette.TextMuted, 12.0));
             // Each off-trail segment gets its own amber line with its distance, its gradient and
             // the class from CoordinateParser.GradientClass.
-            foreach (RouteSegment item in num3.Segments.Where((RouteSegment segment) => !segment.IsOnTrail))
+            foreach (RouteSegment item in leg.Segments.Where((RouteSegment segment) => !segment.IsOnTrail))
             {
                 stackPanel.Children.Add(new TextBlock
                 {
@@ -339,13 +339,13 @@ public sealed partial class MainWindow : Window
     {
         groupTwo.Children.Clear();
         // With no names, the whole section, title included, is left out.
-        if (profile.Names.Count == 0)
+        if (profile.SavedFiles.Count == 0)
         {
             return;
         }
 
         groupTwo.Children.Add(CreateSectionTitle(Localization.Strings.Gw()));
-        foreach (string item in profile.Names)
+        foreach (string item in profile.SavedFiles)
         {
             groupTwo.Children.Add(new Border
             {
@@ -368,8 +368,8 @@ public sealed partial class MainWindow : Window
 
     private void UpdateHeatLayer()
     {
-        // Requires Entries to be non-null; it gathers every point of every segment of every leg.
-        List<GeoPoint> list = profile.Entries.SelectMany((RouteLeg leg) => leg.Segments.SelectMany((RouteSegment segment) => segment.Points)).ToList();
+        // Requires Legs to be non-null; it gathers every point of every segment of every leg.
+        List<GeoPoint> list = profile.Legs.SelectMany((RouteLeg leg) => leg.Segments.SelectMany((RouteSegment segment) => segment.Points)).ToList();
         // With no points, no fitting happens and the view stays as it is.
         if (list.Count > 0)
         {
@@ -385,41 +385,41 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        MapView biz = mapView.Model;
+        MapView view = mapView.Model;
         // Lines and markers are cleared and rebuilt on every call, so nothing from an earlier
         // state survives.
-        biz.Lines.Clear();
-        biz.Markers.Clear();
-        if (profile.Entries != null)
+        view.Lines.Clear();
+        view.Markers.Clear();
+        if (profile.Legs != null)
         {
-            foreach (RouteLeg item in profile.Entries)
+            foreach (RouteLeg leg in profile.Legs)
             {
-                foreach (RouteSegment item2 in item.Segments)
+                foreach (RouteSegment segment in leg.Segments)
                 {
                     // Terrain, Manual and all other kinds each get one colour. Off-trail segments
                     // are dashed 9 on, 7 off, and on-trail ones are solid. The tooltip is fixed
                     // text for on-trail, Terrain and Manual segments; other off-trail segments
                     // show distance, gradient and class.
-                    biz.Lines.Add(new MapPolyline
+                    view.Lines.Add(new MapPolyline
                     {
-                        Points = item2.Points,
-                        Color = (item2.Kind == SegKind.Terrain) ? 0xFFFFB000u : ((item2.Kind == SegKind.Manual) ? 0xFFD88CFFu : 0xFF00E5FFu),
+                        Points = segment.Points,
+                        Color = (segment.Kind == SegKind.Terrain) ? 0xFFFFB000u : ((segment.Kind == SegKind.Manual) ? 0xFFD88CFFu : 0xFF00E5FFu),
                         Width = 4.0f,
-                        Dash = (item2.IsOnTrail ? null : new float[2]
+                        Dash = (segment.IsOnTrail ? null : new float[2]
                         {
                             9f,
                             7f
                         }),
-                        Label = (item2.IsOnTrail ? Localization.Strings.gA() : ((item2.Kind == SegKind.Terrain) ? Localization.Strings.Gz() : ((item2.Kind == SegKind.Manual) ? Localization.Strings.GZ() : (Localization.Strings.Gx() + item2.Distance.ToString(Localization.Strings.BK()) + Localization.Strings.GV() + item2.Gradient.ToString(Localization.Strings.BK()) + Localization.Strings.GY() + CoordinateParser.GradientClass(item2.Gradient) + Localization.Strings.Gy()))))
+                        Label = (segment.IsOnTrail ? Localization.Strings.gA() : ((segment.Kind == SegKind.Terrain) ? Localization.Strings.Gz() : ((segment.Kind == SegKind.Manual) ? Localization.Strings.GZ() : (Localization.Strings.Gx() + segment.Distance.ToString(Localization.Strings.BK()) + Localization.Strings.GV() + segment.Gradient.ToString(Localization.Strings.BK()) + Localization.Strings.GY() + CoordinateParser.GradientClass(segment.Gradient) + Localization.Strings.Gy()))))
                     });
                 }
             }
         }
-        else if (profile.StartBound.HasValue && profile.EndBound.HasValue)
+        else if (profile.Start.HasValue && profile.End.HasValue)
         {
             // Without legs but with both ends, a thin dashed line through start, waypoints and end
             // previews the order of the points.
-            biz.Lines.Add(new MapPolyline
+            view.Lines.Add(new MapPolyline
             {
                 Points = BuildPathPoints(),
                 Color = 3439308800u,
@@ -434,20 +434,20 @@ public sealed partial class MainWindow : Window
         }
 
         // The leg being edited is drawn from its own start point through the candidates to its end
-        // point, so MaxItems + 1 must be a valid index. Example: with two waypoints, leg 1 runs
+        // point, so EditedLeg + 1 must be a valid index. Example: with two waypoints, leg 1 runs
         // from the first waypoint to the second.
-        if (profile.MaxItems >= 0 && profile.StartBound.HasValue && profile.EndBound.HasValue)
+        if (profile.EditedLeg >= 0 && profile.Start.HasValue && profile.End.HasValue)
         {
             List<GeoPoint> list = BuildPathPoints();
-            var list2 = new List<GeoPoint>
+            var editPoints = new List<GeoPoint>
             {
-                list[profile.MaxItems]
+                list[profile.EditedLeg]
             };
-            list2.AddRange(profile.Candidates);
-            list2.Add(list[profile.MaxItems + 1]);
-            biz.Lines.Add(new MapPolyline
+            editPoints.AddRange(profile.DrawnPoints);
+            editPoints.Add(list[profile.EditedLeg + 1]);
+            view.Lines.Add(new MapPolyline
             {
-                Points = list2,
+                Points = editPoints,
                 Color = 4292381951u,
                 Width = 3f,
                 Dash = new float[2]
@@ -456,59 +456,59 @@ public sealed partial class MainWindow : Window
                     6f
                 }
             });
-            foreach (GeoPoint item3 in profile.Candidates)
+            foreach (GeoPoint candidate in profile.DrawnPoints)
             {
-                biz.Markers.Add(new MapMarker
+                view.Markers.Add(new MapMarker
                 {
-                    Position = item3,
+                    Position = candidate,
                     Kind = MarkerKind.DrawPt
                 });
             }
         }
 
-        if (profile.StartBound.HasValue)
+        if (profile.Start.HasValue)
         {
             // While active, the start marker is of kind You with a label; otherwise it is a plain
             // start marker.
-            biz.Markers.Add(new MapMarker
+            view.Markers.Add(new MapMarker
             {
-                Position = profile.StartBound.Value,
-                Kind = (profile.IsActive ? MarkerKind.Me : MarkerKind.Start),
-                Label = (profile.IsActive ? Localization.Strings.ga() : null)
+                Position = profile.Start.Value,
+                Kind = (profile.StartsAtBeacon ? MarkerKind.Me : MarkerKind.Start),
+                Label = (profile.StartsAtBeacon ? Localization.Strings.ga() : null)
             });
         }
 
-        foreach (PlannerWaypoint item4 in profile.Choices)
+        foreach (PlannerWaypoint waypoint in profile.Waypoints)
         {
-            biz.Markers.Add(new MapMarker
+            view.Markers.Add(new MapMarker
             {
-                Position = item4.Point,
+                Position = waypoint.Point,
                 Kind = MarkerKind.Pin,
-                Label = item4.Caption
+                Label = waypoint.Caption
             });
         }
 
-        if (profile.EndBound.HasValue)
+        if (profile.End.HasValue)
         {
-            biz.Markers.Add(new MapMarker
+            view.Markers.Add(new MapMarker
             {
-                Position = profile.EndBound.Value,
+                Position = profile.End.Value,
                 Kind = MarkerKind.End
             });
         }
 
         // ViewChanged is called once, after all lines and markers are in place.
-        biz.ViewChanged();
+        view.ViewChanged();
     }
 
     private void BeginSegmentEdit(int index)
     {
         // Does nothing before a route exists, since only a computed leg can be replaced.
-        if (profile.Entries != null)
+        if (profile.Legs != null)
         {
-            // MaxItems serves both as the edit flag and as the index of the leg being drawn.
-            profile.MaxItems = index;
-            profile.Candidates = new List<GeoPoint>();
+            // EditedLeg serves both as the edit flag and as the index of the leg being drawn.
+            profile.EditedLeg = index;
+            profile.DrawnPoints = new List<GeoPoint>();
             // Marker clicks are turned off for the editing session; CommitSegment turns them back
             // on.
             mapView.Model.markerClicksDisabled = true;
@@ -531,7 +531,7 @@ public sealed partial class MainWindow : Window
         {
             // The status shows the 1-based leg number and the candidate count, with an empty
             // plural suffix at exactly one.
-            mapView.Model.ActiveTrack.Title = Localization.Strings.gC() + (profile.MaxItems + 1) + Localization.Strings.gc() + profile.Candidates.Count + Localization.Strings.gD() + (profile.Candidates.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + Localization.Strings.aZ();
+            mapView.Model.ActiveTrack.Title = Localization.Strings.gC() + (profile.EditedLeg + 1) + Localization.Strings.gc() + profile.DrawnPoints.Count + Localization.Strings.gD() + (profile.DrawnPoints.Count == 1 ? Localization.Strings.f() : Localization.Strings.FP()) + Localization.Strings.aZ();
         }
 
         // ViewChanged runs even when no editor is active.
@@ -540,30 +540,30 @@ public sealed partial class MainWindow : Window
 
     private void CommitSegment(bool apply)
     {
-        int num = profile.MaxItems;
-        // A hand-drawn leg is kept only when applied, while a leg is under edit and Entries
+        int legIndex = profile.EditedLeg;
+        // A hand-drawn leg is kept only when applied, while a leg is under edit and Legs
         // exists; otherwise the candidates are simply dropped.
-        if (apply && num >= 0 && profile.Entries != null)
+        if (apply && legIndex >= 0 && profile.Legs != null)
         {
             List<GeoPoint> list = BuildPathPoints();
-            var list2 = new List<GeoPoint>
+            var legPoints = new List<GeoPoint>
             {
-                list[num]
+                list[legIndex]
             };
-            list2.AddRange(profile.Candidates);
-            list2.Add(list[num + 1]);
+            legPoints.AddRange(profile.DrawnPoints);
+            legPoints.Add(list[legIndex + 1]);
             // Length sums straight distances between consecutive points: A through one candidate C
             // to B gives Distance(A, C) + Distance(C, B), and with no candidates it is the
             // straight distance from A to B.
-            double num2 = 0.0;
-            for (int i = 1; i < list2.Count; i++)
+            double length = 0.0;
+            for (int i = 1; i < legPoints.Count; i++)
             {
-                num2 += CoordinateParser.Distance(list2[i - 1], list2[i]);
+                length += CoordinateParser.Distance(legPoints[i - 1], legPoints[i]);
             }
 
             // The leg is replaced in place by a single off-trail Manual segment, so its whole
             // length counts as off trail in the share.
-            profile.Entries[num] = new RouteLeg
+            profile.Legs[legIndex] = new RouteLeg
             {
                 IsManual = true,
                 Segments =
@@ -572,17 +572,17 @@ public sealed partial class MainWindow : Window
                     {
                         IsOnTrail = false,
                         Kind = SegKind.Manual,
-                        Points = list2,
-                        Distance = num2
+                        Points = legPoints,
+                        Distance = length
                     }
                 }
             };
         }
 
-        // The reset runs whether or not the leg was applied, returning MaxItems to -1 and
+        // The reset runs whether or not the leg was applied, returning EditedLeg to -1 and
         // re-enabling marker clicks.
-        profile.MaxItems = -1;
-        profile.Candidates = new List<GeoPoint>();
+        profile.EditedLeg = -1;
+        profile.DrawnPoints = new List<GeoPoint>();
         mapView.Model.ActiveTrack = null;
         sideScroller.IsVisible = true;
         mapView.Model.markerClicksDisabled = false;
@@ -595,7 +595,7 @@ public sealed partial class MainWindow : Window
     {
         // Uses the trimmed notes or, if they are blank, a prefix plus the current time formatted
         // with DateCulture.
-        string text = ((profile.Notes.Trim().Length > 0) ? profile.Notes.Trim() : (Localization.Strings.gd() + DateTime.Now.ToString(Localization.Strings.gE(), DateCulture)));
+        string text = ((profile.RouteTitle.Trim().Length > 0) ? profile.RouteTitle.Trim() : (Localization.Strings.gd() + DateTime.Now.ToString(Localization.Strings.gE(), DateCulture)));
         // Capped at 24 characters, so a 30-character note keeps only its first 24.
         return (text.Length > 24) ? text.Substring(0, 24) : text;
     }
@@ -606,10 +606,10 @@ public sealed partial class MainWindow : Window
         // waypoints with their captions. Both ends must be set.
         var list = new List<(GeoPoint, string)>
         {
-            (profile.StartBound.Value, Localization.Strings.Gq())
+            (profile.Start.Value, Localization.Strings.Gq())
         };
-        list.AddRange(profile.Choices.Select((PlannerWaypoint item) => (item.Point, item.Caption)));
-        list.Add((profile.EndBound.Value, Localization.Strings.GR()));
-        return RouteExporter.Build(title, profile.Entries, list, profile.Weights);
+        list.AddRange(profile.Waypoints.Select((PlannerWaypoint item) => (item.Point, item.Caption)));
+        list.Add((profile.End.Value, Localization.Strings.GR()));
+        return RouteExporter.Build(title, profile.Legs, list, profile.Preference);
     }
 }

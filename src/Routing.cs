@@ -44,16 +44,16 @@ internal sealed class PlannerWaypoint
 /// <summary>The planner's state.</summary>
 internal sealed class PlannerProfile
 {
-    public GeoPoint? StartBound, EndBound, Cutoff;
-    public List<PlannerWaypoint> Choices = new();
-    public List<RouteLeg> Entries;
-    public List<GeoPoint> Candidates = new();
-    public List<string> Names = new();
-    public int MaxItems = -1;
-    public string RootPath, Notes, Title;
-    public bool IsActive, IsEnabled;
-    public double Threshold = double.NaN;
-    public Prefer Weights;
+    public GeoPoint? Start, End, BeaconPosition;
+    public List<PlannerWaypoint> Waypoints = new();
+    public List<RouteLeg> Legs;
+    public List<GeoPoint> DrawnPoints = new();
+    public List<string> SavedFiles = new();
+    public int EditedLeg = -1;
+    public string TapMode, RouteTitle, BeaconId;
+    public bool StartsAtBeacon, IsBusy;
+    public double Climb = double.NaN;
+    public Prefer Preference;
 }
 
 internal static class Router

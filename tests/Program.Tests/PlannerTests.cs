@@ -83,14 +83,14 @@ public class PlannerTests
             window.Get<TextBox>("addressBox").Text = "10.01, 20.00";
             Dispatcher.UIThread.RunJobs();
             var profile = window.Get<PlannerProfile>("profile");
-            profile.Notes = "Planner test";
+            profile.RouteTitle = "Planner test";
             WindowTests.Click(window, window.Get<MenuAction>("primaryButton").button);
-            Assert.InRange(profile.Entries.Single().Distance(), 1110, 1114);
+            Assert.InRange(profile.Legs.Single().Distance(), 1110, 1114);
             Assert.Equal(2, window.Get<StackPanel>("filesPanel").Children.Count);
 
             WindowTests.Click(window, window.Get<MenuAction>("exportButton").button);
             string path = Path.Combine(PlatformPaths.RoutesFolder, "Planner test.gpx");
-            Assert.Equal(new[] { "Planner test.gpx" }, profile.Names);
+            Assert.Equal(new[] { "Planner test.gpx" }, profile.SavedFiles);
             Assert.Equal(2, GpxFile.Read(path, out _).Points.Count);
             File.Delete(path);
 
@@ -99,9 +99,9 @@ public class PlannerTests
             WindowTests.Click(window, window.Get<MenuAction>("primaryButton").button);
             WindowTests.Click(window, window.Get<StackPanel>("pointList").GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == S.GO()));
             window.Call("AddPointFromMap", new GeoPoint(10.002, 20.00));
-            Assert.Equal(0, profile.MaxItems);
-            Assert.Single(profile.Candidates);
-            Assert.Single(profile.Choices);
+            Assert.Equal(0, profile.EditedLeg);
+            Assert.Single(profile.DrawnPoints);
+            Assert.Single(profile.Waypoints);
         }
         finally
         {
