@@ -34,17 +34,17 @@ namespace App
 
     public interface ITrackRenderer
     {
-        float Zoom();
-        float Opacity();
-        void SetColor(uint color);
-        void AddMarker(string id, int[] values, float x, float y, float z);
-        void AddIcon(string id, byte[] data, float x, float y, float z);
+        float ViewportWidth();
+        float ViewportHeight();
+        void FillBackground(uint color);
+        void DrawPixelTile(string id, int[] values, float x, float y, float z);
+        void DrawImageTile(string id, byte[] data, float x, float y, float z);
         void DrawTrail(IList<ScreenPoint> points, uint color, float width, float[] distances);
-        void DrawSegments(IList<ScreenPoint> points, uint color, uint outline, float width);
+        void DrawPolygon(IList<ScreenPoint> points, uint color, uint outline, float width);
         void DrawCircle(float x, float y, float radius, uint color, uint outline, float width);
         void DrawQuad(float x, float y, float width, float height, uint color, uint outline, float angle, float scale);
-        void AddLayer(string id, float x, float y, float z, uint color, bool visible, bool selected);
-        ScreenPoint CreatePoint(string id, float value, bool visible, bool selected);
+        void DrawText(string id, float x, float y, float z, uint color, bool visible, bool selected);
+        ScreenPoint MeasureText(string id, float value, bool visible, bool selected);
     }
 }
 

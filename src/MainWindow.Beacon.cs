@@ -22,15 +22,15 @@ namespace App;
 
 public sealed partial class MainWindow
 {
-    private MapHost chartView;
+    private MapHost beaconMap;
     private DispatcherTimer countdownTimer;
     private string currentRouteId;
-    private InfoCard probeJob, fetchJob, elevationCard, distanceCard;
+    private InfoCard statusCard, positionCard, elevationCard, distanceCard;
     /// <summary>The chosen session's place in the list; -1 while the map follows the live track.</summary>
-    private int elapsedTicks = -1;
-    /// <summary>isFirstPage: the map follows the beacon; panning or zooming the map stops it.</summary>
-    private bool firstLoad, isFirstPage = true;
-    private ActionButton bannerLine;
+    private int chosenSessionIndex = -1;
+    /// <summary>isFollowing: the map follows the beacon; panning or zooming the map stops it.</summary>
+    private bool firstLoad, isFollowing = true;
+    private ActionButton followButton;
 
     /// <summary>
     /// Fetches the aggregate of the beacon id and shows it. Refilling the list clears its choice,
@@ -49,7 +49,7 @@ public sealed partial class MainWindow
             SetStatus(Strings.BeaconUnreachable() + error.Message, true);
             return;
         }
-        int chosen = elapsedTicks;
+        int chosen = chosenSessionIndex;
         ApplyRouteData(data, firstLoad);
         firstLoad = data?[Strings.ah()] == null;
         if (chosen >= 0)
@@ -62,7 +62,7 @@ public sealed partial class MainWindow
     private static async Task<JsonObject> FetchBeaconAsync(string id) => JsonNode.Parse(await BackendClient.Http.GetStringAsync(new Uri(BackendClient.BaseAddress, "beacon/" + Uri.EscapeDataString(id)))) as JsonObject;
 
     /// <summary>The timer's tick; the timer outlives the page, so leaving the page stops it.</summary>
-    private void OnSettingsClosedAsync(object sender, EventArgs e)
+    private void OnPollTimerTick(object sender, EventArgs e)
     {
         if (currentStep != Step.Beacon)
         {
@@ -78,19 +78,19 @@ public sealed partial class MainWindow
     /// but then the removed row is no longer listed; only a cleared choice of a listed row goes
     /// back to live.
     /// </summary>
-    private void OnProfileChangedAsync(object sender, SelectionChangedEventArgs e)
+    private void OnSessionSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        MapView view = chartView.Model;
+        MapView view = beaconMap.Model;
         if (itemList.SelectedItem is ListEntry { Payload: JsonObject session })
         {
             // A poll choosing the same session again redraws it without moving the view.
-            bool again = elapsedTicks == itemList.SelectedIndex;
-            elapsedTicks = itemList.SelectedIndex;
+            bool again = chosenSessionIndex == itemList.SelectedIndex;
+            chosenSessionIndex = itemList.SelectedIndex;
             long start = GetLong(session, Strings.Gg());
             long end = GetLong(session, Strings.GH());
             long until = end > 0 ? end : GetLong(session, Strings.gV());
             // The session sits in the aggregate's session list, so its parent's parent holds the track.
-            List<GeoPoint> part = ParseCoordinates(session.Parent?.Parent as JsonObject).Where(point => point[2] >= start && point[2] <= until).Select(DelegateCache.Instance.CoordinatePointAlt).ToList();
+            List<GeoPoint> part = ParseCoordinates(session.Parent?.Parent as JsonObject).Where(point => point[2] >= start && point[2] <= until).Select(DelegateCache.Instance.ArrayToGeoPoint).ToList();
             view.Lines.Clear();
             view.Markers.Clear();
             if (part.Count > 0)
@@ -105,38 +105,38 @@ public sealed partial class MainWindow
             }
             view.ViewChanged.Invoke();
         }
-        else if (elapsedTicks >= 0 && e.RemovedItems.Count > 0 && e.RemovedItems[0] is ListEntry { Payload: JsonObject left } cleared && ((List<ListEntry>)itemList.ItemsSource).Contains(cleared))
+        else if (chosenSessionIndex >= 0 && e.RemovedItems.Count > 0 && e.RemovedItems[0] is ListEntry { Payload: JsonObject left } cleared && ((List<ListEntry>)itemList.ItemsSource).Contains(cleared))
         {
-            elapsedTicks = -1;
+            chosenSessionIndex = -1;
             // Redrawn from the aggregate the list was filled from, once the list is done with its change.
             Dispatcher.UIThread.Post(() => ApplyRouteData(left.Parent?.Parent as JsonObject, false));
         }
     }
 
     /// <summary>Follows the beacon or stops following it; the action's label tells which.</summary>
-    private void ToggleRecording()
+    private void ToggleFollowing()
     {
-        isFirstPage = !isFirstPage;
-        bannerLine.Label = Strings.gG() + (isFirstPage ? Strings.gH() : Strings.gg());
-        MapMarker beacon = chartView.Model.Markers.LastOrDefault(marker => marker.Kind is MarkerKind.Beacon or MarkerKind.BeaconSos);
-        if (isFirstPage && beacon != null)
+        isFollowing = !isFollowing;
+        followButton.Label = Strings.gG() + (isFollowing ? Strings.gH() : Strings.gg());
+        MapMarker beacon = beaconMap.Model.Markers.LastOrDefault(marker => marker.Kind is MarkerKind.Beacon or MarkerKind.BeaconSos);
+        if (isFollowing && beacon != null)
         {
-            chartView.Model.CenterOn(beacon.Position);
+            beaconMap.Model.CenterOn(beacon.Position);
         }
     }
 
     /// <summary>Called on every zoom or pan by the user: following stops.</summary>
-    private void StopRecordingIfIdle()
+    private void StopFollowing()
     {
-        if (isFirstPage)
+        if (isFollowing)
         {
-            ToggleRecording();
+            ToggleFollowing();
         }
     }
 
     private IEnumerable<MenuAction> BuildMenuItems() => new[]
     {
-        MenuAction.Create(Strings.BeaconOpenPage(), OpenRouteInBrowser),
+        MenuAction.Create(Strings.BeaconOpenPage(), OpenBeaconPage),
         MenuAction.Create(Strings.BeaconShareLink(), OpenShareLink),
         MenuAction.Create(Strings.MenuSeparator(), null),
         MenuAction.Create(Strings.BeaconSetId(), AskBeaconIdAsync),
@@ -159,11 +159,11 @@ public sealed partial class MainWindow
         BuildBeaconView();
     }
 
-    private void ShowHelpAsync() => _ = ShowInfoDialogAsync(Strings.BeaconHelp());
+    private void ShowHelp() => _ = ShowInfoDialogAsync(Strings.BeaconHelp());
 
     internal sealed partial class DelegateCache
     {
-        public GeoPoint CoordinatePointAlt(double[] point) => new(point[0], point[1]);
+        public GeoPoint ArrayToGeoPoint(double[] point) => new(point[0], point[1]);
 
         /// <summary>Latitude and longitude in range; NaN fails both tests.</summary>
         public bool IsCoordinatePair(double[] point) => Math.Abs(point[0]) <= 90 && Math.Abs(point[1]) <= 180;

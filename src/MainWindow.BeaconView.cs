@@ -39,49 +39,49 @@ public sealed partial class MainWindow : Window
         loadingOverlay.IsVisible = false;
         // In update mode the route id is a fixed string; otherwise it is read from settings, and
         // an id that fails the cX() pattern is discarded so it never reaches a URL.
-        currentRouteId = isUpdate ? Localization.Strings.eM() : ConfigFile.ReadSetting(Localization.Strings.cw());
+        currentRouteId = demoBeacon ? Localization.Strings.eM() : ConfigFile.ReadSetting(Localization.Strings.cw());
         if (currentRouteId != null && !Regex.IsMatch(currentRouteId, Localization.Strings.cX()))
         {
             currentRouteId = null;
         }
-        // A negative elapsedTicks is what lets ApplyRouteData rebuild the map layers.
-        elapsedTicks = -1;
+        // A negative chosenSessionIndex is what lets ApplyRouteData rebuild the map layers.
+        chosenSessionIndex = -1;
         firstLoad = true;
-        MenuAction recordAction = MenuAction.Create(Localization.Strings.gG() + (isFirstPage ? Localization.Strings.gH() : Localization.Strings.gg()), ToggleRecording, false, false, false);
+        MenuAction recordAction = MenuAction.Create(Localization.Strings.gG() + (isFollowing ? Localization.Strings.gH() : Localization.Strings.gg()), ToggleFollowing, false, false, false);
         var moreAction = new MenuAction
         {
             Label = Localization.Strings.gh(),
             IsSelected = true,
             ChildrenProvider = BuildMenuItems,
         };
-        Control header = CreateHeader(Localization.Strings.DU(), Localization.Strings.gI(), new[] { recordAction, moreAction, MenuAction.Create(Localization.Strings.gi(), ShowHelpAsync, false, true, false) });
+        Control header = CreateHeader(Localization.Strings.DU(), Localization.Strings.gI(), new[] { recordAction, moreAction, MenuAction.Create(Localization.Strings.gi(), ShowHelp, false, true, false) });
         // Kept so the record action's button can be reached later.
-        bannerLine = recordAction.button;
-        probeJob = new InfoCard(Localization.Strings.gJ());
-        fetchJob = new InfoCard(Localization.Strings.gj());
+        followButton = recordAction.button;
+        statusCard = new InfoCard(Localization.Strings.gJ());
+        positionCard = new InfoCard(Localization.Strings.gj());
         elevationCard = new InfoCard(Localization.Strings.gK());
         distanceCard = new InfoCard(Localization.Strings.gk());
         var statsPanel = new UniformGrid { Columns = 4 };
         // The negative right margin cancels the 12-unit right margin given to each card below, so
         // the last card lines up with the panel edge.
         statsPanel.Margin = new Thickness(0, 0, -12, 16);
-        foreach (InfoCard card in new[] { probeJob, fetchJob, elevationCard, distanceCard })
+        foreach (InfoCard card in new[] { statusCard, positionCard, elevationCard, distanceCard })
         {
             card.Margin = new Thickness(0, 0, 12, 0);
             card.Update(Localization.Strings.FB(), Localization.Strings.f(), Palette.TextMuted);
             statsPanel.Children.Add(card);
         }
-        chartView = CreateMap(Localization.Strings.cU());
-        LoadLayers(chartView, Localization.Strings.cU());
-        // Every zoom change on the map calls StopRecordingIfIdle.
-        chartView.Model.SubscribeZoomChanged(StopRecordingIfIdle);
-        chartView.Model.SetView(new GeoPoint(3.235, 101.887), 13);
+        beaconMap = CreateMap(Localization.Strings.cU());
+        LoadLayers(beaconMap, Localization.Strings.cU());
+        // Every zoom change on the map calls StopFollowing.
+        beaconMap.Model.SubscribeZoomChanged(StopFollowing);
+        beaconMap.Model.SetView(new GeoPoint(3.235, 101.887), 13);
         itemList = new ListBox
         {
             Background = Palette.Surface,
             ItemTemplate = CreateItemTemplate(),
         };
-        itemList.SelectionChanged += OnProfileChangedAsync;
+        itemList.SelectionChanged += OnSessionSelectionChanged;
         var left = new DockPanel();
         left.Children.Add(CreateSectionTitle(Localization.Strings.gL()));
         left.Children.Add(itemList);
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
         // top lets the list fill the rest.
         DockPanel.SetDock(((DockPanel)picker.Child!).Children[0], Dock.Top);
         var pickRow = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.gl()), ColumnSpacing = 16 };
-        pickRow.Children.Add(chartView);
+        pickRow.Children.Add(beaconMap);
         Grid.SetColumn(picker, 1);
         pickRow.Children.Add(picker);
 
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
 
         // Demo mode returns before any timer is created, so sample data is rendered once and not
         // refreshed.
-        if (isUpdate)
+        if (demoBeacon)
         {
             LoadDemoData();
             return;
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
         // ticking.
         countdownTimer?.Stop();
         countdownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-        countdownTimer.Tick += OnSettingsClosedAsync;
+        countdownTimer.Tick += OnPollTimerTick;
         countdownTimer.Start();
         // The first poll starts now instead of waiting a full interval; the task is not awaited.
         _ = PollAsync();
@@ -136,19 +136,19 @@ public sealed partial class MainWindow : Window
         return title;
     }
 
-    private string GetRouteUrl()
+    private string GetBeaconPageUrl()
     {
         return Localization.Strings.gN() + currentRouteId;
     }
 
-    private void OpenRouteInBrowser()
+    private void OpenBeaconPage()
     {
         if (currentRouteId == null)
         {
             SetStatus(Localization.Strings.gn(), true);
             return;
         }
-        PlatformPaths.OpenUrl(GetRouteUrl());
+        PlatformPaths.OpenUrl(GetBeaconPageUrl());
     }
 
     private void OpenShareLink()
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
         }
         // The full route URL, prefixed with go(), is escaped as one data component and appended to
         // gO().
-        PlatformPaths.OpenUrl(Localization.Strings.gO() + Uri.EscapeDataString(Localization.Strings.go() + GetRouteUrl()));
+        PlatformPaths.OpenUrl(Localization.Strings.gO() + Uri.EscapeDataString(Localization.Strings.go() + GetBeaconPageUrl()));
     }
 
     /// <summary>
@@ -269,12 +269,12 @@ public sealed partial class MainWindow : Window
 
     private void ApplyRouteData(JsonObject data, bool recenter)
     {
-        MapView view = chartView.Model;
+        MapView view = beaconMap.Model;
         // Missing data or a missing ah() field resets cards, list and map to the empty state
         // instead of keeping stale values.
         if (data == null || data[Localization.Strings.ah()] == null)
         {
-            probeJob.Update(Localization.Strings.gS(), Localization.Strings.gs(), Palette.TextMuted);
+            statusCard.Update(Localization.Strings.gS(), Localization.Strings.gs(), Palette.TextMuted);
             itemList.ItemsSource = new List<ListEntry>();
             view.Markers.Clear();
             view.Lines.Clear();
@@ -297,7 +297,7 @@ public sealed partial class MainWindow : Window
         List<double[]> points = ParseCoordinates(data);
         // SOS outranks active, which outranks idle, for both the label and the colour; the age
         // text is shown only when lastSeen is positive.
-        probeJob.Update(
+        statusCard.Update(
             isSos ? Localization.Strings.gw() : isActive ? Localization.Strings.gW() : Localization.Strings.gS(),
             lastSeen > 0 ? FormatDuration(updatedAt - lastSeen) : Localization.Strings.FB(),
             isSos ? Palette.Red : isActive ? Palette.Green : Palette.TextMuted);
@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
         if (last != null && !double.IsNaN(GetNumber(last, Localization.Strings.gX())))
         {
             var position = new GeoPoint(GetNumber(last, Localization.Strings.gX()), GetNumber(last, Localization.Strings.gx()));
-            fetchJob.Update(CoordinateParser.Format(position, 10), position.ToString(), Palette.Amber);
+            positionCard.Update(CoordinateParser.Format(position, 10), position.ToString(), Palette.Amber);
             double heading = double.NaN;
             // Heading comes from the last two track points and only when Distance() between them exceeds 3, so
             // a near-stationary pair leaves heading as NaN.
@@ -351,11 +351,11 @@ public sealed partial class MainWindow : Window
 
             // Markers and the polyline are cleared and rebuilt together so none from an older
             // update remain.
-            if (elapsedTicks < 0)
+            if (chosenSessionIndex < 0)
             {
                 view.Lines.Clear();
                 view.Markers.Clear();
-                List<GeoPoint> track = points.Select(DelegateCache.Instance.CoordinatePointAlt).ToList();
+                List<GeoPoint> track = points.Select(DelegateCache.Instance.ArrayToGeoPoint).ToList();
                 // A start marker and polyline need at least two points; the position marker is
                 // added regardless.
                 if (track.Count > 1)
@@ -382,7 +382,7 @@ public sealed partial class MainWindow : Window
                 // Because of operator precedence this reads recenter || (isSos && zoom < 15). With
                 // recenter set and no SOS, zoom 12 becomes 15 while zoom 17 stays 17; an SOS below
                 // 15 forces zoom 16; otherwise only the centre moves.
-                if (isFirstPage || isSos)
+                if (isFollowing || isSos)
                 {
                     if (recenter || isSos && view.Zoom() < 15)
                     {
@@ -399,10 +399,10 @@ public sealed partial class MainWindow : Window
         long sosSince = GetLong(data, Localization.Strings.HB());
         // Without SOS the banner stays null, which clears any banner left by an earlier SOS
         // update.
-        TrackEditor banner = null;
+        MapBanner banner = null;
         if (isSos)
         {
-            banner = new TrackEditor
+            banner = new MapBanner
             {
                 Title = Localization.Strings.Hb() + (sosSince <= 0
                     ? Localization.Strings.f()
@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
                 Background = 0xFFB00000u,
                 BorderColor = 0xFFFF6B60u,
                 TextColor = uint.MaxValue,
-                IsRecording = true,
+                IsPulsing = true,
             };
         }
         view.ActiveTrack = banner;

@@ -219,17 +219,17 @@ public sealed partial class MainWindow
     private sealed partial class StepNavigator
     {
         /// <summary>The upgrade card of the paired watch: the update.</summary>
-        public void ReloadManageAsync() => Owner.StartUpdateFlow();
+        public void ShowUpgrade() => Owner.StartUpdateFlow();
 
         /// <summary>The watch card: the app is not on the watch yet.</summary>
-        public void Hide() => Owner.StartInstallFlow();
+        public void ShowAppInstall() => Owner.StartInstallFlow();
 
         /// <summary>The download card: the update.</summary>
-        public void InitializeAsync() => Owner.StartUpdateFlow();
+        public void ShowUpdate() => Owner.StartUpdateFlow();
     }
 
     /// <summary>The map chooser: the catalog's maps for this watch, narrowed by the search box.</summary>
-    private sealed class ReadinessWaiter
+    private sealed class MapChooser
     {
         public MainWindow Owner;
         public string Key;
@@ -245,11 +245,11 @@ public sealed partial class MainWindow
             Owner.loadingOverlay.IsEnabled = Owner.chosenMap != null;
         }
 
-        public void OnTappedAsync(object? sender, TappedEventArgs e)
+        public void OnDoubleTapped(object? sender, TappedEventArgs e)
         {
             if (Owner.chosenMap != null)
             {
-                Owner.LoadRouteAsync();
+                Owner.GoToNextStep();
             }
         }
 

@@ -4,7 +4,7 @@
  * circles, plus a row of status cards. Nearly every choice depends on HasValidInstall, which
  * checks saved settings keyed by a device key; it decides which steps are offered, whether the
  * switch is enabled, and which cards and titles appear. BuildHeader must run before RefreshView,
- * because it creates infoRow, resetButton, bottomBorder and stepBar, which RefreshView then
+ * because it creates infoRow, resetButton, topBar and stepBar, which RefreshView then
  * updates on each step change.
  */
 using System;
@@ -47,23 +47,23 @@ public sealed partial class MainWindow : Window
         SegmentedControl sectionSwitch = new(new[] { Localization.Strings.Hk(), Localization.Strings.HL() }, currentSection == Section.Tactical ? 1 : 0, 34, 12) { Width = 230, selectedBackgrounds = new IBrush[] { Palette.Green, Palette.Amber }, selectedForegrounds = new IBrush[] { Palette.Moss, Palette.DarkAmber } };
         infoRow = sectionSwitch;
         infoRow.Refresh();
-        infoRow.AddSelectionChanged(NavigateStep);
+        infoRow.AddSelectionChanged(OnSectionSelected);
         resetButton = new(Localization.Strings.Hl(), false, 104, null, null, false);
         resetButton.Clicked += Reset;
-        // Column 0 holds footerText, column 1 the switch and column 2 the reset button, matching
+        // Column 0 holds topBarTitle, column 1 the switch and column 2 the reset button, matching
         // the SetColumn calls below.
         Grid headerGrid = new() { ColumnDefinitions = new(Localization.Strings.HM()), ColumnSpacing = 14, Margin = new(36, 0) }; grid = headerGrid;
-        grid.Children.Add(footerText);
+        grid.Children.Add(topBarTitle);
         Grid.SetColumn(infoRow, 1);
         grid.Children.Add(infoRow);
         Grid.SetColumn(resetButton, 2);
         grid.Children.Add(resetButton);
-        bottomBorder = new() { Height = 58, Background = Palette.DeepGreen, BorderBrush = new SolidColorBrush(Color.FromRgb(16, 37, 26)), BorderThickness = new(0, 0, 0, 1), Child = grid };
-        stepBar = new() { Height = 46, Background = Palette.Forest, BorderBrush = Palette.BorderSubtle, BorderThickness = new(0, 0, 0, 1), Child = actionsPanel };
+        topBar = new() { Height = 58, Background = Palette.DeepGreen, BorderBrush = new SolidColorBrush(Color.FromRgb(16, 37, 26)), BorderThickness = new(0, 0, 0, 1), Child = grid };
+        stepBar = new() { Height = 46, Background = Palette.Forest, BorderBrush = Palette.BorderSubtle, BorderThickness = new(0, 0, 0, 1), Child = stepBarPanel };
         // Both bars dock to the top, so the caller's insertion order decides which one sits above
         // the other.
-        DockPanel.SetDock(bottomBorder, Dock.Top); DockPanel.SetDock(stepBar, Dock.Top);
-        return (bottomBorder, stepBar);
+        DockPanel.SetDock(topBar, Dock.Top); DockPanel.SetDock(stepBar, Dock.Top);
+        return (topBar, stepBar);
     }
     private void SetSection(Section section)
     {
@@ -108,17 +108,17 @@ public sealed partial class MainWindow : Window
         // Tabs are drawn only for a main step in the Manage flow; every other state falls through
         // to the progress circles or a hidden bar.
         bool inManage = IsMainStep(currentStep) && currentFlow == Flow.Manage;
-        footerText.Text = inManage && HasValidInstall() ? currentSection == Section.Tactical ? Localization.Strings.Hn() : Localization.Strings.HN() : Localization.Strings.bb();
+        topBarTitle.Text = inManage && HasValidInstall() ? currentSection == Section.Tactical ? Localization.Strings.Hn() : Localization.Strings.HN() : Localization.Strings.bb();
         // Amber is chosen by comparing the text just set, so it applies only to the Tactical
         // footer.
-        footerText.Foreground = footerText.Text == Localization.Strings.Hn() ? Palette.Amber : Palette.TextPrimary;
+        topBarTitle.Foreground = topBarTitle.Text == Localization.Strings.Hn() ? Palette.Amber : Palette.TextPrimary;
         // The switch shows on Welcome, on Choose or with tabs, but stays disabled until an install
         // is valid.
         infoRow.IsVisible = ((currentStep == Step.Welcome) || currentStep == Step.Choose) | inManage;
         infoRow.SetDisabled(!HasValidInstall());
         infoRow.SetSelectedIndex(currentSection == Section.Tactical ? 1 : 0);
         resetButton.IsVisible = currentStep != Step.Welcome;
-        actionsPanel.Children.Clear(); actionsPanel.Margin = new(inManage && currentFlow == Flow.Manage ? 20 : 36, 0, 0, 0);
+        stepBarPanel.Children.Clear(); stepBarPanel.Margin = new(inManage && currentFlow == Flow.Manage ? 20 : 36, 0, 0, 0);
         if (inManage)
         {
             stepOrder = GetStepsFor(currentSection);
@@ -127,17 +127,17 @@ public sealed partial class MainWindow : Window
             IBrush accent = HasValidInstall() && currentSection == Section.Tactical ? Palette.Amber : Palette.AccentCyan;
             foreach (var step in stepOrder)
             {
-                var hover = new HoverHighlight { Owner = this, IsCurrent = step == currentStep };
+                var hover = new StepTab { Owner = this, IsCurrent = step == currentStep };
                 // Pois gets the HO() suffix while there is no valid install; every other label
                 // gets f().
                 hover.Label = Palette.CreateText(GetStepLabel(step).ToUpperInvariant() + (step == Step.Pois && !HasValidInstall() ? Localization.Strings.HO() : Localization.Strings.f()), hover.IsCurrent ? Palette.TextPrimary : Palette.TextMuted, 11.5, FontWeight.SemiBold, false);
                 hover.Label.LetterSpacing = 2; hover.Label.VerticalAlignment = VerticalAlignment.Center;
                 var tab = new Border { Padding = new(16, 0), BorderBrush = hover.IsCurrent ? accent : Brushes.Transparent, BorderThickness = new(0, 0, 0, 3), Background = Brushes.Transparent, Child = hover.Label, Cursor = new Cursor(StandardCursorType.Hand) };
                 hover.Step = step;
-                // HoverHighlight keeps the tab's step and label, so its release handler knows
+                // StepTab keeps the tab's step and label, so its release handler knows
                 // which step was clicked.
                 tab.PointerEntered += hover.OnPointerEnter; tab.PointerExited += hover.OnPointerLeave; tab.PointerReleased += hover.OnPointerReleased;
-                actionsPanel.Children.Add(tab);
+                stepBarPanel.Children.Add(tab);
             }
             stepBar.IsVisible = true;
         }
@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
             {
                 bool isActive = index == activeIndex, isDone = index < activeIndex;
                 var stepLabel = Palette.CreateText(steps[index], isActive ? Palette.TextPrimary : isDone ? Palette.Green : Palette.TextMuted, 14, FontWeight.SemiBold, false); stepLabel.VerticalAlignment = VerticalAlignment.Center;
-                actionsPanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new(0, 0, 20, 0), VerticalAlignment = VerticalAlignment.Center, Children = { new Border { Width = 22, Height = 22, CornerRadius = new(11), Background = isActive ? Palette.AccentCyan : isDone ? Palette.Green : Palette.Surface, BorderBrush = isActive ? Palette.AccentCyan : isDone ? Palette.Green : Palette.BorderSubtle, BorderThickness = new(1.4), Child = new TextBlock { Text = isDone ? Localization.Strings.Ho() : (index + 1).ToString(), FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = isActive | isDone ? Palette.TealDeep : Palette.TextDim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } }, stepLabel } });
+                stepBarPanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new(0, 0, 20, 0), VerticalAlignment = VerticalAlignment.Center, Children = { new Border { Width = 22, Height = 22, CornerRadius = new(11), Background = isActive ? Palette.AccentCyan : isDone ? Palette.Green : Palette.Surface, BorderBrush = isActive ? Palette.AccentCyan : isDone ? Palette.Green : Palette.BorderSubtle, BorderThickness = new(1.4), Child = new TextBlock { Text = isDone ? Localization.Strings.Ho() : (index + 1).ToString(), FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = isActive | isDone ? Palette.TealDeep : Palette.TextDim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } }, stepLabel } });
             }
             stepBar.IsVisible = true;
         }
@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
     }
     private void BuildStatusPanel()
     {
-        actionPanel.Children.Clear(); actionPanel.Spacing = 10;
+        statusCardsPanel.Children.Clear(); statusCardsPanel.Spacing = 10;
         // The same BrushSet is passed by ref to each BuildCard, so any change BuildCard makes
         // carries over to the following cards.
         var brushes = new BrushSet { PrimaryBrush = new SolidColorBrush(Color.FromArgb(190, 11, 29, 18)), AccentBrush = new SolidColorBrush(Color.FromArgb(60, 162, 189, 168)) };
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
         if (current is not null)
         {
             // HasError true gives the green Hp() card; false gives the amber HP() card.
-            actionPanel.Children.Add(BuildCard(current.HasError() ? Localization.Strings.Hp() : Localization.Strings.HP(), current.HasError() ? Palette.Green : Palette.Amber, CreateDot(current.HasError() ? Palette.Green : Palette.Amber), null, null, ref brushes));
+            statusCardsPanel.Children.Add(BuildCard(current.HasError() ? Localization.Strings.Hp() : Localization.Strings.HP(), current.HasError() ? Palette.Green : Palette.Amber, CreateDot(current.HasError() ? Palette.Green : Palette.Amber), null, null, ref brushes));
         }
         // A valid install adds a gold badge with a gradient icon. Otherwise a dim HR() card takes
         // its place.
@@ -185,11 +185,11 @@ public sealed partial class MainWindow : Window
             var badgeFill = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative) };
             badgeFill.GradientStops.Add(new GradientStop(Color.FromArgb(42, 245, 197, 66), 0));
             badgeFill.GradientStops.Add(new GradientStop(Color.FromArgb(14, 245, 197, 66), 1));
-            actionPanel.Children.Add(BuildCard(Localization.Strings.Hq(), gold, icon, badgeFill, new SolidColorBrush(Color.FromArgb(115, 245, 197, 66)), ref brushes));
+            statusCardsPanel.Children.Add(BuildCard(Localization.Strings.Hq(), gold, icon, badgeFill, new SolidColorBrush(Color.FromArgb(115, 245, 197, 66)), ref brushes));
         }
         else
         {
-            actionPanel.Children.Add(BuildCard(Localization.Strings.HR(), Palette.TextDim, CreateDot(Palette.TextDim), null, null, ref brushes));
+            statusCardsPanel.Children.Add(BuildCard(Localization.Strings.HR(), Palette.TextDim, CreateDot(Palette.TextDim), null, null, ref brushes));
         }
         // While ErrorMessage is set, the fixed eM() text replaces the saved version.
         string? version = ErrorMessage != null ? Localization.Strings.eM() : ConfigFile.ReadSetting(Localization.Strings.cw());
@@ -202,13 +202,13 @@ public sealed partial class MainWindow : Window
         {
             label += $"{Localization.Strings.Dg()}{version}";
         }
-        actionPanel.Children.Add(BuildCard(label, Palette.TextMuted, null, null, null, ref brushes));
+        statusCardsPanel.Children.Add(BuildCard(label, Palette.TextMuted, null, null, null, ref brushes));
     }
     private (string main, string sub) GetStatusTexts()
     {
-        // BuildStatusText is called only for a session whose HasError and IsInstalled are both
+        // GetPendingUpdateVersion is called only for a session whose HasError and IsInstalled are both
         // true; every other case gets f().
-        string statusText = session is { } current && current.HasError() && current.IsInstalled() ? BuildStatusText() : Localization.Strings.f();
+        string statusText = session is { } current && current.HasError() && current.IsInstalled() ? GetPendingUpdateVersion() : Localization.Strings.f();
         // The checks run in order, so each later branch can assume a session exists, HasError is
         // true and IsInstalled is true.
         if (session == null) return (Localization.Strings.HS(), Localization.Strings.Hs());

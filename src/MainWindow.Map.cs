@@ -73,7 +73,7 @@ public sealed partial class MainWindow
             // layers it shows. A file that fails to parse is left out.
             TrackSession track = GpxFile.Read(file, out _);
             uint color = colors[map.Model.Tracks.Count % colors.Length];
-            var points = track.Points.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
+            var points = track.Points.Select(DelegateCache.Instance.TrackPointToGeoPoint).ToList();
             TrackLayer layer = map.Model.AddTrack(name + Path.GetFileName(file), track.Name, color);
             layer.Info = (track.Distance / 1000d).ToString(Strings.Fm()) + Strings.cW();
             layer.Lines.Add(new MapPolyline { Points = points, Color = color, Width = 3f, Label = track.Name });

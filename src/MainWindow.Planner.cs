@@ -26,10 +26,10 @@ public sealed partial class MainWindow
     private static readonly CultureInfo DateCulture = CultureInfo.InvariantCulture;
     private PlannerProfile profile = new();
     private MapHost mapView;
-    private TextBox nameBox, addressBox, codeBox;
-    private TextBlock startLabel, codeHint, hintLabel, distanceLabel, appText;
-    private StackPanel pointList, filesPanel, groupTwo;
-    private MenuAction primaryButton, exportButton, importButton, filesRow;
+    private TextBox startBox, endBox, waypointBox;
+    private TextBlock startLabel, endLabel, waypointLabel, beaconStartLabel, waypointHeader;
+    private StackPanel pointList, legPanel, savedFilesPanel;
+    private MenuAction computeAction, saveAction, sendToWatchAction, orderAction;
     private SegmentedControl tapSwitch;
     /// <summary>The side column beside the map, hidden while a leg is drawn by hand.</summary>
     private ScrollViewer sideScroller;
@@ -44,11 +44,11 @@ public sealed partial class MainWindow
         profile.IsBusy = false;
         profile.TapMode ??= Localization.Strings.Gg();
         profile.RouteTitle ??= Localization.Strings.f();
-        primaryButton = MenuAction.Create(Localization.Strings.PlannerCompute(), ComputeRoute, true);
-        filesRow = MenuAction.Create(Localization.Strings.PlannerOrder(), () => { OrderWaypoints(); ComputeRoute(); });
-        exportButton = MenuAction.Create(Localization.Strings.PlannerSave(), () => SaveRoute());
-        importButton = MenuAction.Create(Localization.Strings.PlannerToWatch(), SendRouteToWatch);
-        Control header = CreateHeader(Localization.Strings.fU(), Localization.Strings.PlannerSubtitle(), new[] { primaryButton, filesRow, exportButton, importButton, MenuAction.Create(Localization.Strings.PlannerFromBeacon(), ToggleBeaconStart, false, true) });
+        computeAction = MenuAction.Create(Localization.Strings.PlannerCompute(), ComputeRoute, true);
+        orderAction = MenuAction.Create(Localization.Strings.PlannerOrder(), () => { OrderWaypoints(); ComputeRoute(); });
+        saveAction = MenuAction.Create(Localization.Strings.PlannerSave(), () => SaveRoute());
+        sendToWatchAction = MenuAction.Create(Localization.Strings.PlannerToWatch(), SendRouteToWatch);
+        Control header = CreateHeader(Localization.Strings.fU(), Localization.Strings.PlannerSubtitle(), new[] { computeAction, orderAction, saveAction, sendToWatchAction, MenuAction.Create(Localization.Strings.PlannerFromBeacon(), ToggleBeaconStart, false, true) });
 
         string[] modes = { Localization.Strings.Gg(), Localization.Strings.GH(), Localization.Strings.GI() };
         mapView = CreateMap(Localization.Strings.PlannerMap());
@@ -63,26 +63,26 @@ public sealed partial class MainWindow
 
         // Decimal degrees read back to the same place, so the restored boxes keep the legs.
         string Text(GeoPoint? point) => point?.ToString() ?? Localization.Strings.f();
-        nameBox = Palette.CreateTextBox(profile.StartsAtBeacon ? Localization.Strings.f() : Text(profile.Start), Localization.Strings.CoordinateWatermark());
-        addressBox = Palette.CreateTextBox(Text(profile.End), Localization.Strings.CoordinateWatermark());
-        codeBox = Palette.CreateTextBox(Localization.Strings.f(), Localization.Strings.CoordinateWatermark());
+        startBox = Palette.CreateTextBox(profile.StartsAtBeacon ? Localization.Strings.f() : Text(profile.Start), Localization.Strings.CoordinateWatermark());
+        endBox = Palette.CreateTextBox(Text(profile.End), Localization.Strings.CoordinateWatermark());
+        waypointBox = Palette.CreateTextBox(Localization.Strings.f(), Localization.Strings.CoordinateWatermark());
         startLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
-        codeHint = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
-        hintLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
-        distanceLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12.5);
-        appText = Palette.CreateCaption(Localization.Strings.f());
+        endLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
+        waypointLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12);
+        beaconStartLabel = Palette.CreateText(Localization.Strings.f(), Palette.TextMuted, 12.5);
+        waypointHeader = Palette.CreateCaption(Localization.Strings.f());
         pointList = new StackPanel { Spacing = 4 };
-        filesPanel = new StackPanel { Spacing = 8 };
-        groupTwo = new StackPanel { Spacing = 4 };
-        nameBox.TextChanged += delegate { OnPlannerBoxChanged(); };
-        addressBox.TextChanged += delegate { OnPlannerBoxChanged(); };
-        codeBox.TextChanged += delegate { UpdateCoordinateLabel(codeBox, hintLabel); };
+        legPanel = new StackPanel { Spacing = 8 };
+        savedFilesPanel = new StackPanel { Spacing = 4 };
+        startBox.TextChanged += delegate { OnPlannerBoxChanged(); };
+        endBox.TextChanged += delegate { OnPlannerBoxChanged(); };
+        waypointBox.TextChanged += delegate { UpdateCoordinateLabel(waypointBox, waypointLabel); };
         var addButton = new ActionButton(Localization.Strings.PlannerAdd(), false, 64);
         addButton.Clicked += delegate
         {
-            if (UpdateCoordinateLabel(codeBox, hintLabel) is { } point) AppendPoint(point);
+            if (UpdateCoordinateLabel(waypointBox, waypointLabel) is { } point) AppendPoint(point);
         };
-        var typedRow = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.DF()), ColumnSpacing = 8, Children = { codeBox, addButton } };
+        var typedRow = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.DF()), ColumnSpacing = 8, Children = { waypointBox, addButton } };
         Grid.SetColumn(addButton, 1);
 
         tapSwitch = new SegmentedControl(modes, Array.IndexOf(modes, profile.TapMode), 32, 12) { selectedBackgrounds = new[] { Palette.Amber, Palette.Amber, Palette.Amber }, selectedForegrounds = new[] { Palette.DarkAmber, Palette.DarkAmber, Palette.DarkAmber } };
@@ -106,12 +106,12 @@ public sealed partial class MainWindow
             Margin = new Thickness(0, 0, 10, 0),
             Children =
             {
-                WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.Gq()), nameBox, startLabel, distanceLabel } }),
-                WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.GR()), addressBox, codeHint } }),
-                WrapInCard(new StackPanel { Spacing = 6, Children = { appText, typedRow, hintLabel, pointList } }),
+                WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.Gq()), startBox, startLabel, beaconStartLabel } }),
+                WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.GR()), endBox, endLabel } }),
+                WrapInCard(new StackPanel { Spacing = 6, Children = { waypointHeader, typedRow, waypointLabel, pointList } }),
                 WrapInCard(new StackPanel { Spacing = 6, Children = { CreateSectionTitle(Localization.Strings.PlannerTapSets()), tapSwitch, CreateSectionTitle(Localization.Strings.PlannerPrefer()), preferSwitch, titleBox } }),
-                filesPanel,
-                groupTwo
+                legPanel,
+                savedFilesPanel
             }
         };
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions(Localization.Strings.gl()), ColumnSpacing = 16 };
@@ -123,7 +123,7 @@ public sealed partial class MainWindow
 
         NormalizeLabels();
         RebuildPointList();
-        RebuildNotes();
+        RebuildSavedFiles();
         RefreshPlanner();
         RebuildSegmentList();
         SetStatus(Localization.Strings.PlannerHint(), false);
@@ -168,7 +168,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Moves the waypoint one place up (-1) or down (+1); past either end nothing moves.</summary>
-    private void AnimateSegmentAsync(int index, int direction)
+    private void MoveWaypoint(int index, int direction)
     {
         int other = index + direction;
         if (other < 0 || other >= profile.Waypoints.Count)
@@ -179,9 +179,9 @@ public sealed partial class MainWindow
         AfterWaypointsChanged();
     }
 
-    private void GoForward() => CommitSegment(true);
+    private void ApplySegmentEdit() => CommitSegment(true);
 
-    private void RemoveLastWaypoint()
+    private void RemoveLastDrawnPoint()
     {
         if (profile.DrawnPoints.Count > 0)
         {
@@ -191,7 +191,7 @@ public sealed partial class MainWindow
         RedrawMap();
     }
 
-    private void GoBack() => CommitSegment(false);
+    private void CancelSegmentEdit() => CommitSegment(false);
 
     private Control WrapInCard(StackPanel content) => Palette.CreateCard(content, new Thickness(12));
 
@@ -226,7 +226,7 @@ public sealed partial class MainWindow
         profile.Legs = plannedLegs = Router.Plan(points, ways, profile.Preference, point => MapData.HeightAt(point, arrived), out profile.Climb);
         RebuildSegmentList();
         RefreshPlanner();
-        UpdateHeatLayer();
+        FitMapToRoute();
         SetStatus(Localization.Strings.PlannerRouted(), false);
     }
 
@@ -237,12 +237,12 @@ public sealed partial class MainWindow
         string name = string.Concat(title.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + Localization.Strings.Fs();
         string path = Path.Combine(PlatformPaths.RoutesFolder, name);
         Directory.CreateDirectory(PlatformPaths.RoutesFolder);
-        File.WriteAllText(path, ComputeReport(title));
+        File.WriteAllText(path, BuildGpx(title));
         if (!profile.SavedFiles.Contains(name))
         {
             profile.SavedFiles.Add(name);
         }
-        RebuildNotes();
+        RebuildSavedFiles();
         SetStatus(Localization.Strings.PlannerSaved() + path, false);
         return path;
     }

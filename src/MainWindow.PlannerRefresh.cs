@@ -28,50 +28,50 @@ public sealed partial class MainWindow : Window
     void RefreshPlanner()
     {
         // Returns before the controls exist; every other control used below is assumed to be
-        // created along with nameBox.
-        if (nameBox == null) return;
+        // created along with startBox.
+        if (startBox == null) return;
 
-        distanceLabel.IsVisible = profile.StartsAtBeacon;
-        nameBox.IsVisible = !profile.StartsAtBeacon;
-        // While active, the start comes from BeaconPosition rather than from typed text, so nameBox is
+        beaconStartLabel.IsVisible = profile.StartsAtBeacon;
+        startBox.IsVisible = !profile.StartsAtBeacon;
+        // While active, the start comes from BeaconPosition rather than from typed text, so startBox is
         // hidden and not read; otherwise UpdateCoordinateLabel reads the start box and updates
         // startLabel.
-        profile.Start = profile.StartsAtBeacon ? profile.BeaconPosition : UpdateCoordinateLabel(nameBox, startLabel);
+        profile.Start = profile.StartsAtBeacon ? profile.BeaconPosition : UpdateCoordinateLabel(startBox, startLabel);
 
         if (profile.StartsAtBeacon)
         {
             startLabel.IsVisible = false;
             // With a beacon position, the label joins a prefix, the position formatted with 10, a separator
             // and BeaconId; without one it shows BeaconId, or a fallback string when BeaconId is null.
-            distanceLabel.Text = profile.BeaconPosition.HasValue ? Localization.Strings.GG() + CoordinateParser.Format(profile.BeaconPosition.Value, 10) + Localization.Strings.GF() + profile.BeaconId : profile.BeaconId ?? Localization.Strings.Gf();
+            beaconStartLabel.Text = profile.BeaconPosition.HasValue ? Localization.Strings.GG() + CoordinateParser.Format(profile.BeaconPosition.Value, 10) + Localization.Strings.GF() + profile.BeaconId : profile.BeaconId ?? Localization.Strings.Gf();
         }
 
-        distanceLabel.Foreground = profile.BeaconPosition.HasValue ? Palette.Amber : Palette.TextMuted;
-        profile.End = UpdateCoordinateLabel(addressBox, codeHint);
-        // Computing needs both ends read and profile.IsBusy false; filesRow also needs at least
+        beaconStartLabel.Foreground = profile.BeaconPosition.HasValue ? Palette.Amber : Palette.TextMuted;
+        profile.End = UpdateCoordinateLabel(endBox, endLabel);
+        // Computing needs both ends read and profile.IsBusy false; orderAction also needs at least
         // two waypoints.
-        primaryButton.IsEnabled = profile.Start.HasValue && profile.End.HasValue && !profile.IsBusy;
-        filesRow.IsEnabled = profile.Waypoints.Count >= 2 && profile.Start.HasValue && profile.End.HasValue && !profile.IsBusy;
+        computeAction.IsEnabled = profile.Start.HasValue && profile.End.HasValue && !profile.IsBusy;
+        orderAction.IsEnabled = profile.Waypoints.Count >= 2 && profile.Start.HasValue && profile.End.HasValue && !profile.IsBusy;
         // Export and import stay disabled until legs exist.
-        exportButton.IsEnabled = !profile.IsBusy && profile.Legs != null;
-        importButton.IsEnabled = !profile.IsBusy && profile.Legs != null;
+        saveAction.IsEnabled = !profile.IsBusy && profile.Legs != null;
+        sendToWatchAction.IsEnabled = !profile.IsBusy && profile.Legs != null;
 
         // The primary button is highlighted before a route exists and the export button after, so
         // at most one of the two is highlighted.
-        if (primaryButton.button != null)
+        if (computeAction.button != null)
         {
-            primaryButton.button.IsActive = profile.Legs == null;
+            computeAction.button.IsActive = profile.Legs == null;
         }
 
-        if (exportButton.button != null)
+        if (saveAction.button != null)
         {
-            exportButton.button.IsActive = profile.Legs != null;
+            saveAction.button.IsActive = profile.Legs != null;
         }
 
         // A stale preview must not outlive an input change.
         if (profile.Legs == null)
         {
-            // RebuildSegmentList clears filesPanel and returns at once when Legs is null, so
+            // RebuildSegmentList clears legPanel and returns at once when Legs is null, so
             // here it only empties the leg list.
             RebuildSegmentList();
         }
@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
             // the waypoint list; or, in any other case, in the end box.
             if (profile.TapMode == Localization.Strings.Gg() && !profile.StartsAtBeacon)
             {
-                nameBox.Text = text;
+                startBox.Text = text;
                 profile.TapMode = Localization.Strings.GH();
                 SetStatus(Localization.Strings.Gh(), false);
             }
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                addressBox.Text = text;
+                endBox.Text = text;
                 SetStatus(Localization.Strings.Gi(), false);
             }
         }
@@ -130,9 +130,9 @@ public sealed partial class MainWindow : Window
                 Point = point,
                 Caption = Localization.Strings.GK() + (profile.Waypoints.Count + 1)
             });
-            codeBox.Text = Localization.Strings.f();
-            hintLabel.Text = Localization.Strings.f();
-            hintLabel.IsVisible = false;
+            waypointBox.Text = Localization.Strings.f();
+            waypointLabel.Text = Localization.Strings.f();
+            waypointLabel.IsVisible = false;
             // Clearing Legs drops the computed route, whose legs no longer match the points;
             // RefreshPlanner below then empties the leg list and the map falls back to the dashed
             // preview.
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
     {
         // The header shows the current count against the same limit of five that AppendPoint
         // enforces.
-        appText.Text = Localization.Strings.GM() + profile.Waypoints.Count + Localization.Strings.Gm() + 5 + Localization.Strings.aZ();
+        waypointHeader.Text = Localization.Strings.GM() + profile.Waypoints.Count + Localization.Strings.Gm() + 5 + Localization.Strings.aZ();
         pointList.Children.Clear();
         for (int i = 0; i < profile.Waypoints.Count; i++)
         {
@@ -215,9 +215,9 @@ public sealed partial class MainWindow : Window
                 Orientation = Orientation.Horizontal,
                 Spacing = 3.0
             };
-            // The two move chips call AnimateSegmentAsync with offsets -1 and +1 for this row.
-            chipRow.Children.Add(CreateActionChip(Localization.Strings.GN(), delegate { AnimateSegmentAsync(j, -1); }));
-            chipRow.Children.Add(CreateActionChip(Localization.Strings.Gn(), delegate { AnimateSegmentAsync(j, 1); }));
+            // The two move chips call MoveWaypoint with offsets -1 and +1 for this row.
+            chipRow.Children.Add(CreateActionChip(Localization.Strings.GN(), delegate { MoveWaypoint(j, -1); }));
+            chipRow.Children.Add(CreateActionChip(Localization.Strings.Gn(), delegate { MoveWaypoint(j, 1); }));
             // The edit chip opens leg j, the leg that reaches this waypoint, and the remove chip
             // removes the waypoint at position j in Waypoints.
             chipRow.Children.Add(CreateActionChip(Localization.Strings.GO(), delegate { BeginSegmentEdit(j); }));
@@ -263,12 +263,12 @@ public sealed partial class MainWindow : Window
 
     private void RebuildSegmentList()
     {
-        if (filesPanel == null)
+        if (legPanel == null)
         {
             return;
         }
 
-        filesPanel.Children.Clear();
+        legPanel.Children.Clear();
         if (profile.Legs == null)
         {
             return;
@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
         // Trail share example: a total of 4200 with 3150 on trail gives round(75.0) = 75.
         // Math.Max(1.0, …) keeps a zero-length route from dividing by zero. The threshold suffix
         // appears only when Climb is not NaN, and the plural suffix is empty for a single leg.
-        filesPanel.Children.Add(WrapInCard(new StackPanel
+        legPanel.Children.Add(WrapInCard(new StackPanel
         {
             Children =
             {
@@ -328,26 +328,26 @@ public sealed partial class MainWindow : Window
                 });
             }
 
-            filesPanel.Children.Add(WrapInCard(stackPanel));
+            legPanel.Children.Add(WrapInCard(stackPanel));
         }
 
         // The map is redrawn so its lines match the rebuilt list.
         RedrawMap();
     }
 
-    private void RebuildNotes()
+    private void RebuildSavedFiles()
     {
-        groupTwo.Children.Clear();
+        savedFilesPanel.Children.Clear();
         // With no names, the whole section, title included, is left out.
         if (profile.SavedFiles.Count == 0)
         {
             return;
         }
 
-        groupTwo.Children.Add(CreateSectionTitle(Localization.Strings.Gw()));
+        savedFilesPanel.Children.Add(CreateSectionTitle(Localization.Strings.Gw()));
         foreach (string item in profile.SavedFiles)
         {
-            groupTwo.Children.Add(new Border
+            savedFilesPanel.Children.Add(new Border
             {
                 Background = Palette.SurfaceRaised,
                 BorderBrush = Palette.BorderSubtle,
@@ -366,7 +366,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void UpdateHeatLayer()
+    private void FitMapToRoute()
     {
         // Requires Legs to be non-null; it gathers every point of every segment of every leg.
         List<GeoPoint> list = profile.Legs.SelectMany((RouteLeg leg) => leg.Segments.SelectMany((RouteSegment segment) => segment.Points)).ToList();
@@ -512,14 +512,14 @@ public sealed partial class MainWindow : Window
             // Marker clicks are turned off for the editing session; CommitSegment turns them back
             // on.
             mapView.Model.markerClicksDisabled = true;
-            mapView.Model.ActiveTrack = new TrackEditor();
+            mapView.Model.ActiveTrack = new MapBanner();
             // The map takes the side column's width while the leg is drawn, so the editor's banner
             // clears the layer button.
             sideScroller.IsVisible = false;
-            // Adds the editor actions in this order: GoForward, RemoveLastWaypoint, GoBack.
-            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.Ey(), GoForward));
-            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.gB(), RemoveLastWaypoint));
-            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.gb(), GoBack));
+            // Adds the editor actions in this order: ApplySegmentEdit, RemoveLastDrawnPoint, CancelSegmentEdit.
+            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.Ey(), ApplySegmentEdit));
+            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.gB(), RemoveLastDrawnPoint));
+            mapView.Model.ActiveTrack.Buttons.Add((Localization.Strings.gb(), CancelSegmentEdit));
             UpdateSegmentStatus();
             RedrawMap();
         }
@@ -600,7 +600,7 @@ public sealed partial class MainWindow : Window
         return (text.Length > 24) ? text.Substring(0, 24) : text;
     }
 
-    private string ComputeReport(string title)
+    private string BuildGpx(string title)
     {
         // Points are labelled in path order: the start and end under fixed labels and the
         // waypoints with their captions. Both ends must be set.

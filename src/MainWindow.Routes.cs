@@ -21,15 +21,15 @@ namespace App;
 
 public sealed partial class MainWindow
 {
-    private MapHost routeLayer, secondRouteView;
+    private MapHost routeMap, activityMap;
     private string scanDirectory = PlatformPaths.ActivitiesFolder;
     /// <summary>The title of the watch whose activities were copied last.</summary>
-    private string lastPath;
+    private string lastSyncedWatch;
 
-    private void ReloadLibraryAsync() => ReloadFileList();
+    private void ReloadRoutes() => ReloadFileList();
 
     /// <summary>Asks for route files (several joined by the path separator) and imports them.</summary>
-    private async void OpenActivityAsync()
+    private async void ImportRouteFilesAsync()
     {
         string paths = await Dialogs.PromptForTextAsync(this, Strings.ImportRouteTitle(), Strings.ImportRoutePrompt(), null, 4096);
         if (!string.IsNullOrWhiteSpace(paths))
@@ -47,7 +47,7 @@ public sealed partial class MainWindow
         }
         File.Delete(path);
         // The file's layer stays under MY PLACES, marked as deleted.
-        foreach (TrackLayer layer in routeLayer.Model.Tracks.Where(layer => layer.Key == Strings.cT() + Path.GetFileName(path)))
+        foreach (TrackLayer layer in routeMap.Model.Tracks.Where(layer => layer.Key == Strings.cT() + Path.GetFileName(path)))
         {
             layer.Deleted = true;
         }
@@ -78,7 +78,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Puts the selected route file into the watch's route folder and marks it in the list.</summary>
-    private async void ConnectDeviceAsync()
+    private async void SendRouteToWatchAsync()
     {
         string path = GetSelectionOrSay<string>();
         AttachedWatch watch = session;
@@ -125,7 +125,7 @@ public sealed partial class MainWindow
         SaveAsRoute(reading);
     }
 
-    private void OnStepSelectionChanged(object sender, SelectionChangedEventArgs e) => LoadRouteDetails();
+    private void OnRouteSelectionChanged(object sender, SelectionChangedEventArgs e) => DrawSelectedRoute();
 
     /// <summary>Copies the activity files of the watch that the scan folder does not have yet.</summary>
     private async void SyncActivitiesAsync()
@@ -150,10 +150,10 @@ public sealed partial class MainWindow
                 }
                 return names.Length;
             });
-            lastPath = watch.Title() ?? watch.Name();
-            if (currentStep == Step.Activities && !hasNewer)
+            lastSyncedWatch = watch.Title() ?? watch.Name();
+            if (currentStep == Step.Activities && !demoActivities)
             {
-                LoadSourceFiles(copied + Strings.ActivitiesCopied() + lastPath);
+                LoadActivityList(copied + Strings.ActivitiesCopied() + lastSyncedWatch);
             }
         }
         catch (Exception ex)
@@ -162,7 +162,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private void InitializeAsync() => SyncActivitiesAsync();
+    private void StartActivitySync() => SyncActivitiesAsync();
 
     private void ExportRoute()
     {
@@ -204,9 +204,9 @@ public sealed partial class MainWindow
                     linked++;
                 }
             }
-            if (currentStep == Step.Activities && !hasNewer)
+            if (currentStep == Step.Activities && !demoActivities)
             {
-                LoadSourceFiles(linked + Strings.ActivitiesLinked() + id);
+                LoadActivityList(linked + Strings.ActivitiesLinked() + id);
             }
         }
         catch (Exception ex)
@@ -215,10 +215,10 @@ public sealed partial class MainWindow
         }
     }
 
-    private void OnModeSelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateMapSelection();
+    private void OnActivitySelectionChanged(object sender, SelectionChangedEventArgs e) => DrawSelectedActivity();
 
     /// <summary>The activity's figures, samples and file in a notice.</summary>
-    private async void OnPoiTappedAsync(object sender, TappedEventArgs e)
+    private async void OnActivityDoubleTappedAsync(object sender, TappedEventArgs e)
     {
         EntryWrapper entry = GetSelectedTag<EntryWrapper>();
         if (entry == null)
@@ -226,7 +226,7 @@ public sealed partial class MainWindow
             return;
         }
         Reading reading = entry.Reading;
-        string details = reading == null ? Strings.Fw() : DescribeFile(reading) + Environment.NewLine + reading.Samples.Count + Strings.ActivitySamples();
+        string details = reading == null ? Strings.Fw() : DescribeActivity(reading) + Environment.NewLine + reading.Samples.Count + Strings.ActivitySamples();
         await Dialogs.ShowChoiceAsync(this, reading?.DisplayName() ?? Path.GetFileName(entry.FilePath), details + Environment.NewLine + entry.FilePath, Strings.gf());
     }
 
@@ -256,7 +256,7 @@ public sealed partial class MainWindow
     private ListEntry CreateListRow(EntryWrapper entry, bool linked) => new()
     {
         Title = entry.Reading.DisplayName(),
-        Subtitle = DescribeFile(entry.Reading),
+        Subtitle = DescribeActivity(entry.Reading),
         Payload = entry,
         Hint = linked ? Strings.ActivityLinked() : Strings.f(),
         Accent = Palette.Green,
@@ -305,11 +305,11 @@ public sealed partial class MainWindow
 
     internal sealed partial class DelegateCache
     {
-        public GeoPoint CoordinateToCanvasPoint(TrackPoint point) => new(point.Lat, point.Lon);
-        public GeoPoint SampleToCanvasPoint(ReadingSample sample) => new(sample.Lat, sample.Lon);
+        public GeoPoint TrackPointToGeoPoint(TrackPoint point) => new(point.Lat, point.Lon);
+        public GeoPoint SampleToGeoPoint(ReadingSample sample) => new(sample.Lat, sample.Lon);
 
         /// <summary>Creates the activity folder and opens it in the system's file manager.</summary>
-        public void EnsureDataFolder()
+        public void OpenActivityFolder()
         {
             Directory.CreateDirectory(PlatformPaths.ActivitiesFolder);
             PlatformPaths.OpenUrl(PlatformPaths.ActivitiesFolder);

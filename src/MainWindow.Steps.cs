@@ -4,9 +4,9 @@
  * the shared chrome (overlay, header, back button, loading overlay, margins), calls one builder
  * for the step, then feeds GetFlowSteps and GetStepIndex to progressHost and calls RefreshView.
  * The builders read shared window state such as currentFlow, session, hasChanges, isOnboarding,
- * routes and chosenMap, and write into fields like searchBox, statusTitle and detailText that
+ * routes and chosenMap, and write into fields like userNameBox, statusTitle and detailText that
  * event handlers and RefreshConnectStatus use later. The map chooser hands its controls to a
- * ReadinessWaiter and loads the route list only once, caching it in routes.
+ * MapChooser and loads the route list only once, caching it in routes.
  */
 #nullable enable
 using System;
@@ -213,9 +213,9 @@ public sealed partial class
         appLine.IsVisible =
             step !=
             Step.Installing;
-        // age is shown on every step except Welcome, but not on main steps of the Manage flow;
-        // headerLabel then takes its place exactly when age is hidden, again except on Welcome.
-        age.IsVisible =
+        // flowStepsCaption is shown on every step except Welcome, but not on main steps of the Manage flow;
+        // manageStepsCaption then takes its place exactly when flowStepsCaption is hidden, again except on Welcome.
+        flowStepsCaption.IsVisible =
             step !=
             Step.Welcome &&
             (!IsMainStep(
@@ -223,8 +223,8 @@ public sealed partial class
              ) ||
              currentFlow !=
              Flow.Manage);
-        headerLabel.IsVisible =
-            !age.IsVisible &&
+        manageStepsCaption.IsVisible =
+            !flowStepsCaption.IsVisible &&
             step !=
             Step.Welcome;
         // Default content margin with 12 at the bottom; several builders replace it with their
@@ -236,11 +236,11 @@ public sealed partial class
                 0,
                 12
             );
-        // statusText is cleared and isRepairing reset on every step change, so a delayed continue
+        // statusText is cleared and autoContinueScheduled reset on every step change, so a delayed continue
         // scheduled by RefreshConnectStatus can be scheduled again when Connect is entered anew.
         statusText =
             null;
-        isRepairing =
+        autoContinueScheduled =
             false;
         // Exactly one builder runs for the chosen step and fills contentHost.
         switch (step) {
@@ -359,9 +359,9 @@ public sealed partial class
                             ? 3
                             : 2
                 };
-        // appChecked is stored in a field and holds when there is a session, HasError is true and
+        // appMissing is stored in a field and holds when there is a session, HasError is true and
         // IsInstalled is false.
-        appChecked =
+        appMissing =
             session !=
             null &&
             session.HasError(
@@ -406,7 +406,7 @@ public sealed partial class
                             )
                     };
             card.AddActivated(
-                navigator.ReloadManageAsync
+                navigator.ShowUpgrade
             );
             ((IList<Control>) navigator.Grid.Children).Add(
                 card
@@ -414,7 +414,7 @@ public sealed partial class
         }
 
         // The watch card appears only without the upgrade card, so the two never show together.
-        if (appChecked &&
+        if (appMissing &&
             !canUpgradePaired) {
             var
                 card =
@@ -433,23 +433,23 @@ public sealed partial class
                             )
                     };
             card.AddActivated(
-                navigator.Hide
+                navigator.ShowAppInstall
             );
             ((IList<Control>) navigator.Grid.Children).Add(
                 card
             );
         }
 
-        // BuildStatusText is used only when there is a session with HasError true and IsInstalled
-        // true, and appChecked is false; otherwise statusLine takes the Strings.f value.
+        // GetPendingUpdateVersion is used only when there is a session with HasError true and IsInstalled
+        // true, and appMissing is false; otherwise statusLine takes the Strings.f value.
         string
             statusLine =
-                !appChecked &&
+                !appMissing &&
                 session !=
                 null &&
                 session.HasError() &&
                 session.IsInstalled()
-                    ? BuildStatusText()
+                    ? GetPendingUpdateVersion()
                     : Strings.f();
         // The download card appears only when statusLine has at least one character.
         if (statusLine.Length >
@@ -473,18 +473,18 @@ public sealed partial class
                             )
                     };
             card.AddActivated(
-                navigator.InitializeAsync
+                navigator.ShowUpdate
             );
             ((IList<Control>) navigator.Grid.Children).Add(
                 card
             );
         }
 
-        // Job boxes for the new screen. Each owns where it routes to, so this flow
+        // Job boxes. Each owns where it routes to, so this flow
         // table is only the entry points.
         navigator.AddTile(
             Palette.Ico.Watch,
-            appChecked
+            appMissing
                 ? Strings.dB()
                 : statusLine.Length >
                   0
@@ -494,7 +494,7 @@ public sealed partial class
             navigator.ShowInstall
         );
         // Tiles follow any status cards in the order added. The first tile's title depends on
-        // appChecked first and statusLine second, so it always matches whichever status card is
+        // appMissing first and statusLine second, so it always matches whichever status card is
         // showing.
         navigator.AddTile(
             Palette.Ico.Map,
@@ -530,7 +530,7 @@ public sealed partial class
             Palette.Ico.Shield,
             Strings.de(),
             Strings.dF(),
-            navigator.ShowConnect
+            navigator.ShowChoose
         );
         navigator.AddTile(
             Palette.Ico.Watch,
@@ -547,8 +547,8 @@ public sealed partial class
                 -14,
                 0
             );
-        // The ActionCard title is the Strings.DD label when GetDataRoot returns null or empty, and
-        // otherwise Strings.dG followed by that root. GetDataRoot is called once for the test and
+        // The ActionCard title is the Strings.DD label when GetUserName returns null or empty, and
+        // otherwise Strings.dG followed by that name. GetUserName is called once for the test and
         // again for the text.
         contentHost.Content =
             new ScrollViewer(
@@ -559,12 +559,12 @@ public sealed partial class
                         Children = {
                             new ActionCard(
                                 string.IsNullOrEmpty(
-                                    GetDataRoot(
+                                    GetUserName(
                                     )
                                 )
                                     ? Strings.DD()
                                     : Strings.dG() +
-                                      GetDataRoot(
+                                      GetUserName(
                                       ),
                                 GetStatusLine(
                                 ),
@@ -786,14 +786,14 @@ public sealed partial class
                 );
         nameCaption.LetterSpacing =
             1.2;
-        // searchBox is a field, so OnSearchTextChanged and OnKeyDown work on this box. It is
-        // prefilled from GetDataRoot, or from Strings.f when that is null, and limited to 40
+        // userNameBox is a field, so OnUserNameChanged and OnKeyDown work on this box. It is
+        // prefilled from GetUserName, or from Strings.f when that is null, and limited to 40
         // characters.
-        searchBox =
+        userNameBox =
             new(
             ) {
                 Text =
-                    GetDataRoot() ??
+                    GetUserName() ??
                     Strings.f(
                     ),
                 MaxLength =
@@ -812,9 +812,9 @@ public sealed partial class
                 HorizontalAlignment =
                     HorizontalAlignment.Left
             };
-        searchBox.TextChanged +=
-            OnSearchTextChanged;
-        searchBox.KeyDown +=
+        userNameBox.TextChanged +=
+            OnUserNameChanged;
+        userNameBox.KeyDown +=
             OnKeyDown;
         TextBlock
             hint =
@@ -861,7 +861,7 @@ public sealed partial class
                                         Spacing =
                                             18,
                                         Children = {
-                                            searchBox,
+                                            userNameBox,
                                             hint
                                         }
                                     }
@@ -876,7 +876,7 @@ public sealed partial class
             );
         // Paired already: a name is saved, no need to make them retype it.
         loadingOverlay.IsEnabled =
-            (searchBox.Text ??
+            (userNameBox.Text ??
              Strings.f(
              )).Trim(
             ).Length >
@@ -885,7 +885,7 @@ public sealed partial class
             null;
         // Posting defers focusing until after this method returns and the new content is in place.
         Dispatcher.UIThread.Post(
-            FocusRouteSearch
+            FocusUserNameBox
         );
     }
 
@@ -1182,7 +1182,7 @@ public sealed partial class
         // Continuing on its own needs hasChanges, no repair already scheduled, no ErrorMessage and
         // the Install flow.
         if (!hasChanges ||
-            isRepairing ||
+            autoContinueScheduled ||
             ErrorMessage !=
             null ||
             currentFlow !=
@@ -1190,13 +1190,13 @@ public sealed partial class
             return;
         }
 
-        // isRepairing is set before scheduling, so repeated refreshes schedule only one continue
+        // autoContinueScheduled is set before scheduling, so repeated refreshes schedule only one continue
         // until SetStep clears the flag.
-        isRepairing =
+        autoContinueScheduled =
             true;
-        // LoadRouteAsync runs once, 1400 ms later.
+        // GoToNextStep runs once, 1400 ms later.
         DispatcherTimer.RunOnce(
-            LoadRouteAsync,
+            GoToNextStep,
             TimeSpan.
                 FromMilliseconds(
                     1400
@@ -1206,12 +1206,12 @@ public sealed partial class
 
     /// <summary>
     /// Builds the map chooser: a search box above a card where a results list and a status text
-    /// share one cell. The controls are handed to a ReadinessWaiter that handles search, selection
+    /// share one cell. The controls are handed to a MapChooser that handles search, selection
     /// and double-tap.
     /// </summary>
     private void BuildChooseMapView(
     ) {
-        ReadinessWaiter
+        MapChooser
             waiter =
                 new() {
                     Owner =
@@ -1323,7 +1323,7 @@ public sealed partial class
         waiter.ResultsList.SelectionChanged +=
             waiter.OnSelectionChanged;
         waiter.ResultsList.DoubleTapped +=
-            waiter.OnTappedAsync;
+            waiter.OnDoubleTapped;
         // routes is kept between builds: when it is already loaded the waiter only refreshes,
         // otherwise the list is loaded first.
         if (routes !=

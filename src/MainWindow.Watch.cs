@@ -20,8 +20,8 @@ public sealed partial class MainWindow
     private AttachedWatch session;
     private PairedDevice pairedDevice;
     private List<Manifest> routes;
-    private bool hasWarning;
-    private string lastSerial;
+    private bool catalogFailed;
+    private string installedVersion;
     /// <summary>Why no watch was found at the last look, or null.</summary>
     private string lastFindError;
     private Task watchPoll = Task.CompletedTask;
@@ -50,8 +50,8 @@ public sealed partial class MainWindow
         }
         lastFindError = error;
         session = next;
-        hasWarning = next?.CatalogError != null;
-        lastSerial = next?.Installed?.Version;
+        catalogFailed = next?.CatalogError != null;
+        installedVersion = next?.Installed?.Version;
         // A watch is paired once the app is on it (found there, or installed by the flow).
         if (next?.IsInstalled() == true)
         {
@@ -72,7 +72,7 @@ public sealed partial class MainWindow
     private Record GetWatchRecord(Manifest manifest) => session != null && manifest.Entries.TryGetValue(session.Model(), out Record record) ? record : null;
 
     /// <summary>Puts the selected map on the watch and makes it current.</summary>
-    private async void ImportRouteAsync()
+    private async void SendMapToWatchAsync()
     {
         AttachedWatch current = session;
         if (GetSelectedTag<Manifest>() is not { } manifest || GetWatchRecord(manifest) is not { } record)
@@ -94,7 +94,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Saves the selected map's file for this watch to a path the user gives.</summary>
-    private async void ExportRouteAsync()
+    private async void ExportMapAsync()
     {
         if (GetSelectedTag<Manifest>() is not { } manifest || GetWatchRecord(manifest) is not { } record
             || await Dialogs.PromptForTextAsync(this, Strings.ExportMapTitle(), Strings.ExportMapPrompt(), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), manifest.File), 260) is not { Length: > 0 } path)
@@ -113,10 +113,10 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Removes the current map from the watch; the watch then has none.</summary>
-    private async void ClearSelection()
+    private async void RemoveMapFromWatchAsync()
     {
         AttachedWatch current = session;
-        if (current == null || routes == null || BackendClient.FindMap(routes, GetCurrentRoot()) is not { } manifest)
+        if (current == null || routes == null || BackendClient.FindMap(routes, GetInstalledMapKey()) is not { } manifest)
         {
             return;
         }
@@ -136,23 +136,23 @@ public sealed partial class MainWindow
         }
     }
 
-    private void OnItemTappedAsync(object sender, TappedEventArgs e) => ImportRouteAsync();
+    private void OnMapDoubleTapped(object sender, TappedEventArgs e) => SendMapToWatchAsync();
 
     /// <summary>The catalog's app version for this watch, or null.</summary>
     private string GetTargetVersion() => session?.CurrentRelease()?.Version;
 
     /// <summary>The app on the watch is not the catalog's version.</summary>
-    private bool NeedsUpdate() => session != null && session.IsInstalled() && GetTargetVersion() is { } target && target != lastSerial;
+    private bool NeedsUpdate() => session != null && session.IsInstalled() && GetTargetVersion() is { } target && target != installedVersion;
 
     /// <summary>The update waiting for the watch, or empty.</summary>
-    private string BuildStatusText() => NeedsUpdate() ? GetTargetVersion() : Strings.f();
+    private string GetPendingUpdateVersion() => NeedsUpdate() ? GetTargetVersion() : Strings.f();
 
     private sealed class LibraryCheckContext
     {
         public MainWindow Owner;
-        public string SearchKey, Name;
+        public string WatchModel, CurrentMapKey;
 
-        public void CheckLibrary()
+        public void RefreshIfOnLibrary()
         {
             if (Owner.currentStep == Step.Library)
             {
@@ -162,16 +162,16 @@ public sealed partial class MainWindow
 
         public void OnLibraryError(Exception error)
         {
-            Owner.hasWarning = true;
+            Owner.catalogFailed = true;
             if (Owner.currentStep == Step.Library)
             {
                 Owner.SetStatus(Strings.CatalogUnreadable() + error.Message, true);
             }
         }
 
-        public bool HasKey(Manifest manifest) => manifest.Entries.ContainsKey(SearchKey);
+        public bool HasKey(Manifest manifest) => manifest.Entries.ContainsKey(WatchModel);
 
-        public string SelectLabel(Manifest manifest) => manifest.Tag;
+        public string GetTag(Manifest manifest) => manifest.Tag;
     }
 
     private sealed class DetailsPanel
@@ -197,9 +197,9 @@ public sealed partial class MainWindow
         }
 
         /// <summary>The update: the Install flow with the catalog's release.</summary>
-        public void Initialize() => Owner.StartUpdateFlow();
+        public void UpdateFlow() => Owner.StartUpdateFlow();
 
-        public void ManageFlow() => Owner.StartInstallFlow();
+        public void InstallFlow() => Owner.StartInstallFlow();
 
         public void ActivateFlow() => Owner.StartFlow(Flow.Activate, Step.Connect);
 

@@ -68,17 +68,17 @@ public sealed partial class MainWindow : Window
                 : Strings.en()) + Strings.eo(),
             new MenuAction[]
             {
-                MenuAction.Create(Strings.eP(), ImportRouteAsync, true, false, false),
-                MenuAction.Create(Strings.ep(), ExportRouteAsync, false, false, false),
-                MenuAction.Create(Strings.eQ(), ClearSelection, false, true, false),
+                MenuAction.Create(Strings.eP(), SendMapToWatchAsync, true, false, false),
+                MenuAction.Create(Strings.ep(), ExportMapAsync, false, false, false),
+                MenuAction.Create(Strings.eQ(), RemoveMapFromWatchAsync, false, true, false),
             }));
-        // Double-tapping a row runs OnItemTappedAsync; the list is filled right after by
+        // Double-tapping a row runs OnMapDoubleTapped; the list is filled right after by
         // RefreshMapList.
-        itemList.DoubleTapped += OnItemTappedAsync;
+        itemList.DoubleTapped += OnMapDoubleTapped;
         RefreshMapList();
     }
 
-    private string GetCurrentRoot()
+    private string GetInstalledMapKey()
     {
         // Returns null when there is no session or it has no title; otherwise the setting is keyed
         // by a fixed prefix plus the title, the same key the details view reads for panel.Key.
@@ -93,27 +93,27 @@ public sealed partial class MainWindow : Window
     {
         var context = new LibraryCheckContext();
         context.Owner = this;
-        context.SearchKey = session?.Model() ?? Strings.Ea();
+        context.WatchModel = session?.Model() ?? Strings.Ea();
         // With no routes loaded yet, this only shows a waiting status and starts LoadMapsAsync
-        // with the context's CheckLibrary and OnLibraryError callbacks, then returns without
+        // with the context's RefreshIfOnLibrary and OnLibraryError callbacks, then returns without
         // touching the list.
         if (routes == null)
         {
             SetStatus(Strings.eq(), false);
-            LoadMapsAsync(context.CheckLibrary, context.OnLibraryError);
+            LoadMapsAsync(context.RefreshIfOnLibrary, context.OnLibraryError);
             return;
         }
-        context.Name = GetCurrentRoot();
+        context.CurrentMapKey = GetInstalledMapKey();
         var entries = new List<ListEntry>();
         // Only manifests that pass context.HasKey reach the Entries lookup below; they are sorted
         // by the context's label, then by display name.
         foreach (Manifest manifest in routes
                      .Where(context.HasKey)
-                     .OrderBy(context.SelectLabel)
+                     .OrderBy(context.GetTag)
                      .ThenBy(DelegateCache.Instance.PlaceDisplayName))
         {
             // The record for the session's search key supplies the size shown in the subtitle.
-            Record record = manifest.Entries[context.SearchKey];
+            Record record = manifest.Entries[context.WatchModel];
             entries.Add(new ListEntry
             {
                 Title = manifest.DisplayName,
@@ -121,13 +121,13 @@ public sealed partial class MainWindow : Window
                 Subtitle = manifest.ResolvePath() + Strings.Dg()
                     + (record.Length / 1048576d).ToString(Strings.cv())
                     + Strings.eR() + manifest.Tag + Strings.er() + manifest.Source,
-                Hint = manifest.Key == context.Name ? Strings.eS() : Strings.f(),
+                Hint = manifest.Key == context.CurrentMapKey ? Strings.eS() : Strings.f(),
                 Accent = Palette.Green,
             });
         }
         itemList.ItemsSource = entries;
         // The current manifest is looked up by the same stored root, so the status can name it.
-        Manifest current = BackendClient.FindMap(routes, context.Name);
+        Manifest current = BackendClient.FindMap(routes, context.CurrentMapKey);
         string status;
         if (entries.Count != 0)
         {
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
                 // manifest's display name or, when none is found, one of two texts depending on
                 // whether the stored root equals Strings.f().
                 status = entries.Count + Strings.es()
-                    + (current != null ? current.DisplayName : context.Name == Strings.f() ? Strings.et() : Strings.eT());
+                    + (current != null ? current.DisplayName : context.CurrentMapKey == Strings.f() ? Strings.et() : Strings.eT());
             }
             else
             {
@@ -157,15 +157,15 @@ public sealed partial class MainWindow : Window
         panel.Owner = this;
         // Activation is offered only for an installed session that reports an error and has
         // non-empty status text.
-        bool canActivate = session != null && session.HasError() && session.IsInstalled() && BuildStatusText().Length > 0;
+        bool canActivate = session != null && session.HasError() && session.IsInstalled() && GetPendingUpdateVersion().Length > 0;
         var actions = new List<MenuAction>();
         if (canActivate)
         {
-            actions.Add(MenuAction.Create(Strings.eV(), panel.Initialize, true, false, false));
+            actions.Add(MenuAction.Create(Strings.eV(), panel.UpdateFlow, true, false, false));
         }
         // The label of the manage action depends on canActivate; its third argument is the
         // opposite of canActivate.
-        actions.Add(MenuAction.Create(canActivate ? Strings.da() : Strings.dB(), panel.ManageFlow, !canActivate, false, false));
+        actions.Add(MenuAction.Create(canActivate ? Strings.da() : Strings.dB(), panel.InstallFlow, !canActivate, false, false));
         actions.Add(MenuAction.Create(Strings.ev(), panel.ActivateFlow, false, false, false));
         actions.Add(MenuAction.Create(Strings.eW(), panel.LogsFlow, false, true, false));
         actions.Add(MenuAction.Create(Strings.ew(), panel.RefreshDetails, false, true, false));
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
         string updateText;
         // The update row is chosen in order: no session, not installed, no target version (the
         // warning flag picks the text), target already met, or target newer than the device, which
-        // also shows lastSerial.
+        // also shows installedVersion.
         if (current == null)
         {
             updateText = Strings.FB();
@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         }
         else if (target == null)
         {
-            updateText = hasWarning ? Strings.FH() : Strings.Fg();
+            updateText = catalogFailed ? Strings.FH() : Strings.Fg();
         }
         else if (!NeedsUpdate())
         {
@@ -230,7 +230,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            updateText = Strings.DG() + target + Strings.Ff() + lastSerial + Strings.FG();
+            updateText = Strings.DG() + target + Strings.Ff() + installedVersion + Strings.FG();
         }
         panel.AddRow(
             Strings.Fe(),
@@ -267,20 +267,20 @@ public sealed partial class MainWindow : Window
     {
         Control header = CreateHeader(Strings.aB(), Strings.Fi(), new MenuAction[]
         {
-            MenuAction.Create(Strings.FJ(), ReloadLibraryAsync, true, false, false),
-            MenuAction.Create(Strings.Fj(), OpenActivityAsync, false, false, false),
+            MenuAction.Create(Strings.FJ(), ReloadRoutes, true, false, false),
+            MenuAction.Create(Strings.Fj(), ImportRouteFilesAsync, false, false, false),
             MenuAction.Create(Strings.FK(), DeleteRouteAsync, false, false, false),
             MenuAction.Create(Strings.Fk(), ShareRouteAsync, false, true, false),
-            MenuAction.Create(Strings.FL(), ConnectDeviceAsync, false, true, false),
+            MenuAction.Create(Strings.FL(), SendRouteToWatchAsync, false, true, false),
             MenuAction.Create(Strings.Fl(), ImportActivityAsync, false, true, true),
         });
-        routeLayer = CreateMap(Strings.cT());
-        BuildPanelLayout(header, routeLayer, Strings.cT());
+        routeMap = CreateMap(Strings.cT());
+        BuildPanelLayout(header, routeMap, Strings.cT());
         // The handler is attached before the list is filled, so the selections made below raise
-        // OnStepSelectionChanged.
-        itemList.SelectionChanged += OnStepSelectionChanged;
+        // OnRouteSelectionChanged.
+        itemList.SelectionChanged += OnRouteSelectionChanged;
         // Starting centre and zoom level for the route map until a route is drawn.
-        routeLayer.Model.SetView(new GeoPoint(3.24, 101.88), 11);
+        routeMap.Model.SetView(new GeoPoint(3.24, 101.88), 11);
         ReloadFileList();
         // Selects the first file only when the reload left nothing selected.
         if (itemList.ItemCount > 0 && itemList.SelectedIndex < 0)
@@ -290,13 +290,13 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Draw the selected route file, its waypoints and its ends on the route map.</summary>
-    private void LoadRouteDetails()
+    private void DrawSelectedRoute()
     {
-        if (routeLayer is null)
+        if (routeMap is null)
         {
             return;
         }
-        MapView map = routeLayer.Model;
+        MapView map = routeMap.Model;
         // Lines and markers are cleared first, so no selection or a file that fails to parse
         // leaves an empty map.
         map.Lines.Clear();
@@ -307,7 +307,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 TrackSession track = GpxFile.Read(path, out _);
-                List<GeoPoint> points = track.Points.Select(DelegateCache.Instance.CoordinateToCanvasPoint).ToList();
+                List<GeoPoint> points = track.Points.Select(DelegateCache.Instance.TrackPointToGeoPoint).ToList();
                 // A route with fewer than two points draws nothing: no line, no waypoints and no
                 // end markers.
                 if (points.Count > 1)
@@ -401,7 +401,7 @@ public sealed partial class MainWindow : Window
                 itemList.SelectedIndex = index;
             }
         }
-        LoadRouteDetails();
+        DrawSelectedRoute();
         SetStatus(entries.Count != 0 ? entries.Count + Strings.Fr() : Strings.FS(), false);
     }
 
@@ -432,7 +432,7 @@ public sealed partial class MainWindow : Window
                 imported++;
                 if (currentStep == Step.Routes)
                 {
-                    AddLayer(routeLayer, Strings.cT(), target);
+                    AddLayer(routeMap, Strings.cT(), target);
                 }
             }
             catch (Exception ex)
@@ -459,32 +459,32 @@ public sealed partial class MainWindow : Window
             MenuAction.Create(Strings.Fu(), SyncActivitiesAsync, true, false, false),
             MenuAction.Create(Strings.FV(), ExportRoute, false, false, false),
             MenuAction.Create(Strings.Fv(), ResolveBeaconsAsync, false, false, false),
-            MenuAction.Create(Strings.FW(), DelegateCache.Instance.EnsureDataFolder, false, true, false),
+            MenuAction.Create(Strings.FW(), DelegateCache.Instance.OpenActivityFolder, false, true, false),
         });
-        secondRouteView = CreateMap(Strings.ct());
-        BuildPanelLayout(header, secondRouteView, Strings.ct());
+        activityMap = CreateMap(Strings.ct());
+        BuildPanelLayout(header, activityMap, Strings.ct());
         // The activity map starts at the same centre and zoom as the route map.
-        secondRouteView.Model.SetView(new GeoPoint(3.24, 101.88), 11);
-        itemList.SelectionChanged += OnModeSelectionChanged;
-        itemList.DoubleTapped += OnPoiTappedAsync;
-        // When hasNewer is set, sample data is loaded instead and the folder scan and
+        activityMap.Model.SetView(new GeoPoint(3.24, 101.88), 11);
+        itemList.SelectionChanged += OnActivitySelectionChanged;
+        itemList.DoubleTapped += OnActivityDoubleTappedAsync;
+        // When demoActivities is set, sample data is loaded instead and the folder scan and
         // initialization below are skipped.
-        if (hasNewer)
+        if (demoActivities)
         {
             LoadSampleData();
             return;
         }
-        LoadSourceFiles(null);
-        // InitializeAsync runs only when lastPath differs from the session's title, or its name
+        LoadActivityList(null);
+        // StartActivitySync runs only when lastSyncedWatch differs from the session's title, or its name
         // when the title is null.
-        if (session != null && lastPath != (session.Title() ?? session.Name()))
+        if (session != null && lastSyncedWatch != (session.Title() ?? session.Name()))
         {
-            InitializeAsync();
+            StartActivitySync();
         }
     }
 
     /// <summary>List the recorded activities found in the scan folder.</summary>
-    private void LoadSourceFiles(string status = null)
+    private void LoadActivityList(string status = null)
     {
         var entries = new List<ListEntry>();
         // FitFile.ReadFolder yields one path and reading pair per file in the scan folder, and a null
@@ -531,13 +531,13 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Draw the selected activity's track on the activity map.</summary>
-    private void UpdateMapSelection()
+    private void DrawSelectedActivity()
     {
-        if (secondRouteView is null)
+        if (activityMap is null)
         {
             return;
         }
-        MapView map = secondRouteView.Model;
+        MapView map = activityMap.Model;
         map.Lines.Clear();
         map.Markers.Clear();
         Reading reading = GetSelectedTag<EntryWrapper>()?.Reading;
@@ -545,7 +545,7 @@ public sealed partial class MainWindow : Window
         // cleared.
         if (reading != null && reading.HasTrack())
         {
-            List<GeoPoint> points = reading.Samples.Select(DelegateCache.Instance.SampleToCanvasPoint).ToList();
+            List<GeoPoint> points = reading.Samples.Select(DelegateCache.Instance.SampleToGeoPoint).ToList();
             map.Lines.Add(new MapPolyline
             {
                 Points = points,
@@ -561,7 +561,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>One line of start time, distance, duration and the optional extra figure.</summary>
-    private static string DescribeFile(Reading reading)
+    private static string DescribeActivity(Reading reading)
     {
         var parts = new List<string>();
         if (reading.Start.HasValue)

@@ -35,7 +35,7 @@ public sealed class MapHost : Control, ITrackRenderer
         // Every change repaints; callbacks of background fetches are brought to the UI thread.
         model.ViewChanged = InvalidateVisual;
         model.Invalidated = static action => Dispatcher.UIThread.Post(action);
-        DoubleTapped += (_, e) => Model.HandleTap((float)e.GetPosition(this).X, (float)e.GetPosition(this).Y);
+        DoubleTapped += (_, e) => Model.HandleDoubleTap((float)e.GetPosition(this).X, (float)e.GetPosition(this).Y);
     }
 
     public override void Render(DrawingContext drawingContext)
@@ -84,16 +84,16 @@ public sealed class MapHost : Control, ITrackRenderer
     // ---- ITrackRenderer -----------------------------------------------------
 
     /// <summary>The viewport width, as MapView reads it.</summary>
-    float ITrackRenderer.Zoom() => (float)Bounds.Width;
+    float ITrackRenderer.ViewportWidth() => (float)Bounds.Width;
 
     /// <summary>The viewport height, as MapView reads it.</summary>
-    float ITrackRenderer.Opacity() => (float)Bounds.Height;
+    float ITrackRenderer.ViewportHeight() => (float)Bounds.Height;
 
     /// <summary>Clears the viewport with the background colour.</summary>
-    public void SetColor(uint color) => context.FillRectangle(new ImmutableSolidColorBrush(color), new Rect(Bounds.Size));
+    public void FillBackground(uint color) => context.FillRectangle(new ImmutableSolidColorBrush(color), new Rect(Bounds.Size));
 
     /// <summary>A 256×256 tile of ARGB pixels, drawn z pixels wide at x, y.</summary>
-    public void AddMarker(string id, int[] values, float x, float y, float z) => DrawTile(id, x, y, z, () =>
+    public void DrawPixelTile(string id, int[] values, float x, float y, float z) => DrawTile(id, x, y, z, () =>
     {
         var bitmap = new WriteableBitmap(new PixelSize(256, 256), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Unpremul);
         using ILockedFramebuffer buffer = bitmap.Lock();
@@ -102,7 +102,7 @@ public sealed class MapHost : Control, ITrackRenderer
     });
 
     /// <summary>An encoded image tile, drawn z pixels wide at x, y; one that does not decode draws nothing.</summary>
-    public void AddIcon(string id, byte[] data, float x, float y, float z) => DrawTile(id, x, y, z, () =>
+    public void DrawImageTile(string id, byte[] data, float x, float y, float z) => DrawTile(id, x, y, z, () =>
     {
         try { return new Bitmap(new MemoryStream(data)); }
         catch { return null; }
@@ -120,7 +120,7 @@ public sealed class MapHost : Control, ITrackRenderer
         context.DrawGeometry(null, Pen(color, width, distances), Shape(points, false));
 
     /// <summary>A filled and outlined polygon.</summary>
-    public void DrawSegments(IList<ScreenPoint> points, uint color, uint outline, float width) =>
+    public void DrawPolygon(IList<ScreenPoint> points, uint color, uint outline, float width) =>
         context.DrawGeometry(Fill(color), Pen(outline, width, null), Shape(points, true));
 
     public void DrawCircle(float x, float y, float radius, uint color, uint outline, float width) =>
@@ -131,11 +131,11 @@ public sealed class MapHost : Control, ITrackRenderer
         context.DrawRectangle(Fill(color), Pen(outline, angle, null), new Rect(x, y, width, height), scale, scale);
 
     /// <summary>Draws the text id with its top left at x, y: z is the font size, visible makes it bold.</summary>
-    public void AddLayer(string id, float x, float y, float z, uint color, bool visible, bool selected) =>
+    public void DrawText(string id, float x, float y, float z, uint color, bool visible, bool selected) =>
         context.DrawText(Text(id, z, visible, color), new Point(x, y));
 
     /// <summary>Measures the text id at font size value (bold when visible): its width and height.</summary>
-    public ScreenPoint CreatePoint(string id, float value, bool visible, bool selected)
+    public ScreenPoint MeasureText(string id, float value, bool visible, bool selected)
     {
         FormattedText text = Text(id, value, visible, 0xFF000000);
         return new ScreenPoint((float)text.Width, (float)text.Height);

@@ -1,6 +1,6 @@
 /*
  * The map's model types: geographic and screen points, the markers, lines and saved track layers
- * that MapView draws, and the banner (TrackEditor) it shows across the top of the map.
+ * that MapView draws, and the banner (MapBanner) it shows across the top of the map.
  */
 using System;
 using System.Collections.Generic;
@@ -67,12 +67,12 @@ public sealed class TrackLayer
 }
 
 /// <summary>The banner drawn across the top of the map, with its buttons.</summary>
-public sealed class TrackEditor
+public sealed class MapBanner
 {
     public string Title;
     public List<(string, Action)> Buttons = new();
     public uint Background = 0xEB0B1D13;
     public uint BorderColor = 0x40A2BDA8;
     public uint TextColor = 0xFFE8F2EA;
-    public bool IsRecording;
+    public bool IsPulsing;
 }

@@ -131,7 +131,7 @@ public sealed class MapView
     /// When non-null, DrawOverlay shows its banner and buttons, and DrawGrid leaves out the MGRS
     /// zone badge that would share that space.
     /// </summary>
-    public TrackEditor? ActiveTrack;
+    public MapBanner? ActiveTrack;
     public readonly List<TrackLayer> Tracks = new();
     private Action<TrackLayer>? trackToggled;
     /// <summary>
@@ -433,10 +433,10 @@ public sealed class MapView
     {
         // The viewport size is taken from the renderer at the start of each frame, and every
         // projection below, plus input until the next frame, uses it.
-        width = c.Zoom();
-        height = c.Opacity();
+        width = c.ViewportWidth();
+        height = c.ViewportHeight();
         MapData.BaseLayerProfile profile = CurrentLayer();
-        c.SetColor(profile.Background);
+        c.FillBackground(profile.Background);
         const int tileSize = 256;
         // The source tile zoom rounds up once the view is within 0.3 of the next level, capped at
         // 19 for raster layers and 17 otherwise. Example: zoomLevel 12.8 gives Z 13 and scale
@@ -470,7 +470,7 @@ public sealed class MapView
             {
                 byte[]? data = GetRasterTile(Z, X, ty);
                 // The extra half pixel makes neighbouring tiles overlap, which hides seams.
-                if (data is { Length: > 0 }) c.AddIcon($"{Strings.RasterTilePrefix()}{Z}/{X}/{ty}", data, sx, sy, (float)drawn + 0.5f);
+                if (data is { Length: > 0 }) c.DrawImageTile($"{Strings.RasterTilePrefix()}{Z}/{X}/{ty}", data, sx, sy, (float)drawn + 0.5f);
             }
             if (showTerrain && !profile.IsRaster || showTileLabels)
             {
@@ -496,7 +496,7 @@ public sealed class MapView
                         if (showTerrain && !profile.IsRaster)
                         {
                             int[]? thumb = GetTerrainTile(sourceZ, sx_tile, sy_tile);
-                            if (thumb is { Length: > 0 }) c.AddMarker(TerrainKey(sourceZ, sx_tile, sy_tile), thumb, ox, oy, geomScale + 0.5f);
+                            if (thumb is { Length: > 0 }) c.DrawPixelTile(TerrainKey(sourceZ, sx_tile, sy_tile), thumb, ox, oy, geomScale + 0.5f);
                         }
                         if (vec is not null)
                         {
@@ -665,9 +665,9 @@ public sealed class MapView
                     string gzd = GridMath.FormatMgrs(center, 2);
                     string lead = gzd.Substring(0, gzd.LastIndexOf(' ', gzd.LastIndexOf(' ') - 1));
                     string leadText = "ZONE " + lead;
-                    ScreenPoint size = c.CreatePoint(leadText, SmallFontSize, true, false);
+                    ScreenPoint size = c.MeasureText(leadText, SmallFontSize, true, false);
                     c.DrawQuad((width - size.X) / 2 - 8, 22, size.X + 16, size.Y + 8, 0xC8050A06, 0, 0f, 6);
-                    c.AddLayer(leadText, (width - size.X) / 2, 26, SmallFontSize, CurrentLayer().LabelColor, true, false);
+                    c.DrawText(leadText, (width - size.X) / 2, 26, SmallFontSize, CurrentLayer().LabelColor, true, false);
                 }
                 break;
             }
@@ -783,8 +783,8 @@ public sealed class MapView
                     if (!cross) continue;
                     float u = axis == 0 ? (0f - p.Y) / (q.Y - p.Y) : (0f - p.X) / (q.X - p.X);
                     float wx = p.X + (q.X - p.X) * u, wy = p.Y + (q.Y - p.Y) * u;
-                    if (axis == 0) { if (wx <= 60 || wx >= width - 40) break; c.AddLayer(label(f), wx + 3, 4, SmallFontSize, labelCol, true, false); }
-                    else { if (wy <= 60 || wy >= height - 70) break; c.AddLayer(label(f), 4, wy - 15, SmallFontSize, labelCol, true, false); }
+                    if (axis == 0) { if (wx <= 60 || wx >= width - 40) break; c.DrawText(label(f), wx + 3, 4, SmallFontSize, labelCol, true, false); }
+                    else { if (wy <= 60 || wy >= height - 70) break; c.DrawText(label(f), 4, wy - 15, SmallFontSize, labelCol, true, false); }
                     break;
                 }
             }
@@ -829,7 +829,7 @@ public sealed class MapView
     /// <summary>
     /// True when a beacon or SOS beacon marker exists or a track is recording.
     /// </summary>
-    public bool HasContent() => Markers.Any(static p => p.Kind is CalnoRiaInstaller.Field.MarkerKind.Beacon or CalnoRiaInstaller.Field.MarkerKind.BeaconSos) || ActiveTrack is { IsRecording: true };
+    public bool NeedsAnimation() => Markers.Any(static p => p.Kind is CalnoRiaInstaller.Field.MarkerKind.Beacon or CalnoRiaInstaller.Field.MarkerKind.BeaconSos) || ActiveTrack is { IsPulsing: true };
 
     private void DrawMarker(ITrackRenderer c, MapMarker p)
     {
@@ -848,19 +848,19 @@ public sealed class MapView
                 uint fill = p.IsAlert ? 0xFFFF4D3D : p.Color != 0 ? p.Color : AmberColor;
                 var d = new[] { new ScreenPoint(s.X, s.Y - r), new ScreenPoint(s.X + r, s.Y), new ScreenPoint(s.X, s.Y + r), new ScreenPoint(s.X - r, s.Y) };
                 if (p.Kind == CalnoRiaInstaller.Field.MarkerKind.Pin) c.DrawCircle(s.X, s.Y, r + 3, 0x55FFB000, 0, 0f);
-                c.DrawSegments(d, fill, 0xFF000000, 2);
+                c.DrawPolygon(d, fill, 0xFF000000, 2);
                 if (!string.IsNullOrEmpty(p.Label)) DrawLabel(c, p.Label, s.X + r + 8, s.Y, p.IsAlert ? 0xFFFF6B60 : p.Color != 0 ? p.Color : AmberColor);
                 break;
             case CalnoRiaInstaller.Field.MarkerKind.Start:
             case CalnoRiaInstaller.Field.MarkerKind.End:
                 // Start and end markers use their label when set, otherwise a fixed tag.
                 string tag = p.Label ?? (p.Kind == CalnoRiaInstaller.Field.MarkerKind.Start ? "START" : "END");
-                ScreenPoint textSize = c.CreatePoint(tag, SmallFontSize, true, false);
+                ScreenPoint textSize = c.MeasureText(tag, SmallFontSize, true, false);
                 uint bg = p.Kind == CalnoRiaInstaller.Field.MarkerKind.Start ? 0xFF39D26A : 0xFFFF3B30;
                 uint fg = p.Kind == CalnoRiaInstaller.Field.MarkerKind.Start ? 0xFF03140A : 0xFFFFFFFF;
                 c.DrawCircle(s.X, s.Y, 4.5f, bg, 0xFF000000, 1.5f);
                 c.DrawQuad(s.X + 8, s.Y - textSize.Y / 2 - 4, textSize.X + 14, textSize.Y + 8, bg, 0xFF000000, 1f, 6);
-                c.AddLayer(tag, s.X + 15, s.Y - textSize.Y / 2, SmallFontSize, fg, true, false);
+                c.DrawText(tag, s.X + 15, s.Y - textSize.Y / 2, SmallFontSize, fg, true, false);
                 break;
             case CalnoRiaInstaller.Field.MarkerKind.Me:
                 c.DrawCircle(s.X, s.Y, 11, 0x5522D3EE, 0, 0f);
@@ -895,9 +895,9 @@ public sealed class MapView
     /// </summary>
     private void DrawLabel(ITrackRenderer c, string text, float x, float y, uint color)
     {
-        ScreenPoint labelSize = c.CreatePoint(text, LabelFontSize, true, false);
+        ScreenPoint labelSize = c.MeasureText(text, LabelFontSize, true, false);
         c.DrawQuad(x - 6, y - labelSize.Y / 2 - 4, labelSize.X + 12, labelSize.Y + 8, 0xE6050A06, 0x50A2BDA8, 1f, 7);
-        c.AddLayer(text, x, y - labelSize.Y / 2, LabelFontSize, color, true, false);
+        c.DrawText(text, x, y - labelSize.Y / 2, LabelFontSize, color, true, false);
     }
 
     // ---- controls -----------------------------------------------------------
@@ -912,8 +912,8 @@ public sealed class MapView
     {
         bool hover = IsHovered(x, y, w, h);
         c.DrawQuad(x, y, w, h, accent ? AccentColor : hover ? PanelActiveColor : PanelColor, accent ? AccentColor : BorderColor, 1f, 8f);
-        ScreenPoint labelSize = c.CreatePoint(label, fontSize, true, false);
-        c.AddLayer(label, x + (w - labelSize.X) / 2, y + (h - labelSize.Y) / 2, fontSize, accent ? AccentTextColor : TextColor, true, false);
+        ScreenPoint labelSize = c.MeasureText(label, fontSize, true, false);
+        c.DrawText(label, x + (w - labelSize.X) / 2, y + (h - labelSize.Y) / 2, fontSize, accent ? AccentTextColor : TextColor, true, false);
         hitRegions.Add(new HitRegion { Left = x, Top = y, Width = w, Height = h, OnTap = click });
     }
 
@@ -966,7 +966,7 @@ public sealed class MapView
 
     private static void DrawLayersIcon(ITrackRenderer c, float left, float top, uint ring)
     {
-        c.DrawSegments(new[] { new ScreenPoint(left + 9, top + 1.5f), new ScreenPoint(left + 17, top + 6), new ScreenPoint(left + 9, top + 10.5f), new ScreenPoint(left + 1, top + 6) }, 0, ring, 1.6f);
+        c.DrawPolygon(new[] { new ScreenPoint(left + 9, top + 1.5f), new ScreenPoint(left + 17, top + 6), new ScreenPoint(left + 9, top + 10.5f), new ScreenPoint(left + 1, top + 6) }, 0, ring, 1.6f);
         c.DrawTrail(new[] { new ScreenPoint(left + 1, top + 9.8f), new ScreenPoint(left + 9, top + 14.3f), new ScreenPoint(left + 17, top + 9.8f) }, ring, 1.6f, null);
         c.DrawTrail(new[] { new ScreenPoint(left + 1, top + 13.5f), new ScreenPoint(left + 9, top + 18), new ScreenPoint(left + 17, top + 13.5f) }, ring, 1.6f, null);
     }
@@ -991,28 +991,28 @@ public sealed class MapView
         float left = 0, rowY = 0, innerW = 0;
         void DrawSideRow(string title, string? detail)
         {
-            c.AddLayer(title, left, rowY + 2, CreditFontSize, SectionColor, true, false);
+            c.DrawText(title, left, rowY + 2, CreditFontSize, SectionColor, true, false);
             if (detail != null)
             {
-                ScreenPoint detailSize = c.CreatePoint(detail, SmallFontSize, false, false);
-                c.AddLayer(detail, left + innerW - detailSize.X, rowY, SmallFontSize, DimTextColor, false, false);
+                ScreenPoint detailSize = c.MeasureText(detail, SmallFontSize, false, false);
+                c.DrawText(detail, left + innerW - detailSize.X, rowY, SmallFontSize, DimTextColor, false, false);
             }
             rowY += 24;
         }
 
         float titleH = 36, titleW = 41;
-        ScreenPoint brandSize = c.CreatePoint(Strings.MapBrand(), 10, true, false);
-        ScreenPoint modeSize = c.CreatePoint(CurrentLayer().Name, SmallFontSize, true, false);
+        ScreenPoint brandSize = c.MeasureText(Strings.MapBrand(), 10, true, false);
+        ScreenPoint modeSize = c.MeasureText(CurrentLayer().Name, SmallFontSize, true, false);
         // Header width is the icon column plus both text widths and their padding, anchored 12 px
         // from the right edge.
         float brandSectionW = titleW + brandSize.X + 10 + modeSize.X + 12 + 12;
         float px = width - 12 - brandSectionW, py = 12;
         c.DrawQuad(px, py, brandSectionW, titleH, panelOpen || IsHovered(px, py, brandSectionW, titleH) ? PanelActiveColor : PanelColor, panelOpen ? AccentColor : BorderColor, 1f, 10f);
         DrawLayersIcon(c, px + 14, py + 8.5f, panelOpen ? AccentColor : TextColor);
-        c.AddLayer(Strings.MapBrand(), px + titleW, py + (titleH - brandSize.Y) / 2, 10, TextColor, true, false);
+        c.DrawText(Strings.MapBrand(), px + titleW, py + (titleH - brandSize.Y) / 2, 10, TextColor, true, false);
         float modePillX = px + titleW + brandSize.X + 10;
         c.DrawQuad(modePillX, py + 8, modeSize.X + 12, titleH - 16, 0x1CFFFFFF, 0, 0f, 5f);
-        c.AddLayer(CurrentLayer().Name, modePillX + 6, py + (titleH - modeSize.Y) / 2, SmallFontSize, DimTextColor, true, false);
+        c.DrawText(CurrentLayer().Name, modePillX + 6, py + (titleH - modeSize.Y) / 2, SmallFontSize, DimTextColor, true, false);
         hitRegions.Add(new HitRegion { Left = px, Top = py, Width = brandSectionW, Height = titleH, OnTap = () => { panelOpen = !panelOpen; ViewChanged(); } });
         // The panel rectangle is zeroed before the early return, so a closed panel never swallows
         // taps in IsInsidePanel.
@@ -1049,8 +1049,8 @@ public sealed class MapView
             bool selected = (int)CurrentBaseLayer == n;
             float cx = left + n * (cellW + 6);
             c.DrawQuad(cx, rowY, cellW, 32, selected ? AccentColor : IsHovered(cx, rowY, cellW, 32) ? 0x26FFFFFFu : 0x10FFFFFFu, selected ? AccentColor : BorderColor, 1f, 8f);
-            ScreenPoint labelSize = c.CreatePoint(profile.Name, SmallFontSize, true, false);
-            c.AddLayer(profile.Name, cx + (cellW - labelSize.X) / 2, rowY + (32 - labelSize.Y) / 2, SmallFontSize, selected ? AccentTextColor : TextColor, true, false);
+            ScreenPoint labelSize = c.MeasureText(profile.Name, SmallFontSize, true, false);
+            c.DrawText(profile.Name, cx + (cellW - labelSize.X) / 2, rowY + (32 - labelSize.Y) / 2, SmallFontSize, selected ? AccentTextColor : TextColor, true, false);
 
             var layer = (CalnoRiaInstaller.Field.BaseLayer)n;
             // The layer value is copied per iteration, so each cell selects its own profile.
@@ -1067,7 +1067,7 @@ public sealed class MapView
             float lx = left + (n % 2) * half, ly = rowY + (n / 2) * 30;
             if (IsHovered(lx - 6, ly, half, 30)) c.DrawQuad(lx - 6, ly + 1, half - 2, 28, HoverColor, 0, 0f, 6);   // row hover wash
             DrawCheckbox(c, lx, ly + 7, layer.Item2, layer.Item3);
-            c.AddLayer(layer.Item1, lx + 24, ly + 7, LabelFontSize, layer.Item3 ? MutedTextColor : TextColor, false, false);
+            c.DrawText(layer.Item1, lx + 24, ly + 7, LabelFontSize, layer.Item3 ? MutedTextColor : TextColor, false, false);
             Action toggle = layer.Item4;
             // Every toggle saves state and repaints after flipping its flag.
             hitRegions.Add(new HitRegion { Left = lx - 6, Top = ly, Width = half, Height = 30, OnTap = () => { toggle(); SaveState(); ViewChanged(); } });
@@ -1086,8 +1086,8 @@ public sealed class MapView
             bool selected = (int)GridKind == n;
             float cx = left + n * (gap + 6);
             c.DrawQuad(cx, rowY, gap, 32, selected ? AccentColor : IsHovered(cx, rowY, gap, 32) ? 0x26FFFFFFu : 0x10FFFFFFu, selected ? AccentColor : BorderColor, 1f, 8f);
-            ScreenPoint labelSize = c.CreatePoint(names[n], SmallFontSize, true, false);
-            c.AddLayer(names[n], cx + (gap - labelSize.X) / 2, rowY + (32 - labelSize.Y) / 2, SmallFontSize, selected ? AccentTextColor : TextColor, true, false);
+            ScreenPoint labelSize = c.MeasureText(names[n], SmallFontSize, true, false);
+            c.DrawText(names[n], cx + (gap - labelSize.X) / 2, rowY + (32 - labelSize.Y) / 2, SmallFontSize, selected ? AccentTextColor : TextColor, true, false);
             var kind = (CalnoRiaInstaller.Field.GridKind)n;
             hitRegions.Add(new HitRegion { Left = cx, Top = rowY, Width = gap, Height = 32, OnTap = () => { GridKind = kind; SaveState(); ViewChanged(); } });
         }
@@ -1103,13 +1103,13 @@ public sealed class MapView
             if (IsHovered(left - 6, rowY, innerW + 12, 30)) c.DrawQuad(left - 6, rowY + 1, innerW + 12, 28, HoverColor, 0, 0f, 6);
             DrawCheckbox(c, left, rowY + 7, track.Visible, false);
             c.DrawTrail(new[] { new ScreenPoint(left + 27, rowY + 15), new ScreenPoint(left + 41, rowY + 15) }, track.Color, 4f, null);
-            c.AddLayer(track.Title, left + 50, rowY + 7, LabelFontSize, TextColor, false, false);
+            c.DrawText(track.Title, left + 50, rowY + 7, LabelFontSize, TextColor, false, false);
             // A deleted track shows DELETED in place of its info text.
             string? info = track.Deleted ? "DELETED" : track.Info;
             if (!string.IsNullOrEmpty(info))
             {
-                ScreenPoint infoSize = c.CreatePoint(info, SmallFontSize, false, false);
-                c.AddLayer(info, left + innerW - infoSize.X, rowY + 8, SmallFontSize, MutedTextColor, false, false);
+                ScreenPoint infoSize = c.MeasureText(info, SmallFontSize, false, false);
+                c.DrawText(info, left + innerW - infoSize.X, rowY + 8, SmallFontSize, MutedTextColor, false, false);
             }
             hitRegions.Add(new HitRegion
             {
@@ -1151,19 +1151,19 @@ public sealed class MapView
         {
             // While recording, the banner alternates every 500 ms between its background and a
             // version darkened by 40%; otherwise it stays steady.
-            bool pulse = !teardrop.IsRecording || (Now() / 500) % 2 == 0;
-            ScreenPoint title = c.CreatePoint(teardrop.Title, ButtonFontSize, true, false);
+            bool pulse = !teardrop.IsPulsing || (Now() / 500) % 2 == 0;
+            ScreenPoint title = c.MeasureText(teardrop.Title, ButtonFontSize, true, false);
             // Width is 16 px of padding on each side of the title plus 30 px per button, matching
             // the button width (text + 22) and gap (8) used below. The left edge is kept at 60 or
             // more to clear the zoom controls.
-            float panelW = title.X + 32 + teardrop.Buttons.Sum(b => c.CreatePoint(b.Item1, ButtonFontSize, true, false).X + 30);
+            float panelW = title.X + 32 + teardrop.Buttons.Sum(b => c.MeasureText(b.Item1, ButtonFontSize, true, false).X + 30);
             float panelX = Math.Max(60, (width - panelW) / 2), panelY = 12, panelH = 40;
             c.DrawQuad(panelX, panelY, panelW, panelH, pulse ? teardrop.Background : MapData.Blend(teardrop.Background, 0xFF000000, 0.4), teardrop.BorderColor, 1f, 10f);
-            c.AddLayer(teardrop.Title, panelX + 16, panelY + (panelH - title.Y) / 2, ButtonFontSize, teardrop.TextColor, true, false);
+            c.DrawText(teardrop.Title, panelX + 16, panelY + (panelH - title.Y) / 2, ButtonFontSize, teardrop.TextColor, true, false);
             float buttonX = panelX + 16 + title.X + 12;
             foreach (var b in teardrop.Buttons)
             {
-                float w = c.CreatePoint(b.Item1, ButtonFontSize, true, false).X + 22;
+                float w = c.MeasureText(b.Item1, ButtonFontSize, true, false).X + 22;
                 // Buttons at y 18 centre 28 px buttons in the 40 px banner at y 12; only a button
                 // labelled "Cancel" gets the accent style.
                 DrawButton(c, buttonX, 18, w, 28, b.Item1, b.Item2, b.Item1 == "Cancel");
@@ -1182,23 +1182,23 @@ public sealed class MapView
         float length = (float)(meters / zoom);
         float baseY = height - 12;
         string label = meters >= 1000 ? $"{meters / 1000}" + "km" : $"{meters}" + "m";
-        ScreenPoint labelSize = c.CreatePoint(label, SmallFontSize, true, false);
+        ScreenPoint labelSize = c.MeasureText(label, SmallFontSize, true, false);
         c.DrawQuad(10, baseY - 28, length + labelSize.X + 34, 28, 0xC8050A06, 0, 0f, 8f);
         c.DrawTrail(new[] { new ScreenPoint(19, baseY - 17), new ScreenPoint(19, baseY - 10), new ScreenPoint(19 + length, baseY - 10), new ScreenPoint(19 + length, baseY - 17) }, TextColor, 1.5f, null);
-        c.AddLayer(label, 27 + length, baseY - 14 - labelSize.Y / 2, SmallFontSize, TextColor, true, false);
+        c.DrawText(label, 27 + length, baseY - 14 - labelSize.Y / 2, SmallFontSize, TextColor, true, false);
         // The readout shows only while the pointer is inside the viewport; ClearPointer sets it to
         // -1 to hide it.
         if (showCoordinates && pointerX >= 0 && pointerY >= 0 && pointerX < width && pointerY < height)
         {
             string cursorLabel = FormatCoordinate(ToGeo(pointerX, pointerY));
-            ScreenPoint cursorSize = c.CreatePoint(cursorLabel, SmallFontSize, true, false);
+            ScreenPoint cursorSize = c.MeasureText(cursorLabel, SmallFontSize, true, false);
             c.DrawQuad(10, baseY - 62, cursorSize.X + 20, 28, 0xC8050A06, 0, 0f, 8f);
-            c.AddLayer(cursorLabel, 20, baseY - 48 - cursorSize.Y / 2, SmallFontSize, AmberColor, true, false);
+            c.DrawText(cursorLabel, 20, baseY - 48 - cursorSize.Y / 2, SmallFontSize, AmberColor, true, false);
         }
 
         // credit stays in the lower-right corner
         string credit = CurrentLayer().IsRaster ? Strings.RasterCredit() : Strings.VectorCredit();
-        ScreenPoint creditSize = c.CreatePoint(credit, CreditFontSize, false, false);
+        ScreenPoint creditSize = c.MeasureText(credit, CreditFontSize, false, false);
         float creditX = width - creditSize.X - 22;
         // Right edge of the scale-bar box. The short credit is used when the full one would come
         // within 8 px of it.
@@ -1206,19 +1206,19 @@ public sealed class MapView
         if (creditX < scaleRight + 8)      // would overlap the scale bar
         {
             credit = CurrentLayer().IsRaster ? Strings.RasterCreditShort() : Strings.VectorCreditShort();
-            creditSize = c.CreatePoint(credit, CreditFontSize, false, false);
+            creditSize = c.MeasureText(credit, CreditFontSize, false, false);
         }
         c.DrawQuad(width - creditSize.X - 22, height - creditSize.Y - 14, creditSize.X + 12, creditSize.Y + 6, 0xB0050A06, 0, 0f, 6);
-        c.AddLayer(credit, width - creditSize.X - 16, height - creditSize.Y - 11, CreditFontSize, DimTextColor, false, false);
+        c.DrawText(credit, width - creditSize.X - 16, height - creditSize.Y - 11, CreditFontSize, DimTextColor, false, false);
 
         if (hoverLabel is not null)
         {
-            ScreenPoint cardSize = c.CreatePoint(hoverLabel, LabelFontSize, false, false);
+            ScreenPoint cardSize = c.MeasureText(hoverLabel, LabelFontSize, false, false);
             // The hover card sits up and to the right of the pointer, but it is pushed left to
             // stay on screen and kept at least 4 px from the top.
             float cardX = Math.Min(pointerX + 14, width - cardSize.X - 20), cardY = Math.Max(4, pointerY - cardSize.Y - 16);
             c.DrawQuad(cardX, cardY, cardSize.X + 16, cardSize.Y + 10, 0xF00B1D13, BorderColor, 1f, 7f);
-            c.AddLayer(hoverLabel, cardX + 8, cardY + 5, LabelFontSize, TextColor, false, false);
+            c.DrawText(hoverLabel, cardX + 8, cardY + 5, LabelFontSize, TextColor, false, false);
         }
 
         // Drawn last so the panel and its hit regions lie over everything else.
@@ -1336,7 +1336,7 @@ public sealed class MapView
     /// <summary>
     /// Zooms in one level about the tap point unless the tap hit a control or the panel.
     /// </summary>
-    public void HandleTap(float x, float y)
+    public void HandleDoubleTap(float x, float y)
     {
         // double-click also lands on a button's second click: ignore those
         if (hitRegions.Any(b => b.Contains(x, y)) || IsInsidePanel(x, y)) return;

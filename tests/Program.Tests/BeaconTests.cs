@@ -71,10 +71,10 @@ public class BeaconTests
         using var backend = new Backend();
         await PostFixes(backend, "trail-7");
         MainWindow window = await OpenBeacon("trail-7");
-        Assert.Contains(Strings.gw(), Texts(window.Get<InfoCard>("probeJob")));
+        Assert.Contains(Strings.gw(), Texts(window.Get<InfoCard>("statusCard")));
         Assert.Contains(0.222.ToString(Strings.Fm()) + Strings.cW(), Texts(window.Get<InfoCard>("distanceCard")));
         Assert.Equal(2, window.Get<ListBox>("itemList").ItemCount);
-        MapView view = window.Get<MapHost>("chartView").Model;
+        MapView view = window.Get<MapHost>("beaconMap").Model;
         Assert.Equal(3, view.Lines.Single().Points.Count);
         Assert.Equal(new[] { MarkerKind.Start, MarkerKind.BeaconSos }, view.Markers.Select(m => m.Kind));
         Assert.NotNull(view.ActiveTrack);
@@ -87,7 +87,7 @@ public class BeaconTests
         await PostFixes(backend, "trail-7");
         MainWindow window = await OpenBeacon("trail-7");
         var list = window.Get<ListBox>("itemList");
-        MapView view = window.Get<MapHost>("chartView").Model;
+        MapView view = window.Get<MapHost>("beaconMap").Model;
         list.SelectedIndex = 0;
         Assert.Equal(3, view.Lines.Single().Points.Count);
         Assert.Equal(new[] { MarkerKind.Start, MarkerKind.End }, view.Markers.Select(m => m.Kind));
@@ -98,7 +98,7 @@ public class BeaconTests
         Assert.Empty(view.Lines);
         list.SelectedIndex = -1;
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        Assert.Equal(-1, window.Get<int>("elapsedTicks"));
+        Assert.Equal(-1, window.Get<int>("chosenSessionIndex"));
         Assert.Contains(view.Markers, m => m.Kind == MarkerKind.BeaconSos);
     }
 
@@ -108,10 +108,10 @@ public class BeaconTests
         using var backend = new Backend();
         await PostFixes(backend, "trail-7");
         MainWindow window = await OpenBeacon("trail-7");
-        MapView view = window.Get<MapHost>("chartView").Model;
-        var action = window.Get<ActionButton>("bannerLine");
+        MapView view = window.Get<MapHost>("beaconMap").Model;
+        var action = window.Get<ActionButton>("followButton");
         view.ZoomAt(10, 10, 1);
-        Assert.False(window.Get<bool>("isFirstPage"));
+        Assert.False(window.Get<bool>("isFollowing"));
         Assert.Equal(Strings.gG() + Strings.gg(), action.Label);
         WindowTests.Click(window, action);
         Assert.Equal(Strings.gG() + Strings.gH(), action.Label);

@@ -101,13 +101,13 @@ public sealed class CatalogTests : IDisposable
         ListBox list = window.Get<ListBox>("itemList");
         Until(() => list.ItemCount == 2);
         list.SelectedIndex = 0;
-        window.Call("ImportRouteAsync");
+        window.Call("SendMapToWatchAsync");
         Until(() => ConfigFile.ReadSetting(Strings.Cz() + "LIB1") == "alps");
         string file = Path.Combine(folder, Strings.WatchMapsFolder(), "alps.img");
         Assert.Equal(25, new FileInfo(file).Length);
         Assert.Equal(Strings.eS(), ((ListEntry)window.Get<ListBox>("itemList").Items[0]).Hint);
 
-        window.Call("ClearSelection");
+        window.Call("RemoveMapFromWatchAsync");
         Until(() => ConfigFile.ReadSetting(Strings.Cz() + "LIB1") == Strings.f());
         Assert.False(File.Exists(file));
     }

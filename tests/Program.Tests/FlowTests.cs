@@ -58,7 +58,7 @@ public sealed class FlowTests : IDisposable
 
     private static void Continue(MainWindow window, Step expected)
     {
-        window.Call("LoadRouteAsync");
+        window.Call("GoToNextStep");
         Assert.Equal(expected, window.Get<Step>("currentStep"));
     }
 

@@ -75,20 +75,20 @@ public class PlannerTests
         {
             Assert.Contains(Step.Planner, window.Call<Step[]>("GetStepsFor", Section.Tactical));
             window.Call("NavigateTo", Step.Planner);
-            window.Get<TextBox>("codeBox").Text = "3.2, north";
+            window.Get<TextBox>("waypointBox").Text = "3.2, north";
             Dispatcher.UIThread.RunJobs();
-            Assert.Equal(S.CoordinateNotRead(), window.Get<TextBlock>("hintLabel").Text);
+            Assert.Equal(S.CoordinateNotRead(), window.Get<TextBlock>("waypointLabel").Text);
             // Far from the ways of any other test's map, so no ways: one straight leg.
-            window.Get<TextBox>("nameBox").Text = "10.00, 20.00";
-            window.Get<TextBox>("addressBox").Text = "10.01, 20.00";
+            window.Get<TextBox>("startBox").Text = "10.00, 20.00";
+            window.Get<TextBox>("endBox").Text = "10.01, 20.00";
             Dispatcher.UIThread.RunJobs();
             var profile = window.Get<PlannerProfile>("profile");
             profile.RouteTitle = "Planner test";
-            WindowTests.Click(window, window.Get<MenuAction>("primaryButton").button);
+            WindowTests.Click(window, window.Get<MenuAction>("computeAction").button);
             Assert.InRange(profile.Legs.Single().Distance(), 1110, 1114);
-            Assert.Equal(2, window.Get<StackPanel>("filesPanel").Children.Count);
+            Assert.Equal(2, window.Get<StackPanel>("legPanel").Children.Count);
 
-            WindowTests.Click(window, window.Get<MenuAction>("exportButton").button);
+            WindowTests.Click(window, window.Get<MenuAction>("saveAction").button);
             string path = Path.Combine(PlatformPaths.RoutesFolder, "Planner test.gpx");
             Assert.Equal(new[] { "Planner test.gpx" }, profile.SavedFiles);
             Assert.Equal(2, GpxFile.Read(path, out _).Points.Count);
@@ -96,7 +96,7 @@ public class PlannerTests
 
             // With a waypoint, its edit chip opens leg 0, which reaches it: a tap is then a point of that leg.
             window.Call("AppendPoint", new GeoPoint(10.005, 20.00));
-            WindowTests.Click(window, window.Get<MenuAction>("primaryButton").button);
+            WindowTests.Click(window, window.Get<MenuAction>("computeAction").button);
             WindowTests.Click(window, window.Get<StackPanel>("pointList").GetLogicalDescendants().OfType<TextBlock>().First(t => t.Text == S.GO()));
             window.Call("AddPointFromMap", new GeoPoint(10.002, 20.00));
             Assert.Equal(0, profile.EditedLeg);

@@ -126,7 +126,7 @@ public class RoutesTests
         Assert.Equal((Palette.Green, Palette.Red), (rows[1].Accent, rows[2].Accent));
         Assert.Contains(Localization.Strings.Dg() + 2 + Localization.Strings.Fo(), rows[1].Subtitle);
         list.SelectedIndex = 1;
-        MapView map = window.Get<MapHost>("routeLayer").Model;
+        MapView map = window.Get<MapHost>("routeMap").Model;
         Assert.Equal(3, map.Lines.Single().Points.Count);
         Assert.Equal(new[] { MarkerKind.Dot, MarkerKind.Dot, MarkerKind.Start, MarkerKind.End }, map.Markers.Select(marker => marker.Kind));
     }
@@ -148,12 +148,12 @@ public class RoutesTests
             window.Call("NavigateTo", Step.Routes);
             var list = window.Get<ListBox>("itemList");
             list.SelectedItem = list.Items.Cast<ListEntry>().First(row => Equals(row.Payload, Path.Combine(PlatformPaths.RoutesFolder, "w.gpx")));
-            window.Call("ConnectDeviceAsync");
+            window.Call("SendRouteToWatchAsync");
             Until(() => ((ListEntry)window.Get<ListBox>("itemList").SelectedItem)?.Hint == Localization.Strings.FQ());
             Assert.Equal(Ridge, File.ReadAllText(Path.Combine(watch, Localization.Strings.WatchRoutesFolder(), "w.gpx")));
 
             window.Call("NavigateTo", Step.Activities);
-            Until(() => window.Get<string>("lastPath") == "ROUTE1");
+            Until(() => window.Get<string>("lastSyncedWatch") == "ROUTE1");
             var rows = window.Get<ListBox>("itemList").Items.Cast<ListEntry>().ToList();
             Assert.Equal((Palette.Red, "run"), (rows[0].Accent, rows[1].Title));
             Assert.True(File.Exists(Path.Combine(PlatformPaths.ActivitiesFolder, "run.fit")));

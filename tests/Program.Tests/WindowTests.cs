@@ -74,7 +74,7 @@ public class WindowTests
     {
         var window = Open();
         window.Call("StartInstallFlow");
-        var box = window.Get<TextBox>("searchBox");
+        var box = window.Get<TextBox>("userNameBox");
         box.Text = "Ana";
         box.Focus();
         window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
