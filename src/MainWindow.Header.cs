@@ -41,18 +41,16 @@ public sealed partial class MainWindow : Window
         {
             currentSection = Section.Tactical;
         }
-        Grid grid;
         // Index 1 means Tactical and index 0 the other section; the brush arrays are indexed the
         // same way, so index 1 is drawn amber.
-        SegmentedControl sectionSwitch = new(new[] { Localization.Strings.Hk(), Localization.Strings.HL() }, currentSection == Section.Tactical ? 1 : 0, 34, 12) { Width = 230, selectedBackgrounds = new IBrush[] { Palette.Green, Palette.Amber }, selectedForegrounds = new IBrush[] { Palette.Moss, Palette.DarkAmber } };
-        infoRow = sectionSwitch;
+        infoRow = new(new[] { Localization.Strings.Hk(), Localization.Strings.HL() }, currentSection == Section.Tactical ? 1 : 0, 34, 12) { Width = 230, selectedBackgrounds = new IBrush[] { Palette.Green, Palette.Amber }, selectedForegrounds = new IBrush[] { Palette.Moss, Palette.DarkAmber } };
         infoRow.Refresh();
         infoRow.AddSelectionChanged(OnSectionSelected);
         resetButton = new(Localization.Strings.Hl(), false, 104, null, null, false);
         resetButton.Clicked += Reset;
         // Column 0 holds topBarTitle, column 1 the switch and column 2 the reset button, matching
         // the SetColumn calls below.
-        Grid headerGrid = new() { ColumnDefinitions = new(Localization.Strings.HM()), ColumnSpacing = 14, Margin = new(36, 0) }; grid = headerGrid;
+        Grid grid = new() { ColumnDefinitions = new(Localization.Strings.HM()), ColumnSpacing = 14, Margin = new(36, 0) };
         grid.Children.Add(topBarTitle);
         Grid.SetColumn(infoRow, 1);
         grid.Children.Add(infoRow);

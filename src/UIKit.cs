@@ -276,9 +276,9 @@ internal sealed class ActionButton : Border
         // released state.
         if (fire) Clicked?.Invoke();
     }
-    private void OnProp(object s, Avalonia.AvaloniaPropertyChangedEventArgs a)
+    private void OnProp(object s, Avalonia.AvaloniaPropertyChangedEventArgs e)
     {
-        if (a.Property == Avalonia.Input.InputElement.IsEnabledProperty) UpdateVisuals();
+        if (e.Property == Avalonia.Input.InputElement.IsEnabledProperty) UpdateVisuals();
     }
 }
 

@@ -88,18 +88,18 @@ namespace App
         /// <summary>
         /// Buttons are added in argument order, so the last argument ends up rightmost.
         /// </summary>
-        static StackPanel CreateButtonRow(params Avalonia.Controls.Control[] b) => AddChildren(
+        static StackPanel CreateButtonRow(params Avalonia.Controls.Control[] buttons) => AddChildren(
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
-                HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) }, b);
+                HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) }, buttons);
 
         /// <summary>
         /// Extension method that returns the same panel so creation and filling fit in one
         /// expression.
         /// </summary>
-        static StackPanel AddChildren(this StackPanel aa, Avalonia.Controls.Control[] ab)
+        static StackPanel AddChildren(this StackPanel panel, Avalonia.Controls.Control[] children)
         {
-            foreach (var ae in ab) aa.Children.Add(ae);
-            return aa;
+            foreach (var child in children) panel.Children.Add(child);
+            return panel;
         }
 
         /// <summary>
