@@ -37,14 +37,14 @@ namespace App
         float ViewportWidth();
         float ViewportHeight();
         void FillBackground(uint color);
-        void DrawPixelTile(string id, int[] values, float x, float y, float z);
-        void DrawImageTile(string id, byte[] data, float x, float y, float z);
+        void DrawPixelTile(string key, int[] pixels, float x, float y, float size);
+        void DrawImageTile(string key, byte[] data, float x, float y, float size);
         void DrawTrail(IList<ScreenPoint> points, uint color, float width, float[] distances);
         void DrawPolygon(IList<ScreenPoint> points, uint color, uint outline, float width);
         void DrawCircle(float x, float y, float radius, uint color, uint outline, float width);
         void DrawQuad(float x, float y, float width, float height, uint color, uint outline, float angle, float scale);
-        void DrawText(string id, float x, float y, float z, uint color, bool visible, bool selected);
-        ScreenPoint MeasureText(string id, float value, bool visible, bool selected);
+        void DrawText(string text, float x, float y, float fontSize, uint color, bool bold, bool selected);
+        ScreenPoint MeasureText(string text, float fontSize, bool bold, bool selected);
     }
 }
 

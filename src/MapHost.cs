@@ -92,27 +92,27 @@ public sealed class MapHost : Control, ITrackRenderer
     /// <summary>Clears the viewport with the background colour.</summary>
     public void FillBackground(uint color) => context.FillRectangle(new ImmutableSolidColorBrush(color), new Rect(Bounds.Size));
 
-    /// <summary>A 256×256 tile of ARGB pixels, drawn z pixels wide at x, y.</summary>
-    public void DrawPixelTile(string id, int[] values, float x, float y, float z) => DrawTile(id, x, y, z, () =>
+    /// <summary>A 256×256 tile of ARGB pixels, drawn size pixels wide at x, y.</summary>
+    public void DrawPixelTile(string key, int[] pixels, float x, float y, float size) => DrawTile(key, x, y, size, () =>
     {
         var bitmap = new WriteableBitmap(new PixelSize(256, 256), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Unpremul);
         using ILockedFramebuffer buffer = bitmap.Lock();
-        for (int row = 0; row < 256; row++) Marshal.Copy(values, row * 256, buffer.Address + row * buffer.RowBytes, 256);
+        for (int row = 0; row < 256; row++) Marshal.Copy(pixels, row * 256, buffer.Address + row * buffer.RowBytes, 256);
         return bitmap;
     });
 
-    /// <summary>An encoded image tile, drawn z pixels wide at x, y; one that does not decode draws nothing.</summary>
-    public void DrawImageTile(string id, byte[] data, float x, float y, float z) => DrawTile(id, x, y, z, () =>
+    /// <summary>An encoded image tile, drawn size pixels wide at x, y; one that does not decode draws nothing.</summary>
+    public void DrawImageTile(string key, byte[] data, float x, float y, float size) => DrawTile(key, x, y, size, () =>
     {
         try { return new Bitmap(new MemoryStream(data)); }
         catch { return null; }
     });
 
-    private void DrawTile(string id, float x, float y, float z, Func<Bitmap> create)
+    private void DrawTile(string key, float x, float y, float size, Func<Bitmap> create)
     {
-        if (!tiles.TryGetValue(id, out Bitmap bitmap)) tiles[id] = bitmap = create();
-        drawnTiles.Add(id);
-        if (bitmap != null) context.DrawImage(bitmap, new Rect(x, y, z, z));
+        if (!tiles.TryGetValue(key, out Bitmap bitmap)) tiles[key] = bitmap = create();
+        drawnTiles.Add(key);
+        if (bitmap != null) context.DrawImage(bitmap, new Rect(x, y, size, size));
     }
 
     /// <summary>A polyline; distances is the dash pattern in pixels (null for a solid line).</summary>
@@ -130,15 +130,15 @@ public sealed class MapHost : Control, ITrackRenderer
     public void DrawQuad(float x, float y, float width, float height, uint color, uint outline, float angle, float scale) =>
         context.DrawRectangle(Fill(color), Pen(outline, angle, null), new Rect(x, y, width, height), scale, scale);
 
-    /// <summary>Draws the text id with its top left at x, y: z is the font size, visible makes it bold.</summary>
-    public void DrawText(string id, float x, float y, float z, uint color, bool visible, bool selected) =>
-        context.DrawText(Text(id, z, visible, color), new Point(x, y));
+    /// <summary>Draws the text with its top left at x, y.</summary>
+    public void DrawText(string text, float x, float y, float fontSize, uint color, bool bold, bool selected) =>
+        context.DrawText(Text(text, fontSize, bold, color), new Point(x, y));
 
-    /// <summary>Measures the text id at font size value (bold when visible): its width and height.</summary>
-    public ScreenPoint MeasureText(string id, float value, bool visible, bool selected)
+    /// <summary>Measures the text: its width and height.</summary>
+    public ScreenPoint MeasureText(string text, float fontSize, bool bold, bool selected)
     {
-        FormattedText text = Text(id, value, visible, 0xFF000000);
-        return new ScreenPoint((float)text.Width, (float)text.Height);
+        FormattedText formatted = Text(text, fontSize, bold, 0xFF000000);
+        return new ScreenPoint((float)formatted.Width, (float)formatted.Height);
     }
 
     private static FormattedText Text(string text, float size, bool bold, uint color) =>
