@@ -59,7 +59,7 @@ internal static class BackendClient
     public static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     /// <summary>The backend's address: the one setting that names it, read here only.</summary>
-    public static Uri BaseAddress => new(ConfigFile.ReadSetting(Localization.Strings.BackendSetting()) ?? "http://127.0.0.1:8765/");
+    public static Uri BaseAddress => new(ConfigFile.ReadSetting(Strings.BackendSetting()) ?? "http://127.0.0.1:8765/");
 
     /// <summary>The full address of a path on the backend.</summary>
     public static string Resolve(string path) => new Uri(BaseAddress, path).AbsoluteUri;
